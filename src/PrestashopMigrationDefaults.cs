@@ -15,6 +15,16 @@ public class PrestashopMigrationDefaults
     #region Plugin
 
     /// <summary>
+    /// Gets the table names of the plugin's entities
+    /// </summary>
+    public static string MigrationRunTable => "ZENDATRA_PrestashopMigration_Run";
+    public static string MigrationStepTable => "ZENDATRA_PrestashopMigration_Step";
+    public static string MigrationStagingTable => "ZENDATRA_PrestashopMigration_Staging";
+    public static string MigrationMapTable => "ZENDATRA_PrestashopMigration_Map";
+    public static string MigrationRedirectTable => "ZENDATRA_PrestashopMigration_Redirect";
+    public static string MigrationLogTable => "ZENDATRA_PrestashopMigration_Log";
+
+    /// <summary>
     /// Gets the plugin system name
     /// </summary>
     public static string SystemName => "MelveVo.PrestashopMigrationToolkit";
@@ -35,12 +45,12 @@ public class PrestashopMigrationDefaults
     public static string ResourcePrefix => "Plugins.Misc.PrestashopMigrationToolkit.";
 
     /// <summary>
-    /// Gets the watchdog task settings
+    /// Gets the watchdog task settings (checks whether an interrupted import run can be resumed)
     /// </summary>
-    public static (string name, string description, int seconds) WatchdogTask =>
+    public static (string name, string Type, int seconds) WatchdogTask =>
         (
             name: $"{SystemName} Watchdog",
-            description: "Checks whether an interrupted import run can be resumed from its checkpoint file",
+            Type: "MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.MigrationWatchdogTask",
             seconds: 5 * 60
         );
 

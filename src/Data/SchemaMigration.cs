@@ -19,58 +19,58 @@ public class SchemaMigration : Migration
 
     public override void Up()
     {
-        if (!Schema.Table(RunTableName).Column(nameof(MigrationRun.TenantId)).Exists())
+        if (!Schema.Table(RunTableName).Exists())
         {
             Create.TableFor<MigrationRun>();
         }
-        if (!Schema.Table(StepTableName).Column(nameof(MigrationStep.TenantId)).Exists())
+        if (!Schema.Table(StepTableName).Exists())
         {
             Create.TableFor<MigrationStep>();
         }
-        if (!Schema.Table(StagingTableName).Column(nameof(MigrationStaging.TenantId)).Exists())
+        if (!Schema.Table(StagingTableName).Exists())
         {
             Create.TableFor<MigrationStaging>();
         }
-        if (!Schema.Table(MapTableName).Column(nameof(MigrationMap.TenantId)).Exists())
+        if (!Schema.Table(MapTableName).Exists())
         {
             Create.TableFor<MigrationMap>();
         }
-        if (!Schema.Table(RedirectTableName).Column(nameof(MigrationRedirect.TenantId)).Exists())
+        if (!Schema.Table(RedirectTableName).Exists())
         {
             Create.TableFor<MigrationRedirect>();
         }
-        if (!Schema.Table(LogTableName).Column(nameof(MigrationLog.TenantId)).Exists())
+        if (!Schema.Table(LogTableName).Exists())
         {
             Create.TableFor<MigrationLog>();
         }
         if (!IndexExists(RunTableName, "IX_MigrationRun_TenantId_StartedOnUtc"))
-          Create.Index("IX_MigrationRun_TenantId_StartedOnUtc").OnTable(RunTableName).OnColumn(nameof(MigrationRun.TenantId)).Ascending().OnColumn(nameof(MigrationRun.StartedOnUtc)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationRun_TenantId_StartedOnUtc").OnTable(RunTableName).OnColumn(nameof(MigrationRun.StoreId)).Ascending().OnColumn(nameof(MigrationRun.StartedOnUtc)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(RunTableName, "IX_MigrationRun_Status"))
-          Create.Index("IX_MigrationRun_Status").OnTable(RunTableName).OnColumn(nameof(MigrationRun.Status)).Descending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationRun_Status").OnTable(RunTableName).OnColumn(nameof(MigrationRun.StatusId)).Descending().WithOptions().NonClustered();
         if (!IndexExists(StepTableName, "IX_MigrationStep_TenantId_RunId_Ordering"))
-          Create.Index("IX_MigrationStep_TenantId_RunId_Ordering").OnTable(StepTableName).OnColumn(nameof(MigrationStep.TenantId)).Ascending().OnColumn(nameof(MigrationStep.RunId)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
+          Create.Index("IX_MigrationStep_TenantId_RunId_Ordering").OnTable(StepTableName).OnColumn(nameof(MigrationStep.RunId)).Ascending().OnColumn(nameof(MigrationStep.StepTypeId)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
         if (!IndexExists(StagingTableName, "IX_MigrationStaging_TenantId_RunId_EntityType_SourceKey"))
-          Create.Index("IX_MigrationStaging_TenantId_RunId_EntityType_SourceKey").OnTable(StagingTableName).OnColumn(nameof(MigrationStaging.TenantId)).Ascending().OnColumn(nameof(MigrationStaging.RunId)).Ascending().OnColumn(nameof(MigrationStaging.EntityType)).Ascending().OnColumn(nameof(MigrationStaging.SourceKey)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationStaging_TenantId_RunId_EntityType_SourceKey").OnTable(StagingTableName).OnColumn(nameof(MigrationStaging.RunId)).Ascending().OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending().OnColumn(nameof(MigrationStaging.PrestashopId)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(StagingTableName, "IX_MigrationStaging_TenantId_RunId_Status"))
-          Create.Index("IX_MigrationStaging_TenantId_RunId_Status").OnTable(StagingTableName).OnColumn(nameof(MigrationStaging.TenantId)).Ascending().OnColumn(nameof(MigrationStaging.Status)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationStaging_TenantId_RunId_Status").OnTable(StagingTableName).OnColumn(nameof(MigrationStaging.RunId)).Ascending().OnColumn(nameof(MigrationStaging.StatusId)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(StagingTableName, "IX_MigrationStaging_TenantId_RunId_MappedEntityId"))
-          Create.Index("IX_MigrationStaging_TenantId_RunId_MappedEntityId").OnTable(StagingTableName).OnColumn(nameof(MigrationStaging.TenantId)).Ascending().OnColumn(nameof(MigrationStaging.MappedEntityId)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationStaging_TenantId_RunId_MappedEntityId").OnTable(StagingTableName).OnColumn(nameof(MigrationStaging.RunId)).Ascending().OnColumn(nameof(MigrationStaging.NopEntityId)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(MapTableName, "IX_MigrationMap_TenantId_EntityType_SourceKey"))
-          Create.Index("IX_MigrationMap_TenantId_EntityType_SourceKey").OnTable(MapTableName).OnColumn(nameof(MigrationMap.TenantId)).Ascending().OnColumn(nameof(MigrationMap.EntityType)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
+          Create.Index("IX_MigrationMap_TenantId_EntityType_SourceKey").OnTable(MapTableName).OnColumn(nameof(MigrationMap.StoreId)).Ascending().OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending().OnColumn(nameof(MigrationMap.PrestashopId)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
         if (!IndexExists(MapTableName, "IX_MigrationMap_TenantId_ContentHash"))
-          Create.Index("IX_MigrationMap_TenantId_ContentHash").OnTable(MapTableName).OnColumn(nameof(MigrationMap.TenantId)).Ascending().OnColumn(nameof(MigrationMap.ContentHash)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationMap_TenantId_ContentHash").OnTable(MapTableName).OnColumn(nameof(MigrationMap.StoreId)).Ascending().OnColumn(nameof(MigrationMap.ContentHash)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(MapTableName, "IX_MigrationMap_TenantId_EntityType_LastImportedOnUtc"))
-          Create.Index("IX_MigrationMap_TenantId_EntityType_LastImportedOnUtc").OnTable(MapTableName).OnColumn(nameof(MigrationMap.TenantId)).Ascending().OnColumn(nameof(MigrationMap.EntityType)).Ascending().OnColumn(nameof(MigrationMap.LastImportedOnUtc)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationMap_TenantId_EntityType_LastImportedOnUtc").OnTable(MapTableName).OnColumn(nameof(MigrationMap.StoreId)).Ascending().OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending().OnColumn(nameof(MigrationMap.UpdatedOnUtc)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(MapTableName, "IX_MigrationMap_TenantId_EntityType_SourceKey_Lookup"))
-          Create.Index("IX_MigrationMap_TenantId_EntityType_SourceKey_Lookup").OnTable(MapTableName).OnColumn(nameof(MigrationMap.TenantId)).Ascending().OnColumn(nameof(MigrationMap.EntityType)).Ascending().OnColumn(nameof(MigrationMap.SourceKey)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationMap_TenantId_EntityType_SourceKey_Lookup").OnTable(MapTableName).OnColumn(nameof(MigrationMap.StoreId)).Ascending().OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending().OnColumn(nameof(MigrationMap.PrestashopId)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(MapTableName, "IX_MigrationMap_TenantId"))
-          Create.Index("IX_MigrationMap_TenantId").OnTable(MapTableName).OnColumn(nameof(MigrationMap.TenantId)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationMap_TenantId").OnTable(MapTableName).OnColumn(nameof(MigrationMap.StoreId)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(RedirectTableName, "IX_MigrationRedirect_TenantId_SourceUrl"))
-          Create.Index("IX_MigrationRedirect_TenantId_SourceUrl").OnTable(RedirectTableName).OnColumn(nameof(MigrationRedirect.TenantId)).Ascending().OnColumn(nameof(MigrationRedirect.SourceUrl)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
+          Create.Index("IX_MigrationRedirect_TenantId_SourceUrl").OnTable(RedirectTableName).OnColumn(nameof(MigrationRedirect.StoreId)).Ascending().OnColumn(nameof(MigrationRedirect.SourcePathHash)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
         if (!IndexExists(RedirectTableName, "IX_MigrationRedirect_TenantId"))
-          Create.Index("IX_MigrationRedirect_TenantId").OnTable(RedirectTableName).OnColumn(nameof(MigrationRedirect.TenantId)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationRedirect_TenantId").OnTable(RedirectTableName).OnColumn(nameof(MigrationRedirect.StoreId)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(LogTableName, "IX_MigrationLog_TenantId_CreatedOnUtc"))
-          Create.Index("IX_MigrationLog_TenantId_CreatedOnUtc").OnTable(LogTableName).OnColumn(nameof(MigrationLog.TenantId)).Ascending().OnColumn(nameof(MigrationLog.CreatedOnUtc)).Ascending().WithOptions().NonClustered();
+          Create.Index("IX_MigrationLog_TenantId_CreatedOnUtc").OnTable(LogTableName).OnColumn(nameof(MigrationLog.RunId)).Ascending().OnColumn(nameof(MigrationLog.CreatedOnUtc)).Ascending().WithOptions().NonClustered();
         if (!IndexExists(LogTableName, "IX_MigrationLog_TenantId"))
           Create.Index("IX_MigrationLog_TenantId").OnTable(LogTableName).OnColumn(nameof(MigrationLog.CreatedOnUtc)).Descending().WithOptions().NonClustered();
     }
@@ -94,7 +94,7 @@ public class SchemaMigration : Migration
 
         foreach (var table in tables)
         {
-            if (Schema.Table(table).Column(nameof(MigrationStaging.TenantId)).Exists())
+            if (Schema.Table(table).Exists())
             {
                 Delete.Table(table);
             }

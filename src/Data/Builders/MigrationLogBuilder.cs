@@ -13,8 +13,8 @@ public class MigrationLogBuilder : NopEntityBuilder<MigrationLog>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(MigrationLog.RunId)).AsString(255).Nullable()
+        table.WithColumn(nameof(MigrationLog.RunId)).AsInt32().NotNullable()
              .WithColumn(nameof(MigrationLog.Message)).AsString(4000).NotNullable()
-             .WithColumn(nameof(MigrationLog.Data)).AsString(int.MaxValue).Nullable();
+             .WithColumn(nameof(MigrationLog.Details)).AsString(int.MaxValue).Nullable();
     }
 }

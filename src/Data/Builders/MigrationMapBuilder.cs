@@ -13,11 +13,11 @@ public class MigrationMapBuilder : NopEntityBuilder<MigrationMap>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(MigrationMap.RunId)).AsString(255).NotNullable()
-             .WithColumn(nameof(MigrationMap.SourceUrl)).AsString(400).Nullable()
-             .WithColumn(nameof(MigrationMap.Type)).AsString(100).NotNullable()
-             .WithColumn(nameof(MigrationMap.SourceId)).AsString(64).Nullable()
-             .WithColumn(nameof(MigrationMap.TargetId)).AsInt32().NotNullable().WithDefaultValue(0)
-             .WithColumn(nameof(MigrationMap.Payload)).AsString(int.MaxValue).Nullable();
+        table.WithColumn(nameof(MigrationMap.RunId)).AsInt32().NotNullable()
+             .WithColumn(nameof(MigrationMap.Handle)).AsString(400).Nullable()
+             .WithColumn(nameof(MigrationMap.NopEntityName)).AsString(100).Nullable()
+             .WithColumn(nameof(MigrationMap.PrestashopId)).AsString(255).Nullable()
+             .WithColumn(nameof(MigrationMap.NopEntityId)).AsInt32().NotNullable().WithDefaultValue(0)
+             .WithColumn(nameof(MigrationMap.ExtraJson)).AsString(int.MaxValue).Nullable();
     }
 }

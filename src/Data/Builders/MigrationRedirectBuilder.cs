@@ -13,9 +13,9 @@ public class MigrationRedirectBuilder : NopEntityBuilder<MigrationRedirect>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(MigrationRedirect.OldUrl)).AsString(2000).NotNullable()
-             .WithColumn(nameof(MigrationRedirect.Status)).AsString(64).NotNullable()
-             .WithColumn(nameof(MigrationRedirect.Message)).AsString(2000).NotNullable()
-             .WithColumn(nameof(MigrationRedirect.Created)).AsString(100).Nullable();
+        table.WithColumn(nameof(MigrationRedirect.SourcePath)).AsString(2000).NotNullable()
+             .WithColumn(nameof(MigrationRedirect.StatusCode)).AsInt32().NotNullable()
+             .WithColumn(nameof(MigrationRedirect.TargetUrl)).AsString(2000).Nullable()
+             .WithColumn(nameof(MigrationRedirect.CreatedOnUtc)).AsDateTime2().NotNullable();
     }
 }

@@ -13,10 +13,10 @@ public class MigrationRunBuilder : NopEntityBuilder<MigrationRun>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(MigrationRun.Source)).AsString(500).Nullable()
-             .WithColumn(nameof(MigrationRun.Options)).AsString(int.MaxValue).Nullable()
-             .WithColumn(nameof(MigrationRun.Summary)).AsString(4000).Nullable()
-             .WithColumn(nameof(MigrationRun.ReportHtml)).AsString(int.MaxValue).Nullable()
-             .WithColumn(nameof(MigrationRun.Created)).AsString(100).Nullable();
+        table.WithColumn(nameof(MigrationRun.ShopUrl)).AsString(500).Nullable()
+             .WithColumn(nameof(MigrationRun.OptionsJson)).AsString(int.MaxValue).Nullable()
+             .WithColumn(nameof(MigrationRun.SummaryJson)).AsString(int.MaxValue).Nullable()
+             .WithColumn(nameof(MigrationRun.LastError)).AsString(int.MaxValue).Nullable()
+             .WithColumn(nameof(MigrationRun.CreatedOnUtc)).AsDateTime2().NotNullable();
     }
 }

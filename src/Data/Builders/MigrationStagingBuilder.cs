@@ -13,9 +13,9 @@ public class MigrationStagingBuilder : NopEntityBuilder<MigrationStaging>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(MigrationStaging.RunId)).AsString(255).NotNullable()
-             .WithColumn(nameof(MigrationStaging.Type)).AsString(255).Nullable()
-             .WithColumn(nameof(MigrationStaging.Xml)).AsString(int.MaxValue).NotNullable()
-             .WithColumn(nameof(MigrationStaging.Payload)).AsString(4000).Nullable();
+        table.WithColumn(nameof(MigrationStaging.RunId)).AsInt32().NotNullable()
+             .WithColumn(nameof(MigrationStaging.PrestashopId)).AsString(255).Nullable()
+             .WithColumn(nameof(MigrationStaging.Json)).AsString(int.MaxValue).Nullable()
+             .WithColumn(nameof(MigrationStaging.Error)).AsString(4000).Nullable();
     }
 }

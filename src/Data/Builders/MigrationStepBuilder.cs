@@ -13,8 +13,8 @@ public class MigrationStepBuilder : NopEntityBuilder<MigrationStep>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(MigrationStep.Key)).AsString(500).Nullable()
-             .WithColumn(nameof(MigrationStep.Payload)).AsString(4000).Nullable()
-             .WithColumn(nameof(MigrationStep.Error)).AsString(1000).Nullable();
+        table.WithColumn(nameof(MigrationStep.Message)).AsString(500).Nullable()
+             .WithColumn(nameof(MigrationStep.ExtractCursor)).AsString(4000).Nullable()
+             .WithColumn(nameof(MigrationStep.LastError)).AsString(1000).Nullable();
     }
 }

@@ -1,0 +1,36 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
+using Nop.Core.Infrastructure;
+
+namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Infrastructure;
+
+/// <summary>
+/// Registers the plugin's services.
+/// </summary>
+public class NopStartup : INopStartup
+{
+    /// <summary>
+    /// Adds the plugin's services to the application services.
+    /// </summary>
+    /// <param name="services">Collection of service descriptors.</param>
+    /// <param name="configuration">Configuration root of the application.</param>
+    public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton<ZENDATRALogger>();
+    }
+
+    /// <summary>
+    /// Configures the request pipeline.
+    /// </summary>
+    /// <param name="application">Builder for configuring the application's request pipeline.</param>
+    public void Configure(IApplicationBuilder application)
+    {
+    }
+
+    /// <summary>
+    /// Gets order of this startup instance.
+    /// </summary>
+    public int Order => 3000;
+}
