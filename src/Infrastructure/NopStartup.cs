@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
 using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Infrastructure;
@@ -19,6 +21,11 @@ public class NopStartup : INopStartup
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
         services.AddSingleton<ZENDATRALogger>();
+
+        services.AddScoped<MigrationRunService>();
+        services.AddScoped<MigrationStagingService>();
+        services.AddScoped<MigrationLogService>();
+        services.AddScoped<MigrationDataService>();
     }
 
     /// <summary>

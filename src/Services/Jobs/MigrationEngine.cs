@@ -117,7 +117,7 @@ public class MigrationEngine
     protected IEntityMigrator GetMigrator(MigrationStepType stepType)
     {
         return _migrators.FirstOrDefault(migrator => migrator.StepType == stepType)
-            ?? throw new InvalidOperationException($"Migrator is not registered for step {stepType}");
+            ?? throw new MigrationStepSkippedException($"Migrator is not registered for step {stepType}");
     }
 
     protected virtual async Task PrepareResumeAsync(MigrationContext context)
@@ -156,7 +156,7 @@ public class MigrationEngine
 
     protected async Task LogSamplesAsync(MigrationContext context)
     {
-        const int samplesPerEntity = PrestashopMigrationDefaults.DryRunSamples;
+        var samplesPerEntity = PrestashopMigrationDefaults.DryRunSamples;
 
         var staged = await _stagingService.GetSamplesAsync(
             context.Run.Id,
@@ -426,7 +426,7 @@ public class MigrationEngine
 
                 if (type == MigrationStepType.Shop)
                 {
-                    foreach (var other in context.Steps.Values.Where(item => item.StepType != MigrationStepType.Shop))
+                    foreach (var other in context.Steps.Values.Where(item => item.StepType != MigrationStepType.Shop && _migrators.Any(migrator => migrator.StepType == item.StepType)))
                     {
                         other.Expected = await GetMigrator(other.StepType).CountAsync(context);
                         await _runService.UpdateStepAsync(other);

@@ -9,13 +9,13 @@ public static class MigrationSteps
     private static readonly Dictionary<MigrationStepType, string[]> _requiredResources = new()
     {
         [MigrationStepType.Shop] = [],
-        [MigrationStepType.TaxRuleGroups] = ["tax_rules_groups", "taxes", "tax_rules"],
+        [MigrationStepType.TaxRuleGroups] = ["tax_rule_groups", "taxes", "tax_rules"],
         [MigrationStepType.Manufacturers] = ["manufacturers"],
         [MigrationStepType.Suppliers] = ["suppliers"],
         [MigrationStepType.Categories] = ["categories"],
         [MigrationStepType.Features] = ["product_features", "product_feature_values"],
         [MigrationStepType.Attributes] = ["product_options", "product_option_values"],
-        [MigrationStepType.Products] = ["products", "combinations"],
+        [MigrationStepType.Products] = ["products"],
         [MigrationStepType.Stock] = ["products"],
         [MigrationStepType.CustomerGroups] = ["groups"],
         [MigrationStepType.Customers] = ["customers"],
@@ -54,7 +54,7 @@ public static class MigrationSteps
         {
             MigrationStepType.TaxRuleGroups => settings.ImportTaxRuleGroups,
             MigrationStepType.Manufacturers => settings.ImportManufacturers,
-            MigrationStepType.Suppliers => settings.SupplierMode != PrestashopSupplierImportMode.None,
+            MigrationStepType.Suppliers => settings.SupplierMode != SupplierMode.Ignore,
             MigrationStepType.Categories => settings.ImportCategories,
             MigrationStepType.Features => settings.ImportFeatures,
             MigrationStepType.Attributes => settings.ImportAttributes,

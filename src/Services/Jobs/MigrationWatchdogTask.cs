@@ -114,7 +114,7 @@ public class MigrationWatchdogTask : IScheduleTask
         if (descriptor?.Installed != true)
             return;
 
-        var settings = await _settingsService.LoadAsync();
+        var settings = await _settingsService.LoadAsync(0);
 
         try
         {

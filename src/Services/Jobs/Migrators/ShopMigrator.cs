@@ -1,4 +1,5 @@
 using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Localization;
 using Nop.Services.Directory;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
@@ -41,7 +42,7 @@ public class ShopMigrator : EntityMigratorBase
     /// <param name="shop">Shop information.</param>
     protected async Task MatchLanguagesAsync(MigrationContext context, ShopInfo shop)
     {
-        context.LanguageMap = new();
+        context.LanguageMap = new Dictionary<int, Language>();
         context.DefaultPsLanguageId = shop.DefaultLanguageId;
 
         foreach (var language in shop.Languages)
@@ -55,7 +56,7 @@ public class ShopMigrator : EntityMigratorBase
 
             if (!context.IsDryRun)
                 await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Language,
-                    PrestashopId.For("id", language.Id), "Language", matched?.Id ?? 0, context.Run.Id, description: language.IsoCode ?? string.Empty);
+                    PrestashopId.For("id", language.Id), "Language", matched?.Id ?? 0, context.Run.Id, false, handle: language.IsoCode ?? string.Empty);
         }
 
         if (!context.LanguageMap.ContainsKey(shop.DefaultLanguageId) && context.DefaultLanguage is not null && shop.DefaultLanguageId > 0)
