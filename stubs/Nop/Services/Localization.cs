@@ -1,7 +1,9 @@
 // Stand-in for nopCommerce (Nop.Services.Localization): locale string resources; a missing
-// resource shows its key.
+// resource shows its key; languages; localized entity values.
+using System.Linq.Expressions;
 using Nop.Core;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Stores;
 using Nop.Data;
 
 namespace Nop.Services.Localization;
@@ -79,5 +81,76 @@ public class LocalizationService : ILocalizationService
     {
         var prefix = resourceNamePrefix.ToLowerInvariant();
         await _resourceRepository.DeleteAsync(r => r.ResourceName.StartsWith(prefix) && (!languageId.HasValue || r.LanguageId == languageId.Value));
+    }
+}
+
+public interface ILanguageService
+{
+    Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0);
+}
+
+public class LanguageService : ILanguageService
+{
+    private readonly IRepository<Language> _languageRepository;
+    private readonly IRepository<StoreMapping> _storeMappingRepository;
+
+    public LanguageService(IRepository<Language> languageRepository, IRepository<StoreMapping> storeMappingRepository)
+    {
+        _languageRepository = languageRepository;
+        _storeMappingRepository = storeMappingRepository;
+    }
+
+    /// <summary>Languages by display order; published only unless showHidden; for a store, those not limited to other stores.</summary>
+    public async Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0)
+    {
+        var mapped = _storeMappingRepository.Table.Where(m => m.EntityName == nameof(Language) && m.StoreId == storeId).Select(m => m.EntityId);
+        return await _languageRepository.Table
+            .Where(l => (showHidden || l.Published) && (storeId == 0 || !l.LimitedToStores || mapped.Contains(l.Id)))
+            .OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToListAsync();
+    }
+}
+
+public interface ILocalizedEntityService
+{
+    Task SaveLocalizedValueAsync<T>(T entity, Expression<Func<T, string>> keySelector, string localeValue, int languageId) where T : BaseEntity, ILocalizedEntity;
+}
+
+public class LocalizedEntityService : ILocalizedEntityService
+{
+    private readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
+
+    public LocalizedEntityService(IRepository<LocalizedProperty> localizedPropertyRepository)
+    {
+        _localizedPropertyRepository = localizedPropertyRepository;
+    }
+
+    /// <summary>Stores the value of the entity's property in the language; an empty value removes it.</summary>
+    public async Task SaveLocalizedValueAsync<T>(T entity, Expression<Func<T, string>> keySelector, string localeValue, int languageId) where T : BaseEntity, ILocalizedEntity
+    {
+        var member = keySelector.Body is UnaryExpression unary ? unary.Operand : keySelector.Body;
+        var localeKey = ((MemberExpression)member).Member.Name;
+        var keyGroup = typeof(T).Name;
+        var property = await _localizedPropertyRepository.Table.FirstOrDefaultAsync(p =>
+            p.EntityId == entity.Id && p.LanguageId == languageId && p.LocaleKeyGroup == keyGroup && p.LocaleKey == localeKey);
+        if (string.IsNullOrEmpty(localeValue))
+        {
+            if (property != null)
+                await _localizedPropertyRepository.DeleteAsync(property);
+            return;
+        }
+        if (property == null)
+        {
+            await _localizedPropertyRepository.InsertAsync(new LocalizedProperty
+            {
+                EntityId = entity.Id,
+                LanguageId = languageId,
+                LocaleKeyGroup = keyGroup,
+                LocaleKey = localeKey,
+                LocaleValue = localeValue
+            });
+            return;
+        }
+        property.LocaleValue = localeValue;
+        await _localizedPropertyRepository.UpdateAsync(property);
     }
 }

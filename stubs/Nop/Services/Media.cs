@@ -26,3 +26,47 @@ public class DownloadService : IDownloadService
 
     public Task DeleteDownloadAsync(Download download) => _downloadRepository.DeleteAsync(download);
 }
+
+public interface IPictureService
+{
+    Task<Picture> GetPictureByIdAsync(int pictureId);
+    Task<Picture> InsertPictureAsync(byte[] pictureBinary, string mimeType, string seoFilename, string altAttribute = null, string titleAttribute = null, bool isNew = true);
+    Task DeletePictureAsync(Picture picture);
+}
+
+public class PictureService : IPictureService
+{
+    private readonly IRepository<Picture> _pictureRepository;
+    private readonly IRepository<PictureBinary> _pictureBinaryRepository;
+
+    public PictureService(IRepository<Picture> pictureRepository, IRepository<PictureBinary> pictureBinaryRepository)
+    {
+        _pictureRepository = pictureRepository;
+        _pictureBinaryRepository = pictureBinaryRepository;
+    }
+
+    public Task<Picture> GetPictureByIdAsync(int pictureId) => _pictureRepository.GetByIdAsync(pictureId);
+
+    /// <summary>Stores the picture and its bytes.</summary>
+    public async Task<Picture> InsertPictureAsync(byte[] pictureBinary, string mimeType, string seoFilename, string altAttribute = null, string titleAttribute = null, bool isNew = true)
+    {
+        var picture = new Picture
+        {
+            MimeType = mimeType,
+            SeoFilename = seoFilename,
+            AltAttribute = altAttribute,
+            TitleAttribute = titleAttribute,
+            IsNew = isNew
+        };
+        await _pictureRepository.InsertAsync(picture);
+        await _pictureBinaryRepository.InsertAsync(new PictureBinary { PictureId = picture.Id, BinaryData = pictureBinary });
+        return picture;
+    }
+
+    /// <summary>Removes the picture and its bytes.</summary>
+    public async Task DeletePictureAsync(Picture picture)
+    {
+        await _pictureBinaryRepository.DeleteAsync(b => b.PictureId == picture.Id);
+        await _pictureRepository.DeleteAsync(picture);
+    }
+}

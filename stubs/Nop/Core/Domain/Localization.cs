@@ -18,3 +18,22 @@ public class LocaleStringResource : BaseEntity
     public string ResourceName { get; set; }
     public string ResourceValue { get; set; }
 }
+
+public class LocalizedProperty : BaseEntity
+{
+    public int EntityId { get; set; }
+    public int LanguageId { get; set; }
+    public string LocaleKeyGroup { get; set; }
+    public string LocaleKey { get; set; }
+    public string LocaleValue { get; set; }
+}
+
+public class LocalizationSettings : Nop.Core.Configuration.ISettings
+{
+    public bool SeoFriendlyUrlsForLanguagesEnabled { get; set; }
+}
+
+/// <summary>An entity that has localized properties.</summary>
+public interface ILocalizedEntity
+{
+}

@@ -12,3 +12,18 @@ public class Download : BaseEntity
     public string Extension { get; set; }
     public bool IsNew { get; set; }
 }
+
+public class Picture : BaseEntity
+{
+    public string MimeType { get; set; }
+    public string SeoFilename { get; set; }
+    public string AltAttribute { get; set; }
+    public string TitleAttribute { get; set; }
+    public bool IsNew { get; set; }
+}
+
+public class PictureBinary : BaseEntity
+{
+    public int PictureId { get; set; }
+    public byte[] BinaryData { get; set; }
+}
