@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce (Nop.Services.Common): generic attributes.
+// Stand-in for nopCommerce (Nop.Services.Common): generic attributes and addresses.
 using System.ComponentModel;
 using System.Globalization;
 using Nop.Core;
@@ -65,4 +65,30 @@ public class GenericAttributeService : IGenericAttributeService
         attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
         await _genericAttributeRepository.UpdateAsync(attribute);
     }
+}
+
+public interface IAddressService
+{
+    Task<Address> GetAddressByIdAsync(int addressId);
+    Task InsertAddressAsync(Address address);
+    Task UpdateAddressAsync(Address address);
+    Task DeleteAddressAsync(Address address);
+}
+
+public class AddressService : IAddressService
+{
+    private readonly IRepository<Address> _addressRepository;
+
+    public AddressService(IRepository<Address> addressRepository)
+    {
+        _addressRepository = addressRepository;
+    }
+
+    public Task<Address> GetAddressByIdAsync(int addressId) => _addressRepository.GetByIdAsync(addressId);
+
+    public Task InsertAddressAsync(Address address) => _addressRepository.InsertAsync(address);
+
+    public Task UpdateAddressAsync(Address address) => _addressRepository.UpdateAsync(address);
+
+    public Task DeleteAddressAsync(Address address) => _addressRepository.DeleteAsync(address);
 }

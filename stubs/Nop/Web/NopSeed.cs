@@ -2,6 +2,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
 
@@ -32,5 +34,7 @@ public static class NopSeed
             LastActivityDateUtc = DateTime.UtcNow
         });
         await InsertAsync(provider, new CustomerCustomerRoleMapping { CustomerId = 1, CustomerRoleId = 1 });
+        await InsertAsync(provider, new NewsLetterSubscriptionType { Name = "Newsletter", DisplayOrder = 1 });
+        await InsertAsync(provider, new Warehouse { Name = "Warehouse 1" });
     }
 }
