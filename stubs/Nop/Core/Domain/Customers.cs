@@ -1,5 +1,6 @@
 // Stand-in for nopCommerce (Nop.Core.Domain.Customers).
 using Nop.Core.Configuration;
+using Nop.Core.Domain.Tax;
 
 namespace Nop.Core.Domain.Customers;
 
@@ -35,6 +36,18 @@ public class Customer : BaseEntity
     public int? TaxDisplayTypeId { get; set; }
     public int? BillingAddressId { get; set; }
     public int? ShippingAddressId { get; set; }
+
+    public TaxDisplayType? TaxDisplayType
+    {
+        get => (TaxDisplayType?)TaxDisplayTypeId;
+        set => TaxDisplayTypeId = (int?)value;
+    }
+
+    public VatNumberStatus VatNumberStatus
+    {
+        get => (VatNumberStatus)VatNumberStatusId;
+        set => VatNumberStatusId = (int)value;
+    }
 }
 
 public class CustomerRole : BaseEntity

@@ -2,6 +2,7 @@
 using System.Xml.Linq;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Tax;
 
 namespace Nop.Core.Domain.Orders;
 
@@ -78,6 +79,12 @@ public class Order : BaseEntity
     {
         get => (ShippingStatus)ShippingStatusId;
         set => ShippingStatusId = (int)value;
+    }
+
+    public TaxDisplayType CustomerTaxDisplayType
+    {
+        get => (TaxDisplayType)CustomerTaxDisplayTypeId;
+        set => CustomerTaxDisplayTypeId = (int)value;
     }
 }
 
