@@ -5,6 +5,7 @@ using System.Net;
 using System.Xml.Linq;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Discounts;
 using Nop.Data;
 
 namespace Nop.Services.Catalog;
@@ -194,6 +195,8 @@ public interface IProductService
     Task DeleteTierPriceAsync(TierPrice tierPrice);
     Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId = 0, string message = "", int? combinationId = null);
     Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "");
+    Task<DiscountProductMapping> GetDiscountAppliedToProductAsync(int productId, int discountId);
+    Task InsertDiscountProductMappingAsync(DiscountProductMapping discountProductMapping);
 }
 
 public class ProductService : IProductService
@@ -205,6 +208,7 @@ public class ProductService : IProductService
     private readonly IRepository<StockQuantityHistory> _stockQuantityHistoryRepository;
     private readonly IRepository<ProductAttributeCombination> _combinationRepository;
     private readonly IProductAttributeParser _productAttributeParser;
+    private readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
 
     public ProductService(IRepository<Product> productRepository,
         IRepository<ProductPicture> productPictureRepository,
@@ -212,8 +216,10 @@ public class ProductService : IProductService
         IRepository<TierPrice> tierPriceRepository,
         IRepository<StockQuantityHistory> stockQuantityHistoryRepository,
         IRepository<ProductAttributeCombination> combinationRepository,
-        IProductAttributeParser productAttributeParser)
+        IProductAttributeParser productAttributeParser,
+        IRepository<DiscountProductMapping> discountProductMappingRepository)
     {
+        _discountProductMappingRepository = discountProductMappingRepository;
         _productRepository = productRepository;
         _productPictureRepository = productPictureRepository;
         _relatedProductRepository = relatedProductRepository;
@@ -224,6 +230,12 @@ public class ProductService : IProductService
     }
 
     public Task<Product> GetProductByIdAsync(int productId) => _productRepository.GetByIdAsync(productId);
+
+    public Task<DiscountProductMapping> GetDiscountAppliedToProductAsync(int productId, int discountId) =>
+        _discountProductMappingRepository.Table.FirstOrDefaultAsync(m => m.EntityId == productId && m.DiscountId == discountId);
+
+    public Task InsertDiscountProductMappingAsync(DiscountProductMapping discountProductMapping) =>
+        _discountProductMappingRepository.InsertAsync(discountProductMapping);
 
     public async Task<Product> GetProductBySkuAsync(string sku)
     {
