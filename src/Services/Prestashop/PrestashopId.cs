@@ -14,6 +14,12 @@ public static class PrestashopId
     public static string For(string resource, long id)
         => $"{resource}/{id.ToString(CultureInfo.InvariantCulture)}";
 
+    /// <summary>
+    /// Staging key of an entity type: its webservice resource name and the record id.
+    /// </summary>
+    public static string For(PrestashopEntityType entityType, long id)
+        => For(_entityMap.First(pair => pair.Value == entityType).Key, id);
+
     public static string Resource(string id)
     {
         if (string.IsNullOrWhiteSpace(id))
