@@ -4,6 +4,8 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Topics;
@@ -65,5 +67,7 @@ public static class NopSeed
             new Country { Name = "Germany", TwoLetterIsoCode = "DE", ThreeLetterIsoCode = "DEU", AllowsBilling = true, AllowsShipping = true, Published = true, DisplayOrder = 3 });
         await InsertAsync(provider, new StateProvince { CountryId = unitedStates.Id, Name = "New York", Abbreviation = "NY", Published = true, DisplayOrder = 1 });
         await InsertAsync(provider, new TaxCategory { Name = "Standard", DisplayOrder = 1 });
+        await InsertAsync(provider, new NewsLetterSubscriptionType { Name = "Newsletter", DisplayOrder = 1 });
+        await InsertAsync(provider, new Warehouse { Name = "Warehouse 1" });
     }
 }
