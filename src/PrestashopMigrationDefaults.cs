@@ -60,9 +60,14 @@ public class PrestashopMigrationDefaults
     public static string ApiPath => "api";
 
     /// <summary>
+    /// Gets the image type of storefront product image URLs when no image type name is set
+    /// </summary>
+    public static string DefaultImageTypeName => "large_default";
+
+    /// <summary>
     /// Gets the HTTP User-Agent sent to Prestashop
     /// </summary>
-    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/{100}";
+    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/{100})";
 
     /// <summary>
     /// Gets the default read page size (ps_product only)
@@ -394,7 +399,24 @@ public class PrestashopMigrationDefaults
             "PS_ALLOW_HTML_IFRAME",
             "PS_PASSWD_RESET_VALIDITY",
             "PS_ORDER_RECURSE_EXPIRED_LINKS",
-            "PS_ORDER_RETURN_NB_DAYS"
+            "PS_ORDER_RETURN_NB_DAYS",
+            "PS_VERSION_DB",
+            "PS_TIMEZONE",
+            "PS_WEIGHT_UNIT",
+            "PS_DIMENSION_UNIT",
+            "PS_ROUTE_product_rule",
+            "PS_ROUTE_category_rule",
+            "PS_ROUTE_cms_rule",
+            "PS_ROUTE_manufacturer_rule",
+            "PS_ROUTE_supplier_rule",
+            "PS_ORDER_OUT_OF_STOCK",
+            "PS_STOCK_MANAGEMENT",
+            "PS_MULTISHOP_FEATURE_ACTIVE",
+            "PS_HOME_CATEGORY",
+            "PS_ROOT_CATEGORY",
+            "PS_UNIDENTIFIED_GROUP",
+            "PS_GUEST_GROUP",
+            "PS_CUSTOMER_GROUP"
         ];
 
     /// <summary>

@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Infrastructure;
@@ -19,6 +21,14 @@ public class NopStartup : INopStartup
     public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
     {
         services.AddSingleton<ZENDATRALogger>();
+
+        //the client and the downloader follow redirects by hand (same host only)
+        services.AddHttpClient<PrestashopWebserviceClient>()
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+        services.AddHttpClient<PrestashopFileDownloader>()
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+        services.AddScoped<IPrestashopSource, PrestashopWebserviceSource>();
+        services.AddScoped<MigrationSettingsService>();
     }
 
     /// <summary>

@@ -97,6 +97,16 @@ public class MigrationSettingsService
     #region Settings
 
     /// <summary>
+    /// Gets the pattern of a normalized store URL: an http(s) base URL ending with a slash.
+    /// </summary>
+    public static string StoreUrlRegex => @"^https?://[^\s/?#]+/([^\s?#]*/)?$";
+
+    /// <summary>
+    /// Gets the pattern of a PrestaShop webservice key: 32 letters or digits.
+    /// </summary>
+    public static string WebserviceKeyRegex => "^[A-Za-z0-9]{32}$";
+
+    /// <summary>
     /// Loads migration settings for a store scope.
     /// </summary>
     public virtual async Task<PrestashopMigrationSettings> LoadAsync(int storeId)

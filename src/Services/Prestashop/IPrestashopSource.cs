@@ -11,7 +11,7 @@ public interface IPrestashopSource
     /// <summary>
     /// Test the connection and webservice key. Returns false with the reason as the message.
     /// </summary>
-    Task<(bool ok, string message)> TestAsync(PrestashopMigrationSettings settings, CancellationToken cancellationToken);
+    Task<(bool Ok, string ErrorMessage)> TestAsync(PrestashopMigrationSettings settings, CancellationToken cancellationToken);
 
     /// <summary>
     /// Collect the source shop information used by the mapper.
@@ -21,7 +21,7 @@ public interface IPrestashopSource
     /// <summary>
     /// Total resource count, or null with an error message.
     /// </summary>
-    Task<(int? total, string error)> CountAsync(PrestashopMigrationSettings settings, string resource,
+    Task<(int? Count, string ErrorMessage)> CountAsync(PrestashopMigrationSettings settings, string resource,
         IDictionary<string, string> filters, CancellationToken cancellationToken);
 
     /// <summary>
@@ -47,17 +47,17 @@ public interface IPrestashopSource
     /// Fetch all rows of a resource.
     /// </summary>
     Task<IList<JsonElement>> GetAllAsync(PrestashopMigrationSettings settings, string resource,
-        IDictionary<string, string> filters, CancellationToken cancellationToken, string sort = null, string display = null);
+        IDictionary<string, string> filters = null, CancellationToken cancellationToken = default, string sort = null, string display = null);
 
     /// <summary>
     /// Download image bytes, limited to the given maximum size.
     /// </summary>
-    Task<(byte[] bytes, string contentType, string fileName)> GetImageAsync(PrestashopMigrationSettings settings,
+    Task<(byte[] Data, string ContentType, string Error)> GetImageAsync(PrestashopMigrationSettings settings,
         string imageType, long objectId, long? imageId, string linkRewrite, long maxBytes, CancellationToken cancellationToken);
 
     /// <summary>
     /// Download a PrestaShop attachment file, limited to the given maximum size.
     /// </summary>
-    Task<(byte[] bytes, string mimeType, string fileName, string clientName)> GetAttachmentFileAsync(
+    Task<(byte[] Data, string ContentType, string FileName, string Error)> GetAttachmentFileAsync(
         PrestashopMigrationSettings settings, long attachmentId, long maxBytes, CancellationToken cancellationToken);
 }

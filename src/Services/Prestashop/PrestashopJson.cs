@@ -138,6 +138,10 @@ public static class PrestashopJson
     public static DateTime? PsDate(this JsonElement element, string path, TimeZoneInfo timeZone)
         => PsDateHelper.Parse(element.Str(path), timeZone);
 
+    /// <summary>Date at a path read without a shop time zone (as UTC).</summary>
+    public static DateTime? Date(this JsonElement element, string path)
+        => element.PsDate(path, null);
+
     /// <summary>Array at a path as a list; empty when the path is missing or not an array.</summary>
     public static IList<JsonElement> Arr(this JsonElement element, string path)
         => element.TryGet(path, out var array) && array.ValueKind == JsonValueKind.Array

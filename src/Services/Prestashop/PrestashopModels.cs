@@ -106,6 +106,14 @@ public class ShopInfo
         return Languages.FirstOrDefault(language => language.Id == id);
     }
 
+    /// <summary>
+    /// Gets the order state with the given id, or null when it is unknown.
+    /// </summary>
+    public PsOrderState GetOrderState(long stateId)
+    {
+        return OrderStates.TryGetValue(stateId, out var state) ? state : null;
+    }
+
     public bool IsOrderState(long stateId, string configurationName)
     {
         return stateId > 0 && OrderStateIds.TryGetValue(configurationName, out var configuredId) && configuredId == stateId;

@@ -44,7 +44,7 @@ public static class PrestashopResources
     public const string OrderStates = "order_states";
     public const string OrderCarriers = "order_carriers";
     public const string OrderPayments = "order_payments";
-    public const string OrderSlips = "order_slip";
+    public const string OrderSlips = "order_slips";
     public const string OrderCartRules = "order_cart_rules";
 
     public const string CustomerThreads = "customer_threads";
@@ -57,6 +57,11 @@ public static class PrestashopResources
     public const string CategoryImages = "categories";
     public const string ManufacturerImages = "manufacturers";
     public const string SupplierImages = "suppliers";
+
+    /// <summary>
+    /// Gets the fields asked for when rows are read with all their values
+    /// </summary>
+    public const string Fields = "full";
 
     public static string ListFilter(IEnumerable<long> values)
     {
@@ -96,8 +101,9 @@ public static class PrestashopResources
             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(value))
                 continue;
 
-            parts.Add("filter[" + key + "]=" + Uri.EscapeDataString(value));
-            multiShop |= key.StartsWith("id_shop", StringComparison.OrdinalIgnoreCase);
+            var field = key.StartsWith("filter[", StringComparison.OrdinalIgnoreCase) && key.EndsWith(']') ? key[7..^1] : key;
+            parts.Add("filter[" + field + "]=" + Uri.EscapeDataString(value));
+            multiShop |= field.StartsWith("id_shop", StringComparison.OrdinalIgnoreCase);
         }
 
         if (!string.IsNullOrEmpty(sort))

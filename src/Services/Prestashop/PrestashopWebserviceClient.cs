@@ -279,7 +279,7 @@ public class PrestashopWebserviceClient
     public static string BuildUrl(PrestashopMigrationSettings settings, string path, string? query, bool json = true, bool withShop = true)
     {
         var url = new StringBuilder(MigrationSettingsService.NormalizeStoreUrl(settings.StoreUrl));
-        url.Append(PrestashopMigrationDefaults.ApiPath);
+        url.Append(PrestashopMigrationDefaults.ApiPath).Append('/');
         url.Append(path ?? string.Empty);
 
         var parts = new List<string>();

@@ -58,10 +58,9 @@ public class PrestashopWebserviceSource : IPrestashopSource
 
     public virtual async Task<ShopInfo> GetShopInfoAsync(PrestashopMigrationSettings settings, CancellationToken cancellationToken)
     {
-        var (shopName, grantedResources) = await _client.GetRootXmlAsync(settings, cancellationToken);
+        var (_, grantedResources) = await _client.GetRootXmlAsync(settings, cancellationToken);
         var shop = new ShopInfo
         {
-            ShopName = shopName,
             StoreUrl = MigrationSettingsService.NormalizeStoreUrl(settings.StoreUrl)
         };
 
@@ -94,7 +93,7 @@ public class PrestashopWebserviceSource : IPrestashopSource
                              .Where(group => !string.IsNullOrEmpty(group.Key)))
                 {
                     if (long.TryParse(PickConfiguration(group.ToList(), settings.ShopId), NumberStyles.Integer, CultureInfo.InvariantCulture, out var stateId) && stateId > 0)
-                        shop.OrderStateIds[group.Key] = stateId;
+                        shop.OrderStateIds[group.Key.Replace(PrestashopMigrationDefaults.OrderStateConfigurationPrefix, string.Empty, StringComparison.OrdinalIgnoreCase)] = stateId;
                 }
 
                 shop.ConfigurationReadable = true;
@@ -392,7 +391,7 @@ public class PrestashopWebserviceSource : IPrestashopSource
         var result = new List<JsonElement>();
         foreach (var chunk in parentValues.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct().Chunk(PrestashopMigrationDefaults.ChildIdsPerRequest))
         {
-            var query = PrestashopResources.BuildQuery(PrestashopApiConstants.Id, With(extraFilters, parentField, PrestashopResources.ListFilter(chunk)), PrestashopApiConstants.IdSortAscending, null);
+            var query = PrestashopResources.BuildQuery(PrestashopApiConstants.DisplayFull, With(extraFilters, parentField, PrestashopResources.ListFilter(chunk)), PrestashopApiConstants.IdSortAscending, null);
             result.AddRange(GetItems(await _client.GetDataAsync(settings, resource, query, cancellationToken)));
         }
 
@@ -427,29 +426,29 @@ public class PrestashopWebserviceSource : IPrestashopSource
         }
         else
         {
-            url = PrestashopWebserviceClient.BuildUrl(settings, PrestashopResources.ImagePath(imageType, objectId, imageId, settings.ImageTypeName));
+            url = PrestashopWebserviceClient.BuildUrl(settings, PrestashopResources.ImagePath(imageType, objectId, imageId, settings.ImageTypeName), null, json: false);
             authorization = PrestashopWebserviceClient.GetAuthorizationHeader(settings);
         }
 
-        var (data, contentType, _, error) = await _fileDownloader.DownloadAsync(url, authorization, maxBytes, trustSslErrors: false, cancellationToken);
+        var (data, contentType, _, error) = await _fileDownloader.DownloadAsync(url, authorization, maxBytes, imagesOnly: true, cancellationToken);
         return (data, contentType, error == null ? null : error + " Requested URL: " + PrestashopWebserviceClient.MaskUrl(settings, url) + ".");
     }
 
     public virtual Task<(byte[]? Data, string ContentType, string FileName, string? Error)> GetAttachmentFileAsync(PrestashopMigrationSettings settings, long attachmentId, long maxBytes, CancellationToken cancellationToken)
     {
-        var url = PrestashopWebserviceClient.BuildUrl(settings, PrestashopResources.AttachmentFilePath(attachmentId));
+        var url = PrestashopWebserviceClient.BuildUrl(settings, PrestashopResources.AttachmentFilePath(attachmentId), null, json: false);
         return _fileDownloader.DownloadAsync(url,
             PrestashopWebserviceClient.GetAuthorizationHeader(settings),
             maxBytes,
-            trustSslErrors: false,
+            imagesOnly: false,
             cancellationToken);
     }
 
     public virtual async Task<IList<JsonElement>> GetAllAsync(
         PrestashopMigrationSettings settings,
         string resource,
-        IDictionary<string, string>? filters,
-        CancellationToken cancellationToken,
+        IDictionary<string, string>? filters = null,
+        CancellationToken cancellationToken = default,
         string? sort = null,
         string? display = null)
     {
@@ -499,7 +498,7 @@ public class PrestashopWebserviceSource : IPrestashopSource
         if (value == null || value.Value.ValueKind != JsonValueKind.Array)
             return PrestashopJson.Str(row, PrestashopApiConstants.Value);
 
-        return PrestashopJson.Lang(row, PrestashopApiConstants.Value) ?? value.Value.EnumerateArray().Select(entry => PrestashopJson.Str(entry, PrestashopApiConstants.Language)).FirstOrDefault();
+        return PrestashopJson.Lang(row, PrestashopApiConstants.Value, 0) ?? value.Value.EnumerateArray().Select(entry => PrestashopJson.Str(entry, PrestashopApiConstants.Language)).FirstOrDefault();
     }
 
     protected static async Task TryReadAsync(ShopInfo shop, string name, Func<Task> action)
