@@ -110,9 +110,9 @@ public class PrestashopMigrationDefaults
     public static int DefaultRequestTimeoutSeconds => 120;
 
     /// <summary>
-    /// Gets the instance setting key prefix for order state translations
+    /// Gets the prefix of the PrestaShop configuration keys holding order state ids (PS_OS_CANCELED, ...)
     /// </summary>
-    public static string OrderStateConfigurationPrefix => $"{SystemName}.OrderState.";
+    public static string OrderStateConfigurationPrefix => "PS_OS_";
 
     /// <summary>
     /// Gets the cache key used to serialize concurrent import runs

@@ -85,7 +85,7 @@ public class PrestashopWebserviceSource : IPrestashopSource
 
                 var states = await GetAllAsync(settings, PrestashopApiConstants.Configurations, new Dictionary<string, string>
                 {
-                    ["filter[name]"] = $"[{PrestashopMigrationDefaults.OrderStateConfigurationPrefix + "*"}]"
+                    ["filter[name]"] = $"[{PrestashopMigrationDefaults.OrderStateConfigurationPrefix}]%"
                 }, cancellationToken);
 
                 foreach (var group in states
