@@ -368,7 +368,7 @@ public class PrestashopMigrationDefaults
         ];
 
     /// <summary>
-    /// Gets the Prestashop configuration keys confirming an instance
+    /// Gets the Prestashop configuration keys read from the shop
     /// </summary>
     public static string[] PrestashopConfigurationNames { get; } =
         [
