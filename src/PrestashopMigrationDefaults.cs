@@ -191,6 +191,11 @@ public class PrestashopMigrationDefaults
 
     public static string ManufacturerImageIdPrefix => "manufacturer-";
 
+    /// <summary>
+    /// Gets the entity name of imported manufacturers in the map and in their URL records
+    /// </summary>
+    public static string SlugPrefix => "Manufacturer";
+
     public static string SupplierImageIdPrefix => "supplier-";
 
     public static string SampleDownloadIdPrefix => "sample-";

@@ -428,6 +428,9 @@ public abstract class EntityMigratorBase : IEntityMigrator
             row.Status = result.Outcome == LoadOutcome.Skipped ? StagingStatus.Skipped : StagingStatus.Loaded;
             row.NopEntityId = result.NopEntityId;
             row.Error = result.Reason;
+
+            if (result.Outcome == LoadOutcome.Skipped && !string.IsNullOrEmpty(result.Reason))
+                await LogAsync(context, MigrationLogLevel.Info, "Skipped: " + result.Reason, null, row.EntityType, row.PrestashopId, result.NopEntityId);
         }
         catch (Exception exception) when (!IsStopping(context, exception))
         {

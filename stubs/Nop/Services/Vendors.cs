@@ -7,6 +7,8 @@ namespace Nop.Services.Vendors;
 public interface IVendorService
 {
     Task<Vendor> GetVendorByIdAsync(int vendorId);
+    Task InsertVendorAsync(Vendor vendor);
+    Task UpdateVendorAsync(Vendor vendor);
     Task DeleteVendorAsync(Vendor vendor);
 }
 
@@ -20,6 +22,10 @@ public class VendorService : IVendorService
     }
 
     public Task<Vendor> GetVendorByIdAsync(int vendorId) => _vendorRepository.GetByIdAsync(vendorId);
+
+    public Task InsertVendorAsync(Vendor vendor) => _vendorRepository.InsertAsync(vendor);
+
+    public Task UpdateVendorAsync(Vendor vendor) => _vendorRepository.UpdateAsync(vendor);
 
     /// <summary>Marks the vendor deleted.</summary>
     public Task DeleteVendorAsync(Vendor vendor)

@@ -57,6 +57,7 @@ public static class NopSeed
         await settingService.SaveSettingAsync(new MeasureSettings { BaseDimensionId = inches.Id, BaseWeightId = pounds.Id });
 
         await InsertAsync(provider, new ProductTemplate { Name = "Simple product", ViewPath = "ProductTemplate.Simple", DisplayOrder = 1 });
+        await InsertAsync(provider, new Nop.Core.Domain.Menus.Menu { Name = "Categories", MenuType = Nop.Core.Domain.Menus.MenuType.Dropdown, DisplayAllCategories = true, DisplayOrder = 1 });
         await InsertAsync(provider, new CategoryTemplate { Name = "Products in Grid or Lines", ViewPath = "CategoryTemplate.ProductsInGridOrLines", DisplayOrder = 1 });
         await InsertAsync(provider, new ManufacturerTemplate { Name = "Products in Grid or Lines", ViewPath = "ManufacturerTemplate.ProductsInGridOrLines", DisplayOrder = 1 });
         await InsertAsync(provider, new TopicTemplate { Name = "Default template", ViewPath = "TopicDetails", DisplayOrder = 1 });

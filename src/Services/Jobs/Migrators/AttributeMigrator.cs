@@ -60,9 +60,9 @@ public class AttributeMigrator : EntityMigratorBase
         var children = new Dictionary<string, List<MigrationStaging>>();
         await LoadRootsAsync(context,
             new[] {PrestashopEntityType.ProductOption},
-            loadBatch: 20,
+            batchSize: 20,
             batchLoaded: async batch => children = await GetChildrenOfBatchAsync(context, batch),
-            loadEntity: (row, json) => LoadOptionAsync(context, row, json, children.TryGetValue(row.PrestashopId, out var list) ? list : new List<MigrationStaging>()));
+            loadRow: (row, json) => LoadOptionAsync(context, row, json, children.TryGetValue(row.PrestashopId, out var list) ? list : new List<MigrationStaging>()));
     }
 
     /// <summary>
@@ -79,6 +79,10 @@ public class AttributeMigrator : EntityMigratorBase
 
         var parent = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
         var attribute = parent == null ? null : await _productAttributeService.GetProductAttributeByIdAsync(parent.NopEntityId);
+        var contentHash = MigrationMapService.GetContentHash(row.Json + string.Join("|", values.Select(value => value.Json)));
+        if (attribute != null && !ShouldUpdate(context, parent, null, contentHash))
+            return LoadResult.Skipped(nopEntityId: attribute.Id);
+
         var createdByPlugin = parent?.CreatedByPlugin ?? true;
 
         var created = false;
@@ -108,7 +112,7 @@ public class AttributeMigrator : EntityMigratorBase
 
         if (createdByPlugin)
         {
-            foreach (var (index, language) in context.GetTranslationLanguages())
+            foreach (var (index, language) in LocalizedHelper.GetTranslationLanguages(context))
                 await _services.LocalizedHelper.SaveValueAsync(attribute,
                     item => item.Name, PrestashopJson.Lang(json, "public_name", index) ?? PrestashopJson.Lang(json, "name", index),
                     language.Id, value => Nop.Core.CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(value), 400));
@@ -116,12 +120,12 @@ public class AttributeMigrator : EntityMigratorBase
 
         var payload = new JsonObject
         {
-            ["type"] = PrestashopJson.Str(json, "type"),
-            ["isColor"] = PrestashopJson.Bool(json, "isColor", false),
+            ["group_type"] = PrestashopJson.Str(json, "group_type"),
+            ["is_color_group"] = PrestashopJson.Bool(json, "is_color_group", false),
             ["position"] = (JsonNode)(PrestashopJson.Int(json, "position") ?? 0)
         };
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.ProductOption, row.PrestashopId, nameof(ProductAttribute),
-            attribute.Id, context.Run.Id, createdByPlugin, displayName, position: 0, payloadJson: payload.ToJsonString());
+            attribute.Id, context.Run.Id, createdByPlugin, displayName, contentHash: contentHash, extraJson: payload.ToJsonString());
 
         foreach (var value in values)
         {
@@ -132,14 +136,13 @@ public class AttributeMigrator : EntityMigratorBase
 
             var valuePayload = new JsonObject
             {
-                ["name"] = context.Lang(valueJson, "name"),
-                ["languages"] = valueLanguages,
+                ["name"] = valueLanguages,
                 ["color"] = PrestashopJson.Str(valueJson, "color"),
                 ["position"] = (JsonNode)(PrestashopJson.Int(valueJson, "position") ?? value.SortOrder)
             };
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.ProductOptionValue, value.PrestashopId, OptionValueEntityName, 0,
                 context.Run.Id, false, Nop.Core.CommonHelper.EnsureMaximumLength(context.Lang(valueJson, "name"), 400), attribute.Id,
-                payloadJson: valuePayload.ToJsonString());
+                extraJson: valuePayload.ToJsonString());
         }
         return created ? LoadResult.Inserted(attribute.Id) : LoadResult.Updated(attribute.Id);
     }

@@ -60,7 +60,7 @@ public class CategoryMigrator(MigrationServices services,
             // categories whose XML drops the unavailable name/description. When PrestaShop rejects the
             // display field for any reason other than access, retry with the plain list instead.
             categories = await _services.Source.GetAllAsync(context.Settings, PrestashopResources.Categories, null, context.CancellationToken,
-                PrestashopDisplay.Categories, null);
+                null, PrestashopDisplay.Categories);
         }
         catch (PrestashopApiException ex) when (!ex.IsForbidden && !ex.IsUnauthorized && !ex.IsDisabled)
         {
@@ -70,7 +70,7 @@ public class CategoryMigrator(MigrationServices services,
         }
 
         List<MigrationStaging> rows = categories.Select((item, index) => NewRow(context, PrestashopEntityType.Category,
-            PrestashopId.For("category", PrestashopJson.Id(item)), null, index, item.GetRawText())).ToList();
+            PrestashopId.For(PrestashopResources.Categories, PrestashopJson.Id(item)), null, index, item.GetRawText())).ToList();
 
         foreach (MigrationStaging[] chunk in rows.Chunk(PrestashopMigrationDefaults.StagingInsertBatch))
             await _services.StagingService.InsertBatchAsync(chunk.ToList());
@@ -126,7 +126,7 @@ public class CategoryMigrator(MigrationServices services,
         if (IsTechnicalCategory(context, parentId))
             return fallback;
 
-        int nopParentId = await _services.MapService.GetNopIdAsync(context.StoreId, PrestashopId.For("category", parentId));
+        int nopParentId = await _services.MapService.GetNopIdAsync(context.StoreId, PrestashopId.For(PrestashopResources.Categories, parentId));
         return nopParentId > 0 ? nopParentId : fallback;
     }
 

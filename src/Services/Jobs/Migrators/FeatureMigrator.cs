@@ -16,7 +16,7 @@ public class FeatureMigrator : EntityMigratorBase
     /// <summary>
     ///     Map entity name used for custom feature values.
     /// </summary>
-    public const string CustomValueEntityName = "CustomValue";
+    public const string CustomValueEntityName = nameof(SpecificationAttribute);
 
     protected readonly ISpecificationAttributeService _specificationAttributeService;
 
@@ -63,7 +63,7 @@ public class FeatureMigrator : EntityMigratorBase
             PrestashopEntityType.FeatureValue,
             PrestashopId.For("product_feature_values", PrestashopJson.Id(item)),
             PrestashopId.For("product_features", PrestashopJson.Long(item, "id_feature") ?? 0),
-            PrestashopJson.Int(item, "custom") ?? index,
+            PrestashopJson.Int(item, "position") ?? index,
             item.GetRawText())));
 
         foreach (var batch in rows.Chunk(PrestashopMigrationDefaults.StagingInsertBatch))
@@ -114,6 +114,10 @@ public class FeatureMigrator : EntityMigratorBase
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
         var existing = map is null ? null : await _specificationAttributeService.GetSpecificationAttributeByIdAsync(map.NopEntityId);
+        var contentHash = MigrationMapService.GetContentHash(row.Json + string.Join("|", values.Select(value => value.Json)));
+        if (existing is not null && !ShouldUpdate(context, map, null, contentHash))
+            return LoadResult.Skipped(nopEntityId: existing.Id);
+
         var created = map?.CreatedByPlugin ?? true;
         var inserted = false;
 
@@ -153,11 +157,12 @@ public class FeatureMigrator : EntityMigratorBase
             context.StoreId,
             PrestashopEntityType.Feature,
             row.PrestashopId,
-            "product_features",
+            nameof(SpecificationAttribute),
             existing.Id,
             context.Run.Id,
             created,
-            name);
+            name,
+            contentHash: contentHash);
 
         var nopValues = await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(existing.Id);
         var nopValueList = nopValues.ToList();
@@ -178,13 +183,13 @@ public class FeatureMigrator : EntityMigratorBase
                 var json2 = new System.Text.Json.Nodes.JsonObject
                 {
                     ["custom"] = true,
-                    ["value"] = text,
-                    ["langs"] = langs
+                    ["custom_value"] = text,
+                    ["name"] = langs
                 };
 
                 await _services.MapService.SaveAsync(
                     context.StoreId,
-                    PrestashopEntityType.FeatureCustomValue,
+                    PrestashopEntityType.FeatureValue,
                     item.PrestashopId,
                     CustomValueEntityName,
                     0,
@@ -242,7 +247,7 @@ public class FeatureMigrator : EntityMigratorBase
                 context.StoreId,
                 PrestashopEntityType.FeatureValue,
                 item.PrestashopId,
-                "product_feature_values",
+                nameof(SpecificationAttributeOption),
                 value.Id,
                 context.Run.Id,
                 valueCreated,

@@ -31,7 +31,7 @@ public class ManufacturerMigrator : EntityMigratorBase
     public override async Task ExtractAsync(MigrationContext context)
     {
         await BeginExtractAsync(context);
-        var count = await ExtractPagedAsync(context, PsEndpoints.Manufacturers, null, null, context.Settings.PageSize, items => Task.FromResult((IList<MigrationStaging>)items.Select((item, index) => NewRow(context, PrestashopEntityType.Manufacturer, PrestashopId.For(PrestashopEntityType.Manufacturer, PrestashopJson.Id(item)), index: index, json: item.GetRawText())).ToList()));
+        var count = await ExtractPagedAsync(context, PsEndpoints.Manufacturers, null, null, context.Settings.PageSize, items => Task.FromResult((IList<MigrationStaging>)items.Select((item, index) => NewRow(context, PrestashopEntityType.Manufacturer, PrestashopId.For(PrestashopEntityType.Manufacturer, PrestashopJson.Id(item)), index: index, raw: item.GetRawText())).ToList()));
         await EndExtractAsync(context, count);
     }
 
@@ -49,7 +49,7 @@ public class ManufacturerMigrator : EntityMigratorBase
         name = CommonHelper.EnsureMaximumLength(name, 400);
         var slug = PrestashopJson.Str(json, "link_rewrite");
         if (string.IsNullOrWhiteSpace(slug)) slug = await _services.SlugHelper.ToSlugAsync(name);
-        var launch = context.PsDate(json, "date_add");
+        var launch = context.PsDate(json, "date_upd");
         var hash = MigrationMapService.GetContentHash(row.Json);
         var map = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
         var manufacturer = map is null ? null : await _manufacturerService.GetManufacturerByIdAsync(map.NopEntityId);
@@ -73,7 +73,7 @@ public class ManufacturerMigrator : EntityMigratorBase
                 PageSize = _catalogSettings.DefaultManufacturerPageSize > 0 ? _catalogSettings.DefaultManufacturerPageSize : 6,
                 AllowCustomersToSelectPageSize = true,
                 PageSizeOptions = string.IsNullOrEmpty(_catalogSettings.DefaultManufacturerPageSizeOptions) ? "3, 6, 9" : _catalogSettings.DefaultManufacturerPageSizeOptions,
-                CreatedOnUtc = context.PsDate(json, "date_upd") ?? now
+                CreatedOnUtc = context.PsDate(json, "date_add") ?? now
             };
         }
         if (insert || settings.OverwriteAdminEditableFields) manufacturer.Published = PrestashopJson.Bool(json, "active", true);
@@ -117,7 +117,7 @@ public class ManufacturerMigrator : EntityMigratorBase
                 await _manufacturerService.UpdateManufacturerAsync(manufacturer);
             }
         }
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.SlugPrefix, manufacturer.Id, context.Run.Id, createdByPlugin, slug ?? savedSlug ?? string.Empty, launchedAtUtc: launch, dataHash: hash);
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.SlugPrefix, manufacturer.Id, context.Run.Id, createdByPlugin, slug ?? savedSlug ?? string.Empty, prestashopUpdatedAtUtc: launch, contentHash: hash);
         return insert ? LoadResult.Inserted(manufacturer.Id) : LoadResult.Updated(manufacturer.Id);
     }
 

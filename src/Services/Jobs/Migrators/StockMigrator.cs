@@ -34,7 +34,7 @@ public class StockMigrator : EntityMigratorBase
         var pageSize = Math.Clamp(context.Settings.PageSize, 1, PrestashopMigrationDefaults.MaxPageSize);
         var count = await ExtractPagedAsync(
             context,
-            PrestashopEntityType.StockAvailable,
+            PrestashopResources.StockAvailables,
             null,
             null,
             pageSize,
@@ -67,6 +67,9 @@ public class StockMigrator : EntityMigratorBase
         var productPsId = PrestashopJson.Long(json, "id_product") ?? 0;
         var combinationPsId = PrestashopJson.Long(json, "id_product_attribute") ?? 0;
         var quantity = PrestashopJson.Int(json, "quantity") ?? 0;
+        var shopId = PrestashopJson.Long(json, "id_shop") ?? 0;
+        if (shopId > 0 && shopId != StockRules.GetTargetShopId(context))
+            return LoadResult.Skipped("Stock row of another PrestaShop shop.");
 
         var productMap = productPsId > 0
             ? await _services.MapService.GetAsync(context.StoreId, PrestashopId.For(PrestashopEntityType.Product, productPsId))

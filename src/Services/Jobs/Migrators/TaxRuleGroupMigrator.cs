@@ -26,8 +26,7 @@ public class TaxRuleGroupMigrator : EntityMigratorBase
         await BeginExtractAsync(context);
         await _services.StagingService.DeleteStepAsync(context.Run.Id, StepType);
         var settings = context.Settings;
-        var display = new Dictionary<string, string> { ["display"] = PrestashopResources.Literal("full") };
-        var groups = await _services.Source.GetAllAsync(settings, "tax_rule_groups", display, context.CancellationToken);
+        var groups = await _services.Source.GetAllAsync(settings, "tax_rule_groups", null, context.CancellationToken);
         var rules = await _services.Source.GetAllAsync(settings, "tax_rules", null, context.CancellationToken);
 
         var taxesRaw = await _services.Source.GetAllAsync(settings, "taxes", null, context.CancellationToken);
@@ -167,6 +166,9 @@ public class TaxRuleGroupMigrator : EntityMigratorBase
 
         if (category is not null)
         {
+            if (!ShouldUpdate(context, map, null, contentHash))
+                return LoadResult.Skipped(nopEntityId: category.Id);
+
             if (createdByPlugin && !string.Equals(category.Name, name, StringComparison.Ordinal) && context.Settings.OverwriteExisting)
             {
                 category.Name = name;
