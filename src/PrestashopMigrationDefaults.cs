@@ -213,6 +213,37 @@ public class PrestashopMigrationDefaults
 
     public static string CustomizationAttributeName => "Customization";
 
+    /// <summary>
+    /// Gets the webservice resource of products, the prefix of their staging and map ids
+    /// </summary>
+    public static string IdProduct => Services.Prestashop.PrestashopResources.Products;
+
+    /// <summary>
+    /// Gets the field holding the product id in an item of a product's pack association
+    /// </summary>
+    public static string AttributeProductId => "id";
+
+    /// <summary>
+    /// Gets the map entity name of a product sample download
+    /// </summary>
+    public static string DataOriginSampleDownload => nameof(Nop.Core.Domain.Media.Download);
+
+    /// <summary>
+    /// Names of the product associations read as related products
+    /// </summary>
+    public static class Association
+    {
+        /// <summary>
+        /// Gets the association of a product's accessories
+        /// </summary>
+        public static string Accessories => "accessories";
+
+        /// <summary>
+        /// Gets the association of a pack's component products
+        /// </summary>
+        public static string ProductBundle => "product_bundle";
+    }
+
     public static string PaymentMethodSystemName => SystemName;
 
     public static string PaymentMethodModulePrefix => $"{SystemName}.";

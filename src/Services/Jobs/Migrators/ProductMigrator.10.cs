@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 
 public partial class ProductMigrator : EntityMigratorBase
 {
-    public override async Task MigrateOneAsync(MigrationContext context, Nop.Core.Domain.Catalog.Product product, JsonElement json)
+    protected async Task SaveFeaturesAsync(MigrationContext context, Nop.Core.Domain.Catalog.Product product, JsonElement json)
     {
         // Features assignments. Each product feature value is linked through the specification attribute
         // option it was mapped to during the features phase.
@@ -26,7 +26,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
                 Domain.MigrationMap? valueMap = featureValueId > 0
                     ? await _services.MapService.GetAsync(
-                        context.StoreId, PrestashopId.For("feature_values", featureValueId))
+                        context.StoreId, PrestashopId.For(PrestashopEntityType.FeatureValue, featureValueId))
                     : null;
                 if (valueMap == null)
                 {
@@ -57,18 +57,18 @@ public partial class ProductMigrator : EntityMigratorBase
                     continue;
                 }
 
-                if (valueMap.NopEntityName != "SpecificationAttribute" || valueMap.ParentNopEntityId == 0) continue;
+                if (valueMap.NopEntityName != FeatureMigrator.CustomValueEntityName || valueMap.ParentNopEntityId == 0) continue;
 
                 // Custom value recorded in the extra JSON of the feature value.
                 JsonElement extra = !string.IsNullOrEmpty(valueMap.ExtraJson)
                     ? PrestashopJson.Parse(valueMap.ExtraJson)
                     : default;
                 string? extraJson = extra.ValueKind == JsonValueKind.Object
-                    ? PrestashopJson.Str(extra, "custom_value") : null;
+                    ? PrestashopJson.Str(extra, "value") : null;
                 if (string.IsNullOrWhiteSpace(extraJson)) continue;
 
                 int optionId = await context.GetOrAddAsync($"fvspec:{valueMap.ParentNopEntityId}",
-                    async () => valueMap.ParentNopEntityId);
+                    async () => await GetCustomValueOptionIdAsync(valueMap.ParentNopEntityId, extraJson));
                 string? clipped = Nop.Core.CommonHelper.EnsureMaximumLength(extraJson, 4000);
                 Nop.Core.Domain.Catalog.ProductSpecificationAttribute? existing = existingSpecList
                     .FirstOrDefault(e => e.SpecificationAttributeOptionId == optionId);
@@ -93,7 +93,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     await _specificationAttributeService.UpdateProductSpecificationAttributeAsync(existing);
                 }
 
-                if (PrestashopJson.TryGet(extra, "name", out JsonElement nameElement))
+                if (PrestashopJson.TryGet(extra, "langs", out JsonElement nameElement))
                 {
                     foreach ((int idx, Nop.Core.Domain.Localization.Language lang) in LocalizedHelper.GetTranslationLanguages(context))
                     {
@@ -121,5 +121,26 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Gets the option a custom text value of a specification attribute hangs on: the attribute's first option,
+    /// created from the value when the attribute has none.
+    /// </summary>
+    protected async Task<int> GetCustomValueOptionIdAsync(int specificationAttributeId, string value)
+    {
+        var option = (await _specificationAttributeService
+            .GetSpecificationAttributeOptionsBySpecificationAttributeAsync(specificationAttributeId)).FirstOrDefault();
+        if (option == null)
+        {
+            option = new Nop.Core.Domain.Catalog.SpecificationAttributeOption
+            {
+                SpecificationAttributeId = specificationAttributeId,
+                Name = Nop.Core.CommonHelper.EnsureMaximumLength(value, 500)
+            };
+            await _specificationAttributeService.InsertSpecificationAttributeOptionAsync(option);
+        }
+
+        return option.Id;
     }
 }

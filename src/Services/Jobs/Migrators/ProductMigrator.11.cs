@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Stores;
 using LinqToDB;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -13,7 +12,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 
 public partial class ProductMigrator : EntityMigratorBase
 {
-    private async Task SaveLocalizationsAsync(MigrationContext context, Product product, JsonElement json)
+    protected async Task SaveTranslationsAsync(MigrationContext context, Product product, JsonElement json)
     {
         var sanitize = context.Settings.SanitizeHtml;
 

@@ -150,11 +150,11 @@ public partial class ProductMigrator : EntityMigratorBase
 	{
 		List<(string Label, string Code)> found = new[]
 			{
-				("ean13", PrestashopJson.Str(json, "ean13")!),
+				(Label: "ean13", Code: PrestashopJson.Str(json, "ean13")!),
 				("upc", PrestashopJson.Str(json, "upc")!),
 				("isbn", PrestashopJson.Str(json, "isbn")!)
 			}
-			.Select(item => (item.Label, HtmlHelper.Code(item.Code)))
+			.Select(item => (item.Label, Code: HtmlHelper.Code(item.Code)))
 			.Where(item => !string.IsNullOrEmpty(item.Code) && item.Code != "0")
 			.ToList();
 

@@ -41,7 +41,7 @@ public partial class ProductMigrator : EntityMigratorBase
             ? await DownloadImagesAsync(
                 context,
                 toDownload)
-            : new Dictionary<string, (byte[], string, string)>();
+            : new Dictionary<string, (byte[] Bytes, string Mime, string Error)>();
 
         var order = 1;
         foreach (var imageId in imageIds)
@@ -79,7 +79,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
                 pictureId = picture.Id;
                 pictures[imageId] = pictureId;
-                await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.ProductImage, string.Format(PrestashopMigrationDefaults.ProductImageIdFormat, psProductId, imageId), EntityTypes.Pictures, pictureId, context.Run.Id, parentNopId: product.Id, checksum: settings.ImageTypeName ?? string.Empty);
+                await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.ProductImage, string.Format(PrestashopMigrationDefaults.ProductImageIdFormat, psProductId, imageId), EntityTypes.Pictures, pictureId, context.Run.Id, true, parentNopEntityId: product.Id, contentHash: settings.ImageTypeName ?? string.Empty);
             }
 
             var mapping = existingPictures.FirstOrDefault(item => item.PictureId == pictureId);
@@ -199,7 +199,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var tags = tagIds.Any()
             ? await GetTagsAsync(context)
-            : new Dictionary<long, (string, long)>();
+            : new Dictionary<long, (string Name, long LanguageId)>();
         var allNames = tagIds
             .Where(tags.ContainsKey)
             .Select(id => tags[id])

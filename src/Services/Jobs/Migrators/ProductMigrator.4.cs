@@ -99,8 +99,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 PrestashopMigrationDefaults.DataOriginSampleDownload,
                 nopDownload.Id,
                 context.Run.Id,
-                parentNopEntityId: product.Id,
-                displayInfo: fileName);
+                true,
+                fileName,
+                product.Id);
         }
 
         if (!product.HasSampleDownload || product.SampleDownloadId != nopDownload.Id)
@@ -178,7 +179,7 @@ public partial class ProductMigrator : EntityMigratorBase
         }
 
         if (linked > 0)
-            await LogAsync(context, MigrationLogLevel.Information, $"{linked:N0} related product associations were created.");
+            await LogAsync(context, MigrationLogLevel.Info, $"{linked:N0} related product associations were created.");
     }
 
     #endregion

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Data;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Services.Catalog;
@@ -20,11 +19,9 @@ public partial class ProductMigrator : EntityMigratorBase
         PrestashopJson.Id(json);
 
         // prestashop `active`: the product is switched off in the shop's back office
-        if (PrestashopJson.TryGet(json, "active", out _)
+        if (!settings.ImportInactiveProducts && PrestashopJson.TryGet(json, "active", out _)
             && !PrestashopJson.Bool(json, "active", true))
             return LoadResult.Skipped("top_level_reason_disabled");
-        if (!PrestashopJson.Bool(json, "available_for_order", true) && !settings.ImportInactiveProducts)
-            return LoadResult.Skipped("top_level_reason_unavailable_for_order");
 
         var combinations = settings.ImportCombinations
             ? GetChildren(row.PrestashopId, PrestashopEntityType.Combination)
@@ -47,7 +44,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (product?.Deleted == true) product = null;
 
         if (product != null && !HasExpiredSale(map) && !ShouldUpdate(context, map, updatedAt, hash))
-            return LoadResult.Skipped(entityId: product.Id);
+            return LoadResult.Skipped(nopEntityId: product.Id);
 
         var createdByPlugin = map?.CreatedByPlugin ?? true;
 
@@ -101,7 +98,7 @@ public partial class ProductMigrator : EntityMigratorBase
         var pictures = await SaveImagesAsync(context, product, json);
         var sale = await FindProductSaleAsync(context, specificPrices);
 
-        var withCombinations = combinations.Any() && await SaveCombinationsAsync(context, product, json, combinations, stockRows, pictures, sale);
+        var withCombinations = combinations.Any() && await SaveCombinationsAsync(context, product, json, combinations, stockRows, sale, pictures);
 
         await StockRules.ApplyToProductAsync(context, _productService, product, stockRows, withCombinations);
         await _productService.UpdateProductAsync(product);
@@ -128,7 +125,8 @@ public partial class ProductMigrator : EntityMigratorBase
             ["baseRegularPrice"] = product.OldPrice > 0 ? product.OldPrice : product.Price,
             ["priceDiscriminator"] = priceDiscriminator,
             ["saleEnds"] = specialPriceEndsAt,
-            ["combinations"] = withCombinations ? combinations.Count : 0
+            ["combinations"] = withCombinations ? combinations.Count : 0,
+            ["isVirtual"] = PrestashopJson.Bool(json, "is_virtual")
         };
 
         await _services.MapService.SaveAsync(
@@ -152,7 +150,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected async Task SkipSpecificPriceAsync(MigrationContext context, string reason)
     {
-        var skipped = await context.GetOrAddAsync("skipped_specific_prices",
+        var skipped = await context.GetOrAddAsync(SkippedSpecificPricesKey,
             () => Task.FromResult(new Dictionary<string, int>(StringComparer.Ordinal)));
         skipped[reason] = skipped.TryGetValue(reason, out var count) ? count + 1 : 1;
 
@@ -169,9 +167,6 @@ public partial class ProductMigrator : EntityMigratorBase
             return "specific_price_country";
         if (PrestashopJson.Long(specificPrice, "id_currency").GetValueOrDefault() > 0)
             return "specific_price_currency";
-        if (PrestashopJson.Long(specificPrice, "id_group").GetValueOrDefault() > 0)
-            return "specific_price_group";
-
         var shopId = PrestashopJson.Long(specificPrice, "id_shop").GetValueOrDefault();
         if (shopId > 0 && shopId != StockRules.GetTargetShopId(context)
             && (context.Settings.ShopId > 0 || context.Shop?.Shops.Count > 1))
@@ -190,6 +185,7 @@ public partial class ProductMigrator : EntityMigratorBase
             return false;
 
         if (PrestashopJson.Long(specificPrice, "id_product_attribute").GetValueOrDefault() > 0
+            || PrestashopJson.Long(specificPrice, "id_group").GetValueOrDefault() > 0
             || PrestashopJson.Long(specificPrice, "id_specific_price_rule").GetValueOrDefault() > 0
             || Math.Max(1, PrestashopJson.Int(specificPrice, "from_quantity").GetValueOrDefault(1)) > 1)
             return false;

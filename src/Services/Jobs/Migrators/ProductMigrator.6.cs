@@ -1,6 +1,5 @@
 using System.Text.Json;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Media;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core.Domain.Catalog;
 using Nop.Services.Catalog;
@@ -8,11 +7,8 @@ using Nop.Services.Media;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
 
-public class ProductMigrator : EntityMigratorBase
+public partial class ProductMigrator : EntityMigratorBase
 {
-    protected readonly IProductAttributeService _productAttributeService;
-    protected readonly IProductService _productService;
-
     #region Specific prices
 
     /// <summary>
@@ -140,7 +136,7 @@ public class ProductMigrator : EntityMigratorBase
             if (groupId > 0)
             {
                 var roleNopId = await _services.MapService.GetNopIdAsync(context.StoreId,
-                    PrestashopId.For(PrestashopEntityType.CustomerRole, groupId));
+                    PrestashopId.For(PrestashopEntityType.CustomerGroup, groupId));
                 if (roleNopId == 0)
                 {
                     await SkipSpecificPriceAsync(context, "unknown customer group");
@@ -182,9 +178,9 @@ public class ProductMigrator : EntityMigratorBase
 
             importedTierPrices.Add(PrestashopId.StagingId(specificPriceKey));
             var note = $"Quantity {minimumQuantity.ToString(System.Globalization.CultureInfo.InvariantCulture)}, group {groupId.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
-            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.SpecificPrice, specificPriceKey,
-                nameof(TierPrice), tierPrice.Id, context.Run.Id, keepNopId: true, parentNopId: product.Id,
-                note: note);
+            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.TierPrice, specificPriceKey,
+                nameof(TierPrice), tierPrice.Id, context.Run.Id, isNewTierPrice, parentNopEntityId: product.Id,
+                handle: note);
         }
 
         // A specific price that disappears in Prestashop must not survive as a stale nopCommerce tier price.
@@ -225,8 +221,11 @@ public class ProductMigrator : EntityMigratorBase
 
     #endregion
 
-    internal static string GetParentKey(JsonElement child)
+    /// <summary>
+    /// Gets the staged id of the product a child row (combination, stock, specific price, customization field) belongs to.
+    /// </summary>
+    internal static string GetParentProductId(JsonElement child)
     {
-        return PrestashopId.For("", PrestashopJson.Long(child, "") ?? 0L);
+        return PrestashopId.For(PrestashopEntityType.Product, PrestashopJson.Long(child, PrestashopDisplayFields.IdProduct) ?? 0L);
     }
 }

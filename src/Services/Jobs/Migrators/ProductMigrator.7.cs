@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 
 public partial class ProductMigrator : EntityMigratorBase
 {
-    private async Task MapProductAsync(MigrationContext context, JsonElement json, Product product, bool isNew)
+    protected async Task FillProductAsync(MigrationContext context, Product product, JsonElement json, bool isNew)
     {
         var settings = context.Settings;
         var psId = PrestashopJson.Id(json);
@@ -23,7 +23,7 @@ public partial class ProductMigrator : EntityMigratorBase
                       ?? (PrestashopJson.Bool(json, "is_pack") ? "pack"
                         : PrestashopJson.Bool(json, "is_bundle") ? "bundle" : "standard");
         var isPack = PrestashopJson.Bool(json, "is_bundle") || string.Equals(rawType, "bundle", StringComparison.OrdinalIgnoreCase);
-        var supplierId = PrestashopJson.Long(json, "id_supplier") ?? 0;
+        var taxGroupId = PrestashopJson.Long(json, "id_tax_rules_group") ?? 0;
 
         product.Name = CommonHelper.EnsureMaximumLength(name, 400)!;
         product.ShortDescription = HtmlHelper.Sanitize(context.Lang(json, "description_short"), settings.SanitizeHtml);
@@ -40,14 +40,14 @@ public partial class ProductMigrator : EntityMigratorBase
         product.Gtin = CommonHelper.EnsureMaximumLength(gtin, 400);
 
         var priceNet = (PrestashopJson.Dec(json, "price") ?? 0) + (PrestashopJson.Dec(json, "ecotax") ?? 0);
-        product.Price = await ToNopPriceAsync(context, priceNet, supplierId);
+        product.Price = await ToNopPriceAsync(context, priceNet, taxGroupId);
         product.OldPrice = 0m;
         product.ProductCost = await ToPrimaryAsync(context, PrestashopJson.Dec(json, "wholesale_price") ?? 0);
         product.AdditionalShippingCharge = await ToPrimaryAsync(context, PrestashopJson.Dec(json, "additional_shipping_cost") ?? 0);
-        if (supplierId > 0)
+        if (taxGroupId > 0)
         {
             var taxId = await _services.MapService.GetNopIdAsync(context.StoreId,
-                PrestashopId.For("tax_rules_group", supplierId));
+                PrestashopId.For(PrestashopEntityType.TaxRuleGroup, taxGroupId));
             product.TaxCategoryId = taxId > 0 ? taxId : settings.DefaultTaxCategoryId;
             product.IsTaxExempt = false;
         }
@@ -57,10 +57,10 @@ public partial class ProductMigrator : EntityMigratorBase
             product.IsTaxExempt = true;
         }
 
-        if (settings.SupplierMode == SupplierMode.Vendor && (PrestashopJson.Long(json, "id_manufacturer") ?? 0) > 0)
+        if (settings.SupplierMode == SupplierMode.Vendor && (PrestashopJson.Long(json, "id_supplier") ?? 0) > 0)
         {
             var vendorId = await _services.MapService.GetNopIdAsync(context.StoreId,
-                PrestashopId.For("manufacturer", PrestashopJson.Long(json, "id_manufacturer") ?? 0));
+                PrestashopId.For(PrestashopEntityType.Supplier, PrestashopJson.Long(json, "id_supplier") ?? 0));
             if (vendorId > 0) product.VendorId = vendorId;
         }
 
@@ -82,7 +82,7 @@ public partial class ProductMigrator : EntityMigratorBase
         product.Length = await GetDimensionAsync(context, PrestashopJson.Dec(json, "depth") ?? 0);
 
         var availableDate = context.PsDate(json, "available_date");
-        var pack = GetChildren(PrestashopId.For("stock_available", psId), PrestashopEntityType.StockAvailable);
+        var pack = GetChildren(PrestashopId.For(PrestashopEntityType.Product, psId), PrestashopEntityType.StockAvailable);
         var packQty = PrestashopJson.Int(StockRules.PickStockRow(context, pack, 0), "quantity")
                       ?? PrestashopJson.Int(json, "quantity") ?? 0;
         product.AvailableForPreOrder = availableDate.HasValue && availableDate > DateTime.UtcNow && packQty <= 0;

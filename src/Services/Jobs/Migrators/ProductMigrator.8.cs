@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 
 public partial class ProductMigrator : EntityMigratorBase
 {
-    public override async Task<bool> ImportCombinationsAsync(MigrationContext context, Product product,
+    protected async Task<bool> SaveCombinationsAsync(MigrationContext context, Product product,
         System.Text.Json.JsonElement json, IList<System.Text.Json.JsonElement> combinations,
         IList<System.Text.Json.JsonElement> stockRows, System.Text.Json.JsonElement sale,
         IDictionary<long, int> pictures)
@@ -25,8 +25,8 @@ public partial class ProductMigrator : EntityMigratorBase
         if (valueIds.Any(id => !valueMaps.TryGetValue(PrestashopId.For(PrestashopEntityType.ProductOptionValue, id), out var map) ||
             string.IsNullOrEmpty(map?.ExtraJson)))
         {
-            await WarnOnceAsync(context, "Product combination options can only be applied after option values have been imported.",
-                "product-option-values");
+            await WarnOnceAsync(context, "product-option-values",
+                "Product combination options can only be applied after option values have been imported.");
             return false;
         }
 
@@ -58,9 +58,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 ? PrestashopJson.Parse(optionMap.ExtraJson)
                 : default;
             bool useColorSquares = optionJson.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                PrestashopJson.Bool(optionJson, "is_color_group", false) && settings.UseColorSquaresForColorGroups;
+                PrestashopJson.Bool(optionJson, "isColor", false) && settings.UseColorSquaresForColorGroups;
             string optionType = optionJson.ValueKind == System.Text.Json.JsonValueKind.Object
-                ? PrestashopJson.Str(optionJson, "group_type")
+                ? PrestashopJson.Str(optionJson, "type")
                 : null;
             var control = useColorSquares ? AttributeControlType.ColorSquares :
                 string.Equals(optionType, "radio", StringComparison.OrdinalIgnoreCase)
@@ -101,7 +101,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 int valuePosition = valueJson.ValueKind == System.Text.Json.JsonValueKind.Object
                     ? PrestashopJson.Int(valueJson, "position") ?? 0
                     : 0;
-                string productValueHandle = string.Format(PrestashopMigrationDefaults.ProductValueIdFormat, productPsId, valueId);
+                string productValueHandle = string.Format(PrestashopMigrationDefaults.ProductValueIdFormat, PrestashopResources.ProductOptionValues, productPsId, valueId);
                 var productValueMap = await _services.MapService.GetAsync(context.StoreId, productValueHandle);
                 var value = productValueMap is null
                     ? null
@@ -130,7 +130,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
                 
                 if (valueJson.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                    PrestashopJson.TryGet(valueJson, "name", out var names))
+                    PrestashopJson.TryGet(valueJson, "languages", out var names))
                 {
                     foreach (var (psLanguageId, language) in Helpers.LocalizedHelper.GetTranslationLanguages(context))
                     {
@@ -151,7 +151,7 @@ public partial class ProductMigrator : EntityMigratorBase
         var skipped = new List<string>();
         decimal basePrice = PrestashopJson.Dec(json, "price") ?? 0;
         decimal baseWeight = PrestashopJson.Dec(json, "weight") ?? 0;
-        long categoryPsId = PrestashopJson.Long(json, "id_category_default") ?? 0;
+        long taxGroupId = PrestashopJson.Long(json, "id_tax_rules_group") ?? 0;
         int imported = 0;
         foreach (var combination in combinations)
         {
@@ -199,16 +199,18 @@ public partial class ProductMigrator : EntityMigratorBase
             decimal weight = PrestashopJson.Dec(combination, "weight") > 0
                 ? PrestashopJson.Dec(combination, "weight")!.Value
                 : baseWeight;
-            if (adjustment == 0 && weight == baseWeight)
+            decimal ecotax = PrestashopJson.Dec(combination, "ecotax") is > 0m
+                ? PrestashopJson.Dec(combination, "ecotax")!.Value : PrestashopJson.Dec(json, "ecotax") ?? 0;
+            if (adjustment == 0)
             {
                 existing.OverriddenPrice = null;
             }
             else
             {
                 decimal nopPrice = sale.ValueKind == System.Text.Json.JsonValueKind.Object
-                    ? (await GetSpecificPriceAsync(context, sale, basePrice + weight + adjustment, weight,
-                        categoryPsId, adjustment)).NopPrice
-                    : await ToNopPriceAsync(context, basePrice + weight + adjustment, categoryPsId);
+                    ? (await GetSpecificPriceAsync(context, sale, basePrice + ecotax + adjustment, ecotax,
+                        taxGroupId, adjustment)).price
+                    : await ToNopPriceAsync(context, basePrice + ecotax + adjustment, taxGroupId);
                 if (nopPrice <= 0)
                 {
                     existing.OverriddenPrice = null;
@@ -265,13 +267,13 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
             }
             var comments = new List<string>();
-            int variationQuantity = PrestashopJson.Int(combination, "quantity") ?? 1;
+            int variationQuantity = PrestashopJson.Int(combination, "minimal_quantity") ?? 1;
             if (variationQuantity > 1)
-                comments.Add($"minimum order quantity: {PrestashopJson.Int(combination, "quantity")}");
+                comments.Add($"minimum order quantity: {PrestashopJson.Int(combination, "minimal_quantity")}");
             if ((PrestashopJson.Dec(combination, "wholesale_price") ?? 0) != 0)
-                comments.Add($"unit price impact: {PrestashopJson.Str(combination, "wholesale_price")}");
+                comments.Add($"wholesale price: {PrestashopJson.Str(combination, "wholesale_price")}");
             if ((PrestashopJson.Dec(combination, "unit_price_impact") ?? 0) != 0)
-                comments.Add($"unit price: {PrestashopJson.Str(combination, "unit_price_impact")}");
+                comments.Add($"unit price impact: {PrestashopJson.Str(combination, "unit_price_impact")}");
             if (context.PsDate(combination, "available_date") is { } available)
                 comments.Add($"availability: {available:yyyy-MM-dd}");
             if (!string.IsNullOrWhiteSpace(PrestashopJson.Str(combination, "isbn")))

@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 
 public partial class ProductMigrator : EntityMigratorBase
 {
-    private async Task handleCustomizationsAsync(string productId, MigrationContext context, Product product)
+    protected async Task SaveCustomizationFieldsAsync(MigrationContext context, Product product, string productId)
     {
         // Persist product_customization_field rows as nop product attribute mappings.
         var fields = GetChildren(productId, PrestashopEntityType.CustomizationField);
@@ -53,7 +53,7 @@ public partial class ProductMigrator : EntityMigratorBase
             foreach (var (prestashopLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
                 await _services.LocalizedHelper.SaveValueAsync(mapping, x => x.TextPrompt, PrestashopJson.Lang(field, c.a("GK\u001eu\u0019", 8021), prestashopLanguageId), language.Id);
 
-            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomizationField, prestashopId, c.a("WK\u001c|^\u001f", 8265), mapping.Id, context.Run.Id, parentSourceId: product.Id);
+            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomizationField, prestashopId, c.a("WK\u001c|^\u001f", 8265), mapping.Id, context.Run.Id, true, parentNopEntityId: product.Id);
         }
     }
 }

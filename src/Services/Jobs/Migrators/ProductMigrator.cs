@@ -18,6 +18,15 @@ public partial class ProductMigrator : EntityMigratorBase
 {
     #region Fields
 
+    /// <summary>Context bag key of the PrestaShop tags read once per run.</summary>
+    protected const string CacheKeyTags = "ProductMigrator.Tags";
+
+    /// <summary>Context bag key of the product attribute that carries customization fields.</summary>
+    protected const string CacheKeyCustomizationAttribute = "ProductMigrator.CustomizationAttribute";
+
+    /// <summary>Context bag key of the specific prices skipped per reason.</summary>
+    protected const string SkippedSpecificPricesKey = "skipped_specific_prices";
+
     protected readonly CatalogSettings _catalogSettings;
     protected readonly ICategoryService _categoryService;
     protected readonly IDownloadService _downloadService;
@@ -84,28 +93,28 @@ public partial class ProductMigrator : EntityMigratorBase
 
         if (settings.ImportCombinations)
             rows.AddRange(await ExtractChildrenAsync(context, PrestashopEntityName.ProductAttributes,
-                PrestashopDisplayFields.Id, productIds, PrestashopEntityType.Combination,
-                GetParentProductId, PrestashopDisplayFields.Combinations));
+                PrestashopDisplayFields.IdProduct, productIds, PrestashopEntityType.Combination,
+                GetParentProductId));
 
         rows.AddRange(await ExtractChildrenAsync(context, PrestashopEntityName.StockAvailables,
-            PrestashopDisplayFields.Id, productIds, PrestashopEntityType.StockAvailable,
-            GetParentProductId, PrestashopDisplayFields.StockAvailables,
+            PrestashopDisplayFields.IdProduct, productIds, PrestashopEntityType.StockAvailable,
+            GetParentProductId,
             customSortOrder: stock => stock.Int(PrestashopDisplayFields.ProductAttributeId) ?? 0));
 
         if (settings.ImportSpecificPrices)
             rows.AddRange(await ExtractChildrenAsync(context, PrestashopEntityName.SpecificPrices,
-                PrestashopDisplayFields.Id, productIds, PrestashopEntityType.SpecificPrice,
-                GetParentProductId, PrestashopDisplayFields.SpecificPrices));
+                PrestashopDisplayFields.IdProduct, productIds, PrestashopEntityType.SpecificPrice,
+                GetParentProductId));
 
         if (settings.ImportCustomizationFields
             && items.Any(item => item.Bool(PrestashopDisplayFields.Customizable)))
         {
             rows.AddRange(await ExtractChildrenAsync(context, PrestashopEntityName.CustomizationFields,
-                PrestashopDisplayFields.Id,
-                items.Where(item => item.Bool(PrestashopDisplayFields.CustomizableFields))
+                PrestashopDisplayFields.IdProduct,
+                items.Where(item => item.Bool(PrestashopDisplayFields.Customizable))
                     .Select(item => item.Id().ToString(CultureInfo.InvariantCulture)),
                 PrestashopEntityType.CustomizationField,
-                GetParentProductId, PrestashopDisplayFields.CustomizationFields));
+                GetParentProductId));
         }
 
         return rows;
@@ -124,7 +133,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     or PrestashopEntityType.SpecificPrice or PrestashopEntityType.CustomizationField)
                 .Select(row => row.PrestashopId))
             .Concat(products.SelectMany(product => PrestashopJson
-                .AssocIds(product, PrestashopChildNodeNames.Combination)
+                .AssocIds(product, PrestashopChildNodeNames.Images)
                 .Select(imageId =>
                     string.Format(PrestashopMigrationDefaults.ProductImageIdFormat, product.Id(), imageId))));
 
@@ -135,14 +144,13 @@ public partial class ProductMigrator : EntityMigratorBase
         if (context.Settings.ImportAttachments)
         {
             var attachmentIds = products
-                .Select(product => PrestashopJson.AssocIds(product, PrestashopChildNodeNames.Attachments)
-                    .FirstOrDefault())
+                .SelectMany(product => PrestashopJson.AssocIds(product, PrestashopChildNodeNames.Attachments))
                 .Where(id => id > 0)
                 .Distinct()
                 .ToList();
 
             if (attachmentIds.Any() && await CanReadAsync(context,
-                    PrestashopEntityName.Attachments, PrestashopEntityType.Attachment))
+                    PrestashopEntityName.Attachments, "product attachments"))
             {
                 try
                 {
@@ -175,14 +183,14 @@ public partial class ProductMigrator : EntityMigratorBase
             .Select(row => PrestashopJson.Parse(row.Json)).ToList();
     }
 
-    protected async Task<Dictionary<long, (string Name, long ProductsCount)>> GetTagsAsync(
+    protected async Task<Dictionary<long, (string Name, long LanguageId)>> GetTagsAsync(
         MigrationContext context)
     {
         return await context.GetOrAddAsync(CacheKeyTags, async () =>
         {
-            var tags = new Dictionary<long, (string, long)>();
+            var tags = new Dictionary<long, (string Name, long LanguageId)>();
 
-            if (!await CanReadAsync(context, PrestashopEntityName.Tags, PrestashopEntityType.Tag))
+            if (!await CanReadAsync(context, PrestashopEntityName.Tags, "product tags"))
                 return tags;
 
             try
@@ -190,7 +198,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 foreach (var tag in await _services.Source.GetAllAsync(context.Settings,
                              PrestashopEntityName.Tags, cancellationToken: context.CancellationToken))
                 {
-                    tags[tag.Id()] = (tag.Str(PrestashopDisplayFields.Name), tag.Long("pos") ?? 0);
+                    tags[tag.Id()] = (tag.Str(PrestashopDisplayFields.Name), tag.Long(PrestashopDisplayFields.IdLang) ?? 0);
                 }
             }
             catch (PrestashopApiException exception)
@@ -244,7 +252,7 @@ public partial class ProductMigrator : EntityMigratorBase
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomizationField,
                 PrestashopMigrationDefaults.CustomizationAttributeId, NopEntityName.ProductAttribute,
                 attribute.Id, context.Run.Id, created,
-                displayName: name);
+                handle: name);
 
             return attribute;
         });
@@ -269,8 +277,8 @@ public partial class ProductMigrator : EntityMigratorBase
             PrestashopMigrationDefaults.MaxHeavyPageSize);
 
         var total = await ExtractPagedAsync(context, PrestashopEntityName.Products,
-            MigrationSettingsService.BuildProductsFilters(context.Settings), pageSize: pageSize,
-            select: items => FlattenPageAsync(context, items));
+            MigrationSettingsService.BuildProductsFilters(context.Settings), null, pageSize,
+            items => FlattenPageAsync(context, items));
 
         await EndExtractAsync(context, total);
     }
