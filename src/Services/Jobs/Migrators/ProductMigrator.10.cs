@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
@@ -57,14 +58,14 @@ public partial class ProductMigrator : EntityMigratorBase
                     continue;
                 }
 
-                if (valueMap.NopEntityName != FeatureMigrator.CustomValueEntityName || valueMap.ParentNopEntityId == 0) continue;
+                if (valueMap.NopEntityName != "SpecificationAttribute" || valueMap.ParentNopEntityId == 0) continue;
 
                 // Custom value recorded in the extra JSON of the feature value.
                 JsonElement extra = !string.IsNullOrEmpty(valueMap.ExtraJson)
                     ? PrestashopJson.Parse(valueMap.ExtraJson)
                     : default;
                 string? extraJson = extra.ValueKind == JsonValueKind.Object
-                    ? PrestashopJson.Str(extra, "value") : null;
+                    ? PrestashopJson.Str(extra, "custom_value") : null;
                 if (string.IsNullOrWhiteSpace(extraJson)) continue;
 
                 int optionId = await context.GetOrAddAsync($"fvspec:{valueMap.ParentNopEntityId}",
@@ -93,7 +94,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     await _specificationAttributeService.UpdateProductSpecificationAttributeAsync(existing);
                 }
 
-                if (PrestashopJson.TryGet(extra, "langs", out JsonElement nameElement))
+                if (PrestashopJson.TryGet(extra, "name", out JsonElement nameElement))
                 {
                     foreach ((int idx, Nop.Core.Domain.Localization.Language lang) in LocalizedHelper.GetTranslationLanguages(context))
                     {

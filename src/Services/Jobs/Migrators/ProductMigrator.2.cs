@@ -148,9 +148,9 @@ public partial class ProductMigrator : EntityMigratorBase
 	/// </summary>
 	protected static (string? Gtin, IList<string> Barcodes) GetBarcodes(JsonElement json)
 	{
-		List<(string Label, string Code)> found = new[]
+		List<(string Label, string Code)> found = new (string Label, string Code)[]
 			{
-				(Label: "ean13", Code: PrestashopJson.Str(json, "ean13")!),
+				("ean13", PrestashopJson.Str(json, "ean13")!),
 				("upc", PrestashopJson.Str(json, "upc")!),
 				("isbn", PrestashopJson.Str(json, "isbn")!)
 			}

@@ -58,9 +58,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 ? PrestashopJson.Parse(optionMap.ExtraJson)
                 : default;
             bool useColorSquares = optionJson.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                PrestashopJson.Bool(optionJson, "isColor", false) && settings.UseColorSquaresForColorGroups;
+                PrestashopJson.Bool(optionJson, "is_color_group", false) && settings.UseColorSquaresForColorGroups;
             string optionType = optionJson.ValueKind == System.Text.Json.JsonValueKind.Object
-                ? PrestashopJson.Str(optionJson, "type")
+                ? PrestashopJson.Str(optionJson, "group_type")
                 : null;
             var control = useColorSquares ? AttributeControlType.ColorSquares :
                 string.Equals(optionType, "radio", StringComparison.OrdinalIgnoreCase)
@@ -92,7 +92,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     : default;
                 string name = Nop.Core.CommonHelper.EnsureMaximumLength(
                     HtmlHelper.SingleLine((valueJson.ValueKind == System.Text.Json.JsonValueKind.Object
-                        ? PrestashopJson.Str(valueJson, "name")
+                        ? PrestashopJson.Str(valueJson, "name." + context.DefaultPsLanguageId.ToString(CultureInfo.InvariantCulture))
                         : null) ?? valueMap.Handle) is { Length: > 0 } parsedName
                         ? parsedName : valueId.ToString(CultureInfo.InvariantCulture), 400)!;
                 string color = valueJson.ValueKind == System.Text.Json.JsonValueKind.Object
@@ -130,7 +130,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
                 
                 if (valueJson.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                    PrestashopJson.TryGet(valueJson, "languages", out var names))
+                    PrestashopJson.TryGet(valueJson, "name", out var names))
                 {
                     foreach (var (psLanguageId, language) in Helpers.LocalizedHelper.GetTranslationLanguages(context))
                     {
