@@ -150,7 +150,6 @@ public partial class ProductMigrator : EntityMigratorBase
         bool singleValueForEveryAttribute = mappingsByAttribute.Count == 1;
         var skipped = new List<string>();
         decimal basePrice = PrestashopJson.Dec(json, "price") ?? 0;
-        decimal baseWeight = PrestashopJson.Dec(json, "weight") ?? 0;
         long taxGroupId = PrestashopJson.Long(json, "id_tax_rules_group") ?? 0;
         int imported = 0;
         foreach (var combination in combinations)
@@ -196,9 +195,6 @@ public partial class ProductMigrator : EntityMigratorBase
             existing.ManufacturerPartNumber = Nop.Core.CommonHelper.EnsureMaximumLength(
                 HtmlHelper.Code(PrestashopJson.Str(combination, "supplier_reference")), 400);
             decimal adjustment = PrestashopJson.Dec(combination, "price") ?? 0;
-            decimal weight = PrestashopJson.Dec(combination, "weight") > 0
-                ? PrestashopJson.Dec(combination, "weight")!.Value
-                : baseWeight;
             decimal ecotax = PrestashopJson.Dec(combination, "ecotax") is > 0m
                 ? PrestashopJson.Dec(combination, "ecotax")!.Value : PrestashopJson.Dec(json, "ecotax") ?? 0;
             if (adjustment == 0)
