@@ -76,7 +76,7 @@ public class CartRuleMigrator : EntityMigratorBase
         if (!string.IsNullOrWhiteSpace(code))
             sb.AppendLine(code.Trim());
 
-        var currencyId = PrestashopJson.Int(json, "id_currency") ?? 0;
+        var currencyId = PrestashopJson.Int(json, "reduction_currency") ?? 0;
         var currencyCode = context.Shop?.Currencies.TryGetValue(currencyId, out var currency) == true
             ? currency.IsoCode
             : context.Shop?.CurrencyCode;
@@ -92,7 +92,7 @@ public class CartRuleMigrator : EntityMigratorBase
 
         var shippingFlags = new[] { "free_shipping", "carrier_restriction", "group_restriction",
             "cart_rule_restriction", "product_restriction", "shop_restriction" }
-            .Where(name => PrestashopJson.Bool(json, name + "_enabled"))
+            .Where(name => PrestashopJson.Bool(json, name))
             .ToList();
         if (shippingFlags.Any())
             sb.AppendLine("This rule uses NopCommerce's *automatic* discount application " +
@@ -127,7 +127,7 @@ public class CartRuleMigrator : EntityMigratorBase
         return hasRestrictions
             || PrestashopJson.Dec(json, "minimum_amount") is > 0
             || PrestashopJson.Long(json, "country_restriction") > 0
-            || PrestashopJson.Long(json, "carrier_restriction") < 0;
+            || PrestashopJson.Long(json, "carrier_restriction") > 0;
     }
 
     /// <summary>Applies the fields both generated discounts share.</summary>
@@ -198,7 +198,7 @@ public class CartRuleMigrator : EntityMigratorBase
         var count = await ExtractPagedAsync(context, "cart_rules",
             MigrationSettingsService.BuildCartRulesFilters(context.Settings), null, pageSize,
             items => Task.FromResult<IList<MigrationStaging>>(items.Select((item, index) =>
-                NewRow(context, PrestashopEntityType.CartRule, PrestashopId.For("cart_rule", PrestashopJson.Id(item)), null, index, item.GetRawText())).ToList()));
+                NewRow(context, PrestashopEntityType.CartRule, PrestashopId.For("cart_rules", PrestashopJson.Id(item)), null, index, item.GetRawText())).ToList()));
 
         await EndExtractAsync(context, count);
     }
@@ -329,7 +329,7 @@ public class CartRuleMigrator : EntityMigratorBase
             if (reductionProduct > 0)
             {
                 var productId = await _services.MapService.GetNopIdAsync(context.StoreId,
-                    PrestashopId.For("product", reductionProduct));
+                    PrestashopId.For("products", reductionProduct));
                 if (productId == 0)
                     await WarnAsync(context, $"Product {reductionProduct} discounted by cart rule '{title}' was not imported — " +
                         "the discount is active but has no product assigned.",

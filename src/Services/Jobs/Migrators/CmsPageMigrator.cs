@@ -36,15 +36,15 @@ public class CmsPageMigrator : TopicMigratorBase
         var limit = Math.Clamp(context.Settings.PageSize, 1, PrestashopMigrationDefaults.MaxPageSize);
         var extracted = await ExtractPagedAsync(
             context,
-            endpoint: "cms",
-            filter: null,
+            resource: "cms",
+            filters: null,
             sort: null,
-            limit: limit,
+            pageSize: limit,
             toRows: items => Task.FromResult<IList<MigrationStaging>>(items
                 .Select((item, index) => NewRow(context, PrestashopEntityType.CmsPage,
                     PrestashopId.For("cms", PrestashopJson.Id(item)),
-                    position: index,
-                    rawJson: item.GetRawText()))
+                    index: index,
+                    raw: item.GetRawText()))
                 .ToList()));
 
         await EndExtractAsync(context, extracted);
@@ -63,7 +63,7 @@ public class CmsPageMigrator : TopicMigratorBase
 
         var active = PrestashopJson.Bool(json, "active", true);
         if (!active && !settings.ImportInactiveCmsPages)
-            return LoadResult.Skipped();
+            return LoadResult.Skipped("inactive CMS page");
 
         var seoUrl = context.Lang(json, "seoUrl")?.Trim();
         var title = HtmlHelper.SingleLine(context.Lang(json, "title"));
@@ -77,7 +77,7 @@ public class CmsPageMigrator : TopicMigratorBase
         var topic = map != null ? await _topicService.GetTopicByIdAsync(map.NopEntityId) : null;
 
         if (topic != null && !ShouldUpdate(context, map, lastUpdateUtc, contentHash))
-            return LoadResult.Skipped(existingId: topic.Id);
+            return LoadResult.Skipped(nopEntityId: topic.Id);
 
         var systemName = $"{PrestashopMigrationDefaults.CmsTopicSystemNamePrefix}{seoUrl ?? prestaId.ToString(CultureInfo.InvariantCulture)}";
         if (map == null)
@@ -86,9 +86,9 @@ public class CmsPageMigrator : TopicMigratorBase
             var unmapped = await GetUnmappedTopicAsync(systemName);
             if (unmapped != null)
             {
-                await LogAsync(context, MigrationLogLevel.Debug,
+                await LogAsync(context, MigrationLogLevel.Info,
                     $"CMS page '{title}' skipped because topic '{unmapped.SystemName}' already exists.",
-                    entity: PrestashopEntityType.CmsPage, prestashopId: row.PrestashopId, nopEntityId: unmapped.Id);
+                    entityType: PrestashopEntityType.CmsPage, prestashopId: row.PrestashopId, nopEntityId: unmapped.Id);
             }
             topic = unmapped;
         }
@@ -138,14 +138,14 @@ public class CmsPageMigrator : TopicMigratorBase
         {
             await _topicService.InsertTopicAsync(topic);
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CmsPage, row.PrestashopId,
-                "topic", topic.Id, context.Run.Id, true, prestashopSeoUrl: seoUrl ?? string.Empty);
+                nameof(Topic), topic.Id, context.Run.Id, true, handle: seoUrl ?? string.Empty);
         }
         else
         {
             await _topicService.UpdateTopicAsync(topic);
         }
 
-        if (isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, "topic")))
+        if (isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, nameof(Topic))))
         {
             await _services.SlugHelper.EnsureSlugAsync(topic, seoUrl, title);
         }
@@ -174,7 +174,7 @@ public class CmsPageMigrator : TopicMigratorBase
         {
             await LogAsync(context, MigrationLogLevel.Info,
                 $"CMS page '{title}' was set unpublished; the storefront topic will stay hidden until it is enabled.",
-                entity: PrestashopEntityType.CmsPage, prestashopId: row.PrestashopId, nopEntityId: topic.Id);
+                entityType: PrestashopEntityType.CmsPage, prestashopId: row.PrestashopId, nopEntityId: topic.Id);
         }
 
         var info = new System.Text.Json.Nodes.JsonObject
@@ -184,9 +184,9 @@ public class CmsPageMigrator : TopicMigratorBase
         };
 
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CmsPage, row.PrestashopId,
-            "topic", topic.Id, context.Run.Id, createdByPlugin: map?.CreatedByPlugin ?? true,
-            prestashopSeoUrl: seoUrl ?? string.Empty, lastUpdateDateUtc: lastUpdateUtc,
-            contentHash: contentHash, infoJson: info.ToJsonString());
+            nameof(Topic), topic.Id, context.Run.Id, createdByPlugin: map?.CreatedByPlugin ?? true,
+            handle: seoUrl ?? string.Empty, prestashopUpdatedAtUtc: lastUpdateUtc,
+            contentHash: contentHash, extraJson: info.ToJsonString());
 
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);
     }
