@@ -40,6 +40,21 @@ public class PrestashopMigrationDefaults
     public static string DashboardRouteName => "Plugin.Misc.PrestashopMigrationToolkit.Dashboard";
 
     /// <summary>
+    /// Gets the base path of the plugin's own routes (its first segment is never redirected)
+    /// </summary>
+    public static string RouteBasePath => "Admin/PrestashopMigration";
+
+    /// <summary>
+    /// Gets the root path of the nopCommerce store (redirect targets are built under it)
+    /// </summary>
+    public static string NopRootPath => "/";
+
+    /// <summary>
+    /// Gets the prefix of the synthetic source path of an over-URLed Prestashop product URL ('/__product__/N--ATTRIBUTE')
+    /// </summary>
+    public static string ProductRedirectSourcePrefix => "/__product__/";
+
+    /// <summary>
     /// Gets the prefix of the plugin resources
     /// </summary>
     public static string ResourcePrefix => "Plugins.Misc.PrestashopMigrationToolkit.";
@@ -284,22 +299,34 @@ public class PrestashopMigrationDefaults
     /// <summary>
     /// Gets the cache key storing the SEO name collision table
     /// </summary>
-    public static CacheKey RedirectCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allnames");
+    /// <remarks>
+    /// {0} : store id
+    /// </remarks>
+    public static CacheKey RedirectCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allnames-{0}");
 
     /// <summary>
     /// Gets the cache key storing the target SEO name per entity identity
     /// </summary>
-    public static CacheKey RedirectIdCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allids");
+    /// <remarks>
+    /// {0} : store id, {1} : entity type, {2} : Prestashop id
+    /// </remarks>
+    public static CacheKey RedirectIdCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allids-{0}-{1}-{2}");
 
     /// <summary>
     /// Gets the cache key storing the target SEO name per redirect handle
     /// </summary>
-    public static CacheKey RedirectHandleCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allhandles");
+    /// <remarks>
+    /// {0} : store id, {1} : entity type, {2} : handle
+    /// </remarks>
+    public static CacheKey RedirectHandleCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allhandles-{0}-{1}-{2}");
 
     /// <summary>
     /// Gets the cache key storing the language blocks of each redirect file
     /// </summary>
-    public static CacheKey RedirectLanguagesCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.alllanguages");
+    /// <remarks>
+    /// {0} : store id
+    /// </remarks>
+    public static CacheKey RedirectLanguagesCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.alllanguages-{0}");
 
     /// <summary>
     /// Gets the cache key prefix for redirect lookups
@@ -490,6 +517,12 @@ public class PrestashopMigrationDefaults
             "is_new_customer",
             "back",
             "SubmitCreate",
-            "lang"
+            "lang",
+            "id_product",
+            "id_category",
+            "id_cms",
+            "id_manufacturer",
+            "id_supplier",
+            "controller"
         ];
 }

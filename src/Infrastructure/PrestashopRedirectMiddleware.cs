@@ -121,10 +121,11 @@ public class PrestashopRedirectMiddleware
         if (_reservedFirstSegments.Contains(firstSegment))
             return false;
 
-        //static-asset extensions are never catalogue pages
+        //static-asset extensions are never catalogue pages (Prestashop's own .php entry points are)
         var lastSegment = path.TrimEnd('/').Split('/')[^1];
         return !lastSegment.Contains('.')
             || lastSegment.EndsWith(".html", StringComparison.OrdinalIgnoreCase)
+            || lastSegment.EndsWith(".php", StringComparison.OrdinalIgnoreCase)
             || string.Equals(lastSegment, ".well-known", StringComparison.OrdinalIgnoreCase);
     }
 
@@ -159,7 +160,7 @@ public class PrestashopRedirectMiddleware
         if (string.Equals(MigrationRedirectService.NormalizePath(targetPath),
                 MigrationRedirectService.NormalizePath(context.Request.Path.Value), StringComparison.OrdinalIgnoreCase)
             && string.Equals(targetQuery, context.Request.QueryString.Value ?? string.Empty, StringComparison.Ordinal)
-            && !Uri.TryCreate(url, UriKind.Absolute, out _))
+            && url.StartsWith('/'))
         {
             return (null, 0, null, null);
         }

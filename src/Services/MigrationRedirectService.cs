@@ -67,7 +67,7 @@ public class MigrationRedirectService
         @"^/(?:([a-z0-9_\-/]+)/)?(\d+)-.+\.html$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _primaryCategoryRegex = new(
-        @"^/(?:[a-z0-9_\-/]+)/(\d+)-.+/$",
+        @"^/(?:[a-z0-9_\-/]+/)?(\d+)-.+$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static IReadOnlyDictionary<string, string> FixedPaths { get; } =
@@ -145,9 +145,6 @@ public class MigrationRedirectService
         "c",
         "p",
         "p2",
-        "content",
-        "brands",
-        "suppliers",
         "search",
         "login",
         "register",
@@ -502,9 +499,6 @@ public class MigrationRedirectService
         if (string.IsNullOrEmpty(path))
             return null;
 
-        if (_excludedPathRegex.IsMatch(path))
-            return (PrestashopMigrationDefaults.NopRootPath, null, 0);
-
         // Primary numeric CMS pages have an id segment even though their slug is
         // not a valid NopCommerce topic record slug.
         var primaryCmsMatch = _primaryCmsPageRegex.Match(path);
@@ -515,6 +509,9 @@ public class MigrationRedirectService
                 PrestashopEntityType.CmsPage,
                 long.Parse(primaryCmsMatch.Groups[1].Value, CultureInfo.InvariantCulture));
         }
+
+        if (_excludedPathRegex.IsMatch(path))
+            return (PrestashopMigrationDefaults.NopRootPath, null, 0);
 
         var primaryManufacturerMatch = _primaryManufacturerRegex.Match(path);
         if (primaryManufacturerMatch.Success)

@@ -44,13 +44,13 @@ public class RedirectMigrator(MigrationServices services, MigrationRedirectServi
                 RedirectKind.Product, nameof(Nop.Core.Domain.Catalog.Product), "product/{0}-{1}");
 
             created += await AddEntityRowsAsync(context, PrestashopEntityType.CmsPage, ResourceNames.CmsPages,
-                RedirectKind.CmsPage, "CmsPage", "page/{0}-{1}");
+                RedirectKind.CmsPage, nameof(Nop.Core.Domain.Topics.Topic), "page/{0}-{1}");
 
             created += await AddEntityRowsAsync(context, PrestashopEntityType.Manufacturer, ResourceNames.Manufacturers,
                 RedirectKind.Manufacturer, nameof(Nop.Core.Domain.Catalog.Manufacturer), "brand/{0}-{1}");
 
             created += await AddEntityRowsAsync(context, PrestashopEntityType.Supplier, ResourceNames.Suppliers,
-                RedirectKind.Supplier, "Supplier", "supplier/{0}-{1}");
+                RedirectKind.Supplier, nameof(Nop.Core.Domain.Vendors.Vendor), "supplier/{0}-{1}");
         }
 
         await _redirectService.ClearCacheAsync();
@@ -63,7 +63,7 @@ public class RedirectMigrator(MigrationServices services, MigrationRedirectServi
     {
         var created = 0;
         var afterId = 0;
-        var prefix = resource + "|";
+        var prefix = resource + "/";
 
         while (true)
         {
