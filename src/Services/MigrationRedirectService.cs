@@ -58,7 +58,7 @@ public class MigrationRedirectService
         @"^/content/(\d+)-.+$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _primaryManufacturerRegex = new(
-        @"^/brands/(\d+)-.+$",
+        @"^/brands?/(\d+)-.+$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex _primarySupplierRegex = new(
         @"^/suppliers/(\d+)-.+$",
