@@ -19,12 +19,12 @@ public class RouteProvider : IRouteProvider
         endpointRouteBuilder.MapControllerRoute(
             PrestashopMigrationDefaults.ConfigurationRouteName,
             "Admin/PrestashopMigration/Configure",
-            new { controller = "PrestashopMigration", action = "Configure", area = AreaNames.ADMIN });
+            new { controller = "PrestashopMigrationSettings", action = "Configure", area = AreaNames.ADMIN });
 
         endpointRouteBuilder.MapControllerRoute(
             PrestashopMigrationDefaults.DashboardRouteName,
             "Admin/PrestashopMigration/Dashboard",
-            new { controller = "PrestashopMigration", action = "Dashboard", area = AreaNames.ADMIN });
+            new { controller = "PrestashopMigrationRun", action = "Index", area = AreaNames.ADMIN });
     }
 
     /// <summary>

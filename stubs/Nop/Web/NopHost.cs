@@ -24,6 +24,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Web.Framework.Mvc.Routing;
+using Nop.Web.Framework.Validators;
 
 namespace Nop.Web.Framework.Infrastructure;
 
@@ -107,6 +108,7 @@ public static class NopHost
             startup.ConfigureServices(services, configuration);
 
         var mvc = services.AddControllersWithViews();
+        services.AddNopValidators(allTypes);
         foreach (var assembly in pluginAssemblies)
             mvc.AddApplicationPart(assembly);
         mvc.AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)));

@@ -327,7 +327,7 @@ public class PrestashopMigrationRunController : BaseAdminController
         if (!settings.Enabled)
             _notificationService.WarningNotification(await ResourceAsync("DisabledTip"), true);
 
-        return View("~/Plugins/MelveVo.PrestashopMigrationToolkit/Areas/Admin/Views/Run/Index.cshtml", model);
+        return View("~/Plugins/Misc.PrestashopMigrationToolkit/Areas/Admin/Views/Run/Index.cshtml", model);
     }
 
     [HttpPost]
@@ -514,7 +514,7 @@ public class PrestashopMigrationRunController : BaseAdminController
         if (run == null)
             return RedirectToAction(nameof(Index));
 
-        return View("~/Plugins/MelveVo.PrestashopMigrationToolkit/Areas/Admin/Views/Run/View.cshtml",
+        return View("~/Plugins/Misc.PrestashopMigrationToolkit/Areas/Admin/Views/Run/View.cshtml",
             await PrepareProgressModelAsync(run));
     }
 

@@ -6,6 +6,7 @@ using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -67,7 +68,7 @@ public partial class PrestashopMigrationSettingsController : BaseAdminController
             _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.ZENDATRAPrestashopMigrationToolkit.ClearLogFileErrorMessage"), error));
         }
 
-        return RedirectToAction(nameof(Configure), nameof(PrestashopMigrationToolkit), new { area = AreaNames.ADMIN });
+        return RedirectToAction(nameof(Configure));
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
@@ -89,7 +90,7 @@ public partial class PrestashopMigrationSettingsController : BaseAdminController
                 _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.ZENDATRAPrestashopMigrationToolkit.GetLogFileErrorMessage"), error));
             }
 
-            return RedirectToAction(nameof(Configure), nameof(PrestashopMigrationToolkit), new { area = AreaNames.ADMIN });
+            return RedirectToAction(nameof(Configure));
         }
     }
 

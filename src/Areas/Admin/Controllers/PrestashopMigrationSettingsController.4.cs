@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Areas.Admin.Models;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Log;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Settings;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Services.Common;
@@ -19,7 +17,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Areas.Admin.Controllers
 {
     public partial class PrestashopMigrationSettingsController : Nop.Web.Areas.Admin.Controllers.BaseAdminController
     {
-        public async Task ConfigurePluginAsync(ConfigurationModel model)
+        protected async Task SaveDebugSettingsAsync(ConfigurationModel model)
         {
             var migrationSettings = await _migrationSettingsService.LoadAsync(0);
             migrationSettings.showDebugInfo = model.showDebugInfo;

@@ -57,7 +57,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
             .When(model => model.ActiveStoreScopeConfiguration == 0 || model.DefaultWarehouseId_OverrideForStore);
         RuleFor(model => model.FixedPassword).NotEmpty().MinimumLength(6)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.MelveVo.PrestashopMigrationToolkit.Configuration.Fields.FixedPassword.MinLength"))
-            .When(model => model.PasswordModeId == (int)NopPasswordMode.FixedStarterPassword
+            .When(model => model.PasswordModeId == (int)Domain.PasswordMode.FixedPasswordFromSetting
                         && (model.ActiveStoreScopeConfiguration == 0 || model.FixedPassword_OverrideForStore));
         RuleFor(model => model.OrdersToDate).GreaterThanOrEqualTo(model => model.OrdersFromDate)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.MelveVo.PrestashopMigrationToolkit.Configuration.Fields.OrdersToDate.RangeInvalid"))

@@ -1,0 +1,85 @@
+// Stand-in for nopCommerce (Nop.Web.Areas.Admin.Controllers, Nop.Web.Framework.Controllers,
+// Nop.Web.Framework.Mvc.Filters): the admin base controller, the submit-button action selector and
+// the permission filter. Sign-in is the built-in administrator, who holds every permission.
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.ActionConstraints;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Routing;
+using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Data;
+using Nop.Web.Framework;
+
+namespace Nop.Web.Areas.Admin.Controllers
+{
+    /// <summary>Base of the admin-area controllers: area "Admin", antiforgery token checked on posts.</summary>
+    [Area(AreaNames.ADMIN)]
+    [AutoValidateAntiforgeryToken]
+    public abstract class BaseAdminController : Controller
+    {
+    }
+}
+
+namespace Nop.Web.Framework.Controllers
+{
+    /// <summary>Selects the action only for a posted form that carries a non-empty value under the
+    /// name (the submit button that was pressed).</summary>
+    public class FormValueRequiredAttribute : ActionMethodSelectorAttribute
+    {
+        private readonly string _submitButtonName;
+
+        public FormValueRequiredAttribute(string submitButtonName)
+        {
+            _submitButtonName = submitButtonName;
+        }
+
+        public override bool IsValidForRequest(RouteContext routeContext, ActionDescriptor action)
+        {
+            var request = routeContext.HttpContext.Request;
+            return HttpMethods.IsPost(request.Method) && request.HasFormContentType
+                && !string.IsNullOrEmpty(request.Form[_submitButtonName]);
+        }
+    }
+}
+
+namespace Nop.Web.Framework.Mvc.Filters
+{
+    /// <summary>Lets the request through when the current customer holds the permission: every
+    /// permission belongs to the active Administrators role; others get 403.</summary>
+    public class CheckPermissionAttribute : TypeFilterAttribute
+    {
+        public CheckPermissionAttribute(string permissionSystemName) : base(typeof(CheckPermissionFilter))
+        {
+            Arguments = [permissionSystemName];
+        }
+
+        private class CheckPermissionFilter : IAsyncAuthorizationFilter
+        {
+            private readonly IWorkContext _workContext;
+            private readonly IRepository<CustomerRole> _customerRoleRepository;
+            private readonly IRepository<CustomerCustomerRoleMapping> _customerRoleMappingRepository;
+
+            public CheckPermissionFilter(string permissionSystemName, IWorkContext workContext,
+                IRepository<CustomerRole> customerRoleRepository, IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository)
+            {
+                _workContext = workContext;
+                _customerRoleRepository = customerRoleRepository;
+                _customerRoleMappingRepository = customerRoleMappingRepository;
+            }
+
+            public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
+            {
+                var customer = await _workContext.GetCurrentCustomerAsync();
+                var adminRoleName = NopCustomerDefaults.AdministratorsRoleName;
+                var adminRoleIds = await _customerRoleRepository.Table
+                    .Where(role => role.Active && role.SystemName == adminRoleName).Select(role => role.Id).ToListAsync();
+                var allowed = customer != null && await _customerRoleMappingRepository.Table
+                    .AnyAsync(mapping => mapping.CustomerId == customer.Id && adminRoleIds.Contains(mapping.CustomerRoleId));
+                if (!allowed)
+                    context.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
+            }
+        }
+    }
+}
