@@ -148,8 +148,8 @@ public partial class PrestashopMigrationSettingsController : Nop.Web.Areas.Admin
             model.AvailableCustomerRoles.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(model.DefaultCustomerRoleSystemName, model.DefaultCustomerRoleSystemName));
         }
 
-        model.AvailableRedirectStatusCodes.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(await _localizationService.GetResourceAsync("Admin.ZENDATRA.PrestashopMigration.Fields.RedirectPermanent302"), "302"));
-        model.AvailableRedirectStatusCodes.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(await _localizationService.GetResourceAsync("Admin.ZENDATRA.PrestashopMigration.Fields.RedirectTemporary307"), "307"));
+        model.AvailableRedirectStatusCodes.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(await _localizationService.GetResourceAsync("Admin.ZENDATRA.PrestashopMigration.Fields.RedirectPermanent302"), "301"));
+        model.AvailableRedirectStatusCodes.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(await _localizationService.GetResourceAsync("Admin.ZENDATRA.PrestashopMigration.Fields.RedirectTemporary307"), "302"));
 
         model.AvailableShops.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(await _localizationService.GetResourceAsync("Admin.ZENDATRA.PrestashopMigration.Fields.ShopAuto"), "0"));
         var cachedConnection = _checkedConnection ?? (model.IsConfigured
