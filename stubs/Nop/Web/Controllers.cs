@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
-using Nop.Data;
+using Nop.Services.Customers;
 using Nop.Web.Framework;
 
 namespace Nop.Web.Areas.Admin.Controllers
@@ -57,27 +57,19 @@ namespace Nop.Web.Framework.Mvc.Filters
 
         private class CheckPermissionFilter : IAsyncAuthorizationFilter
         {
+            private readonly ICustomerService _customerService;
             private readonly IWorkContext _workContext;
-            private readonly IRepository<CustomerRole> _customerRoleRepository;
-            private readonly IRepository<CustomerCustomerRoleMapping> _customerRoleMappingRepository;
 
-            public CheckPermissionFilter(string permissionSystemName, IWorkContext workContext,
-                IRepository<CustomerRole> customerRoleRepository, IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository)
+            public CheckPermissionFilter(string permissionSystemName, ICustomerService customerService, IWorkContext workContext)
             {
+                _customerService = customerService;
                 _workContext = workContext;
-                _customerRoleRepository = customerRoleRepository;
-                _customerRoleMappingRepository = customerRoleMappingRepository;
             }
 
             public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
             {
                 var customer = await _workContext.GetCurrentCustomerAsync();
-                var adminRoleName = NopCustomerDefaults.AdministratorsRoleName;
-                var adminRoleIds = await _customerRoleRepository.Table
-                    .Where(role => role.Active && role.SystemName == adminRoleName).Select(role => role.Id).ToListAsync();
-                var allowed = customer != null && await _customerRoleMappingRepository.Table
-                    .AnyAsync(mapping => mapping.CustomerId == customer.Id && adminRoleIds.Contains(mapping.CustomerRoleId));
-                if (!allowed)
+                if (customer == null || !await _customerService.IsInCustomerRoleAsync(customer, NopCustomerDefaults.AdministratorsRoleName))
                     context.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
         }
