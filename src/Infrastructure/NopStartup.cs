@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Infrastructure;
@@ -26,6 +27,13 @@ public class NopStartup : INopStartup
         services.AddScoped<MigrationStagingService>();
         services.AddScoped<MigrationLogService>();
         services.AddScoped<MigrationDataService>();
+        //the client and the downloader follow redirects by hand (same host only)
+        services.AddHttpClient<PrestashopWebserviceClient>()
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+        services.AddHttpClient<PrestashopFileDownloader>()
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+        services.AddScoped<IPrestashopSource, PrestashopWebserviceSource>();
+        services.AddScoped<MigrationSettingsService>();
     }
 
     /// <summary>
