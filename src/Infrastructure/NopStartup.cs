@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core.Infrastructure;
 
@@ -36,9 +35,6 @@ public class NopStartup : INopStartup
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
         services.AddScoped<IPrestashopSource, PrestashopWebserviceSource>();
         services.AddScoped<MigrationSettingsService>();
-
-        services.AddScoped<MigrationRedirectService>();
-        services.AddScoped<IEntityMigrator, RedirectMigrator>();
     }
 
     /// <summary>
