@@ -27,7 +27,6 @@ public class NopStartup : INopStartup
         services.AddScoped<MigrationStagingService>();
         services.AddScoped<MigrationLogService>();
         services.AddScoped<MigrationDataService>();
-
         //the client and the downloader follow redirects by hand (same host only)
         services.AddHttpClient<PrestashopWebserviceClient>()
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
