@@ -3,7 +3,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core.Infrastructure;
 
@@ -27,6 +29,16 @@ public class NopStartup : INopStartup
         services.AddScoped<MigrationStagingService>();
         services.AddScoped<MigrationLogService>();
         services.AddScoped<MigrationDataService>();
+        services.AddScoped<MigrationMapService>();
+        services.AddScoped<LocalizedHelper>();
+        services.AddScoped<SlugHelper>();
+        services.AddScoped<AddressHelper>();
+        services.AddScoped<WeightHelper>();
+        services.AddScoped<DimensionHelper>();
+        services.AddScoped<MigrationServices>();
+
+        services.AddScoped<IEntityMigrator, ShopMigrator>();
+
         //the client and the downloader follow redirects by hand (same host only)
         services.AddHttpClient<PrestashopWebserviceClient>()
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
