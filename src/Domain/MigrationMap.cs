@@ -8,6 +8,11 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 /// </summary>
 public class MigrationMap : BaseEntity
 {
+    /// <summary>
+    /// Gets the nopCommerce entity name of the maps of customer groups (customer roles).
+    /// </summary>
+    public const string SingleModeParentKey = nameof(Nop.Core.Domain.Customers.CustomerRole);
+
     public int StoreId { get; set; }
     public int EntityTypeId { get; set; }
     public string PrestashopId { get; set; }

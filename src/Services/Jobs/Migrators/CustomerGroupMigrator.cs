@@ -142,7 +142,7 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
         var groups = await _services.Source.GetAllAsync(context.Settings, "groups", cancellationToken: context.CancellationToken);
         var rows = groups.Select((item, index) =>
             NewRow(context, PrestashopEntityType.CustomerGroup,
-                PrestashopId.For("group", PrestashopJson.Id(item)), index: index,
+                PrestashopId.For(PrestashopEntityType.CustomerGroup, PrestashopJson.Id(item)), index: index,
                 raw: item.GetRawText())).ToList();
 
         foreach (var chunk in rows.Chunk(PrestashopMigrationDefaults.StagingInsertBatch))

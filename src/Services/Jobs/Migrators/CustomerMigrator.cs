@@ -155,21 +155,17 @@ public class CustomerMigrator : EntityMigratorBase
         var pageSize = Math.Clamp(settings.PageSize, 1, PrestashopMigrationDefaults.MaxPageSize);
         var extracted = await ExtractPagedAsync(context, PrestashopResources.Customers,
             MigrationSettingsService.BuildCustomersFilters(settings),
-            pageSize: pageSize,
-            adjustBatch: async items =>
+            null, pageSize,
+            toRows: async items =>
             {
                 var rows = items.Select((item, index) => NewRow(context, PrestashopEntityType.Customer,
                     PrestashopId.For(Strings.PrestashopEntityType.Customer, PrestashopJson.Id(item)), null, index,
                     item.GetRawText())).ToList();
                 if (settings.ImportAddresses)
                 {
-                    rows.AddRange(await ExtractChildrenAsync(context, PrestashopResources.Customers, "[list associations]",
+                    rows.AddRange(await ExtractChildrenAsync(context, PrestashopResources.Addresses, Strings.Id_Customer,
                         items.Select(item => PrestashopJson.Id(item).ToString(CultureInfo.InvariantCulture)),
-                        PrestashopEntityType.Address, address => PrestashopId.For(Strings.PrestashopEntityType.Customer, PrestashopJson.Long(address, Strings.Id_Customer) ?? 0),
-                        PrestashopResources.Addresses, new Dictionary<string, string>
-                        {
-                            [PrestashopQueryParams.Display] = PrestashopResources.Literal(PrestashopResources.Fields)
-                        }, null));
+                        PrestashopEntityType.Address, address => PrestashopId.For(Strings.PrestashopEntityType.Customer, PrestashopJson.Long(address, Strings.Id_Customer) ?? 0)));
                 }
 
                 return rows;
@@ -188,7 +184,7 @@ public class CustomerMigrator : EntityMigratorBase
         try
         {
             return JsonNode.Parse(map.ExtraJson) is JsonObject obj &&
-                   obj["NewsletterSubscribed"] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
+                   obj[Strings.NewsletterSubscribed] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
         }
         catch (JsonException)
         {
@@ -300,7 +296,7 @@ public class CustomerMigrator : EntityMigratorBase
 
             var ownedAddress = map?.CreatedByPlugin != false;
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Address, row.PrestashopId,
-                Strings.AddressTable, existingAddress.Id, context.Run.Id, created: ownedAddress, parentId: customer.Id,
+                Strings.AddressTable, existingAddress.Id, context.Run.Id, createdByPlugin: ownedAddress, parentNopEntityId: customer.Id,
                 extraJson: extraJson.ToJsonString());
         }
 
@@ -423,7 +419,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         if (existing != null && !ShouldUpdate(context, map, modified, combinedHash))
         {
-            return LoadResult.Skipped(entityId: existing.Id);
+            return LoadResult.Skipped(nopEntityId: existing.Id);
         }
 
         var pluginCreated = map?.CreatedByPlugin ?? true;
@@ -680,13 +676,13 @@ public class CustomerMigrator : EntityMigratorBase
         var extraJson = new JsonObject
         {
             [Strings.IsGuest] = guest, [Strings.GuestJson] = guest,
-            [Strings.DeletedJson] = deleted, [Strings.Id_Shop_Group_Json] = groupId, [Strings.EmailPlaceholderJson] = placeholderEmail,
-            [Strings.NewsletterJson] = subscribedNow
+            [Strings.DeletedJson] = deleted, [Strings.PrestashopJsonProperties.Id_Default_Group_Customer] = groupId, [Strings.EmailPlaceholderJson] = placeholderEmail,
+            [Strings.NewsletterSubscribed] = subscribedNow
         };
 
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Customer, row.PrestashopId,
-            Strings.TableName, customer.Id, context.Run.Id, created: pluginCreated, identity: customer.Email,
-            modified: modified, rowHash: combinedHash, extraJson: extraJson.ToJsonString());
+            Strings.TableName, customer.Id, context.Run.Id, createdByPlugin: pluginCreated, handle: customer.Email,
+            prestashopUpdatedAtUtc: modified, contentHash: combinedHash, extraJson: extraJson.ToJsonString());
 
         return isNew ? LoadResult.Inserted(customer.Id) : LoadResult.Updated(customer.Id);
     }
