@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core.Infrastructure;
 
@@ -34,6 +35,9 @@ public class NopStartup : INopStartup
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
         services.AddScoped<IPrestashopSource, PrestashopWebserviceSource>();
         services.AddScoped<MigrationSettingsService>();
+        services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
+        services.AddScoped<IEntityMigrator, CustomerMigrator>();
+        services.AddScoped<PasswordRecoveryService>();
     }
 
     /// <summary>
