@@ -233,12 +233,12 @@ public class PrestashopMigrationDefaults
     public static int NewSlugMaxLength => 200;
 
     /// <summary>
-    /// Gets the customer attribute set when an imported password was used to log in once
+    /// Gets the customer attribute set when the password recovery email of an imported customer was queued (its UTC time) or could not be (the reason)
     /// </summary>
     public static string PasswordRecoverySentAttribute => $"{SystemName}.PasswordRecoverySent";
 
     /// <summary>
-    /// Gets the customer attribute set when a forced recovery email fails to send
+    /// Gets the customer attribute (the run id) of an imported customer whose password recovery email is still to be sent
     /// </summary>
     public static string PasswordRecoveryPendingAttribute => $"{SystemName}.PasswordRecoveryPending";
 
