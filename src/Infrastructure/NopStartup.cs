@@ -46,6 +46,9 @@ public class NopStartup : INopStartup
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
         services.AddScoped<IPrestashopSource, PrestashopWebserviceSource>();
         services.AddScoped<MigrationSettingsService>();
+        services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
+        services.AddScoped<IEntityMigrator, CustomerMigrator>();
+        services.AddScoped<PasswordRecoveryService>();
     }
 
     /// <summary>
