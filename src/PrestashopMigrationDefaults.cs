@@ -171,6 +171,21 @@ public class PrestashopMigrationDefaults
     public static string PlaceholderEmailDomain => "placeholder.invalid";
 
     /// <summary>
+    /// Gets the prefix of the placeholder email of an order whose customer has no usable email
+    /// </summary>
+    public static string PlaceholderEmailPrefix => "order-";
+
+    /// <summary>
+    /// Gets the name of a placeholder product whose order line has no product name
+    /// </summary>
+    public static string NameFallback => "Deleted product";
+
+    /// <summary>
+    /// Gets the run bag key of the default product template id
+    /// </summary>
+    public static string DependencyDefaultTemplateId => "DefaultProductTemplate";
+
+    /// <summary>
     /// Gets the SKU prefix for generated placeholder products
     /// </summary>
     public static string PlaceholderSkuPrefix => "deleted-product-";

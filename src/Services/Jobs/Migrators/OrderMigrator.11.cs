@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 
 public partial class OrderMigrator : EntityMigratorBase
 {
-    private async Task<decimal?> GetRateAsync(JsonElement orderCarrier, MigrationContext context)
+    private async Task<decimal?> GetShipmentWeightAsync(MigrationContext context, JsonElement orderCarrier)
     {
         decimal? rawWeight = PrestashopJson.Dec(orderCarrier, "weight");
         if (rawWeight == null) return null;

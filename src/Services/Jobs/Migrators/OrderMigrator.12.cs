@@ -63,9 +63,9 @@ public partial class OrderMigrator : EntityMigratorBase
 
             var lineTax=lineIncl-(PrestashopJson.Dec(item.Detail, JSON.PS.COL.TOTAL_PRICE_TAX_EXCL) ?? 0m);
 
-            if(quantity==0m || lineTax<=0m) continue;
+            if(quantity==0m || lineTax<=0m || lineTax>=lineIncl) continue;
 
-            var rate=Math.Round((unitPrice/quantity-1m)*100m, 2);
+            var rate=Math.Round((lineIncl/(lineIncl-lineTax)-1m)*100m, 2);
 
 
     
@@ -165,7 +165,7 @@ public partial class OrderMigrator : EntityMigratorBase
         CustomValuesXml=customValues.SerializeToXml(),
         SubscriptionTransactionId=null,
         Deleted=false,
-        CreatedOnUtc=context.PsDate(json, JSON.PS.COL.UNIT_PRICE_TAX_INCL) ?? DateTime.UtcNow
+        CreatedOnUtc=context.PsDate(json, JSON.PS.COL.DATE_ADD) ?? DateTime.UtcNow
         };
 
         var status=await SetStatusesAsync(context, order, json, requiresShipping);
@@ -188,7 +188,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         await _orderService.InsertOrderAsync(order);
 
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Order, row.PrestashopId, PSCol.ORDER_ID, order.Id,
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Order, row.PrestashopId, nameof(Order), order.Id,
         context.Run.Id, true, reference ?? string.Empty, 0, null, null, null);
 
         if(string.IsNullOrEmpty(order.CustomOrderNumber))

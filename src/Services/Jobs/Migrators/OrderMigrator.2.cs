@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Common;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
@@ -48,7 +47,7 @@ public partial class OrderMigrator : EntityMigratorBase
         {
             try
             {
-                var payments = await _services.Source.GetByParentAsync(settings, "order_payments", "payment", references, null, context.CancellationToken);
+                var payments = await _services.Source.GetByParentAsync(settings, "order_payments", "order_reference", references, null, context.CancellationToken);
                 foreach (var payment in payments)
                 {
                     var paymentReference = PrestashopJson.Str(payment, "order_reference")?.Trim();
@@ -102,4 +101,11 @@ public partial class OrderMigrator : EntityMigratorBase
 
         return rows;
     }
+
+    /// <summary>
+    /// Gets the staged id of the order a child row belongs to.
+    /// </summary>
+    /// <param name="child">The child row.</param>
+    protected static string ParentDomainPrestashopId(JsonElement child) =>
+        PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Long(child, "id_order") ?? 0);
 }

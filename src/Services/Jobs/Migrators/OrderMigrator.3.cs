@@ -43,14 +43,14 @@ public partial class OrderMigrator : EntityMigratorBase
         var prepareKeys = orderIds
             .Concat(children.Where(row => row.EntityType is PrestashopEntityType.OrderDetail or PrestashopEntityType.OrderCarrier or PrestashopEntityType.CustomerMessage)
                 .Select(row => row.PrestashopId))
-            .Concat(details.Select(detail => PrestashopId.For(PrestashopId.OrderDetail, PrestashopJson.Long(detail, "id") ?? 0)))
+            .Concat(details.Select(detail => PrestashopId.For(PrestashopEntityType.OrderDetail, PrestashopJson.Long(detail, "id") ?? 0)))
             .Concat(details.Where(detail => (PrestashopJson.Long(detail, "product_attribute_id") ?? 0) > 0)
-                .Select(detail => PrestashopId.For(PrestashopId.Combination, PrestashopJson.Long(detail, "product_attribute_id") ?? 0)))
-            .Concat(customerIds.Select(id => PrestashopId.For(PrestashopId.Customer, id)));
+                .Select(detail => PrestashopId.For(PrestashopEntityType.Combination, PrestashopJson.Long(detail, "product_attribute_id") ?? 0)))
+            .Concat(customerIds.Select(id => PrestashopId.For(PrestashopEntityType.Customer, id)));
         var maps = await _services.MapService.GetManyAsync(context.StoreId, prepareKeys.Distinct());
 
         _customers = [];
-        var unmapped = customerIds.Where(id => !maps.ContainsKey(PrestashopId.For(PrestashopId.Customer, id))).ToList();
+        var unmapped = customerIds.Where(id => !maps.ContainsKey(PrestashopId.For(PrestashopEntityType.Customer, id))).ToList();
         if (unmapped.Any() && await CanReadAsync(context, "customers", "id"))
         {
             try

@@ -36,7 +36,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if (psCustomerId > 0)
         {
             var customerMap = await _services.MapService.GetAsync(context.StoreId,
-                PrestashopId.For(PrestashopEntityNames.Customer, psCustomerId));
+                PrestashopId.For(PrestashopEntityType.Customer, psCustomerId));
             var mappedCustomer = customerMap == null ? null : await _customerService.GetCustomerByIdAsync(customerMap.NopEntityId);
             if (mappedCustomer is { Deleted: false })
                 return (mappedCustomer, customerMap, mappedCustomer.Email);
@@ -105,7 +105,7 @@ public partial class OrderMigrator : EntityMigratorBase
         }
 
         map = await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Customer, key,
-            TableName, customer.Id, context.Run.Id, createdByPlugin: createdByPlugin, humanEmail: email);
+            nameof(Customer), customer.Id, context.Run.Id, createdByPlugin: createdByPlugin, handle: email);
 
         return (customer, map, email);
     }
@@ -123,7 +123,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var key = !string.IsNullOrEmpty(reference) && reference!.Length <= 100
             ? reference
-            : PrestashopWebserviceClient.GetHash(reference ?? name!)[..32];
+            : PrestashopWebserviceClient.GetHash(string.IsNullOrEmpty(reference) ? name : reference)[..32];
         var id = PrestashopMigrationDefaults.DeletedProductIdPrefix + key;
 
         var map = await _services.MapService.GetAsync(context.StoreId, id);
@@ -156,8 +156,8 @@ public partial class OrderMigrator : EntityMigratorBase
         };
 
         await _productService.InsertProductAsync(product);
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Product, id, TableName,
-            product.Id, context.Run.Id, createdByPlugin: true, humanEmail: key);
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Product, id, nameof(Product),
+            product.Id, context.Run.Id, createdByPlugin: true, handle: key);
         return product;
     }
 
@@ -183,7 +183,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var pageSize = Math.Min(Math.Max(context.Settings.PageSize, 1),
             PrestashopMigrationDefaults.MaxHeavyPageSize);
 
-        var total = await ExtractPagedAsync(context, TableName,
+        var total = await ExtractPagedAsync(context, PrestashopResources.Orders,
             MigrationSettingsService.BuildOrdersFilters(context.Settings, context.ShopTimeZone), null, pageSize,
             items => FlattenPageAsync(context, items));
 

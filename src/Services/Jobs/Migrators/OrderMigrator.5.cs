@@ -20,13 +20,13 @@ public partial class OrderMigrator : EntityMigratorBase
     protected async Task<IList<PreparedItem>> PrepareItemsAsync(MigrationContext context, System.Text.Json.JsonElement order)
     {
         var s = context.Settings;
-        var orderPsId = PrestashopId.For(Etn.Orders, PrestashopJson.Id(order));
+        var orderPsId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(order));
         var details = GetChildRows(orderPsId, PrestashopEntityType.OrderDetail)
             .Select(row => (row.PrestashopId, detail: PrestashopJson.Parse(row.Json))).ToList();
         if (!details.Any())
         {
-            var nested = PrestashopJson.Assoc(order, "associations")
-                .Select(d => (PrestashopId.For(Etn.OrderDetails, PrestashopJson.Id(d)), detail: d)).ToList();
+            var nested = PrestashopJson.Assoc(order, "order_rows")
+                .Select(d => (PrestashopId.For(PrestashopEntityType.OrderDetail, PrestashopJson.Id(d)), detail: d)).ToList();
             details = nested;
         }
         var items = new List<PreparedItem>();
@@ -34,8 +34,8 @@ public partial class OrderMigrator : EntityMigratorBase
         {
             var quantity = Math.Max(1, PrestashopJson.Int(detail, "product_quantity") ?? 1);
             var productName = PrestashopJson.Str(detail, "product_name") ?? "#" + PrestashopJson.Str(detail, "product_id");
-            var productMap = await _services.MapService.GetAsync(context.StoreId, PrestashopId.For(Etn.Products, PrestashopJson.Long(detail, "product_id") ?? 0));
-            var product = productMap?.NopEntityName == Etn.Products ? await _productService.GetProductByIdAsync(productMap.NopEntityId) : null;
+            var productMap = await _services.MapService.GetAsync(context.StoreId, PrestashopId.For(PrestashopEntityType.Product, PrestashopJson.Long(detail, "product_id") ?? 0));
+            var product = productMap?.NopEntityName == nameof(Product) ? await _productService.GetProductByIdAsync(productMap.NopEntityId) : null;
             var isPlaceholder = false;
             var isVirtual = false;
             if (product != null && !string.IsNullOrEmpty(productMap.ExtraJson))
@@ -57,8 +57,8 @@ public partial class OrderMigrator : EntityMigratorBase
             var combinationId = PrestashopJson.Long(detail, "product_attribute_id") ?? 0;
             if (combinationId > 0 && !isPlaceholder)
             {
-                var combinationMap = await _services.MapService.GetAsync(context.StoreId, PrestashopId.For(Etn.Combinations, combinationId));
-                if (combinationMap?.NopEntityName == Etn.Combinations)
+                var combinationMap = await _services.MapService.GetAsync(context.StoreId, PrestashopId.For(PrestashopEntityType.Combination, combinationId));
+                if (combinationMap?.NopEntityName == nameof(ProductAttributeCombination))
                     combination = await _productAttributeService.GetProductAttributeCombinationByIdAsync(combinationMap.NopEntityId);
             }
             var attributesXml = combination?.AttributesXml ?? string.Empty;
@@ -71,7 +71,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if ((PrestashopJson.Long(detail, "download_deadline") ?? 0) > 0)
                 description = (string.IsNullOrEmpty(description) ? string.Empty : description + "<br />") + "Last possible downloading date: ";
             var unitIncl = PrestashopJson.Dec(detail, "unit_price_tax_incl") ?? PrestashopJson.Dec(detail, "total_price_tax_incl") ?? 0;
-            var unitExcl = PrestashopJson.Dec(detail, "unit_price_tax_excl") ?? PrestashopJson.Dec(detail, "total_price_tax_incl") ?? 0;
+            var unitExcl = PrestashopJson.Dec(detail, "unit_price_tax_excl") ?? PrestashopJson.Dec(detail, "total_price_tax_excl") ?? 0;
             var totalIncl = PrestashopJson.Dec(detail, "total_price_tax_incl") ?? unitIncl * quantity;
             var totalExcl = PrestashopJson.Dec(detail, "total_price_tax_excl") ?? unitExcl * quantity;
             var reductionIncl = PrestashopJson.Dec(detail, "reduction_amount_tax_incl") ?? 0m;

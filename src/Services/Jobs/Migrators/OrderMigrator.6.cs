@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Filters;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Migrations;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
@@ -14,7 +12,6 @@ using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Infrastructure;
 using Nop.Data;
-using Nop.Data.DataProviders;
 using Nop.Data.Extensions;
 using Nop.Services.Common;
 using Nop.Services.Customers;
@@ -29,6 +26,7 @@ public partial class OrderMigrator : EntityMigratorBase
     protected PsOrderStatus GetOrderStatus(MigrationContext context, JsonElement json)
     {
         var shop = context.Shop;
+        bool IsDeliveredStatus(long stateId) => shop?.IsOrderState(stateId, "DELIVERED") ?? false;
         var orderId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(json));
         var currentStateId = PrestashopJson.Long(json, "current_state") ?? 0L;
         var currentState = shop.GetOrderState(currentStateId);

@@ -15,7 +15,7 @@ public partial class OrderMigrator : EntityMigratorBase
     protected IList<string> BuildNotes(MigrationContext context, JsonElement json, IList<PreparedItem> items, bool currencyAsIs)
     {
         var shop = context.Shop;
-        var orderId = PrestashopId.For(nameof(PrestashopEntityType.Order), PrestashopJson.Id(json));
+        var orderId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(json));
 
         var currencyCode = shop != null && shop.Currencies.TryGetValue(PrestashopJson.Int(json, "id_currency") ?? 0, out var payCurrency)
             ? payCurrency.IsoCode
@@ -69,7 +69,7 @@ public partial class OrderMigrator : EntityMigratorBase
             notes.Add($"[Currency] Prestashop stored this order in {shop?.CurrencyCode}; amounts kept as is.");
 
         var history = GetChildren(orderId, PrestashopEntityType.OrderHistory)
-            .OrderBy(h => PrestashopJson.Date(h, "date_add") ?? DateTime.MinValue)
+            .OrderBy(h => context.PsDate(h, "date_add") ?? DateTime.MinValue)
             .ToList();
 
         if (history.Any())
@@ -134,7 +134,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var cartRules = GetChildren(orderId, PrestashopEntityType.OrderCartRule);
 
         if (cartRules.Any())
-            notes.Add("Cart rules: " + string.Join("; ", cartRules.Select(r => $"{PrestashopJson.Str(r, "name")} ({r.GetProperty("id_voucher").GetInt64()})")));
+            notes.Add("Cart rules: " + string.Join("; ", cartRules.Select(r => $"{PrestashopJson.Str(r, "name")} ({PrestashopJson.Long(r, "id_cart_rule")})")));
 
         var lines = new List<string>();
 

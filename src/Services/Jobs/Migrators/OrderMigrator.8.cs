@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.MapServices;
-using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Migration;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core;
 using Nop.Core.Domain.Common;
@@ -33,7 +31,7 @@ public partial class OrderMigrator : EntityMigratorBase
         PrestashopMigrationSettings settings = context.Settings;
         if (!settings.ImportCustomerMessagesAsOrderNotes)
             return 0;
-        string orderId = PrestashopId.For("ps_order", PrestashopJson.Id(json));
+        string orderId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(json));
         var rows = GetChildRows(orderId, PrestashopEntityType.CustomerThread).SelectMany(thread => GetChildRows(thread.PrestashopId, PrestashopEntityType.CustomerMessage)).Concat(GetChildRows(orderId, PrestashopEntityType.CustomerMessage)).ToList();
         int saved = 0;
         foreach (MigrationStaging row in rows)
@@ -47,7 +45,7 @@ public partial class OrderMigrator : EntityMigratorBase
             bool is_private = PrestashopJson.Bool(messageJson, "is_private", false);
             var note = new OrderNote { OrderId = order.Id, Note = "Prestashop " + ((PrestashopJson.Long(messageJson, "id_employee") ?? 0) > 0 ? "staff" : "customer") + " message:\n" + text, DisplayToCustomer = settings.ShowCustomerMessagesToCustomer && !is_private, CreatedOnUtc = context.PsDate(messageJson, "date_add") ?? order.CreatedOnUtc };
             await _orderService.InsertOrderNoteAsync(note);
-            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.OrderNote, row.PrestashopId, "note", note.Id, context.Run.Id, isImported: true, parentNopEntityId: order.Id);
+            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerMessage, row.PrestashopId, nameof(OrderNote), note.Id, context.Run.Id, createdByPlugin: true, parentNopEntityId: order.Id);
             saved++;
         }
         return saved;
@@ -57,7 +55,7 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         if (!context.Settings.CreateShipmentsFromOrderCarriers || order.ShippingStatus == ShippingStatus.ShippingNotRequired)
             return 0;
-        string orderId = PrestashopId.For("ps_order", PrestashopJson.Id(json));
+        string orderId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(json));
         IList<MigrationStaging> carriers = GetChildRows(orderId, PrestashopEntityType.OrderCarrier);
         int created = 0;
         IList<OrderItem> orderItems = null; IDictionary<int, JsonElement> detailsByItem = null;
@@ -99,7 +97,7 @@ public partial class OrderMigrator : EntityMigratorBase
                     int qty = detail.ValueKind == JsonValueKind.Object ? ((PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity") ?? item.Quantity) - (PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity_refunded") ?? 0) - (PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity_return") ?? 0)) : item.Quantity;
                     await _shipmentService.InsertShipmentItemAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = Math.Max(1, qty), WarehouseId = 0 });
                 }
-            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Shipment, row.PrestashopId, "shipment", shipment.Id, context.Run.Id, isImported: true, storeSpecificIdentifier: trackingNumber, parentNopEntityId: order.Id);
+            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.OrderCarrier, row.PrestashopId, nameof(Shipment), shipment.Id, context.Run.Id, createdByPlugin: true, handle: trackingNumber, parentNopEntityId: order.Id);
             created++;
         }
         return created;
@@ -109,12 +107,12 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         if (!context.Settings.RecordDiscountUsage)
             return;
-        string orderId = PrestashopId.For("ps_order", PrestashopJson.Id(json));
+        string orderId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(json));
         var used = new HashSet<int>();
         foreach (JsonElement cartRule in GetChildren(orderId, PrestashopEntityType.OrderCartRule))
         {
-            string ruleId = PrestashopId.For("ps_cart_rule", PrestashopJson.Long(cartRule, "id_cart_rule") ?? 0);
-            foreach (string id in new[] { ruleId, ruleId + "-shipping" })
+            string ruleId = PrestashopId.For(PrestashopEntityType.CartRule, PrestashopJson.Long(cartRule, "id_cart_rule") ?? 0);
+            foreach (string id in new[] { ruleId, ruleId + ":shipping" })
             {
                 int discountId = await _services.MapService.GetNopIdAsync(context.StoreId, id);
                 if (discountId == 0 || !used.Add(discountId) || await _discountService.GetDiscountByIdAsync(discountId) == null)
@@ -152,7 +150,7 @@ public partial class OrderMigrator : EntityMigratorBase
             ["valid"] = PrestashopJson.Bool(json, "valid", false),
             ["total"] = PrestashopJson.Dec(json, "total_paid_tax_incl") ?? PrestashopJson.Dec(json, "total_paid")
         };
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Order, row.PrestashopId, "order", order.Id, context.Run.Id, true, PrestashopJson.Str(json, "reference"), 0, context.PsDate(json, "date_upd"), hash, data.ToJsonString());
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Order, row.PrestashopId, nameof(Order), order.Id, context.Run.Id, true, PrestashopJson.Str(json, "reference"), 0, context.PsDate(json, "date_upd"), hash, data.ToJsonString());
         return LoadResult.Updated(order.Id);
     }
 }

@@ -65,7 +65,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if (!string.IsNullOrEmpty(map.ContentHash))
             {
                 if (!ShouldUpdate(context, map, updatedAt, contentHash))
-                    return LoadResult.Skipped(skippedEntityId: existing.Id);
+                    return LoadResult.Skipped(nopEntityId: existing.Id);
 
                 return await UpdateOrderAsync(context, existing, row, json, contentHash);
             }
@@ -105,7 +105,7 @@ public partial class OrderMigrator : EntityMigratorBase
         }
         else
         {
-            (order, status) = await InsertOrderAsync(context, row, json, items, requiresShipping, name, reference);
+            (order, status) = await CreateOrderAsync(context, row, json, requiresShipping, items, reference, name);
         }
 
         var existingItemIds = completing
@@ -125,7 +125,7 @@ public partial class OrderMigrator : EntityMigratorBase
             await _orderService.InsertOrderItemAsync(item.Item);
 
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.OrderDetail, item.DetailId,
-                "order_details", item.Item.Id, context.Run.Id, true, null, order.Id, null, null, null);
+                nameof(OrderItem), item.Item.Id, context.Run.Id, true, null, order.Id, null, null, null);
         }
 
         var itemsTotal = order.OrderSubtotalInclTax - order.OrderSubTotalDiscountInclTax
@@ -176,7 +176,7 @@ public partial class OrderMigrator : EntityMigratorBase
             stockAdjusted = true;
 
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Order, row.PrestashopId,
-                "orders", order.Id, context.Run.Id, true, null, 0, null, null,
+                nameof(Order), order.Id, context.Run.Id, true, null, 0, null, null,
                 new JsonObject { ["stockAdjusted"] = true }.ToJsonString());
         }
 
@@ -201,7 +201,7 @@ public partial class OrderMigrator : EntityMigratorBase
         };
 
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Order, row.PrestashopId,
-            "orders", order.Id, context.Run.Id, true, reference ?? string.Empty, 0,
+            nameof(Order), order.Id, context.Run.Id, true, reference ?? string.Empty, 0,
             updatedAt, contentHash, extraObject.ToJsonString());
 
         return LoadResult.Inserted(order.Id);
@@ -210,8 +210,14 @@ public partial class OrderMigrator : EntityMigratorBase
     internal static string DetailId(JsonElement child)
         => PrestashopId.For("order_detail", PrestashopJson.Long(child, "id").GetValueOrDefault());
 
-    internal static bool HasWord(PsOrderState value, string word)
+    internal static bool OrderStateHasFlag(PsOrderState value, string word)
         => value?.Name?.Contains(word, StringComparison.OrdinalIgnoreCase) == true;
+
+    /// <summary>Word of the names of error order states.</summary>
+    protected const string PropError = "error";
+
+    /// <summary>Word of the names of refund order states.</summary>
+    protected const string PropRefund = "refund";
 
     /// <summary>
     /// Prepared item
