@@ -191,6 +191,21 @@ public class PrestashopMigrationDefaults
     public static string PlaceholderEmailDomain => "placeholder.invalid";
 
     /// <summary>
+    /// Gets the prefix of the placeholder email of an order whose customer has no usable email
+    /// </summary>
+    public static string PlaceholderEmailPrefix => "order-";
+
+    /// <summary>
+    /// Gets the name of a placeholder product whose order line has no product name
+    /// </summary>
+    public static string NameFallback => "Deleted product";
+
+    /// <summary>
+    /// Gets the run bag key of the default product template id
+    /// </summary>
+    public static string DependencyDefaultTemplateId => "DefaultProductTemplate";
+
+    /// <summary>
     /// Gets the SKU prefix for generated placeholder products
     /// </summary>
     public static string PlaceholderSkuPrefix => "deleted-product-";
@@ -284,12 +299,12 @@ public class PrestashopMigrationDefaults
     public static int NewSlugMaxLength => 200;
 
     /// <summary>
-    /// Gets the customer attribute set when an imported password was used to log in once
+    /// Gets the customer attribute set when the password recovery email of an imported customer was queued (its UTC time) or could not be (the reason)
     /// </summary>
     public static string PasswordRecoverySentAttribute => $"{SystemName}.PasswordRecoverySent";
 
     /// <summary>
-    /// Gets the customer attribute set when a forced recovery email fails to send
+    /// Gets the customer attribute (the run id) of an imported customer whose password recovery email is still to be sent
     /// </summary>
     public static string PasswordRecoveryPendingAttribute => $"{SystemName}.PasswordRecoveryPending";
 
