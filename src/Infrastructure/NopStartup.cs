@@ -49,6 +49,8 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
         services.AddScoped<IEntityMigrator, CustomerMigrator>();
         services.AddScoped<PasswordRecoveryService>();
+        services.AddScoped<MigrationRedirectService>();
+        services.AddScoped<IEntityMigrator, RedirectMigrator>();
     }
 
     /// <summary>
