@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
@@ -38,6 +39,9 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
         services.AddScoped<IEntityMigrator, CustomerMigrator>();
         services.AddScoped<PasswordRecoveryService>();
+        services.AddScoped<MenuHelper>();
+        services.AddScoped<MigrationUndoService>();
+        services.AddScoped<MigrationClearService>();
     }
 
     /// <summary>

@@ -26,7 +26,7 @@ public class MigrationClearService
 
     /// <summary>
     /// Undoes every import run of the target store: a clear run carries no undo run id in its options,
-    /// so the undo walks all map rows of the store.
+    /// so the undo walks all map rows of the store, and deletes what they created for good.
     /// </summary>
     /// <param name="context">The context of the clear run.</param>
     /// <returns>Whether everything was cleared without errors.</returns>

@@ -84,6 +84,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
         protected readonly MigrationMapService _mapService;
         protected readonly MigrationRedirectService _redirectService;
         protected readonly MigrationRunService _runService;
+        protected readonly MigrationStagingService _stagingService;
         #endregion
 
         #region Конструктор
@@ -122,7 +123,8 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
             MigrationLogService logService,
             MigrationMapService mapService,
             MigrationRedirectService redirectService,
-            MigrationRunService runService)
+            MigrationRunService runService,
+            MigrationStagingService stagingService)
         {
             this._addressService = addressService;
             this._categoryService = categoryService;
@@ -160,6 +162,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
             this._mapService = mapService;
             this._redirectService = redirectService;
             this._runService = runService;
+            this._stagingService = stagingService;
         }
         #endregion
 
@@ -807,7 +810,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
         /// <param name="singleRun">Признак того, что отменяется единственный запуск.</param>
         protected async Task<UndoAction> UndoMenuAsync(MigrationMap map, bool singleRun)
         {
-            return await _menuHelper.RestoreAsync(map, singleRun) ? UndoAction.Restored : UndoAction.Unlinked;
+            return await _menuHelper.RestoreAsync(map, !singleRun) ? UndoAction.Restored : UndoAction.Unlinked;
         }
 
         /// <summary>
@@ -850,6 +853,8 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
             var run = context.Run;
             var storeId = run.StoreId;
             var (undoRunId, hardDelete) = MigrationUndoOptions.Read(run.OptionsJson);
+            // Очистка магазина удаляет созданное всеми запусками безвозвратно.
+            hardDelete |= run.Mode == MigrationRunMode.Clear;
 
             var step = await _runService.GetOrCreateStepAsync(run.Id, MigrationStepType.Undo);
             context.Step = step;
@@ -875,6 +880,13 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
             var deletedRedirects = await _redirectService.DeleteByRunAsync(undoRunId, storeId);
             if (deletedRedirects > 0)
                 await LogAsync(context, MigrationLogLevel.Info, $"{deletedRedirects} перенаправлений удалено.");
+
+            var importRunIds = undoRunId > 0
+                ? new[] { undoRunId }
+                : (await _runService.SearchRunsAsync(storeId, 0, int.MaxValue))
+                    .Where(importRun => importRun.Mode == MigrationRunMode.Import).Select(importRun => importRun.Id).ToArray();
+            foreach (var importRunId in importRunIds)
+                await _stagingService.DeleteByRunAsync(importRunId);
 
             await UndoTypesAsync(context, undoRunId, new[] { PrestashopEntityType.Redirect },
                 _ => Task.FromResult(UndoAction.Unlinked));

@@ -5,6 +5,13 @@ using LinqToDB;
 using LinqToDB.Async;
 using LinqToDB.Mapping;
 using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Discounts;
+using Nop.Core.Domain.Media;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
 using Nop.Data.Mapping;
 
 namespace Nop.Data;
@@ -157,6 +164,7 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
         ArgumentNullException.ThrowIfNull(entity);
         using var context = _dataProvider.CreateDataContext();
         await context.DeleteAsync(entity);
+        await CascadeDeletes.DeleteChildrenAsync(context, typeof(TEntity), [entity.Id]);
     }
 
     public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
@@ -168,7 +176,67 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
     public async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
     {
         using var context = _dataProvider.CreateDataContext();
-        return await context.GetTable<TEntity>().Where(predicate).DeleteAsync();
+        var ids = await context.GetTable<TEntity>().Where(predicate).Select(e => e.Id).ToListAsync();
+        var deleted = await context.GetTable<TEntity>().Where(predicate).DeleteAsync();
+        await CascadeDeletes.DeleteChildrenAsync(context, typeof(TEntity), ids);
+        return deleted;
+    }
+}
+
+/// <summary>The rows deleted with their parent row, as the cascading foreign keys of the nopCommerce database
+/// delete them: (parent, child, child column holding the parent id).</summary>
+public static class CascadeDeletes
+{
+    private static readonly MethodInfo _deleteRows = typeof(CascadeDeletes).GetMethod(nameof(DeleteRowsAsync), BindingFlags.NonPublic | BindingFlags.Static);
+
+    private static readonly (Type Parent, Type Child, string Column)[] _rules =
+    [
+        (typeof(Order), typeof(OrderItem), nameof(OrderItem.OrderId)),
+        (typeof(Order), typeof(OrderNote), nameof(OrderNote.OrderId)),
+        (typeof(Order), typeof(Shipment), nameof(Shipment.OrderId)),
+        (typeof(Order), typeof(DiscountUsageHistory), nameof(DiscountUsageHistory.OrderId)),
+        (typeof(Shipment), typeof(ShipmentItem), nameof(ShipmentItem.ShipmentId)),
+        (typeof(Product), typeof(ProductAttributeMapping), nameof(ProductAttributeMapping.ProductId)),
+        (typeof(Product), typeof(ProductAttributeCombination), nameof(ProductAttributeCombination.ProductId)),
+        (typeof(Product), typeof(ProductCategory), nameof(ProductCategory.ProductId)),
+        (typeof(Product), typeof(ProductManufacturer), nameof(ProductManufacturer.ProductId)),
+        (typeof(Product), typeof(ProductPicture), nameof(ProductPicture.ProductId)),
+        (typeof(Product), typeof(TierPrice), nameof(TierPrice.ProductId)),
+        (typeof(Product), typeof(ProductSpecificationAttribute), nameof(ProductSpecificationAttribute.ProductId)),
+        (typeof(Product), typeof(ProductProductTagMapping), nameof(ProductProductTagMapping.ProductId)),
+        (typeof(Product), typeof(StockQuantityHistory), nameof(StockQuantityHistory.ProductId)),
+        (typeof(ProductAttribute), typeof(ProductAttributeMapping), nameof(ProductAttributeMapping.ProductAttributeId)),
+        (typeof(ProductAttributeMapping), typeof(ProductAttributeValue), nameof(ProductAttributeValue.ProductAttributeMappingId)),
+        (typeof(ProductAttributeCombination), typeof(ProductAttributeCombinationPicture), nameof(ProductAttributeCombinationPicture.ProductAttributeCombinationId)),
+        (typeof(Picture), typeof(ProductPicture), nameof(ProductPicture.PictureId)),
+        (typeof(Category), typeof(ProductCategory), nameof(ProductCategory.CategoryId)),
+        (typeof(Manufacturer), typeof(ProductManufacturer), nameof(ProductManufacturer.ManufacturerId)),
+        (typeof(SpecificationAttribute), typeof(SpecificationAttributeOption), nameof(SpecificationAttributeOption.SpecificationAttributeId)),
+        (typeof(SpecificationAttributeOption), typeof(ProductSpecificationAttribute), nameof(ProductSpecificationAttribute.SpecificationAttributeOptionId)),
+        (typeof(Customer), typeof(CustomerAddressMapping), nameof(CustomerAddressMapping.CustomerId)),
+        (typeof(Customer), typeof(CustomerCustomerRoleMapping), nameof(CustomerCustomerRoleMapping.CustomerId)),
+        (typeof(Customer), typeof(CustomerPassword), nameof(CustomerPassword.CustomerId)),
+        (typeof(CustomerRole), typeof(CustomerCustomerRoleMapping), nameof(CustomerCustomerRoleMapping.CustomerRoleId)),
+        (typeof(Address), typeof(CustomerAddressMapping), nameof(CustomerAddressMapping.AddressId)),
+        (typeof(Discount), typeof(DiscountProductMapping), nameof(DiscountProductMapping.DiscountId)),
+        (typeof(Discount), typeof(DiscountUsageHistory), nameof(DiscountUsageHistory.DiscountId))
+    ];
+
+    /// <summary>Deletes the child rows of the deleted parent rows, and theirs in turn.</summary>
+    public static async Task DeleteChildrenAsync(DataContext context, Type parent, IList<int> parentIds)
+    {
+        if (parentIds.Count == 0)
+            return;
+        foreach (var rule in _rules.Where(rule => rule.Parent == parent))
+            await (Task)_deleteRows.MakeGenericMethod(rule.Child).Invoke(null, [context, rule.Column, parentIds]);
+    }
+
+    private static async Task DeleteRowsAsync<TChild>(DataContext context, string column, IList<int> parentIds) where TChild : BaseEntity
+    {
+        var rows = context.GetTable<TChild>().Where(child => parentIds.Contains(Sql.Property<int>(child, column)));
+        var ids = await rows.Select(child => child.Id).ToListAsync();
+        await rows.DeleteAsync();
+        await DeleteChildrenAsync(context, typeof(TChild), ids);
     }
 }
 
