@@ -531,8 +531,8 @@ public class PrestashopMigrationRunController : BaseAdminController
             return JsonResult(false, await ResourceAsync("Failure.Running"));
 
         var options = JObject.Parse(MigrationSettingsService.ToOptionsJson(await _settingsService.LoadAsync(run.StoreId)));
-        options[PrestashopMigrationRunOptions.UndoRunId] = run.Id;
-        options[PrestashopMigrationRunOptions.HardDelete] = hardDelete;
+        options[MigrationUndoOptions.UndoRunIdKey] = run.Id;
+        options[MigrationUndoOptions.HardDeleteKey] = hardDelete;
 
         var undoRun = await CreateAndStartAsync(run.StoreId, MigrationRunMode.Undo, [MigrationStepType.Undo], options.ToString());
 
@@ -554,8 +554,8 @@ public class PrestashopMigrationRunController : BaseAdminController
             return JsonResult(false, await ResourceAsync("Failure.Running"));
 
         var options = JObject.Parse(MigrationSettingsService.ToOptionsJson(await _settingsService.LoadAsync(targetStoreId)));
-        options[PrestashopMigrationRunOptions.UndoRunId] = 0;
-        options[PrestashopMigrationRunOptions.HardDelete] = hardDelete;
+        options[MigrationUndoOptions.UndoRunIdKey] = 0;
+        options[MigrationUndoOptions.HardDeleteKey] = hardDelete;
 
         var undoRun = await CreateAndStartAsync(targetStoreId, MigrationRunMode.Undo, [MigrationStepType.Undo], options.ToString());
 
