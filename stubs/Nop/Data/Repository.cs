@@ -205,6 +205,8 @@ public static class CascadeDeletes
         (typeof(Product), typeof(ProductSpecificationAttribute), nameof(ProductSpecificationAttribute.ProductId)),
         (typeof(Product), typeof(ProductProductTagMapping), nameof(ProductProductTagMapping.ProductId)),
         (typeof(Product), typeof(StockQuantityHistory), nameof(StockQuantityHistory.ProductId)),
+        (typeof(Product), typeof(RelatedProduct), nameof(RelatedProduct.ProductId1)),
+        (typeof(Product), typeof(RelatedProduct), nameof(RelatedProduct.ProductId2)),
         (typeof(ProductAttribute), typeof(ProductAttributeMapping), nameof(ProductAttributeMapping.ProductAttributeId)),
         (typeof(ProductAttributeMapping), typeof(ProductAttributeValue), nameof(ProductAttributeValue.ProductAttributeMappingId)),
         (typeof(ProductAttributeCombination), typeof(ProductAttributeCombinationPicture), nameof(ProductAttributeCombinationPicture.ProductAttributeCombinationId)),
