@@ -55,6 +55,11 @@ public class PrestashopMigrationDefaults
         );
 
     /// <summary>
+    /// Gets the path of the nopCommerce site root that redirect targets are built on
+    /// </summary>
+    public static string NopRootPath => "/";
+
+    /// <summary>
     /// Gets the relative Prestashop API path
     /// </summary>
     public static string ApiPath => "api";

@@ -86,7 +86,7 @@ public class EngineTests
 
         await host.WithScopeAsync(async provider =>
         {
-            var migrators = provider.GetServices<IEntityMigrator>().Append(new FailingMigrator(provider.GetRequiredService<MigrationServices>()));
+            var migrators = provider.GetServices<IEntityMigrator>().Prepend(new FailingMigrator(provider.GetRequiredService<MigrationServices>()));
             await ActivatorUtilities.CreateInstance<MigrationEngine>(provider, migrators).RunAsync(runId, CancellationToken.None);
 
             return 0;

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
@@ -13,72 +12,6 @@ using Nop.Services.Configuration;
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
 
 /// <summary>
-/// The PrestaShop stand-in as a child process on a free loopback port, serving a data file.
-/// </summary>
-public sealed class ShopStandIn : IDisposable
-{
-    public const string Key = "9OC3A54HHLG4FV3V2MODITTUIGW87Z6T";
-
-    private readonly Process _process;
-
-    private ShopStandIn(Process process, string url)
-    {
-        _process = process;
-        Url = url;
-    }
-
-    public string Url { get; }
-
-    /// <summary>The stand-in's data file, parsed, to be changed and served by another stand-in.</summary>
-    public static JsonNode ReadShopFile() => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")));
-
-    public static async Task<ShopStandIn> StartAsync(JsonNode shop = null)
-    {
-        var shopFile = Path.Combine(AppContext.BaseDirectory, "shop.json");
-        if (shop != null)
-        {
-            shopFile = Path.Combine(Path.GetTempPath(), "psmig-shop-" + Guid.NewGuid().ToString("N") + ".json");
-            await File.WriteAllTextAsync(shopFile, shop.ToJsonString());
-        }
-
-        var url = $"http://127.0.0.1:{TestHost.FreePort()}";
-        var process = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "PrestashopStandIn.dll"), "--urls", url, "--ShopFile", shopFile },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        });
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-
-        using var client = new HttpClient();
-        for (var i = 0; i < 100; i++)
-        {
-            try
-            {
-                await client.GetAsync(url + "/api");
-                return new ShopStandIn(process, url);
-            }
-            catch (HttpRequestException)
-            {
-                await Task.Delay(200);
-            }
-        }
-
-        process.Kill();
-        throw new TimeoutException("The PrestaShop stand-in did not start.");
-    }
-
-    public void Dispose()
-    {
-        _process.Kill(true);
-        _process.Dispose();
-    }
-}
-
-/// <summary>
 /// The Orders step run alone (with the Shop step) against the stand-in's data file: products and
 /// customers are not imported, so order lines get placeholder products and orders guest customers.
 /// </summary>
@@ -86,18 +19,18 @@ public class OrderStepTests
 {
     #region Utilities
 
-    public static async Task<MigrationRun> RunAsync(TestHost host, string shopUrl, Action<PrestashopMigrationSettings> configure, params MigrationStepType[] steps)
+    public static async Task<MigrationRun> RunAsync(TestHost host, PrestashopStandIn shop, Action<PrestashopMigrationSettings> configure, params MigrationStepType[] steps)
     {
         var runId = await host.WithScopeAsync(async provider =>
         {
             var settingService = provider.GetRequiredService<ISettingService>();
             var settings = await settingService.LoadSettingAsync<PrestashopMigrationSettings>();
-            settings.StoreUrl = shopUrl;
-            settings.WebserviceKey = ShopStandIn.Key;
+            settings.StoreUrl = shop.BaseUrl;
+            settings.WebserviceKey = shop.Key;
             configure?.Invoke(settings);
             await settingService.SaveSettingAsync(settings);
 
-            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, shopUrl, MigrationRunMode.Import, steps, null, 0);
+            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, shop.BaseUrl, MigrationRunMode.Import, steps, null, 0);
             Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
             return run.Id;
         });
@@ -121,10 +54,10 @@ public class OrderStepTests
     [Fact]
     public async Task OrdersStepImportsEveryOrderWithItsItemsAddressesNotesMessagesAndShipments()
     {
-        using var shop = await ShopStandIn.StartAsync();
+        await using var shop = await PrestashopStandIn.StartAsync();
         await using var host = await TestHost.StartAsync();
 
-        var run = await RunAsync(host, shop.Url, null, MigrationStepType.Orders);
+        var run = await RunAsync(host, shop, null, MigrationStepType.Orders);
 
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         var step = await OrdersStepAsync(host, run.Id);
@@ -163,10 +96,10 @@ public class OrderStepTests
     [Fact]
     public async Task OrderStatusesFollowTheOrderStatesAndSlips()
     {
-        using var shop = await ShopStandIn.StartAsync();
+        await using var shop = await PrestashopStandIn.StartAsync();
         await using var host = await TestHost.StartAsync();
 
-        await RunAsync(host, shop.Url, null, MigrationStepType.Orders);
+        await RunAsync(host, shop, null, MigrationStepType.Orders);
 
         var statuses = (await host.RowsAsync<Order>()).OrderBy(order => order.Id)
             .Select(order => (order.OrderStatus, order.PaymentStatus, order.ShippingStatus, order.RefundedAmount)).ToList();
@@ -179,10 +112,10 @@ public class OrderStepTests
     [Fact]
     public async Task OrdersOutsideTheDatesAreNotReadAndCancelledOrdersAreSkippedWhenNotWanted()
     {
-        using var shop = await ShopStandIn.StartAsync();
+        await using var shop = await PrestashopStandIn.StartAsync();
         await using var host = await TestHost.StartAsync();
 
-        var run = await RunAsync(host, shop.Url, settings =>
+        var run = await RunAsync(host, shop, settings =>
         {
             settings.OrdersFromDateUtc = new DateTime(2024, 1, 1);
             settings.OrdersToDateUtc = new DateTime(2024, 12, 31);
@@ -199,10 +132,10 @@ public class OrderStepTests
     [Fact]
     public async Task LinesOfProductsNotImportedGetOneUnpublishedPlaceholderPerReference()
     {
-        using var shop = await ShopStandIn.StartAsync();
+        await using var shop = await PrestashopStandIn.StartAsync();
         await using var host = await TestHost.StartAsync();
 
-        await RunAsync(host, shop.Url, null, MigrationStepType.Orders);
+        await RunAsync(host, shop, null, MigrationStepType.Orders);
 
         var products = await host.RowsAsync<Product>();
         Assert.Equal(new[] { "deleted-product-CANDLE-SOY", "deleted-product-CUSH-LIN-S-SAND", "deleted-product-LAMP-BRASS", "deleted-product-VASE-CER" },
@@ -216,11 +149,11 @@ public class OrderStepTests
     public async Task SecondRunUpdatesStatusesAndRefundsOfChangedOrdersAlone()
     {
         await using var host = await TestHost.StartAsync();
-        using (var shop = await ShopStandIn.StartAsync())
-            await RunAsync(host, shop.Url, null, MigrationStepType.Orders);
+        await using (var shop = await PrestashopStandIn.StartAsync())
+            await RunAsync(host, shop, null, MigrationStepType.Orders);
 
         // order 2 is delivered and gets a second slip
-        var data = ShopStandIn.ReadShopFile();
+        var data = PrestashopStandIn.ReadDataFile();
         var resources = data["resources"];
         var order = resources["orders"].AsArray().Single(row => (int)row["id"] == 2);
         order["current_state"] = "5";
@@ -231,8 +164,8 @@ public class OrderStepTests
         slip["amount"] = "12.000000";
         resources["order_slips"].AsArray().Add(slip);
 
-        using var changed = await ShopStandIn.StartAsync(data);
-        var run = await RunAsync(host, changed.Url, null, MigrationStepType.Orders);
+        await using var changed = await PrestashopStandIn.StartAsync(data);
+        var run = await RunAsync(host, changed, null, MigrationStepType.Orders);
 
         var step = await OrdersStepAsync(host, run.Id);
         Assert.Equal((0, 1, 4), (step.Succeeded, step.Updated, step.Skipped));

@@ -31,15 +31,30 @@ public sealed class PrestashopStandIn : IAsyncDisposable
     public IList<JsonObject> Rows(string resource) =>
         Data["resources"]![resource]!.AsArray().Select(row => row!.AsObject()).ToList();
 
-    /// <summary>Starts the stand-in built with the same configuration as the tests and waits until it answers.</summary>
-    public static async Task<PrestashopStandIn> StartAsync()
+    /// <summary>Folder of the stand-in built with the same configuration as the tests.</summary>
+    private static string BuildDirectory()
     {
         // tests/bin/<configuration>/<framework>/ -> stubs/Prestashop/bin/<configuration>/<framework>/
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = output;
         while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "Prestashop")))
             root = root.Parent ?? throw new DirectoryNotFoundException("stubs/Prestashop not found above " + output.FullName);
-        var directory = Path.Combine(root.FullName, "stubs", "Prestashop", "bin", output.Parent!.Name, output.Name);
+        return Path.Combine(root.FullName, "stubs", "Prestashop", "bin", output.Parent!.Name, output.Name);
+    }
+
+    /// <summary>The stand-in's data file, parsed, to be changed and served by another stand-in.</summary>
+    public static JsonObject ReadDataFile() => JsonNode.Parse(File.ReadAllText(Path.Combine(BuildDirectory(), "shop.json")))!.AsObject();
+
+    /// <summary>Starts the stand-in on its data file (or on the given data) and waits until it answers.</summary>
+    public static async Task<PrestashopStandIn> StartAsync(JsonNode data = null)
+    {
+        var directory = BuildDirectory();
+        var dataFile = Path.Combine(directory, "shop.json");
+        if (data != null)
+        {
+            dataFile = Path.Combine(Path.GetTempPath(), "psmig-shop-" + Guid.NewGuid().ToString("N") + ".json");
+            await File.WriteAllTextAsync(dataFile, data.ToJsonString());
+        }
 
         var baseUrl = $"http://127.0.0.1:{TestHost.FreePort()}";
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
@@ -49,7 +64,7 @@ public sealed class PrestashopStandIn : IAsyncDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
-        foreach (var argument in new[] { Path.Combine(directory, "PrestashopStandIn.dll"), "--urls", baseUrl, "--Logging:LogLevel:Default", "Warning" })
+        foreach (var argument in new[] { Path.Combine(directory, "PrestashopStandIn.dll"), "--urls", baseUrl, "--ShopFile", dataFile, "--Logging:LogLevel:Default", "Warning" })
             start.ArgumentList.Add(argument);
 
         var process = Process.Start(start)!;
@@ -58,7 +73,7 @@ public sealed class PrestashopStandIn : IAsyncDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
-        var standIn = new PrestashopStandIn(process, baseUrl, Path.Combine(directory, "shop.json"));
+        var standIn = new PrestashopStandIn(process, baseUrl, dataFile);
         using var http = new HttpClient();
         for (var attempt = 0; ; attempt++)
         {

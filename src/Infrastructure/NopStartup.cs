@@ -36,6 +36,12 @@ public class NopStartup : INopStartup
         services.AddScoped<WeightHelper>();
         services.AddScoped<DimensionHelper>();
         services.AddScoped<MigrationServices>();
+        services.AddScoped<MenuHelper>();
+        services.AddScoped<MigrationRedirectService>();
+        services.AddScoped<MigrationUndoService>();
+        services.AddScoped<MigrationClearService>();
+        services.AddScoped<MigrationEngine>();
+        services.AddSingleton<MigrationJobRunner>();
 
         services.AddScoped<IEntityMigrator, ShopMigrator>();
 
@@ -49,6 +55,9 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
         services.AddScoped<IEntityMigrator, CustomerMigrator>();
         services.AddScoped<PasswordRecoveryService>();
+        services.AddScoped<IEntityMigrator, OrderMigrator>();
+        services.AddScoped<IEntityMigrator, CartRuleMigrator>();
+        services.AddScoped<IEntityMigrator, CmsPageMigrator>();
     }
 
     /// <summary>

@@ -97,7 +97,7 @@ public class MenuHelper
         menu.Published = published;
 
         await _menuService.UpdateMenuAsync(menu);
-        await _mapService.SaveAsync(storeId, PrestashopEntityType.Category, key, "Menu", menu.Id, runId, extraJson: extra.ToJsonString());
+        await _mapService.SaveAsync(storeId, PrestashopEntityType.Category, key, "Menu", menu.Id, runId, createdByPlugin: false, extraJson: extra.ToJsonString());
 
         return true;
     }
