@@ -29,6 +29,22 @@ public class NopStartup : INopStartup
         services.AddScoped<MigrationStagingService>();
         services.AddScoped<MigrationLogService>();
         services.AddScoped<MigrationDataService>();
+        services.AddScoped<MigrationMapService>();
+        services.AddScoped<LocalizedHelper>();
+        services.AddScoped<SlugHelper>();
+        services.AddScoped<AddressHelper>();
+        services.AddScoped<WeightHelper>();
+        services.AddScoped<DimensionHelper>();
+        services.AddScoped<MigrationServices>();
+        services.AddScoped<MenuHelper>();
+        services.AddScoped<MigrationRedirectService>();
+        services.AddScoped<MigrationUndoService>();
+        services.AddScoped<MigrationClearService>();
+        services.AddScoped<MigrationEngine>();
+        services.AddSingleton<MigrationJobRunner>();
+
+        services.AddScoped<IEntityMigrator, ShopMigrator>();
+
         //the client and the downloader follow redirects by hand (same host only)
         services.AddHttpClient<PrestashopWebserviceClient>()
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
@@ -39,9 +55,9 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
         services.AddScoped<IEntityMigrator, CustomerMigrator>();
         services.AddScoped<PasswordRecoveryService>();
-        services.AddScoped<MenuHelper>();
-        services.AddScoped<MigrationUndoService>();
-        services.AddScoped<MigrationClearService>();
+        services.AddScoped<IEntityMigrator, OrderMigrator>();
+        services.AddScoped<IEntityMigrator, CartRuleMigrator>();
+        services.AddScoped<IEntityMigrator, CmsPageMigrator>();
     }
 
     /// <summary>
