@@ -32,7 +32,8 @@ public sealed class PrestashopStandIn : IAsyncDisposable
         Data["resources"]![resource]!.AsArray().Select(row => row!.AsObject()).ToList();
 
     /// <summary>Starts the stand-in built with the same configuration as the tests and waits until it answers.</summary>
-    public static async Task<PrestashopStandIn> StartAsync()
+    /// <param name="shopFile">The shop data file to serve, null for the stand-in's own.</param>
+    public static async Task<PrestashopStandIn> StartAsync(string shopFile = null)
     {
         // tests/bin/<configuration>/<framework>/ -> stubs/Prestashop/bin/<configuration>/<framework>/
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -49,7 +50,8 @@ public sealed class PrestashopStandIn : IAsyncDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
-        foreach (var argument in new[] { Path.Combine(directory, "PrestashopStandIn.dll"), "--urls", baseUrl, "--Logging:LogLevel:Default", "Warning" })
+        shopFile ??= Path.Combine(directory, "shop.json");
+        foreach (var argument in new[] { Path.Combine(directory, "PrestashopStandIn.dll"), "--urls", baseUrl, "--Logging:LogLevel:Default", "Warning", "--ShopFile", shopFile })
             start.ArgumentList.Add(argument);
 
         var process = Process.Start(start)!;
@@ -58,7 +60,7 @@ public sealed class PrestashopStandIn : IAsyncDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
-        var standIn = new PrestashopStandIn(process, baseUrl, Path.Combine(directory, "shop.json"));
+        var standIn = new PrestashopStandIn(process, baseUrl, shopFile);
         using var http = new HttpClient();
         for (var attempt = 0; ; attempt++)
         {
