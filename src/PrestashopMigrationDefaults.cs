@@ -45,11 +45,6 @@ public class PrestashopMigrationDefaults
     public static string RouteBasePath => "Admin/PrestashopMigration";
 
     /// <summary>
-    /// Gets the root path of the nopCommerce store (redirect targets are built under it)
-    /// </summary>
-    public static string NopRootPath => "/";
-
-    /// <summary>
     /// Gets the prefix of the synthetic source path of an over-URLed Prestashop product URL ('/__product__/N--ATTRIBUTE')
     /// </summary>
     public static string ProductRedirectSourcePrefix => "/__product__/";
@@ -68,6 +63,11 @@ public class PrestashopMigrationDefaults
             Type: "MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.MigrationWatchdogTask",
             seconds: 5 * 60
         );
+
+    /// <summary>
+    /// Gets the path of the nopCommerce site root that redirect targets are built on
+    /// </summary>
+    public static string NopRootPath => "/";
 
     /// <summary>
     /// Gets the relative Prestashop API path
