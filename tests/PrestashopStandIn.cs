@@ -31,8 +31,8 @@ public sealed class PrestashopStandIn : IAsyncDisposable
     public IList<JsonObject> Rows(string resource) =>
         Data["resources"]![resource]!.AsArray().Select(row => row!.AsObject()).ToList();
 
-    /// <summary>Starts the stand-in built with the same configuration as the tests and waits until it answers.</summary>
-    public static async Task<PrestashopStandIn> StartAsync()
+    /// <summary>Starts the stand-in built with the same configuration as the tests, with further arguments (e.g. --ShopFile), and waits until it answers.</summary>
+    public static async Task<PrestashopStandIn> StartAsync(params string[] extraArgs)
     {
         // tests/bin/<configuration>/<framework>/ -> stubs/Prestashop/bin/<configuration>/<framework>/
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -49,7 +49,7 @@ public sealed class PrestashopStandIn : IAsyncDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
-        foreach (var argument in new[] { Path.Combine(directory, "PrestashopStandIn.dll"), "--urls", baseUrl, "--Logging:LogLevel:Default", "Warning" })
+        foreach (var argument in new[] { Path.Combine(directory, "PrestashopStandIn.dll"), "--urls", baseUrl, "--Logging:LogLevel:Default", "Warning" }.Concat(extraArgs))
             start.ArgumentList.Add(argument);
 
         var process = Process.Start(start)!;

@@ -38,6 +38,13 @@ public class NopStartup : INopStartup
         services.AddScoped<MigrationServices>();
 
         services.AddScoped<IEntityMigrator, ShopMigrator>();
+        services.AddScoped<IEntityMigrator, TaxRuleGroupMigrator>();
+        services.AddScoped<IEntityMigrator, ManufacturerMigrator>();
+        services.AddScoped<IEntityMigrator, SupplierMigrator>();
+        services.AddScoped<IEntityMigrator, FeatureMigrator>();
+        services.AddScoped<IEntityMigrator, AttributeMigrator>();
+        services.AddScoped<IEntityMigrator, StockMigrator>();
+        services.AddScoped<MenuHelper>();
 
         //the client and the downloader follow redirects by hand (same host only)
         services.AddHttpClient<PrestashopWebserviceClient>()
