@@ -49,10 +49,8 @@ public sealed class CatalogFixture : IAsyncLifetime
         var manufacturer = data["resources"]!["manufacturers"]!.AsArray().Single(row => (int)row!["id"]! == 2)!;
         manufacturer["name"] = "Verre & Cie";
         manufacturer["date_upd"] = "2024-02-01 10:00:00";
-        var changedFile = Path.Combine(Path.GetTempPath(), "psmig-shop-" + Guid.NewGuid().ToString("N") + ".json");
-        await File.WriteAllTextAsync(changedFile, data.ToJsonString());
         await Shop.DisposeAsync();
-        Shop = await PrestashopStandIn.StartAsync("--ShopFile", changedFile);
+        Shop = await PrestashopStandIn.StartAsync(data);
         await ConfigureAsync(Host, Shop);
         SecondRun = await RunAsync(Host, CatalogSteps);
     }

@@ -36,6 +36,12 @@ public class NopStartup : INopStartup
         services.AddScoped<WeightHelper>();
         services.AddScoped<DimensionHelper>();
         services.AddScoped<MigrationServices>();
+        services.AddScoped<MenuHelper>();
+        services.AddScoped<MigrationRedirectService>();
+        services.AddScoped<MigrationUndoService>();
+        services.AddScoped<MigrationClearService>();
+        services.AddScoped<MigrationEngine>();
+        services.AddSingleton<MigrationJobRunner>();
 
         services.AddScoped<IEntityMigrator, ShopMigrator>();
         services.AddScoped<IEntityMigrator, TaxRuleGroupMigrator>();
@@ -43,8 +49,8 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, SupplierMigrator>();
         services.AddScoped<IEntityMigrator, FeatureMigrator>();
         services.AddScoped<IEntityMigrator, AttributeMigrator>();
+        services.AddScoped<IEntityMigrator, CategoryMigrator>();
         services.AddScoped<IEntityMigrator, StockMigrator>();
-        services.AddScoped<MenuHelper>();
 
         //the client and the downloader follow redirects by hand (same host only)
         services.AddHttpClient<PrestashopWebserviceClient>()
@@ -56,6 +62,9 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
         services.AddScoped<IEntityMigrator, CustomerMigrator>();
         services.AddScoped<PasswordRecoveryService>();
+        services.AddScoped<IEntityMigrator, OrderMigrator>();
+        services.AddScoped<IEntityMigrator, CartRuleMigrator>();
+        services.AddScoped<IEntityMigrator, CmsPageMigrator>();
     }
 
     /// <summary>

@@ -148,13 +148,13 @@ public partial class ProductMigrator : EntityMigratorBase
 	/// </summary>
 	protected static (string? Gtin, IList<string> Barcodes) GetBarcodes(JsonElement json)
 	{
-		List<(string Label, string Code)> found = new[]
+		List<(string Label, string Code)> found = new (string Label, string Code)[]
 			{
 				("ean13", PrestashopJson.Str(json, "ean13")!),
 				("upc", PrestashopJson.Str(json, "upc")!),
 				("isbn", PrestashopJson.Str(json, "isbn")!)
 			}
-			.Select(item => (item.Label, HtmlHelper.Code(item.Code)))
+			.Select(item => (item.Label, Code: HtmlHelper.Code(item.Code)))
 			.Where(item => !string.IsNullOrEmpty(item.Code) && item.Code != "0")
 			.ToList();
 
