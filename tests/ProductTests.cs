@@ -219,7 +219,7 @@ public class ProductChangeTests
     [Fact]
     public async Task AChangedPriceAndANewSaleInTheFileUpdateOnlyTheirProducts()
     {
-        var dataFile = Path.GetTempFileName();
+        System.Text.Json.Nodes.JsonNode data;
         await using var host = await TestHost.StartAsync();
         await using (var shop = await PrestashopStandIn.StartAsync())
         {
@@ -235,10 +235,10 @@ public class ProductChangeTests
             sale["to"] = "0000-00-00 00:00:00";
             sale["reduction"] = "0.200000";
             resources["specific_prices"]!.AsArray().Add(sale);
-            await File.WriteAllTextAsync(dataFile, shop.Data.ToJsonString());
+            data = shop.Data;
         }
 
-        await using (var changed = await PrestashopStandIn.StartAsync(dataFile))
+        await using (var changed = await PrestashopStandIn.StartAsync(data))
         {
             await ProductImport.ConfigureAsync(host, changed, addFrench: false);
             var step = await ProductImport.RunAsync(host, [MigrationStepType.Products]);

@@ -44,6 +44,14 @@ public class NopStartup : INopStartup
         services.AddSingleton<MigrationJobRunner>();
 
         services.AddScoped<IEntityMigrator, ShopMigrator>();
+        services.AddScoped<IEntityMigrator, TaxRuleGroupMigrator>();
+        services.AddScoped<IEntityMigrator, ManufacturerMigrator>();
+        services.AddScoped<IEntityMigrator, SupplierMigrator>();
+        services.AddScoped<IEntityMigrator, CategoryMigrator>();
+        services.AddScoped<IEntityMigrator, FeatureMigrator>();
+        services.AddScoped<IEntityMigrator, AttributeMigrator>();
+        services.AddScoped<IEntityMigrator, ProductMigrator>();
+        services.AddScoped<IEntityMigrator, StockMigrator>();
 
         //the client and the downloader follow redirects by hand (same host only)
         services.AddHttpClient<PrestashopWebserviceClient>()
