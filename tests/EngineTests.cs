@@ -56,7 +56,7 @@ public class EngineTests
     {
         await using var shop = await PrestashopStandIn.StartAsync();
         await using var host = await TestHost.StartAsync();
-        var runId = await CreateRunAsync(host, shop.BaseUrl, shop.Key, 25, MigrationStepType.Products);
+        var runId = await CreateRunAsync(host, shop.BaseUrl, shop.Key, 25, MigrationStepType.Products, MigrationStepType.Redirects);
 
         var runner = host.App.Services.GetRequiredService<MigrationJobRunner>();
         Assert.True(await runner.TryStartAsync(runId));
@@ -70,7 +70,7 @@ public class EngineTests
         Assert.Contains("EUR", shopStep.Message);
         Assert.Contains("1 of 2 languages matched", shopStep.Message);
         // a step without a registered migrator is skipped
-        Assert.Equal(MigrationStepStatus.Skipped, steps.Single(step => step.StepType == MigrationStepType.Products).Status);
+        Assert.Equal(MigrationStepStatus.Skipped, steps.Single(step => step.StepType == MigrationStepType.Redirects).Status);
 
         var languages = (await host.RowsAsync<MigrationMap>()).Where(map => map.EntityType == PrestashopEntityType.Language);
         Assert.Equal(new[] { "en", "fr" }, languages.Select(map => map.Handle).OrderBy(handle => handle));

@@ -219,26 +219,25 @@ public class ProductChangeTests
     [Fact]
     public async Task AChangedPriceAndANewSaleInTheFileUpdateOnlyTheirProducts()
     {
-        var dataFile = Path.GetTempFileName();
         await using var host = await TestHost.StartAsync();
         await using (var shop = await PrestashopStandIn.StartAsync())
         {
             await ProductImport.ConfigureAsync(host, shop);
             await ProductImport.RunAsync(host, [MigrationStepType.Products]);
-
-            var resources = shop.Data["resources"]!;
-            resources["products"]!.AsArray().Single(row => row!["reference"]!.ToString() == "CANDLE-SOY")!["price"] = "14.000000";
-            // 20 % off the vase from 2024 on, with no end
-            var sale = resources["specific_prices"]![0]!.DeepClone().AsObject();
-            sale["id"] = 6;
-            sale["id_product"] = "2";
-            sale["to"] = "0000-00-00 00:00:00";
-            sale["reduction"] = "0.200000";
-            resources["specific_prices"]!.AsArray().Add(sale);
-            await File.WriteAllTextAsync(dataFile, shop.Data.ToJsonString());
         }
 
-        await using (var changed = await PrestashopStandIn.StartAsync(dataFile))
+        var data = PrestashopStandIn.ReadDataFile();
+        var resources = data["resources"]!;
+        resources["products"]!.AsArray().Single(row => row!["reference"]!.ToString() == "CANDLE-SOY")!["price"] = "14.000000";
+        // 20 % off the vase from 2024 on, with no end
+        var sale = resources["specific_prices"]![0]!.DeepClone().AsObject();
+        sale["id"] = 6;
+        sale["id_product"] = "2";
+        sale["to"] = "0000-00-00 00:00:00";
+        sale["reduction"] = "0.200000";
+        resources["specific_prices"]!.AsArray().Add(sale);
+
+        await using (var changed = await PrestashopStandIn.StartAsync(data))
         {
             await ProductImport.ConfigureAsync(host, changed, addFrench: false);
             var step = await ProductImport.RunAsync(host, [MigrationStepType.Products]);

@@ -50,6 +50,7 @@ public class NopStartup : INopStartup
         services.AddScoped<IEntityMigrator, FeatureMigrator>();
         services.AddScoped<IEntityMigrator, AttributeMigrator>();
         services.AddScoped<IEntityMigrator, CategoryMigrator>();
+        services.AddScoped<IEntityMigrator, ProductMigrator>();
         services.AddScoped<IEntityMigrator, StockMigrator>();
 
         //the client and the downloader follow redirects by hand (same host only)
