@@ -60,9 +60,14 @@ public class PrestashopMigrationDefaults
     public static string ApiPath => "api";
 
     /// <summary>
+    /// Gets the image type of storefront product image URLs when no image type name is set
+    /// </summary>
+    public static string DefaultImageTypeName => "large_default";
+
+    /// <summary>
     /// Gets the HTTP User-Agent sent to Prestashop
     /// </summary>
-    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/{100}";
+    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/{100})";
 
     /// <summary>
     /// Gets the default read page size (ps_product only)
@@ -105,9 +110,9 @@ public class PrestashopMigrationDefaults
     public static int DefaultRequestTimeoutSeconds => 120;
 
     /// <summary>
-    /// Gets the instance setting key prefix for order state translations
+    /// Gets the prefix of the PrestaShop configuration keys holding order state ids (PS_OS_CANCELED, ...)
     /// </summary>
-    public static string OrderStateConfigurationPrefix => $"{SystemName}.OrderState.";
+    public static string OrderStateConfigurationPrefix => "PS_OS_";
 
     /// <summary>
     /// Gets the cache key used to serialize concurrent import runs
@@ -363,7 +368,7 @@ public class PrestashopMigrationDefaults
         ];
 
     /// <summary>
-    /// Gets the Prestashop configuration keys confirming an instance
+    /// Gets the Prestashop configuration keys read from the shop
     /// </summary>
     public static string[] PrestashopConfigurationNames { get; } =
         [
@@ -394,7 +399,24 @@ public class PrestashopMigrationDefaults
             "PS_ALLOW_HTML_IFRAME",
             "PS_PASSWD_RESET_VALIDITY",
             "PS_ORDER_RECURSE_EXPIRED_LINKS",
-            "PS_ORDER_RETURN_NB_DAYS"
+            "PS_ORDER_RETURN_NB_DAYS",
+            "PS_VERSION_DB",
+            "PS_TIMEZONE",
+            "PS_WEIGHT_UNIT",
+            "PS_DIMENSION_UNIT",
+            "PS_ROUTE_product_rule",
+            "PS_ROUTE_category_rule",
+            "PS_ROUTE_cms_rule",
+            "PS_ROUTE_manufacturer_rule",
+            "PS_ROUTE_supplier_rule",
+            "PS_ORDER_OUT_OF_STOCK",
+            "PS_STOCK_MANAGEMENT",
+            "PS_MULTISHOP_FEATURE_ACTIVE",
+            "PS_HOME_CATEGORY",
+            "PS_ROOT_CATEGORY",
+            "PS_UNIDENTIFIED_GROUP",
+            "PS_GUEST_GROUP",
+            "PS_CUSTOMER_GROUP"
         ];
 
     /// <summary>
