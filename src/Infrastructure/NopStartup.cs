@@ -36,6 +36,7 @@ public class NopStartup : INopStartup
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
         services.AddScoped<IPrestashopSource, PrestashopWebserviceSource>();
         services.AddScoped<MigrationSettingsService>();
+        services.AddScoped<MigrationMapService>();
         services.AddScoped<IEntityMigrator, CustomerGroupMigrator>();
         services.AddScoped<IEntityMigrator, CustomerMigrator>();
         services.AddScoped<PasswordRecoveryService>();
