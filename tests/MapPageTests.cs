@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
 
@@ -20,6 +21,11 @@ public class MapPageTests
             await maps.SaveAsync(1, PrestashopEntityType.Product, "products/2", "Product", 12, 1, true, handle: "mug");
             await maps.SaveAsync(1, PrestashopEntityType.Category, "categories/3", "Category", 13, 1, true);
             await maps.SaveAsync(1, PrestashopEntityType.Product, "products/4", "Product", 14, 2, true);
+            var settingService = provider.GetRequiredService<ISettingService>();
+            var settings = await settingService.LoadSettingAsync<PrestashopMigrationSettings>();
+            settings.StoreUrl = "http://shop.example/";
+            settings.AdminFolderName = "admin123";
+            await settingService.SaveSettingAsync(settings);
             return 0;
         });
 
@@ -31,15 +37,16 @@ public class MapPageTests
         async Task<HttpResponseMessage> PostAsync(string action, params (string Name, string Value)[] fields) =>
             await client.PostAsync("/Admin/PrestashopMigrationMap/" + action, new FormUrlEncodedContent(
                 fields.Select(f => KeyValuePair.Create(f.Name, f.Value)).Append(KeyValuePair.Create("__RequestVerificationToken", token))));
-        async Task<List<string>> ListAsync(params (string, string)[] filters)
-        {
-            var json = JsonNode.Parse(await (await PostAsync("MapList", filters.Append(("Length", "15")).ToArray())).Content.ReadAsStringAsync())!;
-            return json["data"]!.AsArray().Select(row => row!["prestashopId"]!.GetValue<string>()).ToList();
-        }
+        async Task<List<JsonNode>> RowsAsync(params (string, string)[] filters) =>
+            JsonNode.Parse(await (await PostAsync("MapList", filters.Append(("Length", "15")).ToArray())).Content.ReadAsStringAsync())!["data"]!.AsArray().ToList();
+        async Task<List<string>> ListAsync(params (string, string)[] filters) =>
+            (await RowsAsync(filters)).Select(row => row!["prestashopId"]!.GetValue<string>()).ToList();
 
         Assert.Equal(new[] { "categories/3", "products/2", "products/1" }, await ListAsync(("RunId", "1")));
         Assert.Equal(new[] { "products/2", "products/1" }, await ListAsync(("RunId", "1"), ("EntityTypeId", "16")));
-        Assert.Equal(new[] { "products/2" }, await ListAsync(("RunId", "1"), ("SearchText", "mug")));
+        var mug = Assert.Single(await RowsAsync(("RunId", "1"), ("SearchText", "mug")))!;
+        Assert.Equal("http://shop.example/admin123/index.php?controller=AdminProducts&id_product=2", mug["prestashopAdminUrl"]!.GetValue<string>());
+        Assert.Equal("/Admin/Product/Edit/12", mug["nopEditUrl"]!.GetValue<string>());
 
         var rowId = (await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationMapService>().GetAsync(1, "products/2"))).Id;
         Assert.Equal(System.Net.HttpStatusCode.OK, (await PostAsync("Delete", ("id", rowId.ToString()))).StatusCode);
