@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Plugins;
 using Nop.Core.Domain.ScheduleTasks;
+using Nop.Services.ScheduleTasks;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
 
@@ -16,6 +17,7 @@ public class InstallTests
             var tasks = await host.RowsAsync<ScheduleTask>();
             var task = Assert.Single(tasks);
             Assert.Equal("MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.MigrationWatchdogTask", task.Type);
+            Assert.NotNull(ScheduleTaskRunner.FindType(task.Type));
 
             var settings = await host.RowsAsync<Setting>();
             Assert.Contains(settings, s => s.Name == "prestashopmigrationsettings.version" && s.Value == "100");
