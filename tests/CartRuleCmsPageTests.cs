@@ -32,26 +32,9 @@ public class CartRuleCmsPageTests
     /// <summary>Runs an import of one step through the job runner and returns the step when the run ends.</summary>
     private static async Task<MigrationStep> RunAsync(TestHost host, PrestashopStandIn shop, MigrationStepType stepType)
     {
-        var runId = await host.WithScopeAsync(async provider =>
-        {
-            var run = await provider.GetRequiredService<MigrationRunService>()
-                .CreateRunAsync(1, shop.BaseUrl, MigrationRunMode.Import, [stepType], null, 0);
-            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            return run.Id;
-        });
-
-        for (var attempt = 0; attempt < 300; attempt++)
-        {
-            await Task.Delay(100);
-            var run = await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
-            if (!MigrationRunService.IsFinal(run))
-                continue;
-
-            Assert.Equal(MigrationRunStatus.Completed, run.Status);
-            return (await host.RowsAsync<MigrationStep>()).Single(step => step.RunId == runId && step.StepType == stepType);
-        }
-
-        throw new TimeoutException($"Run {runId} did not end.");
+        var run = await host.RunAsync([stepType], shop.BaseUrl);
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        return (await host.RowsAsync<MigrationStep>()).Single(step => step.RunId == run.Id && step.StepType == stepType);
     }
 
     [Fact]

@@ -74,24 +74,9 @@ public sealed class CatalogFixture : IAsyncLifetime
     /// <summary>Starts an import of the steps as the dashboard does and waits until it ends.</summary>
     public static async Task<MigrationRun> RunAsync(TestHost host, params MigrationStepType[] steps)
     {
-        var runId = await host.WithScopeAsync(async provider =>
-        {
-            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, "stand-in", MigrationRunMode.Import, steps, null, 1);
-            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            return run.Id;
-        });
-
-        for (var attempt = 0; ; attempt++)
-        {
-            var run = await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
-            if (MigrationRunService.IsFinal(run) || attempt > 600)
-            {
-                Assert.True(run.Status == MigrationRunStatus.Completed, $"{run.Status}: {run.LastError}");
-                return run;
-            }
-
-            await Task.Delay(100);
-        }
+        var run = await host.RunAsync(steps, "stand-in");
+        Assert.True(run.Status == MigrationRunStatus.Completed, $"{run.Status}: {run.LastError}");
+        return run;
     }
 }
 

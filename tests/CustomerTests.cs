@@ -74,7 +74,7 @@ public class CustomerTests(CustomerFixture fixture) : IClassFixture<CustomerFixt
     /// <summary>Runs an import of the steps with the install settings changed by <paramref name="configure"/>.</summary>
     private async Task<MigrationRun> ImportAsync(TestHost host, Action<PrestashopMigrationSettings> configure, params MigrationStepType[] steps)
     {
-        var runId = await host.WithScopeAsync(async provider =>
+        var settings = await host.WithScopeAsync(async provider =>
         {
             var settingService = provider.GetRequiredService<ISettingService>();
             var settings = await settingService.LoadSettingAsync<PrestashopMigrationSettings>();
@@ -82,18 +82,10 @@ public class CustomerTests(CustomerFixture fixture) : IClassFixture<CustomerFixt
             settings.WebserviceKey = fixture.Key;
             configure?.Invoke(settings);
             await settingService.SaveSettingAsync(settings);
-
-            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, settings.StoreUrl,
-                MigrationRunMode.Import, steps, MigrationSettingsService.ToOptionsJson(settings), 1);
-            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            return run.Id;
+            return settings;
         });
 
-        var runner = host.App.Services.GetRequiredService<MigrationJobRunner>();
-        while (await runner.IsRunningAsync())
-            await Task.Delay(100);
-
-        return await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
+        return await host.RunAsync(steps, settings.StoreUrl, MigrationSettingsService.ToOptionsJson(settings));
     }
 
     private static async Task<MigrationMap> MapAsync(TestHost host, string prestashopId) =>

@@ -21,7 +21,7 @@ public class OrderStepTests
 
     public static async Task<MigrationRun> RunAsync(TestHost host, PrestashopStandIn shop, Action<PrestashopMigrationSettings> configure, params MigrationStepType[] steps)
     {
-        var runId = await host.WithScopeAsync(async provider =>
+        await host.WithScopeAsync(async provider =>
         {
             var settingService = provider.GetRequiredService<ISettingService>();
             var settings = await settingService.LoadSettingAsync<PrestashopMigrationSettings>();
@@ -29,21 +29,10 @@ public class OrderStepTests
             settings.WebserviceKey = shop.Key;
             configure?.Invoke(settings);
             await settingService.SaveSettingAsync(settings);
-
-            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, shop.BaseUrl, MigrationRunMode.Import, steps, null, 0);
-            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            return run.Id;
+            return 0;
         });
 
-        for (var i = 0; i < 600; i++)
-        {
-            await Task.Delay(200);
-            var run = await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
-            if (MigrationRunService.IsFinal(run))
-                return run;
-        }
-
-        throw new TimeoutException("The run did not end.");
+        return await host.RunAsync(steps, shop.BaseUrl);
     }
 
     private static async Task<MigrationStep> OrdersStepAsync(TestHost host, int runId) =>

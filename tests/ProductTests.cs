@@ -42,28 +42,11 @@ public static class ProductImport
     /// <summary>Imports the steps with the stored settings, changed by <paramref name="change"/>, and returns the Products step.</summary>
     public static async Task<MigrationStep> RunAsync(TestHost host, MigrationStepType[] steps, Action<PrestashopMigrationSettings> change = null)
     {
-        var runId = await host.WithScopeAsync(async provider =>
-        {
-            var settings = await provider.GetRequiredService<MigrationSettingsService>().LoadAsync(0);
-            change?.Invoke(settings);
-            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, settings.StoreUrl, MigrationRunMode.Import,
-                steps, JsonConvert.SerializeObject(settings), 1);
-            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            return run.Id;
-        });
-
-        for (var wait = 0; ; wait++)
-        {
-            var run = await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
-            if (MigrationRunService.IsFinal(run))
-            {
-                Assert.Equal(MigrationRunStatus.Completed, run.Status);
-                break;
-            }
-
-            Assert.True(wait < 600, "the run did not end");
-            await Task.Delay(100);
-        }
+        var settings = await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationSettingsService>().LoadAsync(0));
+        change?.Invoke(settings);
+        var run = await host.RunAsync(steps, settings.StoreUrl, JsonConvert.SerializeObject(settings));
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        var runId = run.Id;
 
         var all = await host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetStepsAsync(runId));
         return all.Single(step => step.StepType == MigrationStepType.Products);

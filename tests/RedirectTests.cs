@@ -25,27 +25,9 @@ public class RedirectTests : IClassFixture<RedirectTests.ImportedShop>
                 settings.MaterializeEntityRedirects = true;
             });
 
-            var runId = await Host.WithScopeAsync(async provider =>
-            {
-                var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, Shop.BaseUrl, MigrationRunMode.Import,
-                    [MigrationStepType.Manufacturers, MigrationStepType.Suppliers, MigrationStepType.Categories, MigrationStepType.Products,
-                        MigrationStepType.CmsPages, MigrationStepType.Redirects], null, 0);
-                Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-                return run.Id;
-            });
-
-            for (var attempt = 0; attempt < 600; attempt++)
-            {
-                await Task.Delay(100);
-                var run = await Host.WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
-                if (!MigrationRunService.IsFinal(run))
-                    continue;
-
-                Assert.Equal(MigrationRunStatus.Completed, run.Status);
-                return;
-            }
-
-            throw new TimeoutException($"Run {runId} did not end.");
+            var run = await Host.RunAsync([MigrationStepType.Manufacturers, MigrationStepType.Suppliers, MigrationStepType.Categories,
+                MigrationStepType.Products, MigrationStepType.CmsPages, MigrationStepType.Redirects], Shop.BaseUrl);
+            Assert.Equal(MigrationRunStatus.Completed, run.Status);
         }
 
         public Task ChangeSettingsAsync(Action<PrestashopMigrationSettings> change) => Host.WithScopeAsync(async provider =>

@@ -2,6 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
 using Nop.Data;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
@@ -47,6 +50,29 @@ public sealed class TestHost : IAsyncDisposable
     {
         using var scope = App.Services.CreateScope();
         return await action(scope.ServiceProvider);
+    }
+
+    /// <summary>Creates a run of the steps, starts it through the job runner as the dashboard does,
+    /// and waits until it ends.</summary>
+    public async Task<MigrationRun> RunAsync(IEnumerable<MigrationStepType> steps, string shopUrl = null, string optionsJson = null,
+        MigrationRunMode mode = MigrationRunMode.Import)
+    {
+        var runId = await WithScopeAsync(async provider =>
+        {
+            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, shopUrl, mode, steps, optionsJson, 1);
+            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
+            return run.Id;
+        });
+
+        for (var attempt = 0; attempt < 600; attempt++)
+        {
+            var run = await WithScopeAsync(provider => provider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId));
+            if (MigrationRunService.IsFinal(run))
+                return run;
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException($"Run {runId} did not end.");
     }
 
     public Task<List<T>> RowsAsync<T>() where T : Nop.Core.BaseEntity =>

@@ -36,7 +36,7 @@ public class UndoTests(UndoFixture fixture) : IClassFixture<UndoFixture>
 
     private async Task<MigrationRun> RunAsync(TestHost host, MigrationRunMode mode, MigrationStepType[] steps, Action<JObject> options = null)
     {
-        var runId = await host.WithScopeAsync(async provider =>
+        var optionsJson = await host.WithScopeAsync(async provider =>
         {
             var settingService = provider.GetRequiredService<ISettingService>();
             var settings = await settingService.LoadSettingAsync<PrestashopMigrationSettings>();
@@ -46,23 +46,12 @@ public class UndoTests(UndoFixture fixture) : IClassFixture<UndoFixture>
 
             var json = JObject.Parse(MigrationSettingsService.ToOptionsJson(settings));
             options?.Invoke(json);
-            var run = await provider.GetRequiredService<MigrationRunService>().CreateRunAsync(1, fixture.Shop.BaseUrl, mode, steps, json.ToString(), 0);
-            Assert.True(await provider.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            return run.Id;
+            return json.ToString();
         });
 
-        for (var i = 0; i < 600; i++)
-        {
-            var run = (await host.RowsAsync<MigrationRun>()).Single(item => item.Id == runId);
-            if (MigrationRunService.IsFinal(run))
-            {
-                Assert.Equal(MigrationRunStatus.Completed, run.Status);
-                return run;
-            }
-            await Task.Delay(100);
-        }
-
-        throw new TimeoutException($"Run {runId} did not end.");
+        var run = await host.RunAsync(steps, fixture.Shop.BaseUrl, optionsJson, mode);
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        return run;
     }
 
     private Task<MigrationRun> ImportAsync(TestHost host, MigrationStepType[] steps) => RunAsync(host, MigrationRunMode.Import, steps);
