@@ -177,7 +177,17 @@ public class DashboardTests : IClassFixture<DashboardFixture>
         Assert.True((bool)(await PostAsync("Resume", ("id", runId.ToString())))["success"]);
         Assert.True(StatusIs(await WaitForStatusAsync(runId, status => StatusIs(status, MigrationRunStatus.Running)), MigrationRunStatus.Running));
 
-        Assert.True(StatusIs(await CancelAsync(runId), MigrationRunStatus.Cancelled));
+        // a paused run, which nothing executes, is cancelled with its unfinished step and its summary
+        Assert.True((bool)(await PostAsync("Pause", ("id", runId.ToString())))["success"]);
+        _fixture.OpenGate();
+        Assert.True(StatusIs(await WaitForStatusAsync(runId, status => !StatusIs(status, MigrationRunStatus.Running)), MigrationRunStatus.Paused));
+        var cancelled = await CancelAsync(runId);
+        Assert.True(StatusIs(cancelled, MigrationRunStatus.Cancelled));
+        Assert.Contains(cancelled["steps"].AsArray(), step => (int)step["statusId"] == (int)MigrationStepStatus.Cancelled);
+        Assert.DoesNotContain(cancelled["steps"].AsArray(), step => (int)step["statusId"] is > 0 and < (int)MigrationStepStatus.Completed);
+        Assert.Equal(nameof(MigrationRunStatus.Cancelled), (string)JsonNode.Parse((string)cancelled["summaryJson"])["status"]);
+        var view = await _fixture.Host.Client.GetStringAsync($"/Admin/PrestashopMigrationRun/View/{runId}");
+        Assert.Matches("<button [^>]*disabled=\"disabled\">Resume</button>", view);
     }
 
     [Fact]

@@ -28,7 +28,11 @@ public class SettingsPageTests
         return fields;
     }
 
-    private static async Task<string> SaveAsync(TestHost host, params (string Name, string Value)[] changes)
+    private static Task<string> SaveAsync(TestHost host, params (string Name, string Value)[] changes) =>
+        PostFormAsync(host, "save", changes);
+
+    /// <summary>Posts the settings form with the changes through the named submit button.</summary>
+    internal static async Task<string> PostFormAsync(TestHost host, string button, params (string Name, string Value)[] changes)
     {
         var fields = await ReadFormAsync(host);
         foreach (var (name, value) in changes)
@@ -36,7 +40,7 @@ public class SettingsPageTests
             fields.RemoveAll(field => field.Key == name);
             fields.Add(new(name, value));
         }
-        fields.Add(new("save", "save"));
+        fields.Add(new(button, button));
         var response = await host.Client.PostAsync(PageUrl, new FormUrlEncodedContent(fields));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return await response.Content.ReadAsStringAsync();
@@ -67,7 +71,7 @@ public class SettingsPageTests
     {
         await using var host = await TestHost.StartAsync();
 
-        var page = await SaveAsync(host, ("StoreUrl", "not a url"), ("PageSize", "5"), ("ImportTags", "false"));
+        var page = await PostFormAsync(host, "check-connection", ("StoreUrl", "http://old-shop.example:80x"), ("PageSize", "5"), ("ImportTags", "false"));
 
         Assert.Contains("Plugins.MelveVo.PrestashopMigrationToolkit.Configuration.Fields.StoreUrl.Pattern", page);
         Assert.Contains("Plugins.MelveVo.PrestashopMigrationToolkit.Configuration.Fields.PageSize.Range", page);

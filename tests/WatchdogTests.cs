@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
@@ -64,22 +66,32 @@ public class WatchdogTests
     }
 
     [Fact]
-    public async Task UninstallRemovesTheSettingsAndTheTask()
+    public async Task UninstallFromTheAdminRemovesTheSettingsTheTaskAndTheTablesAndTheNextStartInstallsIt()
     {
-        await using var host = await TestHost.StartAsync();
-
-        var descriptor = PluginService.Descriptors.Single();
-        var installed = await host.WithScopeAsync(async provider =>
+        var databasePath = TestHost.NewDatabasePath();
+        await using (var host = await TestHost.StartAsync(databasePath))
         {
-            await NopHost.UninstallAsync(provider, descriptor);
-            return await provider.GetRequiredService<IPluginService>()
-                .GetPluginDescriptorBySystemNameAsync<IPlugin>(PrestashopMigrationDefaults.SystemName);
-        });
+            var page = await host.Client.GetStringAsync("/Admin/PrestashopMigration/Dashboard");
+            var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            var response = await host.Client.PostAsync("/Admin/Plugin/Uninstall", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["systemName"] = PrestashopMigrationDefaults.SystemName, ["__RequestVerificationToken"] = token
+            }));
 
-        Assert.Null(installed);
-        Assert.DoesNotContain(await host.RowsAsync<Setting>(), setting => setting.Name.StartsWith("prestashopmigrationsettings."));
-        Assert.Empty(await host.RowsAsync<ScheduleTask>());
-        Assert.Empty(await host.RowsAsync<InstalledPlugin>());
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.DoesNotContain(await host.RowsAsync<Setting>(), setting => setting.Name.StartsWith("prestashopmigrationsettings."));
+            Assert.Empty(await host.RowsAsync<ScheduleTask>());
+            Assert.Empty(await host.RowsAsync<InstalledPlugin>());
+            using var connection = new SqliteConnection("Data Source=" + databasePath);
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name LIKE 'ZENDATRA_PrestashopMigration_%'";
+            Assert.Equal(0L, (long)command.ExecuteScalar()!);
+        }
+        SqliteConnection.ClearAllPools();
+
+        await using (var host = await TestHost.StartAsync(databasePath))
+            Assert.Single(await host.RowsAsync<InstalledPlugin>());
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Microsoft.Extensions.DependencyInjection;
@@ -64,6 +66,17 @@ public class WebserviceTests(WebserviceFixture fixture) : IClassFixture<Webservi
             Count("orders"), Count("cms")
         }, result.Counts.Select(count => count.Count));
         Assert.All(result.Counts, count => Assert.Null(count.Error));
+
+        // the settings page shows each count, and a resource the key may not read as missing
+        var data = PrestashopStandIn.ReadDataFile();
+        data["denied"]!.AsArray().Add("cms");
+        await using var denying = await PrestashopStandIn.StartAsync(data);
+        var page = await SettingsPageTests.PostFormAsync(fixture.Host, "check-connection", ("StoreUrl", denying.BaseUrl), ("WebserviceKey", denying.Key));
+        foreach (var count in result.Counts)
+            Assert.Matches(count.StepType == MigrationStepType.CmsPages
+                ? $"<tr><td>{Regex.Escape(count.Name)}</td><td></td><td>[^<]+</td></tr>"
+                : $"<tr><td>{Regex.Escape(count.Name)}</td><td>{count.Count}</td><td></td></tr>", page);
+        Assert.Matches("id=\"missing-recommended\">[^<]*\\bcms\\b", page);
     }
 
     [Fact]

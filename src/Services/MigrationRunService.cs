@@ -197,7 +197,7 @@ public class MigrationRunService
     }
 
     /// <summary>
-    /// Marks a run that nothing executes as cancelled.
+    /// Marks a run that nothing executes as cancelled, and its unfinished current step.
     /// </summary>
     /// <param name="runId">The run id.</param>
     public virtual async Task MarkCancelledAsync(int runId)
@@ -205,6 +205,13 @@ public class MigrationRunService
         var run = await _runRepository.GetByIdAsync(runId);
         if (run == null)
             return;
+
+        var step = (await GetStepsAsync(runId)).FirstOrDefault(item => item.StepTypeId == run.CurrentStepTypeId);
+        if (step != null && step.Status is not (MigrationStepStatus.Completed or MigrationStepStatus.CompletedWithErrors or MigrationStepStatus.Skipped))
+        {
+            step.Status = MigrationStepStatus.Cancelled;
+            await UpdateStepAsync(step);
+        }
 
         run.Status = MigrationRunStatus.Cancelled;
         run.CancelRequested = false;

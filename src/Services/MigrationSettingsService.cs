@@ -97,9 +97,10 @@ public class MigrationSettingsService
     #region Settings
 
     /// <summary>
-    /// Gets the pattern of a normalized store URL: an http(s) base URL ending with a slash.
+    /// Gets the pattern of a normalized store URL: an http(s) base URL, with a port of digits only,
+    /// ending with a slash.
     /// </summary>
-    public static string StoreUrlRegex => @"^https?://[^\s/?#]+/([^\s?#]*/)?$";
+    public static string StoreUrlRegex => @"^https?://[^\s/?#:]+(:\d+)?/([^\s?#]*/)?$";
 
     /// <summary>
     /// Gets the pattern of a PrestaShop webservice key: 32 letters or digits.

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 using Nop.Core;
 using Nop.Core.Domain.Directory;
 using Nop.Services.Directory;
@@ -324,6 +325,24 @@ public class MigrationEngine
         }
 
         return summary.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+    }
+
+    /// <summary>
+    /// Cancels a run that nothing executes, as a cancel of an executing run ends: the run and its
+    /// unfinished step are marked cancelled and its summary is rebuilt.
+    /// </summary>
+    /// <param name="runId">The run id.</param>
+    public virtual async Task CancelAsync(int runId)
+    {
+        await _runService.MarkCancelledAsync(runId);
+
+        var run = await _runService.GetRunByIdAsync(runId);
+        if (run == null)
+            return;
+
+        var version = string.IsNullOrEmpty(run.SummaryJson) ? null : JsonNode.Parse(run.SummaryJson)?["version"]?.GetValue<string>();
+        run.SummaryJson = await BuildSummaryAsync(new MigrationContext { Run = run, Shop = new ShopInfo { Version = version } });
+        await _runService.UpdateRunAsync(run);
     }
 
     public virtual async Task RunAsync(int runId, CancellationToken cancellationToken)

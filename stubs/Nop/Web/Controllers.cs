@@ -1,6 +1,7 @@
 // Stand-in for nopCommerce (Nop.Web.Areas.Admin.Controllers, Nop.Web.Framework.Controllers,
-// Nop.Web.Framework.Mvc.Filters): the admin base controller, the submit-button action selector and
-// the permission filter. Sign-in is the built-in administrator, who holds every permission.
+// Nop.Web.Framework.Mvc.Filters): the admin base controller, the plugin list's uninstall action, the
+// submit-button action selector and the permission filter. Sign-in is the built-in administrator, who
+// holds every permission.
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
@@ -10,7 +11,12 @@ using Microsoft.AspNetCore.Routing;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Services.Customers;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
 using Nop.Web.Framework;
+using Nop.Web.Framework.Infrastructure;
+using Nop.Web.Framework.Mvc.Filters;
 
 namespace Nop.Web.Areas.Admin.Controllers
 {
@@ -19,6 +25,24 @@ namespace Nop.Web.Areas.Admin.Controllers
     [AutoValidateAntiforgeryToken]
     public abstract class BaseAdminController : Controller
     {
+    }
+
+    /// <summary>The admin plugin list's uninstall: POST /Admin/Plugin/Uninstall with the plugin's
+    /// system name; the next start of the host installs the plugin again.</summary>
+    public class PluginController : BaseAdminController
+    {
+        [HttpPost]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
+        public async Task<IActionResult> Uninstall(string systemName)
+        {
+            var descriptor = await HttpContext.RequestServices.GetRequiredService<IPluginService>()
+                .GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName ?? string.Empty);
+            if (descriptor == null)
+                return NotFound($"No installed plugin {systemName}.");
+
+            await NopHost.UninstallAsync(HttpContext.RequestServices, descriptor);
+            return Content($"The plugin {descriptor.SystemName} was uninstalled.");
+        }
     }
 }
 

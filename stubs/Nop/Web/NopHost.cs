@@ -109,7 +109,7 @@ public static class NopHost
 
         var mvc = services.AddControllersWithViews();
         services.AddNopValidators(allTypes);
-        foreach (var assembly in pluginAssemblies)
+        foreach (var assembly in pluginAssemblies.Append(hostAssembly))
             mvc.AddApplicationPart(assembly);
         mvc.AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)));
 

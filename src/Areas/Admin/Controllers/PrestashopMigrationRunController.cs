@@ -25,6 +25,7 @@ public class PrestashopMigrationRunController : BaseAdminController
     protected readonly IStoreContext _storeContext;
     protected readonly IStoreService _storeService;
     protected readonly IWorkContext _workContext;
+    protected readonly MigrationEngine _engine;
     protected readonly MigrationJobRunner _jobRunner;
     protected readonly MigrationLogService _logService;
     protected readonly MigrationRunService _runService;
@@ -37,6 +38,7 @@ public class PrestashopMigrationRunController : BaseAdminController
         IStoreContext storeContext,
         IStoreService storeService,
         IWorkContext workContext,
+        MigrationEngine engine,
         MigrationJobRunner jobRunner,
         MigrationLogService logService,
         MigrationRunService runService,
@@ -49,6 +51,7 @@ public class PrestashopMigrationRunController : BaseAdminController
         _storeContext = storeContext;
         _storeService = storeService;
         _workContext = workContext;
+        _engine = engine;
         _jobRunner = jobRunner;
         _logService = logService;
         _runService = runService;
@@ -455,7 +458,7 @@ public class PrestashopMigrationRunController : BaseAdminController
         }
         else
             // nothing is executing the run here (e.g. a run that was interrupted): stop it right away
-            await _runService.MarkCancelledAsync(run.Id);
+            await _engine.CancelAsync(run.Id);
 
         return JsonResult(true, await ResourceAsync("CancelRequested"), run.Id);
     }
