@@ -81,11 +81,14 @@ public class DashboardTests : IClassFixture<DashboardFixture>
         _fixture = fixture;
     }
 
-    private async Task<JsonNode> PostAsync(string action, params (string Name, string Value)[] values)
+    private Task<JsonNode> PostAsync(string action, params (string Name, string Value)[] values) =>
+        PostToAsync("PrestashopMigrationRun/" + action, values);
+
+    private async Task<JsonNode> PostToAsync(string controllerAction, params (string Name, string Value)[] values)
     {
         var form = values.Select(value => new KeyValuePair<string, string>(value.Name, value.Value))
             .Append(new KeyValuePair<string, string>("__RequestVerificationToken", _fixture.Token));
-        var response = await _fixture.Host.Client.PostAsync("/Admin/PrestashopMigrationRun/" + action, new FormUrlEncodedContent(form));
+        var response = await _fixture.Host.Client.PostAsync("/Admin/" + controllerAction, new FormUrlEncodedContent(form));
         response.EnsureSuccessStatusCode();
         return JsonNode.Parse(await response.Content.ReadAsStringAsync());
     }
@@ -162,6 +165,31 @@ public class DashboardTests : IClassFixture<DashboardFixture>
         var view = await _fixture.Host.Client.GetStringAsync($"/Admin/PrestashopMigrationRun/View/{runId}");
         Assert.Contains($"<td>{step["name"]}</td><td>{step["status"]}</td><td>{step["expected"]}</td><td>{step["extracted"]}</td><td>{step["processed"]}</td>", view);
         Assert.Contains(HtmlEncoder.Default.Encode((string)status["lastLogs"][0]["message"]), view);
+    }
+
+    [Fact]
+    public async Task LogPageListsTheLinesOfARunFilteredByLevelAndText()
+    {
+        var runId = await RunShopStepAsync();
+        await _fixture.Host.WithScopeAsync(async provider =>
+        {
+            await provider.GetRequiredService<MigrationLogService>().LogAsync(null, runId, MigrationStepType.Shop, MigrationLogLevel.Warning, "A warning of the log page");
+            return 0;
+        });
+
+        var page = await _fixture.Host.Client.GetStringAsync($"/Admin/PrestashopMigrationLog/List?runId={runId}");
+        Assert.Contains($"id=\"RunId\" name=\"RunId\" value=\"{runId}\"", page);
+        async Task<JsonArray> LogsAsync(params (string, string)[] filters) =>
+            (await PostToAsync("PrestashopMigrationLog/LogList", filters.Append(("RunId", runId.ToString())).Append(("Length", "100")).ToArray()))["data"].AsArray();
+
+        var all = await LogsAsync();
+        Assert.True(all.Count > 1);
+        Assert.All(all, log => Assert.Equal(runId, (int)log["runId"]));
+        var warning = ("LogLevelId", ((int)MigrationLogLevel.Warning).ToString());
+        Assert.All(await LogsAsync(warning), log => Assert.Equal((int)MigrationLogLevel.Warning, (int)log["logLevelId"]));
+        Assert.Equal("A warning of the log page", (string)Assert.Single(await LogsAsync(warning, ("SearchText", "of the log page")))["message"]);
+        Assert.Empty(await LogsAsync(warning, ("SearchText", "Starting")));
+        Assert.StartsWith("Starting", (string)Assert.Single(await LogsAsync(("SearchText", "Starting")))["message"]);
     }
 
     [Fact]

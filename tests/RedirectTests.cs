@@ -1,7 +1,12 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Seo;
+using Nop.Data;
 using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
@@ -113,5 +118,62 @@ public class RedirectTests : IClassFixture<RedirectTests.ImportedShop>
             await _shop.ChangeSettingsAsync(settings =>
                 (settings.RedirectsEnabled, settings.RedirectStatusCode, settings.RedirectPreserveQueryString) = (true, 301, true));
         }
+    }
+
+    [Fact]
+    public async Task RedirectPageListsAddsEditsRefusesDuplicatesTestsRefreshesAndDeletesRows()
+    {
+        var client = _shop.Host.Client;
+        var page = await client.GetStringAsync("/Admin/PrestashopMigrationRedirect/List");
+        Assert.Contains("Redirects are enabled", page);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        Task<HttpResponseMessage> PostAsync(string action, params (string Name, string Value)[] fields) =>
+            client.PostAsync("/Admin/PrestashopMigrationRedirect/" + action, new FormUrlEncodedContent(
+                fields.Select(f => KeyValuePair.Create(f.Name, f.Value)).Append(KeyValuePair.Create("__RequestVerificationToken", token))));
+        async Task<JsonNode> JsonAsync(string action, params (string, string)[] fields) =>
+            JsonNode.Parse(await (await PostAsync(action, fields)).Content.ReadAsStringAsync());
+        async Task<List<JsonNode>> RowsAsync(params (string, string)[] filters) =>
+            (await JsonAsync("RedirectList", filters.Append(("Length", "100")).ToArray()))["data"].AsArray().ToList();
+        Task<HttpResponseMessage> SaveAsync(string action, int id, string sourcePath, string targetUrl) =>
+            PostAsync(action, ("Id", id.ToString()), ("StoreId", "1"), ("SourcePath", sourcePath), ("TargetUrl", targetUrl), ("StatusCode", "0"), ("IsActive", "true"));
+
+        Assert.Equal("/soy-candle", Assert.Single(await RowsAsync(("KindId", ((int)RedirectKind.Product).ToString()), ("SearchText", "soy")))["targetUrl"].ToString());
+
+        Assert.Equal(HttpStatusCode.Redirect, (await SaveAsync("Create", 0, "/old-promo.html", "/cart")).StatusCode);
+        Assert.Equal("/cart", (await GetAsync("/old-promo.html")).Headers.Location?.OriginalString);
+        var row = Assert.Single(await RowsAsync(("SearchText", "old-promo")));
+        Assert.Equal(HttpStatusCode.Redirect, (await SaveAsync("Edit", (int)row["id"], "/old-promo.html", "/search")).StatusCode);
+        Assert.Equal("/search", (await GetAsync("/old-promo.html")).Headers.Location?.OriginalString);
+        var refused = await (await SaveAsync("Create", 0, "/OLD-promo.html/", "/cart")).Content.ReadAsStringAsync();
+        Assert.Contains("Plugins.Misc.PrestashopMigrationToolkit.Redirects.SourcePathExists", refused);
+        Assert.Single(await RowsAsync(("SearchText", "old-promo")));
+
+        var test = await JsonAsync("TestPath", ("TestPath", "/index.php?id_product=2"));
+        Assert.Equal(("/ceramic-vase", 301), (test["targetUrl"].ToString(), (int)test["statusCode"]));
+        Assert.False((bool)(await JsonAsync("TestPath", ("TestPath", "/en/nothing-here")))["found"]);
+
+        async Task SetSlugAsync(string from, string to) => await _shop.Host.WithScopeAsync(async provider =>
+        {
+            var urlRecords = provider.GetRequiredService<IRepository<UrlRecord>>();
+            var urlRecord = urlRecords.Table.Single(record => record.Slug == from);
+            urlRecord.Slug = to;
+            await urlRecords.UpdateAsync(urlRecord);
+            return 0;
+        });
+        await SetSlugAsync("brass-table-lamp", "brass-lamp");
+        try
+        {
+            Assert.True((int)(await JsonAsync("RefreshTargets"))["updated"] >= 1);
+            Assert.Equal("/brass-lamp", Assert.Single(await RowsAsync(("SearchText", "/product/5-")))["targetUrl"].ToString());
+        }
+        finally
+        {
+            await SetSlugAsync("brass-lamp", "brass-table-lamp");
+            await JsonAsync("RefreshTargets");
+        }
+
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync("DeleteSelected", ("selectedIds", row["id"].ToString()))).StatusCode);
+        Assert.Empty(await RowsAsync(("SearchText", "old-promo")));
+        Assert.Null((await GetAsync("/old-promo.html")).Headers.Location);
     }
 }

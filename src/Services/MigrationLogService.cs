@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
+using Nop.Core;
 using Nop.Data;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
@@ -95,6 +96,51 @@ public class MigrationLogService
             .OrderByDescending(log => log.Id)
             .Take(count)
             .ToListAsync();
+
+    /// <summary>
+    /// Searches the log lines, newest first.
+    /// </summary>
+    /// <param name="createdFromUtc">The earliest time, if any.</param>
+    /// <param name="createdToUtc">The latest time, if any.</param>
+    /// <param name="runId">The run id, if any.</param>
+    /// <param name="stepTypeId">The step, if any.</param>
+    /// <param name="logLevelId">The level, if any.</param>
+    /// <param name="entityTypeId">The PrestaShop entity type, if any.</param>
+    /// <param name="searchText">Text of the message or the details, if any.</param>
+    /// <param name="pageIndex">The page index.</param>
+    /// <param name="pageSize">The page size.</param>
+    public virtual async Task<IPagedList<MigrationLog>> SearchAsync(DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
+        int? runId = null, int? stepTypeId = null, int? logLevelId = null, int? entityTypeId = null, string searchText = null,
+        int pageIndex = 0, int pageSize = int.MaxValue)
+    {
+        var query = _logRepository.Table;
+
+        if (createdFromUtc.HasValue)
+            query = query.Where(log => log.CreatedOnUtc >= createdFromUtc.Value);
+
+        if (createdToUtc.HasValue)
+            query = query.Where(log => log.CreatedOnUtc <= createdToUtc.Value);
+
+        if (runId.HasValue)
+            query = query.Where(log => log.RunId == runId.Value);
+
+        if (stepTypeId.HasValue)
+            query = query.Where(log => log.StepTypeId == stepTypeId.Value);
+
+        if (logLevelId.HasValue)
+            query = query.Where(log => log.LogLevelId == logLevelId.Value);
+
+        if (entityTypeId.HasValue)
+            query = query.Where(log => log.EntityTypeId == entityTypeId.Value);
+
+        if (!string.IsNullOrWhiteSpace(searchText))
+        {
+            var text = searchText.Trim();
+            query = query.Where(log => log.Message.Contains(text) || log.Details.Contains(text));
+        }
+
+        return await query.OrderByDescending(log => log.Id).ToPagedListAsync(pageIndex, pageSize);
+    }
 
     /// <summary>
     /// Deletes the log lines written before the given time.
