@@ -206,18 +206,26 @@ public class MigrationRunService
         if (run == null)
             return;
 
-        var step = (await GetStepsAsync(runId)).FirstOrDefault(item => item.StepTypeId == run.CurrentStepTypeId);
-        if (step != null && step.Status is not (MigrationStepStatus.Completed or MigrationStepStatus.CompletedWithErrors or MigrationStepStatus.Skipped))
-        {
-            step.Status = MigrationStepStatus.Cancelled;
-            await UpdateStepAsync(step);
-        }
+        await CancelStepAsync((await GetStepsAsync(runId)).FirstOrDefault(item => item.StepTypeId == run.CurrentStepTypeId));
 
         run.Status = MigrationRunStatus.Cancelled;
         run.CancelRequested = false;
         run.PauseRequested = false;
         run.FinishedOnUtc = DateTime.UtcNow;
         await UpdateRunAsync(run);
+    }
+
+    /// <summary>
+    /// Marks a step that has not ended as cancelled.
+    /// </summary>
+    /// <param name="step">The step, if any.</param>
+    public virtual async Task CancelStepAsync(MigrationStep step)
+    {
+        if (step == null || step.Status is MigrationStepStatus.Completed or MigrationStepStatus.CompletedWithErrors or MigrationStepStatus.Skipped)
+            return;
+
+        step.Status = MigrationStepStatus.Cancelled;
+        await UpdateStepAsync(step);
     }
 
     /// <summary>

@@ -475,11 +475,7 @@ public class MigrationEngine
             {
                 run.Status = MigrationRunStatus.Cancelled;
 
-                if (context.Step != null && context.Step.Status is not (MigrationStepStatus.Completed or MigrationStepStatus.CompletedWithErrors or MigrationStepStatus.Skipped))
-                {
-                    context.Step.Status = MigrationStepStatus.Cancelled;
-                    await _runService.UpdateStepAsync(context.Step);
-                }
+                await _runService.CancelStepAsync(context.Step);
 
                 await LogAsync(context, MigrationLogLevel.Warning, "Migration cancelled.");
 
