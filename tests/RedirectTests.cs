@@ -99,6 +99,19 @@ public class RedirectTests : IClassFixture<RedirectTests.ImportedShop>
     }
 
     [Fact]
+    public async Task TheSuppliersPathGoesToTheListOfTheSupplierModeWithOrWithoutItsRow()
+    {
+        Assert.Equal("/vendor/all", (await GetAsync("/suppliers")).Headers.Location?.OriginalString);
+
+        var targets = await _shop.Host.WithScopeAsync(async provider =>
+        {
+            var redirects = provider.GetRequiredService<MigrationRedirectService>();
+            return ((await redirects.ResolvePatternAsync(1, "/suppliers"))?.TargetUrl, (await redirects.ResolvePatternAsync(1, "/browselist"))?.TargetUrl);
+        });
+        Assert.Equal(("/vendor/all", "/browselist-content"), targets);
+    }
+
+    [Fact]
     public async Task PostsPassThroughAndStatusAndDisabledRedirectsFollowTheSettings()
     {
         const string oldUrl = "/en/living-room/1-linen-cushion-cover.html";

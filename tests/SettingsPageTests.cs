@@ -64,6 +64,10 @@ public class SettingsPageTests
         var page = await host.Client.GetStringAsync(PageUrl);
         Assert.Contains("id=\"PageSize\" name=\"PageSize\" value=\"50\"", page);
         Assert.Contains("id=\"StoreUrl\" name=\"StoreUrl\" value=\"http://127.0.0.1:8080/\"", page);
+
+        // the webservice path typed after the shop's address is not part of it
+        await SaveAsync(host, ("StoreUrl", "http://127.0.0.1:8080/api/"));
+        Assert.Equal("http://127.0.0.1:8080/", (await LoadSettingsAsync(host)).StoreUrl);
     }
 
     [Fact]

@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
@@ -148,5 +150,29 @@ public class WebserviceTests(WebserviceFixture fixture) : IClassFixture<Webservi
         Assert.False(response.IsSuccess);
         Assert.Equal(401, response.StatusCode);
         Assert.StartsWith("Authentication failed", response.Error);
+    }
+
+    [Fact]
+    public async Task AnErrorPageThatRepeatsTheRequestShowsTheKeyMasked()
+    {
+        await using var errorPage = WebApplication.CreateBuilder().Build();
+        errorPage.Urls.Add($"http://127.0.0.1:{TestHost.FreePort()}");
+        errorPage.Run(context =>
+        {
+            context.Response.StatusCode = 400;
+            return context.Response.WriteAsync("Bad request: " + context.Request.QueryString);
+        });
+        await errorPage.StartAsync();
+
+        var response = await WithAsync((provider, settings) =>
+        {
+            settings.StoreUrl = errorPage.Urls.Single();
+            settings.UseKeyInQueryString = true;
+            return provider.GetRequiredService<PrestashopWebserviceClient>().GetJsonAsync(settings, "products", null, CancellationToken.None);
+        });
+
+        Assert.Equal(400, response.StatusCode);
+        Assert.Contains("Bad request: ?output_format=JSON&ws_key=" + PrestashopWebserviceClient.MaskKey(fixture.Shop.Key), response.Error);
+        Assert.DoesNotContain(fixture.Shop.Key, response.Error);
     }
 }

@@ -129,7 +129,11 @@ public class MigrationMapService
 
             // Only ids that never landed become later dependency skips.
             foreach (var missing in chunk.Where(id => !result.ContainsKey(id)))
+            {
+                if (_missing.Count >= MaxCachedMaps)
+                    _missing.Clear();
                 _missing.Add(Key(storeId, missing));
+            }
         }
 
         return result;

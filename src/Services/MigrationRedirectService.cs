@@ -297,7 +297,7 @@ public class MigrationRedirectService
         return path is null ? (ValueTuple<string, string, int>?)null : (path, found.EntityName, found.EntityId);
     }
 
-    protected async Task<string> GetSuppliersPathAsync(int storeId)
+    public virtual async Task<string> GetSuppliersPathAsync(int storeId)
     {
         var settings = await _settingService.LoadSettingAsync<PrestashopMigrationSettings>(storeId);
         return settings.SupplierMode == SupplierMode.Vendor ? "/vendor/all" : "/supplier/all";
@@ -603,7 +603,7 @@ public class MigrationRedirectService
 
         if (FixedPaths.TryGetValue(path, out var fixedTarget))
         {
-            var target = path == "/browselist"
+            var target = path == "/suppliers"
                 ? await GetSuppliersPathAsync(storeId)
                 : fixedTarget;
             return (target, null, 0);

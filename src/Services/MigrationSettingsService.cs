@@ -153,7 +153,8 @@ public class MigrationSettingsService
 
         foreach (var duplicated in new[] { "webservice", "api", "index.php" })
         {
-            if (normalized.EndsWith(duplicated, StringComparison.OrdinalIgnoreCase))
+            normalized = normalized.TrimEnd('/');
+            if (normalized.EndsWith('/' + duplicated, StringComparison.OrdinalIgnoreCase))
                 normalized = normalized[..^duplicated.Length];
         }
 

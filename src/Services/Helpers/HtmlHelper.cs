@@ -16,7 +16,7 @@ public static class HtmlHelper
 
     private static readonly Regex BlankLines = new(@"\s*\n\s*", RegexOptions.Compiled);
 
-    private static readonly Regex Links = new(@"(?<attribute>href\s*=\s*)(?<quote>"")(?!https?://|mailto:|#)/?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex Links = new(@"(?<attribute>href\s*=\s*)(?<quote>"")(?!https?://|mailto:|tel:|//|#)/?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// Optionally sanitize an HTML value.
@@ -68,7 +68,7 @@ public static class HtmlHelper
         if (string.IsNullOrEmpty(text) || text.Length <= maxLength)
             return text ?? string.Empty;
 
-        var truncated = text[..maxLength];
+        var truncated = text[..Math.Max(0, maxLength - 3)];
         var space = truncated.LastIndexOf(' ');
         if (space > maxLength / 2)
             truncated = truncated[..space];

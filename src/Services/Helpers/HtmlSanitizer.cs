@@ -26,7 +26,7 @@ public static class HtmlSanitizer
 
     private static readonly HashSet<string> RawTextElements = new(StringComparer.Ordinal)
     {
-        "bdo", "style", "textarea", "title", "noscript", "xmp",
+        "style", "textarea", "title", "noscript", "xmp",
         "noembed", "noframes"
     };
 
@@ -187,6 +187,9 @@ public static class HtmlSanitizer
     {
         var decoded = EntityRegex.Replace(value, match =>
         {
+            if (match.Groups["3"].Success)
+                return match.Groups["3"].Value == "colon" ? ":" : " ";
+
             var isHex = match.Groups["1"].Success;
             var digits = (isHex ? match.Groups["1"].Value : match.Groups["2"].Value).TrimStart('0');
             var style = isHex ? NumberStyles.HexNumber : NumberStyles.None;

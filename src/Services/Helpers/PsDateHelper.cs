@@ -51,7 +51,7 @@ public static class PsDateHelper
         }
 
         value = value.Trim();
-        if (value.StartsWith("0", StringComparison.Ordinal))
+        if (value.StartsWith("0000", StringComparison.Ordinal))
         {
             return null;
         }

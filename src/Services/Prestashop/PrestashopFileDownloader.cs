@@ -65,7 +65,8 @@ public class PrestashopFileDownloader
                 try
                 {
                     // Redirects are walked by hand rather than left to HttpClient so a redirect to
-                    // another host can be refused while the Authorization header is in play.
+                    // another host, or from HTTPS to plain HTTP, can be refused while the
+                    // Authorization header is in play.
                     // Set it per-hop on this request only: writing DefaultRequestHeaders here
                     // would race with concurrent downloads sharing this HttpClient.
                     var current = start;
@@ -93,8 +94,9 @@ public class PrestashopFileDownloader
                         response = null;
 
                         var sameHost = string.Equals(next.Host, current.Host, StringComparison.OrdinalIgnoreCase);
+                        var downgrade = current.Scheme == Uri.UriSchemeHttps && next.Scheme != Uri.UriSchemeHttps;
                         if (hop >= PrestashopMigrationDefaults.MaxRedirects ||
-                            (!sameHost && !string.IsNullOrEmpty(authorization)))
+                            ((!sameHost || downgrade) && !string.IsNullOrEmpty(authorization)))
                         {
                             return (null, null, null,
                                 $"Blocked cross-origin redirect to {next.GetLeftPart(UriPartial.Authority)} (HTTP {code}).");

@@ -25,7 +25,7 @@ public static class PrestashopId
         if (string.IsNullOrWhiteSpace(id))
             return string.Empty;
 
-        var slash = id.IndexOf('/');
+        var slash = id.LastIndexOf('/');
         return slash > 0 ? id[..slash] : string.Empty;
     }
 

@@ -181,7 +181,8 @@ public class PrestashopWebserviceClient
 
     /// <summary>
     /// Sends a GET request. HttpClient auto-redirects remain disabled so the
-    /// Authorization header can only reach the configured store host.
+    /// Authorization header can only reach the configured store host, and never
+    /// leaves HTTPS for plain HTTP.
     /// </summary>
     protected async Task<(HttpResponseMessage? Response, string? Error)> SendAsync(
         string url, string? authorization, CancellationToken cancellationToken)
@@ -203,6 +204,7 @@ public class PrestashopWebserviceClient
                 : new Uri(current, response.Headers.Location);
             response.Dispose();
             if (!string.Equals(target.Host, current.Host, StringComparison.OrdinalIgnoreCase) ||
+                (current.Scheme == Uri.UriSchemeHttps && target.Scheme != Uri.UriSchemeHttps) ||
                 hop >= PrestashopMigrationDefaults.MaxRedirects)
                 return (null, $"Refusing redirect from {current.GetLeftPart(UriPartial.Authority)} to {target.GetLeftPart(UriPartial.Authority)} (HTTP {status}).");
 
@@ -353,8 +355,8 @@ public class PrestashopWebserviceClient
                     result.Body = body;
                     stopwatch.Stop();
                     result.StatusCode = (int)response.StatusCode;
-                    ParseBody(result);
                     result.Body = MaskBody(settings, result.Body);
+                    ParseBody(result);
 
                     if (response.IsSuccessStatusCode && result.IsJson && string.IsNullOrEmpty(result.Error) && !result.Errors.Any())
                     {

@@ -30,7 +30,8 @@ public class RedirectMigrator(MigrationServices services, MigrationRedirectServi
 
         foreach ((var path, var target) in MigrationRedirectService.FixedPaths)
         {
-            if ((await _redirectService.UpsertAsync(context.StoreId, path, target, RedirectKind.FixedPage, null, 0,
+            if ((await _redirectService.UpsertAsync(context.StoreId, path,
+                    path == "/suppliers" ? await _redirectService.GetSuppliersPathAsync(context.StoreId) : target, RedirectKind.FixedPage, null, 0,
                     0, context.Run.Id, false)).Item2)
                 created++;
         }
