@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Topics;
+using Nop.Data;
 using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Tests;
@@ -111,5 +112,25 @@ public class CartRuleCmsPageTests
         await RunAsync(host, shop, MigrationStepType.CmsPages);
         var staged = await host.RowsAsync<MigrationStaging>();
         Assert.Contains(staged, row => row.PrestashopId == "cms/3" && row.Status == StagingStatus.Skipped && row.Error == "inactive CMS page");
+    }
+
+    [Fact]
+    public async Task ACmsPageWhoseTopicAlreadyExistsIsImportedIntoItWithoutOwningIt()
+    {
+        var (host, shop) = await StartAsync();
+        await using var _ = shop;
+        await using var __ = host;
+        var existing = new Topic { SystemName = PrestashopMigrationDefaults.CmsTopicSystemNamePrefix + "delivery", Title = "Delivery (store)", Published = true };
+        await host.WithScopeAsync(async provider =>
+        {
+            await provider.GetRequiredService<IRepository<Topic>>().InsertAsync(existing);
+            return 0;
+        });
+
+        await RunAsync(host, shop, MigrationStepType.CmsPages);
+
+        var map = Assert.Single(await host.RowsAsync<MigrationMap>(), map => map.PrestashopId == "cms/1");
+        Assert.Equal((existing.Id, false), (map.NopEntityId, map.CreatedByPlugin));
+        Assert.Equal("Delivery", (await host.RowsAsync<Topic>()).Single(topic => topic.Id == existing.Id).Title);
     }
 }

@@ -211,7 +211,10 @@ public class ProductChangeTests
 
         var data = PrestashopStandIn.ReadDataFile();
         var resources = data["resources"]!;
-        resources["products"]!.AsArray().Single(row => row!["reference"]!.ToString() == "CANDLE-SOY")!["price"] = "14.000000";
+        var candleRow = resources["products"]!.AsArray().Single(row => row!["reference"]!.ToString() == "CANDLE-SOY")!;
+        candleRow["price"] = "14.000000";
+        // sold as a download from now on
+        candleRow["is_virtual"] = "1";
         // 20 % off the vase from 2024 on, with no end
         var sale = resources["specific_prices"]![0]!.DeepClone().AsObject();
         sale["id"] = 6;
@@ -228,7 +231,7 @@ public class ProductChangeTests
         }
 
         var candle = await ProductImport.ProductAsync(host, "CANDLE-SOY");
-        Assert.Equal(14m, candle.Price);
+        Assert.Equal((14m, false), (candle.Price, candle.IsShipEnabled));
         Assert.Equal(11.90m, Assert.Single(await host.RowsAsync<TierPrice>(), price => price.ProductId == candle.Id).Price);
         var vase = await ProductImport.ProductAsync(host, "VASE-CER");
         Assert.Equal((36m, 45m), (vase.Price, vase.OldPrice));

@@ -152,7 +152,7 @@ public class CategoryMigrator(MigrationServices services,
         foreach (string sourcePath in sourcePaths)
         {
             await _redirectService.UpsertAsync(context.StoreId, "/c/" + psId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/" + sourcePath,
-                target ?? "/c/",
+                string.IsNullOrEmpty(target) ? "/c/" : target,
                 RedirectKind.Category, parentId > 0 ? "Category" : null, parentId, 0, context.Run.Id, true);
         }
 
@@ -215,7 +215,7 @@ public class CategoryMigrator(MigrationServices services,
         if (existing != null && !ShouldUpdate(context, map, psDate, contentHash))
             return LoadResult.Skipped(nopEntityId: existing.Id);
 
-        bool isCreatedByPlugin = map?.CreatedByPlugin ?? true;
+        bool isCreatedByPlugin = existing == null || (map?.CreatedByPlugin ?? true);
 
         // a category created by our own earlier pass is found through its map; otherwise, when enabled,
         // an existing category with the same slug is adopted and marked as not created by the plugin.
@@ -228,7 +228,7 @@ public class CategoryMigrator(MigrationServices services,
                 if (existing?.Deleted ?? false)
                     existing = null;
 
-                if (existing != null && map == null)
+                if (existing != null)
                     isCreatedByPlugin = false;
             }
         }

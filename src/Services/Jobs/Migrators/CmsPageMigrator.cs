@@ -87,7 +87,7 @@ public class CmsPageMigrator : TopicMigratorBase
             if (unmapped != null)
             {
                 await LogAsync(context, MigrationLogLevel.Info,
-                    $"CMS page '{title}' skipped because topic '{unmapped.SystemName}' already exists.",
+                    $"CMS page '{title}' is imported into topic '{unmapped.SystemName}', which already exists.",
                     entityType: PrestashopEntityType.CmsPage, prestashopId: row.PrestashopId, nopEntityId: unmapped.Id);
             }
             topic = unmapped;
@@ -184,7 +184,7 @@ public class CmsPageMigrator : TopicMigratorBase
         };
 
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CmsPage, row.PrestashopId,
-            nameof(Topic), topic.Id, context.Run.Id, createdByPlugin: map?.CreatedByPlugin ?? true,
+            nameof(Topic), topic.Id, context.Run.Id, createdByPlugin: map?.CreatedByPlugin ?? isNew,
             handle: seoUrl ?? string.Empty, prestashopUpdatedAtUtc: lastUpdateUtc,
             contentHash: contentHash, extraJson: info.ToJsonString());
 

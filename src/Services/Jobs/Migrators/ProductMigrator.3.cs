@@ -16,7 +16,7 @@ public partial class ProductMigrator : EntityMigratorBase
         var psProductId = PrestashopJson.Id(json);
         var imageIds = PrestashopJson.AssocIds(json, "images");
 
-        if (!imageIds.Any() || !await CanDownloadImagesAsync(context))
+        if (imageIds.Any() && !await CanDownloadImagesAsync(context))
             return pictures;
 
         var coverId = PrestashopJson.Long(json, "id_default_image") ?? 0L;

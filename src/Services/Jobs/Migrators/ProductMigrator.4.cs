@@ -70,7 +70,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
             _attachments.TryGetValue(attachmentId, out JsonElement meta);
             fileName = string.IsNullOrWhiteSpace(fileName) && meta.ValueKind == JsonValueKind.Object
-                ? PrestashopJson.Str(meta, "file")
+                ? PrestashopJson.Str(meta, "file_name")
                 : fileName;
 
             fileName = string.IsNullOrWhiteSpace(fileName)

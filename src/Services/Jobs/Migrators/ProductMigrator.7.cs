@@ -22,7 +22,7 @@ public partial class ProductMigrator : EntityMigratorBase
             rawType = PrestashopJson.Str(json, "type")
                       ?? (PrestashopJson.Bool(json, "is_pack") ? "pack"
                         : PrestashopJson.Bool(json, "is_bundle") ? "bundle" : "standard");
-        var isPack = PrestashopJson.Bool(json, "is_bundle") || string.Equals(rawType, "bundle", StringComparison.OrdinalIgnoreCase);
+        var isVirtual = PrestashopJson.Bool(json, "is_virtual") || string.Equals(rawType, "virtual", StringComparison.OrdinalIgnoreCase);
         var taxGroupId = PrestashopJson.Long(json, "id_tax_rules_group") ?? 0;
 
         product.Name = CommonHelper.EnsureMaximumLength(name, 400)!;
@@ -64,7 +64,7 @@ public partial class ProductMigrator : EntityMigratorBase
             if (vendorId > 0) product.VendorId = vendorId;
         }
 
-        product.IsShipEnabled = !isPack;
+        product.IsShipEnabled = !isVirtual;
         if (isNew || settings.OverwriteAdminEditableFields)
             product.VisibleIndividually = !string.Equals(PrestashopJson.Str(json, "visibility"), "none", StringComparison.OrdinalIgnoreCase);
         product.DisableBuyButton = !PrestashopJson.Bool(json, "available_for_order", true);
