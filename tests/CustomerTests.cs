@@ -9,6 +9,7 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Tax;
+using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Security;
 
@@ -149,6 +150,10 @@ public class CustomerTests(CustomerFixture fixture) : IClassFixture<CustomerFixt
         var john = await CustomerAsync(host, 1);
         Assert.Equal(2, addressMappings.Count(mapping => mapping.CustomerId == john.Id));
         Assert.Equal((await MapAsync(host, "addresses/1")).NopEntityId, john.BillingAddressId);
+        // Lucas ordered as a guest: he stays a guest, without a password
+        var lucas = await CustomerAsync(host, 3);
+        Assert.Equal(new[] { NopCustomerDefaults.GuestsRoleName }, RolesOf(lucas));
+        Assert.DoesNotContain(await host.RowsAsync<CustomerPassword>(), password => password.CustomerId == lucas.Id);
 
         var subscriptions = await host.RowsAsync<NewsLetterSubscription>();
         Assert.Equal(new[] { "emma.rossi@example.it", "john.smith@example.com" }, subscriptions.Select(subscription => subscription.Email).OrderBy(email => email));
@@ -159,6 +164,25 @@ public class CustomerTests(CustomerFixture fixture) : IClassFixture<CustomerFixt
         Assert.Equal("customer-6@" + PrestashopMigrationDefaults.PlaceholderEmailDomain, paul.Email);
         Assert.Contains(await host.RowsAsync<MigrationLog>(), log => log.PrestashopId == "customers/6" && log.LogLevel == MigrationLogLevel.Warning
             && log.Message.Contains("Invalid email 'paul.durand@@example'"));
+    }
+
+    [Fact]
+    public async Task AnAddressThePreExistingCustomerAlreadyHasStaysHis()
+    {
+        await using var host = await TestHost.StartAsync();
+        await ImportAsync(host, null, MigrationStepType.Customers);
+        // John and his addresses were in the store before the import: no map of them
+        await host.WithScopeAsync(async provider =>
+        {
+            var maps = provider.GetRequiredService<IRepository<MigrationMap>>();
+            await maps.DeleteAsync(maps.Table.Where(map => map.PrestashopId == "customers/1" || map.PrestashopId.StartsWith("addresses/")).ToList());
+            return 0;
+        });
+
+        await ImportAsync(host, null, MigrationStepType.Customers);
+
+        var address = await MapAsync(host, "addresses/1");
+        Assert.Equal(((await CustomerAsync(host, 1)).BillingAddressId, false), (address.NopEntityId, address.CreatedByPlugin));
     }
 
     [Fact]
@@ -201,7 +225,8 @@ public class CustomerTests(CustomerFixture fixture) : IClassFixture<CustomerFixt
 
         await ImportAsync(host, settings => settings.PasswordMode = PasswordMode.RandomPasswordAndQueuePasswordRecovery, MigrationStepType.Customers);
 
-        var withOrders = fixture.Rows("orders").Select(order => "customers/" + order["id_customer"]).Distinct().OrderBy(id => id).ToArray();
+        var guests = fixture.Rows("customers").Where(row => row["is_guest"]!.ToString() == "1").Select(row => "customers/" + row["id"]).ToList();
+        var withOrders = fixture.Rows("orders").Select(order => "customers/" + order["id_customer"]).Except(guests).Distinct().OrderBy(id => id).ToArray();
         Assert.Equal(withOrders, await AttributesAsync(host, PrestashopMigrationDefaults.PasswordRecoveryPendingAttribute));
 
         Task<int> SendAsync(int batchSize) => host.WithScopeAsync(provider => provider.GetRequiredService<PasswordRecoveryService>().SendPendingAsync(batchSize));

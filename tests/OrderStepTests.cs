@@ -79,7 +79,8 @@ public class OrderStepTests
         var shipments = await host.RowsAsync<Shipment>();
         Assert.Equal(new[] { orders[0].Id, orders[1].Id, orders[4].Id }, shipments.Select(shipment => shipment.OrderId).OrderBy(id => id));
         Assert.Equal("6A12345678901", shipments.Single(shipment => shipment.OrderId == first.Id).TrackingNumber);
-        Assert.Equal(4, (await host.RowsAsync<ShipmentItem>()).Count);
+        // the refunded candle of order 2 never shipped
+        Assert.Equal(3, (await host.RowsAsync<ShipmentItem>()).Count);
     }
 
     [Fact]

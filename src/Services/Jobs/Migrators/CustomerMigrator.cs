@@ -294,7 +294,7 @@ public class CustomerMigrator : EntityMigratorBase
                 [Strings.Dni] = PrestashopJson.Str(json, Strings.Dni)
             };
 
-            var ownedAddress = map?.CreatedByPlugin != false;
+            var ownedAddress = map?.CreatedByPlugin ?? ReferenceEquals(existingAddress, built);
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Address, row.PrestashopId,
                 Strings.AddressTable, existingAddress.Id, context.Run.Id, createdByPlugin: ownedAddress, parentNopEntityId: customer.Id,
                 extraJson: extraJson.ToJsonString());
@@ -529,9 +529,9 @@ public class CustomerMigrator : EntityMigratorBase
             append(Strings.PrestashopJsonProperties.NoteJson, PrestashopJson.Str(json, Strings.NIP));
             append(Strings.PrestashopJsonProperties.SecureKeyJson, PrestashopJson.Str(json, Strings.SecureKeyJson));
             append(Strings.LastPasswdGenJson, PrestashopJson.Str(json, Strings.LastPasswdGenJson));
-            if (PrestashopJson.Bool(json, Strings.NewsletterDateAdd_Active))
+            if (PrestashopJson.Bool(json, Strings.NewsletterJson))
             {
-                append(Strings.IsGuest, Strings.True);
+                append(Strings.NewsletterJson, Strings.True);
             }
 
             append(Strings.PrestashopJsonProperties.ReferrerJson, PrestashopJson.Str(json, Strings.ReferrerJson));
@@ -560,7 +560,7 @@ public class CustomerMigrator : EntityMigratorBase
         }
 
         // The password cannot be migrated (PrestaShop passwords are not recoverable).
-        var needsPassword = isNew || await _customerService.GetCurrentPasswordAsync(existing.Id) == null;
+        var needsPassword = !guest && (isNew || await _customerService.GetCurrentPasswordAsync(existing.Id) == null);
         if (needsPassword)
         {
             // Require a password change unless a fixed password is configured or the email is a placeholder.
@@ -570,9 +570,9 @@ public class CustomerMigrator : EntityMigratorBase
         await _customerService.UpdateCustomerAsync(existing);
         var customer = existing;
 
-        // Role assignments. The default "Registered" role applies to all web-registered customers;
-        // PrestaShop's associated groups add to that.
-        var registered = await GetOrCreateRoleAsync(context, NopCustomerDefaults.RegisteredRoleName, null);
+        // Role assignments. The default "Registered" role applies to all web-registered customers, the
+        // "Guests" role to a guest imported as a guest; PrestaShop's associated groups add to that.
+        var registered = await GetOrCreateRoleAsync(context, guest ? NopCustomerDefaults.GuestsRoleName : NopCustomerDefaults.RegisteredRoleName, null);
         await AddRoleAsync(customer, registered);
         if (!string.IsNullOrWhiteSpace(settings.DefaultCustomerRoleSystemName) && !string.Equals(settings.DefaultCustomerRoleSystemName.Trim(), NopCustomerDefaults.RegisteredRoleName, StringComparison.OrdinalIgnoreCase))
         {

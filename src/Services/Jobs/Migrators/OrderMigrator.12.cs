@@ -115,7 +115,7 @@ public partial class OrderMigrator : EntityMigratorBase
             new(JSON.Migration.ORIGINAL_PAYMENT_METHOD, paymentMethodName??string.Empty, CustomValueDisplayLocation.Hidden),
             new(JSON.Migration.ORIGINAL_SHIPPING_METHOD, shippingMethod, CustomValueDisplayLocation.Hidden),
             new(JSON.Migration.PRESTASHOP_CART_ID, PrestashopJson.Str(json, JSON.PS.COL.ID_CART)??string.Empty, CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.PRESTASHOP_REF, PrestashopJson.Long(json, JSON.PS.COL.ORDER_REFERENCE)>0 ? PrestashopJson.Str(json, JSON.PS.COL.ORDER_REFERENCE) : string.Empty, CustomValueDisplayLocation.Hidden),
+            new(JSON.Migration.PRESTASHOP_REF, PrestashopJson.Str(json, JSON.PS.COL.ORDER_REFERENCE)??string.Empty, CustomValueDisplayLocation.Hidden),
         };
 
         var checkoutNotes = new List<string>();

@@ -68,8 +68,8 @@ public partial class OrderMigrator : EntityMigratorBase
                 var marker = productName.IndexOf(" - ", StringComparison.Ordinal);
                 description = marker > 0 ? Encode(productName[(marker + 3)..]) : string.Empty;
             }
-            if ((PrestashopJson.Long(detail, "download_deadline") ?? 0) > 0)
-                description = (string.IsNullOrEmpty(description) ? string.Empty : description + "<br />") + "Last possible downloading date: ";
+            if (context.PsDate(detail, "download_deadline") is { } downloadDeadline)
+                description = (string.IsNullOrEmpty(description) ? string.Empty : description + "<br />") + $"Last possible downloading date: {downloadDeadline:yyyy-MM-dd}";
             var unitIncl = PrestashopJson.Dec(detail, "unit_price_tax_incl") ?? PrestashopJson.Dec(detail, "total_price_tax_incl") ?? 0;
             var unitExcl = PrestashopJson.Dec(detail, "unit_price_tax_excl") ?? PrestashopJson.Dec(detail, "total_price_tax_excl") ?? 0;
             var totalIncl = PrestashopJson.Dec(detail, "total_price_tax_incl") ?? unitIncl * quantity;

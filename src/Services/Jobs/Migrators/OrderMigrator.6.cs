@@ -29,7 +29,7 @@ public partial class OrderMigrator : EntityMigratorBase
         bool IsDeliveredStatus(long stateId) => shop?.IsOrderState(stateId, "DELIVERED") ?? false;
         var orderId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(json));
         var currentStateId = PrestashopJson.Long(json, "current_state") ?? 0L;
-        var currentState = shop.GetOrderState(currentStateId);
+        var currentState = shop?.GetOrderState(currentStateId);
         var histories = GetChildren(orderId, PrestashopEntityType.OrderHistory)
             .Select(history => (Date: context.PsDate(history, "date_add"), StateId: PrestashopJson.Long(history, "id_order_state") ?? 0L))
             .OrderBy(history => history.Date ?? DateTime.MinValue)

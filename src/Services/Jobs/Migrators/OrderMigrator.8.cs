@@ -95,7 +95,8 @@ public partial class OrderMigrator : EntityMigratorBase
                 {
                     JsonElement detail = detailsByItem.TryGetValue(item.Id, out JsonElement d) ? d : default;
                     int qty = detail.ValueKind == JsonValueKind.Object ? ((PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity") ?? item.Quantity) - (PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity_refunded") ?? 0) - (PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity_return") ?? 0)) : item.Quantity;
-                    await _shipmentService.InsertShipmentItemAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = Math.Max(1, qty), WarehouseId = 0 });
+                    if (qty > 0)
+                        await _shipmentService.InsertShipmentItemAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = qty, WarehouseId = 0 });
                 }
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.OrderCarrier, row.PrestashopId, nameof(Shipment), shipment.Id, context.Run.Id, createdByPlugin: true, handle: trackingNumber, parentNopEntityId: order.Id);
             created++;
