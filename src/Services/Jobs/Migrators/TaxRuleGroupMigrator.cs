@@ -111,9 +111,9 @@ public class TaxRuleGroupMigrator : EntityMigratorBase
         {
             var countryId = PrestashopJson.Long(rule, "id_country").GetValueOrDefault();
             var taxId = PrestashopJson.Long(rule, "id_tax").GetValueOrDefault();
-            var taxRate = taxesById.TryGetValue(taxId, out var taxElement) ? taxElement : default;
-            var rate = taxRate.ValueKind == JsonValueKind.Object ? PrestashopJson.Dec(taxRate, "rate").GetValueOrDefault() : 0m;
-            var ruleName = taxRate.ValueKind == JsonValueKind.Object ? context.Lang(taxRate, "name") : null;
+            var tax = taxesById.TryGetValue(taxId, out var taxElement) ? taxElement : default;
+            var rate = tax.ValueKind == JsonValueKind.Object ? PrestashopJson.Dec(tax, "rate").GetValueOrDefault() : 0m;
+            var taxName = tax.ValueKind == JsonValueKind.Object ? context.Lang(tax, "name") : null;
             var country = context.Shop?.Countries.TryGetValue(countryId, out var found) == true
                 ? found.IsoCode
                 : countryId.ToString(CultureInfo.InvariantCulture);
@@ -126,14 +126,14 @@ public class TaxRuleGroupMigrator : EntityMigratorBase
                 ["zipCodeStart"] = PrestashopJson.Str(rule, "zipcode_from"),
                 ["zipCodeEnd"] = PrestashopJson.Str(rule, "zipcode_to"),
                 ["rate"] = rate,
-                ["taxName"] = ruleName,
+                ["taxName"] = taxName,
                 ["priority"] = PrestashopJson.Int(rule, "priority")
             });
 
             ruleSummaries.Add($"{country}" +
                               $"{(string.IsNullOrEmpty(region) ? string.Empty : " / " + region)}" +
                               $" = {rate.ToString("0.####", CultureInfo.InvariantCulture)}%" +
-                              $"{(string.IsNullOrEmpty(ruleName) ? string.Empty : " (" + ruleName + ")")}");
+                              $"{(string.IsNullOrEmpty(taxName) ? string.Empty : " (" + taxName + ")")}");
 
             fallbackRate ??= rate;
             var defaultCountryId = context.Shop?.DefaultCountryId;
