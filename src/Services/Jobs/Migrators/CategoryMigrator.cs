@@ -347,10 +347,10 @@ public class CategoryMigrator(MigrationServices services,
     protected static string GetDescription(MigrationContext context, JsonElement json, int languageId)
     {
         string description = PrestashopJson.Lang(json, "description", languageId);
-        string short_description = PrestashopJson.Lang(json, "short_description", languageId);
+        string shortDescription = PrestashopJson.Lang(json, "short_description", languageId);
 
-        if (!string.IsNullOrWhiteSpace(short_description))
-            description = (description ?? string.Empty) + short_description;
+        if (!string.IsNullOrWhiteSpace(shortDescription))
+            description = (description ?? string.Empty) + shortDescription;
 
         return HtmlHelper.Sanitize(description, context.Settings.SanitizeHtml);
     }

@@ -49,12 +49,12 @@ public class ManufacturerMigrator : EntityMigratorBase
         name = CommonHelper.EnsureMaximumLength(name, 400);
         var slug = PrestashopJson.Str(json, "link_rewrite");
         if (string.IsNullOrWhiteSpace(slug)) slug = await _services.SlugHelper.ToSlugAsync(name);
-        var launch = context.PsDate(json, "date_upd");
+        var updatedOn = context.PsDate(json, "date_upd");
         var hash = MigrationMapService.GetContentHash(row.Json);
         var map = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
         var manufacturer = map is null ? null : await _manufacturerService.GetManufacturerByIdAsync(map.NopEntityId);
         if (manufacturer?.Deleted == true) manufacturer = null;
-        if (manufacturer is not null && !ShouldUpdate(context, map, launch, hash)) return LoadResult.Skipped(nopEntityId: manufacturer.Id);
+        if (manufacturer is not null && !ShouldUpdate(context, map, updatedOn, hash)) return LoadResult.Skipped(nopEntityId: manufacturer.Id);
         var createdByPlugin = map?.CreatedByPlugin ?? true;
         if (manufacturer is null && settings.MatchExistingManufacturersByName)
         {
@@ -86,7 +86,7 @@ public class ManufacturerMigrator : EntityMigratorBase
             manufacturer.MetaKeywords = CommonHelper.EnsureMaximumLength(context.Lang(json, "meta_keywords"), 400);
             manufacturer.LimitedToStores = settings.LimitToTargetStore;
         }
-        manufacturer.UpdatedOnUtc = launch ?? now;
+        manufacturer.UpdatedOnUtc = updatedOn ?? now;
         if (insert)
         {
             await _manufacturerService.InsertManufacturerAsync(manufacturer);
@@ -117,7 +117,7 @@ public class ManufacturerMigrator : EntityMigratorBase
                 await _manufacturerService.UpdateManufacturerAsync(manufacturer);
             }
         }
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.SlugPrefix, manufacturer.Id, context.Run.Id, createdByPlugin, slug ?? savedSlug ?? string.Empty, prestashopUpdatedAtUtc: launch, contentHash: hash);
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.SlugPrefix, manufacturer.Id, context.Run.Id, createdByPlugin, slug ?? savedSlug ?? string.Empty, prestashopUpdatedAtUtc: updatedOn, contentHash: hash);
         return insert ? LoadResult.Inserted(manufacturer.Id) : LoadResult.Updated(manufacturer.Id);
     }
 

@@ -140,11 +140,11 @@ public class ShopMigrator : EntityMigratorBase
             ? null
             : await _currencyService.GetCurrencyByCodeAsync(shop.CurrencyCode);
 
-        var currencyNamed = MigrationRunService.HasStep(context.Run, MigrationStepType.Orders)
+        var currencyNeeded = MigrationRunService.HasStep(context.Run, MigrationStepType.Orders)
             || MigrationRunService.HasStep(context.Run, MigrationStepType.Products)
             || MigrationRunService.HasStep(context.Run, MigrationStepType.CartRules);
         var currencyHandled = false;
-        if (context.ShopCurrency is null && currencyNamed && !string.IsNullOrEmpty(shop.CurrencyCode))
+        if (context.ShopCurrency is null && currencyNeeded && !string.IsNullOrEmpty(shop.CurrencyCode))
         {
             if (!string.Equals(shop.CurrencyCode, context.PrimaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
             {
