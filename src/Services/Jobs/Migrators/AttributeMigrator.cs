@@ -77,13 +77,13 @@ public class AttributeMigrator : EntityMigratorBase
         var displayName = Nop.Core.CommonHelper.EnsureMaximumLength(
             !string.IsNullOrEmpty(publicName) ? publicName : !string.IsNullOrEmpty(name) ? name : $"Attribute {id}", 400);
 
-        var parent = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
-        var attribute = parent == null ? null : await _productAttributeService.GetProductAttributeByIdAsync(parent.NopEntityId);
+        var map = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
+        var attribute = map == null ? null : await _productAttributeService.GetProductAttributeByIdAsync(map.NopEntityId);
         var contentHash = MigrationMapService.GetContentHash(row.Json + string.Join("|", values.Select(value => value.Json)));
-        if (attribute != null && !ShouldUpdate(context, parent, null, contentHash))
+        if (attribute != null && !ShouldUpdate(context, map, null, contentHash))
             return LoadResult.Skipped(nopEntityId: attribute.Id);
 
-        var createdByPlugin = parent?.CreatedByPlugin ?? true;
+        var createdByPlugin = map?.CreatedByPlugin ?? true;
 
         var created = false;
         if (attribute == null)
@@ -112,9 +112,9 @@ public class AttributeMigrator : EntityMigratorBase
 
         if (createdByPlugin)
         {
-            foreach (var (index, language) in LocalizedHelper.GetTranslationLanguages(context))
+            foreach (var (psLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
                 await _services.LocalizedHelper.SaveValueAsync(attribute,
-                    item => item.Name, PrestashopJson.Lang(json, "public_name", index) ?? PrestashopJson.Lang(json, "name", index),
+                    item => item.Name, PrestashopJson.Lang(json, "public_name", psLanguageId) ?? PrestashopJson.Lang(json, "name", psLanguageId),
                     language.Id, value => Nop.Core.CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(value), 400));
         }
 
@@ -122,7 +122,7 @@ public class AttributeMigrator : EntityMigratorBase
         {
             ["group_type"] = PrestashopJson.Str(json, "group_type"),
             ["is_color_group"] = PrestashopJson.Bool(json, "is_color_group", false),
-            ["position"] = (JsonNode)(PrestashopJson.Int(json, "position") ?? 0)
+            ["position"] = PrestashopJson.Int(json, "position") ?? 0
         };
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.ProductOption, row.PrestashopId, nameof(ProductAttribute),
             attribute.Id, context.Run.Id, createdByPlugin, displayName, contentHash: contentHash, extraJson: payload.ToJsonString());
@@ -138,7 +138,7 @@ public class AttributeMigrator : EntityMigratorBase
             {
                 ["name"] = valueLanguages,
                 ["color"] = PrestashopJson.Str(valueJson, "color"),
-                ["position"] = (JsonNode)(PrestashopJson.Int(valueJson, "position") ?? value.SortOrder)
+                ["position"] = PrestashopJson.Int(valueJson, "position") ?? value.SortOrder
             };
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.ProductOptionValue, value.PrestashopId, OptionValueEntityName, 0,
                 context.Run.Id, false, Nop.Core.CommonHelper.EnsureMaximumLength(context.Lang(valueJson, "name"), 400), attribute.Id,

@@ -118,14 +118,14 @@ public class FeatureMigrator : EntityMigratorBase
         if (existing is not null && !ShouldUpdate(context, map, null, contentHash))
             return LoadResult.Skipped(nopEntityId: existing.Id);
 
-        var created = map?.CreatedByPlugin ?? true;
+        var createdByPlugin = map?.CreatedByPlugin ?? true;
         var inserted = false;
 
         if (existing is null)
         {
             existing = (await _specificationAttributeService.GetSpecificationAttributesByNameAsync(name, 0, int.MaxValue))
                 .FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
-            created = existing is null;
+            createdByPlugin = existing is null;
         }
 
         if (existing is null)
@@ -134,20 +134,20 @@ public class FeatureMigrator : EntityMigratorBase
             await _specificationAttributeService.InsertSpecificationAttributeAsync(existing);
             inserted = true;
         }
-        else if (created && context.Settings.OverwriteExisting && !string.Equals(existing.Name, name, StringComparison.Ordinal))
+        else if (createdByPlugin && context.Settings.OverwriteExisting && !string.Equals(existing.Name, name, StringComparison.Ordinal))
         {
             existing.Name = name;
             await _specificationAttributeService.UpdateSpecificationAttributeAsync(existing);
         }
 
-        if (created)
+        if (createdByPlugin)
         {
-            foreach (var (index, language) in LocalizedHelper.GetTranslationLanguages(context))
+            foreach (var (psLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
             {
                 await _services.LocalizedHelper.SaveValueAsync(
                     existing,
                     item => item.Name,
-                    PrestashopJson.Lang(json, "name", index),
+                    PrestashopJson.Lang(json, "name", psLanguageId),
                     language.Id,
                     value => CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(value), 400));
             }
@@ -160,12 +160,11 @@ public class FeatureMigrator : EntityMigratorBase
             nameof(SpecificationAttribute),
             existing.Id,
             context.Run.Id,
-            created,
+            createdByPlugin,
             name,
             contentHash: contentHash);
 
-        var nopValues = await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(existing.Id);
-        var nopValueList = nopValues.ToList();
+        var nopValueList = (await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(existing.Id)).ToList();
 
         foreach (var item in values)
         {
@@ -175,12 +174,12 @@ public class FeatureMigrator : EntityMigratorBase
             if (PrestashopJson.Bool(valueJson, "custom"))
             {
                 var langs = new System.Text.Json.Nodes.JsonObject();
-                foreach (var (languageIndex, languageValue) in PrestashopJson.Langs(valueJson, "value"))
+                foreach (var (languageId, languageValue) in PrestashopJson.Langs(valueJson, "value"))
                 {
-                    langs[languageIndex.ToString()] = languageValue;
+                    langs[languageId.ToString()] = languageValue;
                 }
 
-                var json2 = new System.Text.Json.Nodes.JsonObject
+                var customValueJson = new System.Text.Json.Nodes.JsonObject
                 {
                     ["custom"] = true,
                     ["custom_value"] = text,
@@ -199,7 +198,7 @@ public class FeatureMigrator : EntityMigratorBase
                     existing.Id,
                     null,
                     null,
-                    json2.ToJsonString());
+                    customValueJson.ToJsonString());
                 continue;
             }
 
@@ -233,12 +232,12 @@ public class FeatureMigrator : EntityMigratorBase
 
             if (valueCreated)
             {
-                foreach (var (index, language) in LocalizedHelper.GetTranslationLanguages(context))
+                foreach (var (psLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
                 {
                     await _services.LocalizedHelper.SaveValueAsync(
                         value,
                         v => v.Name,
-                        PrestashopJson.Lang(valueJson, "value", index),
+                        PrestashopJson.Lang(valueJson, "value", psLanguageId),
                         language.Id);
                 }
             }
