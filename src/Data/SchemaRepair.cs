@@ -16,8 +16,7 @@ public static class SchemaRepair
 		{
 			var migrationRunner = EngineContext.Current.Resolve<IMigrationRunner>();
 			IMigration[] migrations = new IMigration[] { new MapCreatedByRunIdMigration() };
-			IMigration[] array = migrations;
-			foreach (IMigration migration in array)
+			foreach (IMigration migration in migrations)
 			{
 				try
 				{
@@ -29,9 +28,9 @@ public static class SchemaRepair
 				}
 			}
 		}
-		catch (Exception exception2)
+		catch (Exception exception)
 		{
-			await logger.ErrorAsync("SchemaRepair: failed to run migrations", exception2);
+			await logger.ErrorAsync("SchemaRepair: failed to run migrations", exception);
 		}
 	}
 }
