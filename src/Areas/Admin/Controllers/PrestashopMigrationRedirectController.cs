@@ -249,7 +249,7 @@ public class PrestashopMigrationRedirectController : BaseAdminController
 
         var (_, lookupPath) = await _redirectService.SplitLanguagePrefixAsync(path, storeId);
         var match = await _redirectService.FindAsync(storeId, lookupPath, query, path);
-        var statusCode = match?.StatusCode is 301 or 302 ? match.StatusCode : (await _settingsService.LoadAsync(storeId)).RedirectStatusCode;
+        var statusCode = match?.StatusCode is StatusCodes.Status301MovedPermanently or StatusCodes.Status302Found ? match.StatusCode : (await _settingsService.LoadAsync(storeId)).RedirectStatusCode;
 
         return Json(match == null ? new { found = false, targetUrl = (string)null, statusCode = 0 } : new { found = true, targetUrl = match.TargetUrl, statusCode });
     }

@@ -63,7 +63,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.MelveVo.PrestashopMigrationToolkit.Configuration.Fields.OrdersToDate.RangeInvalid"))
             .When(model => model.OrdersFromDate.HasValue && model.OrdersToDate.HasValue
                         && (model.ActiveStoreScopeConfiguration == 0 || model.OrdersToDate_OverrideForStore));
-        RuleFor(model => model.PageSize).InclusiveBetween(10, 500)
+        RuleFor(model => model.PageSize).InclusiveBetween(10, PrestashopMigrationDefaults.MaxPageSize)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.MelveVo.PrestashopMigrationToolkit.Configuration.Fields.PageSize.Range"))
             .When(model => model.ActiveStoreScopeConfiguration == 0 || model.PageSize_OverrideForStore);
         RuleFor(model => model.RequestTimeoutSeconds).InclusiveBetween(30, 600)
