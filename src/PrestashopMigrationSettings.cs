@@ -306,7 +306,7 @@ public class PrestashopMigrationSettings : ISettings
     public PasswordMode PasswordMode { get; set; }
 
     /// <summary>
-    ///     Required only when PasswordMode=FixedPasswordForImportedCustomers.
+    ///     Required only when PasswordMode=FixedPasswordFromSetting.
     /// </summary>
     public string FixedPassword { get; set; }
 
