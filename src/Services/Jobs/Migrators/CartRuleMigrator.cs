@@ -90,13 +90,13 @@ public class CartRuleMigrator : EntityMigratorBase
             sb.AppendLine($"Gift product is free when added from a cart value of " +
                 $"{(PrestashopJson.Bool(json, "gift_product_discount_taxIncluded") ? "tax included" : "tax excluded")}.");
 
-        var shippingFlags = new[] { "free_shipping", "carrier_restriction", "group_restriction",
+        var restrictionFlags = new[] { "free_shipping", "carrier_restriction", "group_restriction",
             "cart_rule_restriction", "product_restriction", "shop_restriction" }
             .Where(name => PrestashopJson.Bool(json, name))
             .ToList();
-        if (shippingFlags.Any())
+        if (restrictionFlags.Any())
             sb.AppendLine("This rule uses NopCommerce's *automatic* discount application " +
-                $"(no coupon), which applies it to every shopper — {string.Join(", ", shippingFlags)}.");
+                $"(no coupon), which applies it to every shopper — {string.Join(", ", restrictionFlags)}.");
 
         if (PrestashopJson.Long(json, "gift_product") is > 0)
             sb.AppendLine("Reward: free gift — " +
@@ -118,7 +118,7 @@ public class CartRuleMigrator : EntityMigratorBase
             $"Stops further cart rule processing: {(PrestashopJson.Bool(json, "priority_stop") ? "Yes" : "No")}. " +
             $"Active: {(PrestashopJson.Bool(json, "active") ? "Yes" : "No")}");
 
-        return (sb.ToString().TrimEnd(), shippingFlags.Any());
+        return (sb.ToString().TrimEnd(), restrictionFlags.Any());
     }
 
     /// <summary>True when the rule carries restrictions the plugin cannot enforce.</summary>

@@ -85,15 +85,15 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
 
         var roleSystemName = PrestashopMigrationDefaults.GroupRoleSystemNamePrefix + psId.ToString(CultureInfo.InvariantCulture);
         var map = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
-        var role2 = map is null ? null : await _customerService.GetCustomerRoleByIdAsync(map.NopEntityId);
+        var groupRole = map is null ? null : await _customerService.GetCustomerRoleByIdAsync(map.NopEntityId);
         var createdByPlugin = map?.CreatedByPlugin ?? true;
-        if (role2 is null)
+        if (groupRole is null)
         {
-            role2 = await _customerService.GetCustomerRoleBySystemNameAsync(roleSystemName);
-            if (role2 is not null && map is null)
+            groupRole = await _customerService.GetCustomerRoleBySystemNameAsync(roleSystemName);
+            if (groupRole is not null && map is null)
                 createdByPlugin = false;
         }
-        var isNew = role2 is null;
+        var isNew = groupRole is null;
         if (isNew)
             createdByPlugin = true;
 
@@ -103,7 +103,7 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
 
         if (isNew)
         {
-            role2 = new CustomerRole
+            groupRole = new CustomerRole
             {
                 Name = CommonHelper.EnsureMaximumLength(name, 255),
                 SystemName = roleSystemName,
@@ -114,19 +114,19 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
                 OverrideTaxDisplayType = true,
                 DefaultTaxDisplayTypeId = (int)taxDisplayType
             };
-            await _customerService.InsertCustomerRoleAsync(role2);
+            await _customerService.InsertCustomerRoleAsync(groupRole);
         }
         else if (createdByPlugin && (settings.OverwriteExisting || settings.OverwriteAdminEditableFields))
         {
-            role2.Name = CommonHelper.EnsureMaximumLength(name, 255);
-            role2.OverrideTaxDisplayType = true;
-            role2.DefaultTaxDisplayTypeId = (int)taxDisplayType;
-            await _customerService.UpdateCustomerRoleAsync(role2);
+            groupRole.Name = CommonHelper.EnsureMaximumLength(name, 255);
+            groupRole.OverrideTaxDisplayType = true;
+            groupRole.DefaultTaxDisplayTypeId = (int)taxDisplayType;
+            await _customerService.UpdateCustomerRoleAsync(groupRole);
         }
 
-        await LogAsync(context, MigrationLogLevel.Info, details, entityType: PrestashopEntityType.CustomerGroup, prestashopId: row.PrestashopId, nopEntityId: role2.Id);
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerGroup, row.PrestashopId, MigrationMap.SingleModeParentKey, role2.Id, context.Run.Id, createdByPlugin, role2.SystemName, extraJson: extra.ToJsonString());
-        return isNew ? LoadResult.Inserted(role2.Id) : LoadResult.Updated(role2.Id);
+        await LogAsync(context, MigrationLogLevel.Info, details, entityType: PrestashopEntityType.CustomerGroup, prestashopId: row.PrestashopId, nopEntityId: groupRole.Id);
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerGroup, row.PrestashopId, MigrationMap.SingleModeParentKey, groupRole.Id, context.Run.Id, createdByPlugin, groupRole.SystemName, extraJson: extra.ToJsonString());
+        return isNew ? LoadResult.Inserted(groupRole.Id) : LoadResult.Updated(groupRole.Id);
     }
     #endregion
     #region Core overrides
