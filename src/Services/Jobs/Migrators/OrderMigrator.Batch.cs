@@ -16,14 +16,14 @@ public partial class OrderMigrator : EntityMigratorBase
         var runId = context.Run.Id;
         var orderIds = batch.Select(row => row.PrestashopId).ToList();
         var children = (await _services.StagingService.GetChildrenAsync(runId, orderIds)).ToList();
-        var cartIds = children
+        var threadIds = children
             .Where(row => row.EntityType == PrestashopEntityType.CustomerThread)
             .Select(row => row.PrestashopId)
             .Distinct()
             .ToList();
-        if (cartIds.Any())
+        if (threadIds.Any())
         {
-            children.AddRange(await _services.StagingService.GetChildrenAsync(runId, cartIds));
+            children.AddRange(await _services.StagingService.GetChildrenAsync(runId, threadIds));
         }
 
         _children = children

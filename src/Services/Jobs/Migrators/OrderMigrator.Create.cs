@@ -34,11 +34,11 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var billingAddress=await SaveAddressAsync(context, address, customer, email);
 
-        Address shippingLine=null;
+        Address savedShippingAddress=null;
         if(requiresShipping)
         {
             var shippingFullAddress=shippingAddress.ValueKind==JsonValueKind.Object?shippingAddress:address;
-            shippingLine=await SaveAddressAsync(context, shippingFullAddress, customer, email);
+            savedShippingAddress=await SaveAddressAsync(context, shippingFullAddress, customer, email);
         }
 
         var taxDisplayType=TaxDisplayType.IncludingTax;
@@ -75,10 +75,10 @@ public partial class OrderMigrator : EntityMigratorBase
         var shippingTax=(PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_INCL)??0m)-(PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m);
              if(shippingTax>0m){
                 var shippingTaxRateValue=Math.Round(PrestashopJson.Dec(json, JSON.PS.COL.CARRIER_TAX_RATE)??0m, 2);
-                var shippingProductsTax=PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m;
+                var shippingExclTax=PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m;
 
-                if(shippingTaxRateValue<=0m && shippingProductsTax>0m)
-                    shippingTaxRateValue=Math.Round(shippingTax/shippingProductsTax*100m, 2);
+                if(shippingTaxRateValue<=0m && shippingExclTax>0m)
+                    shippingTaxRateValue=Math.Round(shippingTax/shippingExclTax*100m, 2);
 
                 taxRates[shippingTaxRateValue]=taxRates.GetValueOrDefault(shippingTaxRateValue)+await ToOrderPrimaryAsync(context, json, shippingTax);
             }
@@ -130,7 +130,7 @@ public partial class OrderMigrator : EntityMigratorBase
         StoreId=context.StoreId,
         CustomerId=customer.Id,
         BillingAddressId=billingAddress.Id,
-        ShippingAddressId=shippingLine?.Id,
+        ShippingAddressId=savedShippingAddress?.Id,
         PickupInStore=false,
         PickupAddressId=null,
         CustomerCurrencyCode=currencyCode??context.PrimaryCurrency?.CurrencyCode,
@@ -177,8 +177,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if (await _orderService.GetOrderByCustomOrderNumberAsync(customOrderNumber) != null)
             {
                 var newCustomOrderNumber = CommonHelper.EnsureMaximumLength($"{customOrderNumber}-{psOrderId.ToString(System.Globalization.CultureInfo.InvariantCulture)}", 400);
-                var customOrderNumberWarning = $"Duplicate custom order number detected: original '{customOrderNumber}', prestashopOrder #{name}, using '{newCustomOrderNumber}'";
-                await WarnAsync(context, customOrderNumberWarning, PrestashopEntityType.Order, row.PrestashopId);
+                await WarnAsync(context, $"Duplicate custom order number detected: original '{customOrderNumber}', prestashopOrder #{name}, using '{newCustomOrderNumber}'", PrestashopEntityType.Order, row.PrestashopId);
                 customOrderNumber = newCustomOrderNumber;
             }
             order.CustomOrderNumber = customOrderNumber;

@@ -19,15 +19,14 @@ public partial class OrderMigrator : EntityMigratorBase
 {
     protected async Task<IList<PreparedItem>> PrepareItemsAsync(MigrationContext context, System.Text.Json.JsonElement order)
     {
-        var s = context.Settings;
+        var settings = context.Settings;
         var orderPsId = PrestashopId.For(PrestashopEntityType.Order, PrestashopJson.Id(order));
         var details = GetChildRows(orderPsId, PrestashopEntityType.OrderDetail)
             .Select(row => (row.PrestashopId, detail: PrestashopJson.Parse(row.Json))).ToList();
         if (!details.Any())
         {
-            var nested = PrestashopJson.Assoc(order, "order_rows")
+            details = PrestashopJson.Assoc(order, "order_rows")
                 .Select(d => (PrestashopId.For(PrestashopEntityType.OrderDetail, PrestashopJson.Id(d)), detail: d)).ToList();
-            details = nested;
         }
         var items = new List<PreparedItem>();
         foreach (var (detailId, detail) in details)
@@ -45,7 +44,7 @@ public partial class OrderMigrator : EntityMigratorBase
             }
             if (product == null)
             {
-                if (!s.PlaceholderProductsForDeletedProducts)
+                if (!settings.PlaceholderProductsForDeletedProducts)
                 {
                     await WarnAsync(context, $"Order line product '{productName}' was not imported for order #{PrestashopJson.Str(order, "reference")}.", PrestashopEntityType.OrderDetail, detailId);
                     continue;

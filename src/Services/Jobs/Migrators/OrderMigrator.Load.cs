@@ -182,7 +182,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         if (items.Any(item => item.IsPlaceholder))
         {
-            context.Bag["BRIVIREN.OrderPlaceholder"] = context.Bag.TryGetValue("BRIVIREN.OrderPlaceholder", out var posObj) && posObj is int pos ? pos + 1 : 1;
+            context.Bag["BRIVIREN.OrderPlaceholder"] = context.Bag.TryGetValue("BRIVIREN.OrderPlaceholder", out var countObj) && countObj is int count ? count + 1 : 1;
         }
 
         if (!context.Bag.TryGetValue("BRIVIREN.LastOrderDate", out var lastOrderDate) || lastOrderDate is not DateTime lastDate
@@ -214,10 +214,10 @@ public partial class OrderMigrator : EntityMigratorBase
         => value?.Name?.Contains(word, StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>Word of the names of error order states.</summary>
-    protected const string PropError = "error";
+    protected const string ErrorStateWord = "error";
 
     /// <summary>Word of the names of refund order states.</summary>
-    protected const string PropRefund = "refund";
+    protected const string RefundStateWord = "refund";
 
     /// <summary>
     /// Prepared item

@@ -42,8 +42,8 @@ public partial class OrderMigrator : EntityMigratorBase
             string text = PrestashopJson.Str(messageJson, "message")?.Trim();
             if (string.IsNullOrEmpty(text))
                 continue;
-            bool is_private = PrestashopJson.Bool(messageJson, "is_private", false);
-            var note = new OrderNote { OrderId = order.Id, Note = "Prestashop " + ((PrestashopJson.Long(messageJson, "id_employee") ?? 0) > 0 ? "staff" : "customer") + " message:\n" + text, DisplayToCustomer = settings.ShowCustomerMessagesToCustomer && !is_private, CreatedOnUtc = context.PsDate(messageJson, "date_add") ?? order.CreatedOnUtc };
+            bool isPrivate = PrestashopJson.Bool(messageJson, "is_private", false);
+            var note = new OrderNote { OrderId = order.Id, Note = "Prestashop " + ((PrestashopJson.Long(messageJson, "id_employee") ?? 0) > 0 ? "staff" : "customer") + " message:\n" + text, DisplayToCustomer = settings.ShowCustomerMessagesToCustomer && !isPrivate, CreatedOnUtc = context.PsDate(messageJson, "date_add") ?? order.CreatedOnUtc };
             await _orderService.InsertOrderNoteAsync(note);
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerMessage, row.PrestashopId, nameof(OrderNote), note.Id, context.Run.Id, createdByPlugin: true, parentNopEntityId: order.Id);
             saved++;
@@ -94,7 +94,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 foreach (OrderItem item in orderItems)
                 {
                     JsonElement detail = detailsByItem.TryGetValue(item.Id, out JsonElement d) ? d : default;
-                    int qty = detail.ValueKind == JsonValueKind.Object ? ((PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity") ?? item.Quantity) - (PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity_refunded") ?? 0) - (PrestashopMigrationToolkit.Services.Prestashop.PrestashopJson.Int(detail, "product_quantity_return") ?? 0)) : item.Quantity;
+                    int qty = detail.ValueKind == JsonValueKind.Object ? ((PrestashopJson.Int(detail, "product_quantity") ?? item.Quantity) - (PrestashopJson.Int(detail, "product_quantity_refunded") ?? 0) - (PrestashopJson.Int(detail, "product_quantity_return") ?? 0)) : item.Quantity;
                     if (qty > 0)
                         await _shipmentService.InsertShipmentItemAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = qty, WarehouseId = 0 });
                 }

@@ -142,10 +142,10 @@ public partial class OrderMigrator : EntityMigratorBase
         {
             var parts = new List<string>();
 
-            var pendingQty = PrestashopJson.Int(item.Detail, "product_quantity_refunded") ?? 0;
+            var refundedQty = PrestashopJson.Int(item.Detail, "product_quantity_refunded") ?? 0;
             var reinjected = PrestashopJson.Int(item.Detail, "product_quantity_reinjected") ?? 0;
 
-            if (pendingQty > 0) parts.Add($"{pendingQty} refunded not returned to stock");
+            if (refundedQty > 0) parts.Add($"{refundedQty} refunded not returned to stock");
             if (reinjected > 0) parts.Add($"{reinjected} returned to stock");
             if (item.IsPlaceholder) parts.Add("[Product data partially unavailable at migration time]");
 

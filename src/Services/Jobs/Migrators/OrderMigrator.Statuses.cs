@@ -35,14 +35,14 @@ public partial class OrderMigrator : EntityMigratorBase
             .OrderBy(history => history.Date ?? DateTime.MinValue)
             .ToList();
 
-        var cancelled = (shop?.IsOrderState(currentStateId, "CANCELED") ?? false) || OrderStateHasFlag(currentState, PropError);
+        var cancelled = (shop?.IsOrderState(currentStateId, "CANCELED") ?? false) || OrderStateHasFlag(currentState, ErrorStateWord);
         var paidHistory = histories.FirstOrDefault(history => shop?.GetOrderState(history.StateId)?.Paid == true);
         var paid = currentState?.Paid == true || paidHistory.StateId > 0L;
         var shippedHistory = histories.FirstOrDefault(history => shop?.GetOrderState(history.StateId)?.Shipped == true);
         var shipped = currentState?.Shipped == true || shippedHistory.StateId > 0L;
         var deliveredHistory = histories.FirstOrDefault(history => IsDeliveredStatus(history.StateId));
         var delivered = IsDeliveredStatus(currentStateId) || deliveredHistory.StateId > 0L;
-        var refunded = (shop?.IsOrderState(currentStateId, "REFUND") ?? false) || OrderStateHasFlag(currentState, PropRefund);
+        var refunded = (shop?.IsOrderState(currentStateId, "REFUND") ?? false) || OrderStateHasFlag(currentState, RefundStateWord);
         var chargeback = shop?.IsOrderState(currentStateId, "CHARGEBACK") ?? false;
         var paymentDate = GetChildren(orderId, PrestashopEntityType.OrderPayment)
             .Select(payment => context.PsDate(payment, "date_add"))
