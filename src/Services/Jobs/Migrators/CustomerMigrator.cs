@@ -657,9 +657,8 @@ public class CustomerMigrator : EntityMigratorBase
         {
             if (CommonHelper.IsValidEmail(customer.Email))
             {
-                var changed = await SubscribeAsync(context, customer.Email, customer.LanguageId ?? context.DefaultLanguage?.Id ?? 0,
+                subscribedNow |= await SubscribeAsync(context, customer.Email, customer.LanguageId ?? context.DefaultLanguage?.Id ?? 0,
                     context.PsDate(json, Strings.NewsletterDateAdd) ?? context.PsDate(json, Strings.DateAdd) ?? now);
-                subscribedNow |= changed;
             }
             else
             {
