@@ -10,7 +10,7 @@ public partial class OrderMigrator : EntityMigratorBase
         bool      Paid,
         bool      Shipped,
         bool      Delivered,
-        bool      Error,
+        bool      Chargeback,
         bool      RefundState,
         DateTime? PaidDateUtc,
         DateTime? ShippedDateUtc,

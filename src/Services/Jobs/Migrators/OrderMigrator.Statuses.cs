@@ -97,7 +97,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 ? PaymentStatus.PartiallyRefunded
                 : status.Cancelled && !status.Paid
                     ? PaymentStatus.Voided
-                    : status.Error
+                    : status.Chargeback
                         ? PaymentStatus.Pending
                         : status.Paid
                             ? PaymentStatus.Paid
