@@ -47,7 +47,7 @@ public class WeightHelper
         var baseMeasure = await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId);
         if (baseMeasure is not null
             && !string.IsNullOrEmpty(baseMeasure.SystemKeyword)
-            && _weightToNameFactor.TryGetValue(baseMeasure.SystemKeyword, out var factor))
+            && _kilogramsPerWeightKeyword.TryGetValue(baseMeasure.SystemKeyword, out var factor))
         {
             _kilogramsPerBaseUnit = factor;
             return factor;
@@ -113,7 +113,7 @@ public class WeightHelper
         ["ounces"] = 0.028349523125m,
     };
 
-    private static readonly Dictionary<string, decimal> _weightToNameFactor = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, decimal> _kilogramsPerWeightKeyword = new(StringComparer.OrdinalIgnoreCase)
     {
         ["kg"] = 1m,
         ["kilogram"] = 1m,

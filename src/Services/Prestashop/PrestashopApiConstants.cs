@@ -53,8 +53,8 @@ public static class PrestashopApiConstants
     public const string Active = "active";
     public const string ConversionRate = "conversion_rate";
     public const string Main = "main";
-    public const string Protocol = "domain_ssl";
-    public const string DomainQualified = "domain";
+    public const string DomainSsl = "domain_ssl";
+    public const string Domain = "domain";
     public const string PhysicalUri = "physical_uri";
     public const string VirtualUri = "virtual_uri";
     public const string Paid = "paid";

@@ -110,11 +110,11 @@ public class PrestashopFileDownloader
                         error = $"HTTP {(int)response.StatusCode}";
 
                         var detail = ReadWebserviceError(await ReadErrorBodyAsync(response, timeout.Token));
-                        if (detail is (var code2, var text))
+                        if (detail is (var errorCode, var text))
                         {
-                            return code2 == 61 || text?.Contains("hex string", StringComparison.OrdinalIgnoreCase) == true
-                                ? (null, null, null, $"{NoFileErrorPrefix} stored for this product (PrestaShop error {code2}): {text}).")
-                                : (null, null, null, $"HTTP {(int)response.StatusCode} (Prestashop error {code2}): {text}");
+                            return errorCode == 61 || text?.Contains("hex string", StringComparison.OrdinalIgnoreCase) == true
+                                ? (null, null, null, $"{NoFileErrorPrefix} stored for this product (PrestaShop error {errorCode}): {text}).")
+                                : (null, null, null, $"HTTP {(int)response.StatusCode} (Prestashop error {errorCode}): {text}");
                         }
 
                         // These client errors will not heal on retry.
@@ -196,7 +196,7 @@ public class PrestashopFileDownloader
         return (null, null, null, error);
     }
 
-    private static readonly Dictionary<string, string> _ourImageMimeType = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, string> _imageMimeTypes = new(StringComparer.OrdinalIgnoreCase)
     {
         [".jpg"] = "image/jpeg",
         [".jpeg"] = "image/jpeg",
@@ -234,11 +234,11 @@ public class PrestashopFileDownloader
         var extension = Path.GetExtension(fileName ?? string.Empty);
         if (string.IsNullOrEmpty(extension))
         {
-            var path = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.AbsolutePath : url;
+            var path = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.AbsolutePath : url;
             extension = Path.GetExtension(path ?? string.Empty);
         }
 
-        return _ourImageMimeType.GetValueOrDefault(extension);
+        return _imageMimeTypes.GetValueOrDefault(extension);
     }
 
     /// <summary>

@@ -168,7 +168,7 @@ public static class PrestashopJson
     public static IList<long> AssocIds(this JsonElement element, string name)
         => element.Assoc(name)
             .Select(item => item.ValueKind == JsonValueKind.Object ? item.Long("id") ?? 0 :
-                    item.ValueKind == JsonValueKind.String ? long.TryParse(item.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0 :
+                    item.ValueKind == JsonValueKind.String ? long.TryParse(item.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0 :
                     item.TryGetInt64(out var number) ? number : 0)
             .Where(id => id > 0)
             .Distinct()

@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
 /// </summary>
 public class PrestashopWebserviceClient
 {
-    #region App settings
+    #region Fields
     protected readonly ZENDATRALogger _zendatraLogger;
     protected readonly HttpClient _httpClient;
     #endregion
@@ -107,13 +107,13 @@ public class PrestashopWebserviceClient
             return;
         }
 
-        System.Text.Json.JsonElement JsonText = default;
+        System.Text.Json.JsonElement root = default;
         var isJson = false;
         if (!body.StartsWith('<'))
         {
             try
             {
-                JsonText = PrestashopJson.Parse(body);
+                root = PrestashopJson.Parse(body);
                 isJson = true;
             }
             catch (System.Text.Json.JsonException)
@@ -129,14 +129,14 @@ public class PrestashopWebserviceClient
 
             try
             {
-                JsonText = braceIndex > 0 ? PrestashopJson.Parse(body[braceIndex..]) : default;
+                root = braceIndex > 0 ? PrestashopJson.Parse(body[braceIndex..]) : default;
             }
             catch (System.Text.Json.JsonException)
             {
-                JsonText = default;
+                root = default;
             }
 
-            if (JsonText.ValueKind == System.Text.Json.JsonValueKind.Undefined)
+            if (root.ValueKind == System.Text.Json.JsonValueKind.Undefined)
             {
                 response.IsJson = false;
                 response.Error = $"{response.Url}: HTTP {response.StatusCode}: {Truncate(body, 300)}";
@@ -147,14 +147,14 @@ public class PrestashopWebserviceClient
         }
 
         response.IsJson = true;
-        if (JsonText.ValueKind == System.Text.Json.JsonValueKind.Array)
+        if (root.ValueKind == System.Text.Json.JsonValueKind.Array)
         {
             response.Root = default;
             return;
         }
-        response.Root = JsonText;
-        if (JsonText.ValueKind == System.Text.Json.JsonValueKind.Object &&
-            JsonText.TryGetProperty("errors", out var errors))
+        response.Root = root;
+        if (root.ValueKind == System.Text.Json.JsonValueKind.Object &&
+            root.TryGetProperty("errors", out var errors))
         {
             var entries = errors.ValueKind == System.Text.Json.JsonValueKind.Array
                 ? errors.EnumerateArray().ToList()
@@ -435,7 +435,7 @@ public class PrestashopWebserviceClient
     /// resources. Returns the href of the resource list and the resource names in document order,
     /// each with a flag telling whether its default view is <c>full</c>.
     /// </summary>
-    public virtual async Task<(string RawXml, IList<(string Name, bool FullByDefault)> Resources)> GetRootXmlAsync(
+    public virtual async Task<(string Href, IList<(string Name, bool FullByDefault)> Resources)> GetRootXmlAsync(
         PrestashopMigrationSettings settings, CancellationToken cancellationToken)
     {
         if (string.IsNullOrEmpty(MigrationSettingsService.NormalizeStoreUrl(settings.StoreUrl)))
@@ -508,13 +508,13 @@ public class PrestashopWebserviceClient
         if (resources is null)
             throw new PrestashopApiException($"{maskedUrl} exposed no available resource list.", result);
 
-        var id = resources.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == "href")?.Value;
+        var href = resources.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == "href")?.Value;
         var items = resources.Elements()
             .Where(element => element.Name.LocalName != "shop_url")
             .Select(element => (element.Name.LocalName, string.Equals(
                 element.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == "get_fields")?.Value, "full", StringComparison.OrdinalIgnoreCase)))
             .ToList();
-        return (id, items);
+        return (href, items);
     }
     #endregion
 }

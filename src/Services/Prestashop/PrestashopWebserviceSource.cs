@@ -202,7 +202,7 @@ public class PrestashopWebserviceSource : IPrestashopSource
                         Active = PrestashopJson.Bool(row, PrestashopApiConstants.Active, true),
                         Url = url.ValueKind == JsonValueKind.Undefined
                             ? null
-                            : (PrestashopJson.Str(url, PrestashopApiConstants.Protocol) ?? PrestashopJson.Str(url, PrestashopApiConstants.DomainQualified))
+                            : (PrestashopJson.Str(url, PrestashopApiConstants.DomainSsl) ?? PrestashopJson.Str(url, PrestashopApiConstants.Domain))
                               + PrestashopJson.Str(url, PrestashopApiConstants.PhysicalUri) + PrestashopJson.Str(url, PrestashopApiConstants.VirtualUri)
                     });
                 }
