@@ -59,7 +59,7 @@ public class PrestashopFileDownloader
             try
             {
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                timeout.CancelAfter(TimeSpan.FromSeconds(120));
+                timeout.CancelAfter(TimeSpan.FromSeconds(PrestashopMigrationDefaults.DefaultRequestTimeoutSeconds));
 
                 HttpResponseMessage response = null;
                 try

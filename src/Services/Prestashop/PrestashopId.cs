@@ -52,7 +52,7 @@ public static class PrestashopId
     public static string StagingId(string id)
     {
         id = Normalize(id);
-        if (string.IsNullOrEmpty(id) || id.Length <= 255)
+        if (string.IsNullOrEmpty(id) || id.Length <= PrestashopMigrationDefaults.IdMaxLength)
             return id;
 
         return "#" + PrestashopWebserviceClient.GetHash(id);

@@ -457,14 +457,14 @@ public class PrestashopWebserviceSource : IPrestashopSource
 
         while (true)
         {
-            var query = PrestashopResources.BuildQuery(display ?? PrestashopApiConstants.DisplayAll, filters, sort ?? PrestashopApiConstants.IdSortAscending, $"{offset},{500}");
+            var query = PrestashopResources.BuildQuery(display ?? PrestashopApiConstants.DisplayAll, filters, sort ?? PrestashopApiConstants.IdSortAscending, $"{offset},{PrestashopMigrationDefaults.MaxPageSize}");
             var page = GetItems(await _client.GetDataAsync(settings, resource, query, cancellationToken));
             result.AddRange(page);
 
-            if (page.Count < 500 || page.Count > 500)
+            if (page.Count != PrestashopMigrationDefaults.MaxPageSize)
                 break;
 
-            offset += 500;
+            offset += PrestashopMigrationDefaults.MaxPageSize;
         }
 
         return result;
