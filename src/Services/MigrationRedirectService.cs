@@ -294,7 +294,7 @@ public class MigrationRedirectService
             return null;
 
         var path = await GetEntityPathAsync(found.EntityName, found.EntityId, categoryId);
-        return path is null ? (ValueTuple<string, string, int>?)null : (path, found.EntityName, found.EntityId);
+        return path is null ? null : (path, found.EntityName, found.EntityId);
     }
 
     public virtual async Task<string> GetSuppliersPathAsync(int storeId)

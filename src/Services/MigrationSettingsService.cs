@@ -333,7 +333,7 @@ public class MigrationSettingsService
         var activeFilter = new Dictionary<string, string> { ["filter[active]"] = PrestashopResources.Literal("1") };
         var timeZone = PsDateHelper.FindTimeZone(settings.ShopTimeZoneId) ?? PsDateHelper.FindTimeZone(shop?.TimeZoneId);
 
-        var counts = new List<ConnectionCountModel>
+        return new List<ConnectionCountModel>
         {
             await CountAsync(settings, shop, "tax_rule_groups", activeFilter, MigrationStepType.TaxRuleGroups, null, cancellationToken),
             await CountAsync(settings, shop, "manufacturers", null, MigrationStepType.Manufacturers, null, cancellationToken),
@@ -350,8 +350,6 @@ public class MigrationSettingsService
             await CountAsync(settings, shop, "orders", BuildOrdersFilters(settings, timeZone), MigrationStepType.Orders, null, cancellationToken),
             await CountAsync(settings, shop, "cms", null, MigrationStepType.CmsPages, null, cancellationToken)
         };
-
-        return counts;
     }
 
     /// <summary>

@@ -645,8 +645,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services
 
             if (hardDelete)
             {
-                var orderItems = _orderItemRepository.Table;
-                var hasOrderItems = await orderItems.AnyAsync(item => item.ProductId == product.Id);
+                var hasOrderItems = await _orderItemRepository.Table.AnyAsync(item => item.ProductId == product.Id);
                 if (hasOrderItems)
                 {
                     await LogAsync(context, MigrationLogLevel.Warning,

@@ -107,7 +107,7 @@ public class PrestashopWebserviceClient
             return;
         }
 
-        System.Text.Json.JsonElement root = default;
+        JsonElement root = default;
         var isJson = false;
         if (!body.StartsWith('<'))
         {
@@ -116,7 +116,7 @@ public class PrestashopWebserviceClient
                 root = PrestashopJson.Parse(body);
                 isJson = true;
             }
-            catch (System.Text.Json.JsonException)
+            catch (JsonException)
             {
                 isJson = false;
             }
@@ -131,12 +131,12 @@ public class PrestashopWebserviceClient
             {
                 root = braceIndex > 0 ? PrestashopJson.Parse(body[braceIndex..]) : default;
             }
-            catch (System.Text.Json.JsonException)
+            catch (JsonException)
             {
                 root = default;
             }
 
-            if (root.ValueKind == System.Text.Json.JsonValueKind.Undefined)
+            if (root.ValueKind == JsonValueKind.Undefined)
             {
                 response.IsJson = false;
                 response.Error = $"{response.Url}: HTTP {response.StatusCode}: {Truncate(body, 300)}";
@@ -147,21 +147,21 @@ public class PrestashopWebserviceClient
         }
 
         response.IsJson = true;
-        if (root.ValueKind == System.Text.Json.JsonValueKind.Array)
+        if (root.ValueKind == JsonValueKind.Array)
         {
             response.Root = default;
             return;
         }
         response.Root = root;
-        if (root.ValueKind == System.Text.Json.JsonValueKind.Object &&
+        if (root.ValueKind == JsonValueKind.Object &&
             root.TryGetProperty("errors", out var errors))
         {
-            var entries = errors.ValueKind == System.Text.Json.JsonValueKind.Array
+            var entries = errors.ValueKind == JsonValueKind.Array
                 ? errors.EnumerateArray().ToList()
                 : [errors];
             foreach (var error in entries)
             {
-                if (error.ValueKind == System.Text.Json.JsonValueKind.String)
+                if (error.ValueKind == JsonValueKind.String)
                     response.Errors.Add(new PsError { Message = error.GetString() });
                 else
                     response.Errors.Add(new PsError
@@ -351,8 +351,7 @@ public class PrestashopWebserviceClient
                 }
                 else
                 {
-                    var body = await response!.Content.ReadAsStringAsync(requestTimeout.Token);
-                    result.Body = body;
+                    result.Body = await response!.Content.ReadAsStringAsync(requestTimeout.Token);
                     stopwatch.Stop();
                     result.StatusCode = (int)response.StatusCode;
                     result.Body = MaskBody(settings, result.Body);
