@@ -33,8 +33,8 @@ public partial class ProductMigrator : EntityMigratorBase
 
         // PrestaShop's own change date, or a content hash including the nested rows
         var updatedAt = context.PsDate(json, "date_upd");
-        var childrenJson = _children.TryGetValue(row.PrestashopId, out var _childRows)
-            ? string.Join("\n", _childRows.Select(child => child.Json))
+        var childrenJson = _children.TryGetValue(row.PrestashopId, out var childRows)
+            ? string.Join("\n", childRows.Select(child => child.Json))
             : string.Empty;
         var hash = MigrationMapService.GetContentHash(row.Json + childrenJson);
 
@@ -103,7 +103,7 @@ public partial class ProductMigrator : EntityMigratorBase
         await StockRules.ApplyToProductAsync(context, _productService, product, stockRows, withCombinations);
         await _productService.UpdateProductAsync(product);
 
-        var (priceDiscriminator, finalPrice, specialPriceEndsAt) = await SaveSpecificPricesAsync(
+        var (salePriceId, tierPriceCount, specialPriceEndsAt) = await SaveSpecificPricesAsync(
             context, product, json, specificPrices, sale);
 
         if (settings.ImportTags)
@@ -123,7 +123,7 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             ["ship"] = !product.IsShipEnabled,
             ["baseRegularPrice"] = product.OldPrice > 0 ? product.OldPrice : product.Price,
-            ["priceDiscriminator"] = priceDiscriminator,
+            ["priceDiscriminator"] = salePriceId,
             ["saleEnds"] = specialPriceEndsAt,
             ["combinations"] = withCombinations ? combinations.Count : 0,
             ["isVirtual"] = PrestashopJson.Bool(json, "is_virtual")
