@@ -41,9 +41,9 @@ public partial class ProductMigrator : EntityMigratorBase
         }
 
         string downloadKey = PrestashopMigrationDefaults.SampleDownloadIdPrefix + attachmentId.ToString(CultureInfo.InvariantCulture);
-        MigrationMap download = await _services.MapService.GetAsync(context.StoreId, downloadKey);
-        Download nopDownload = download != null
-            ? await _downloadService.GetDownloadByIdAsync(download.NopEntityId)
+        MigrationMap downloadMap = await _services.MapService.GetAsync(context.StoreId, downloadKey);
+        Download nopDownload = downloadMap != null
+            ? await _downloadService.GetDownloadByIdAsync(downloadMap.NopEntityId)
             : null;
 
         if (nopDownload == null)

@@ -82,10 +82,10 @@ public partial class ProductMigrator : EntityMigratorBase
         product.Length = await GetDimensionAsync(context, PrestashopJson.Dec(json, "depth") ?? 0);
 
         var availableDate = context.PsDate(json, "available_date");
-        var pack = GetChildren(PrestashopId.For(PrestashopEntityType.Product, psId), PrestashopEntityType.StockAvailable);
-        var packQty = PrestashopJson.Int(StockRules.PickStockRow(context, pack, 0), "quantity")
+        var stockRows = GetChildren(PrestashopId.For(PrestashopEntityType.Product, psId), PrestashopEntityType.StockAvailable);
+        var stockQuantity = PrestashopJson.Int(StockRules.PickStockRow(context, stockRows, 0), "quantity")
                       ?? PrestashopJson.Int(json, "quantity") ?? 0;
-        product.AvailableForPreOrder = availableDate.HasValue && availableDate > DateTime.UtcNow && packQty <= 0;
+        product.AvailableForPreOrder = availableDate.HasValue && availableDate > DateTime.UtcNow && stockQuantity <= 0;
         product.PreOrderAvailabilityStartDateTimeUtc = product.AvailableForPreOrder ? availableDate : null;
 
         var comment = new StringBuilder($"Mapped by PrestashopMigration. PsProduct={psId}; type={rawType}");
