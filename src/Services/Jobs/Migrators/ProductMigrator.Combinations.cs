@@ -30,10 +30,10 @@ public partial class ProductMigrator : EntityMigratorBase
             return false;
         }
 
-        var representative = combinations.FirstOrDefault(combination =>
+        var defaultCombination = combinations.FirstOrDefault(combination =>
             PrestashopJson.Bool(combination, "default_on", false));
-        var defaultValueIds = representative.ValueKind == System.Text.Json.JsonValueKind.Object
-            ? PrestashopJson.AssocIds(representative, "product_option_values").ToHashSet()
+        var defaultValueIds = defaultCombination.ValueKind == System.Text.Json.JsonValueKind.Object
+            ? PrestashopJson.AssocIds(defaultCombination, "product_option_values").ToHashSet()
             : new HashSet<long>();
 
         var optionMaps = new Dictionary<int, MigrationMap>();
@@ -147,7 +147,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var existingCombinations = (await _productAttributeService
             .GetAllProductAttributeCombinationsAsync(product.Id)).ToList();
-        bool singleValueForEveryAttribute = mappingsByAttribute.Count == 1;
+        bool hasSingleAttribute = mappingsByAttribute.Count == 1;
         var skipped = new List<string>();
         decimal basePrice = PrestashopJson.Dec(json, "price") ?? 0;
         long taxGroupId = PrestashopJson.Long(json, "id_tax_rules_group") ?? 0;
@@ -253,7 +253,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     });
                 }
             }
-            if (singleValueForEveryAttribute && lastValue is not null)
+            if (hasSingleAttribute && lastValue is not null)
             {
                 decimal weightDelta = await GetWeightAsync(context, PrestashopJson.Dec(combination, "weight") ?? 0);
                 if (lastValue.WeightAdjustment != weightDelta)
@@ -263,8 +263,8 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
             }
             var comments = new List<string>();
-            int variationQuantity = PrestashopJson.Int(combination, "minimal_quantity") ?? 1;
-            if (variationQuantity > 1)
+            int minimalQuantity = PrestashopJson.Int(combination, "minimal_quantity") ?? 1;
+            if (minimalQuantity > 1)
                 comments.Add($"minimum order quantity: {PrestashopJson.Int(combination, "minimal_quantity")}");
             if ((PrestashopJson.Dec(combination, "wholesale_price") ?? 0) != 0)
                 comments.Add($"wholesale price: {PrestashopJson.Str(combination, "wholesale_price")}");
@@ -276,7 +276,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 comments.Add($"isbn: {PrestashopJson.Str(combination, "isbn")}");
             if (!string.IsNullOrWhiteSpace(PrestashopJson.Str(combination, "ecotax")))
                 comments.Add($"eco tax: {PrestashopJson.Str(combination, "ecotax")}");
-            if (!singleValueForEveryAttribute && (PrestashopJson.Dec(combination, "weight") ?? 0) != 0)
+            if (!hasSingleAttribute && (PrestashopJson.Dec(combination, "weight") ?? 0) != 0)
                 comments.Add($"weight: {PrestashopJson.Str(combination, "weight")}");
             if (comments.Any())
                 skipped.Add($"{PrestashopJson.Str(combination, "reference") ?? combinationPsId.ToString(CultureInfo.InvariantCulture)} - {string.Join(", ", comments)}");
