@@ -20,7 +20,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var placeholder = await GetCustomizationAttributeAsync(context);
         var existing = (await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(product.Id)).ToList();
-        var display = 100;
+        var displayOrder = 100;
         foreach (var field in fields)
         {
             var prestashopId = PrestashopId.For(c.a("[F#\u001c", 18613), PrestashopJson.Id(field));
@@ -38,7 +38,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 : AttributeControlType.TextBox;
             mapping.IsRequired = PrestashopJson.Bool(field, c.a("F^\u00025T", 10110), false);
             mapping.TextPrompt = CommonHelper.EnsureMaximumLength(context.Lang(field, c.a("GK\u001eu\u0019", 8021)), 400, null);
-            mapping.DisplayOrder = display++;
+            mapping.DisplayOrder = displayOrder++;
 
             if (isNew)
             {

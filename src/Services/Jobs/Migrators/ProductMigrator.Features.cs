@@ -43,7 +43,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     bool alreadyAssigned = existingSpecList.Any(e => e.SpecificationAttributeOptionId == valueMap.NopEntityId);
                     if (!alreadyAssigned)
                     {
-                        Nop.Core.Domain.Catalog.ProductSpecificationAttribute psa = new()
+                        Nop.Core.Domain.Catalog.ProductSpecificationAttribute productSpecificationAttribute = new()
                         {
                             ProductId = product.Id,
                             AttributeType = Nop.Core.Domain.Catalog.SpecificationAttributeType.Option,
@@ -52,8 +52,8 @@ public partial class ProductMigrator : EntityMigratorBase
                             ShowOnProductPage = true,
                             DisplayOrder = specDisplayOrder++
                         };
-                        await _specificationAttributeService.InsertProductSpecificationAttributeAsync(psa);
-                        existingSpecList.Add(psa);
+                        await _specificationAttributeService.InsertProductSpecificationAttributeAsync(productSpecificationAttribute);
+                        existingSpecList.Add(productSpecificationAttribute);
                     }
                     continue;
                 }
@@ -64,13 +64,13 @@ public partial class ProductMigrator : EntityMigratorBase
                 JsonElement extra = !string.IsNullOrEmpty(valueMap.ExtraJson)
                     ? PrestashopJson.Parse(valueMap.ExtraJson)
                     : default;
-                string? extraJson = extra.ValueKind == JsonValueKind.Object
+                string? customValue = extra.ValueKind == JsonValueKind.Object
                     ? PrestashopJson.Str(extra, "custom_value") : null;
-                if (string.IsNullOrWhiteSpace(extraJson)) continue;
+                if (string.IsNullOrWhiteSpace(customValue)) continue;
 
                 int optionId = await context.GetOrAddAsync($"fvspec:{valueMap.ParentNopEntityId}",
-                    async () => await GetCustomValueOptionIdAsync(valueMap.ParentNopEntityId, extraJson));
-                string? clipped = Nop.Core.CommonHelper.EnsureMaximumLength(extraJson, 4000);
+                    async () => await GetCustomValueOptionIdAsync(valueMap.ParentNopEntityId, customValue));
+                string? clipped = Nop.Core.CommonHelper.EnsureMaximumLength(customValue, 4000);
                 Nop.Core.Domain.Catalog.ProductSpecificationAttribute? existing = existingSpecList
                     .FirstOrDefault(e => e.SpecificationAttributeOptionId == optionId);
                 if (existing == null)
@@ -96,10 +96,10 @@ public partial class ProductMigrator : EntityMigratorBase
 
                 if (PrestashopJson.TryGet(extra, "name", out JsonElement nameElement))
                 {
-                    foreach ((int idx, Nop.Core.Domain.Localization.Language lang) in LocalizedHelper.GetTranslationLanguages(context))
+                    foreach ((int psLanguageId, Nop.Core.Domain.Localization.Language language) in LocalizedHelper.GetTranslationLanguages(context))
                     {
                         await _services.LocalizedHelper.SaveValueAsync(existing,
-                            p => p.CustomValue, PrestashopJson.Str(nameElement, idx.ToString(CultureInfo.InvariantCulture)), lang.Id,
+                            p => p.CustomValue, PrestashopJson.Str(nameElement, psLanguageId.ToString(CultureInfo.InvariantCulture)), language.Id,
                             value => Nop.Core.CommonHelper.EnsureMaximumLength(value, 4000));
                     }
                 }
