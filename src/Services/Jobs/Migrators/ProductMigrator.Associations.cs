@@ -121,8 +121,7 @@ public partial class ProductMigrator : EntityMigratorBase
     protected async Task SaveCategoriesAsync(MigrationContext context, Product product, JsonElement json)
     {
         var defaultCategory = PrestashopJson.Long(json, "id_category_default") ?? 0L;
-        var associatedIds = PrestashopJson.AssocIds(json, "categories");
-        var categoryIds = associatedIds.ToList();
+        var categoryIds = PrestashopJson.AssocIds(json, "categories").ToList();
         if (defaultCategory > 0 && !categoryIds.Contains(defaultCategory))
             categoryIds.Insert(0, defaultCategory);
         

@@ -14,9 +14,8 @@ public partial class ProductMigrator : EntityMigratorBase
         IList<JsonElement> assocs = PrestashopJson.Assoc(json, "product_features");
         if (assocs.Any())
         {
-            IList<Nop.Core.Domain.Catalog.ProductSpecificationAttribute> existingSpecs =
-                await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id, 0);
-            List<Nop.Core.Domain.Catalog.ProductSpecificationAttribute> existingSpecList = existingSpecs.ToList();
+            List<Nop.Core.Domain.Catalog.ProductSpecificationAttribute> existingSpecList =
+                (await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id, 0)).ToList();
             int specDisplayOrder = 0;
             HashSet<int> wantedOptionIds = new();
             HashSet<int> wantedSpecIds = new();
