@@ -27,8 +27,8 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var addresses=GetChildren(row.PrestashopId, PrestashopEntityType.Address)
             .GroupBy(address => PrestashopJson.Id(address)).ToDictionary(group => group.Key, group => group.First());
-        var address=addresses.GetValueOrDefault(PrestashopJson.Long(json, JSON.PS.COL.ID_ADDRESS_INVOICE) ?? 0);
-        var shippingAddress=addresses.TryGetValue(PrestashopJson.Long(json, JSON.PS.COL.ID_ADDRESS_DELIVERY) ?? 0, out var deliveryAddress) ? deliveryAddress : address;
+        var address=addresses.GetValueOrDefault(PrestashopJson.Long(json, OrderNames.PS.COL.ID_ADDRESS_INVOICE) ?? 0);
+        var shippingAddress=addresses.TryGetValue(PrestashopJson.Long(json, OrderNames.PS.COL.ID_ADDRESS_DELIVERY) ?? 0, out var deliveryAddress) ? deliveryAddress : address;
         
         var (customer,map, email)=await GetCustomerAsync(context, json, address);
 
@@ -46,7 +46,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if(map!=null && !string.IsNullOrEmpty(map.ExtraJson))
         {
             var extra=PrestashopJson.Parse(map.ExtraJson);
-            var groupId=extra.ValueKind==JsonValueKind.Object ? PrestashopJson.Long(extra, JSON.PS.COL.ID_DEFAULT_GROUP) ?? 0L : 0L;
+            var groupId=extra.ValueKind==JsonValueKind.Object ? PrestashopJson.Long(extra, OrderNames.PS.COL.ID_DEFAULT_GROUP) ?? 0L : 0L;
             if(shop!=null && shop.Groups.TryGetValue(groupId, out var customerGroup) && !PrestashopJson.Bool(extra, "show_prices", false))
                 taxDisplayType=customerGroup.PriceDisplayMethod==0 ? TaxDisplayType.IncludingTax : TaxDisplayType.ExcludingTax;
         }
@@ -56,12 +56,12 @@ public partial class OrderMigrator : EntityMigratorBase
         foreach(var item in items)
         {
     
-            var unitPrice=PrestashopJson.Dec(item.Detail, JSON.PS.COL.UNIT_PRICE_TAX_INCL) ?? 0m;
+            var unitPrice=PrestashopJson.Dec(item.Detail, OrderNames.PS.COL.UNIT_PRICE_TAX_INCL) ?? 0m;
 
-            var quantity=PrestashopJson.Dec(item.Detail, JSON.PS.COL.PRODUCT_QUANTITY) ?? 0m;
-            var lineIncl=PrestashopJson.Dec(item.Detail, JSON.PS.COL.TOTAL_PRICE_TAX_INCL) ?? 0m;
+            var quantity=PrestashopJson.Dec(item.Detail, OrderNames.PS.COL.PRODUCT_QUANTITY) ?? 0m;
+            var lineIncl=PrestashopJson.Dec(item.Detail, OrderNames.PS.COL.TOTAL_PRICE_TAX_INCL) ?? 0m;
 
-            var lineTax=lineIncl-(PrestashopJson.Dec(item.Detail, JSON.PS.COL.TOTAL_PRICE_TAX_EXCL) ?? 0m);
+            var lineTax=lineIncl-(PrestashopJson.Dec(item.Detail, OrderNames.PS.COL.TOTAL_PRICE_TAX_EXCL) ?? 0m);
 
             if(quantity==0m || lineTax<=0m || lineTax>=lineIncl) continue;
 
@@ -72,10 +72,10 @@ public partial class OrderMigrator : EntityMigratorBase
             taxRates[rate]=taxRates.GetValueOrDefault(rate)+await ToOrderPrimaryAsync(context, json, lineTax);
         }
 
-        var shippingTax=(PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_INCL)??0m)-(PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m);
+        var shippingTax=(PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING_TAX_INCL)??0m)-(PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m);
              if(shippingTax>0m){
-                var shippingTaxRateValue=Math.Round(PrestashopJson.Dec(json, JSON.PS.COL.CARRIER_TAX_RATE)??0m, 2);
-                var shippingExclTax=PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m;
+                var shippingTaxRateValue=Math.Round(PrestashopJson.Dec(json, OrderNames.PS.COL.CARRIER_TAX_RATE)??0m, 2);
+                var shippingExclTax=PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??0m;
 
                 if(shippingTaxRateValue<=0m && shippingExclTax>0m)
                     shippingTaxRateValue=Math.Round(shippingTax/shippingExclTax*100m, 2);
@@ -83,11 +83,11 @@ public partial class OrderMigrator : EntityMigratorBase
                 taxRates[shippingTaxRateValue]=taxRates.GetValueOrDefault(shippingTaxRateValue)+await ToOrderPrimaryAsync(context, json, shippingTax);
             }
 
-        var totalPaidInclTax=PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_PAID_TAX_INCL)??PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_PAID)??0m;
-        var totalPaidExclTax=PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_PAID_TAX_EXCL)??totalPaidInclTax;
+        var totalPaidInclTax=PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_PAID_TAX_INCL)??PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_PAID)??0m;
+        var totalPaidExclTax=PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_PAID_TAX_EXCL)??totalPaidInclTax;
 
         var orderTotalPrimary=await ToOrderPrimaryAsync(context, json, totalPaidInclTax);
-        var conversionRate=PrestashopJson.Dec(json, JSON.PS.COL.CONVERSION_RATE)??1m;
+        var conversionRate=PrestashopJson.Dec(json, OrderNames.PS.COL.CONVERSION_RATE)??1m;
         var primaryRate=await ToPrimaryAsync(context, 1m);
         var currencyRate=conversionRate>0m && primaryRate>0m ? Math.Round(conversionRate/primaryRate, 8) : 1m;
 
@@ -105,24 +105,24 @@ public partial class OrderMigrator : EntityMigratorBase
                     shippingMethod=string.IsNullOrWhiteSpace(carrier.Delay) ? carrier.Name : $"{carrier.Name} - {carrier.Delay}";
             }
 
-            var paymentMethodName = PrestashopJson.Str(json, JSON.PS.COL.PAYMENT)?.Trim();
+            var paymentMethodName = PrestashopJson.Str(json, OrderNames.PS.COL.PAYMENT)?.Trim();
 
             var customValues = new CustomValues
             {
-            new(JSON.Migration.IMPORT_ORACLE_ORDER, reference??string.Empty, CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.PRESTASHOP_ORDER_ID, psOrderId.ToString(System.Globalization.CultureInfo.InvariantCulture), CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.IMPORT_ORACLE_PAYMENT, PrestashopJson.Str(json, JSON.PS.COL.REFERENCE)??string.Empty, CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.ORIGINAL_PAYMENT_METHOD, paymentMethodName??string.Empty, CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.ORIGINAL_SHIPPING_METHOD, shippingMethod, CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.PRESTASHOP_CART_ID, PrestashopJson.Str(json, JSON.PS.COL.ID_CART)??string.Empty, CustomValueDisplayLocation.Hidden),
-            new(JSON.Migration.PRESTASHOP_REF, PrestashopJson.Str(json, JSON.PS.COL.ORDER_REFERENCE)??string.Empty, CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.PRESTASHOP_ORDER_REFERENCE, reference??string.Empty, CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.PRESTASHOP_ORDER_ID, psOrderId.ToString(System.Globalization.CultureInfo.InvariantCulture), CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.PRESTASHOP_PAYMENT_REFERENCE, PrestashopJson.Str(json, OrderNames.PS.COL.REFERENCE)??string.Empty, CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.ORIGINAL_PAYMENT_METHOD, paymentMethodName??string.Empty, CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.ORIGINAL_SHIPPING_METHOD, shippingMethod, CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.PRESTASHOP_CART_ID, PrestashopJson.Str(json, OrderNames.PS.COL.ID_CART)??string.Empty, CustomValueDisplayLocation.Hidden),
+            new(OrderNames.Migration.PRESTASHOP_REF, PrestashopJson.Str(json, OrderNames.PS.COL.ORDER_REFERENCE)??string.Empty, CustomValueDisplayLocation.Hidden),
         };
 
         var checkoutNotes = new List<string>();
-        if(PrestashopJson.Bool(json, JSON.PS.COL.GIFT, false))
-            checkoutNotes.Add($"{JSON.PS.Notes.GIFT_MESSAGE}{(string.IsNullOrWhiteSpace(PrestashopJson.Str(json, JSON.PS.COL.GIFT_MESSAGE)) ? string.Empty : $"\n{HtmlHelper.Encode(PrestashopJson.Str(json, JSON.PS.COL.GIFT_MESSAGE))}")}");
-        if(PrestashopJson.Bool(json, JSON.PS.COL.RECYCLABLE, false))
-            checkoutNotes.Add(JSON.PS.Notes.RECYCLABLE);
+        if(PrestashopJson.Bool(json, OrderNames.PS.COL.GIFT, false))
+            checkoutNotes.Add($"{OrderNames.PS.Notes.GIFT_MESSAGE}{(string.IsNullOrWhiteSpace(PrestashopJson.Str(json, OrderNames.PS.COL.GIFT_MESSAGE)) ? string.Empty : $"\n{HtmlHelper.Encode(PrestashopJson.Str(json, OrderNames.PS.COL.GIFT_MESSAGE))}")}");
+        if(PrestashopJson.Bool(json, OrderNames.PS.COL.RECYCLABLE, false))
+            checkoutNotes.Add(OrderNames.PS.Notes.RECYCLABLE);
 
         var order = new Order
         {
@@ -136,15 +136,15 @@ public partial class OrderMigrator : EntityMigratorBase
         CustomerCurrencyCode=currencyCode??context.PrimaryCurrency?.CurrencyCode,
         CurrencyRate=currencyRate,
         CustomerTaxDisplayType=taxDisplayType,
-        VatNumber=address.ValueKind==JsonValueKind.Object ? PrestashopJson.Str(address, JSON.PS.COL.VAT_NUMBER) ?? string.Empty : string.Empty,
-        OrderSubtotalInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_PRODUCTS_WT)??0m),
-        OrderSubtotalExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_PRODUCTS)??0m),
-        OrderSubTotalDiscountInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_DISCOUNTS_TAX_INCL)??PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_DISCOUNTS)??0m),
-        OrderSubTotalDiscountExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_DISCOUNTS_TAX_EXCL)??PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_DISCOUNTS)??0m),
-        OrderShippingInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_INCL)??PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING)??0m),
-        OrderShippingExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_SHIPPING)??0m),
-        PaymentMethodAdditionalFeeInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_WRAPPING_TAX_INCL)??0m),
-        PaymentMethodAdditionalFeeExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, JSON.PS.COL.TOTAL_WRAPPING_TAX_EXCL)??0m),
+        VatNumber=address.ValueKind==JsonValueKind.Object ? PrestashopJson.Str(address, OrderNames.PS.COL.VAT_NUMBER) ?? string.Empty : string.Empty,
+        OrderSubtotalInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_PRODUCTS_WT)??0m),
+        OrderSubtotalExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_PRODUCTS)??0m),
+        OrderSubTotalDiscountInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_DISCOUNTS_TAX_INCL)??PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_DISCOUNTS)??0m),
+        OrderSubTotalDiscountExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_DISCOUNTS_TAX_EXCL)??PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_DISCOUNTS)??0m),
+        OrderShippingInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING_TAX_INCL)??PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING)??0m),
+        OrderShippingExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING_TAX_EXCL)??PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_SHIPPING)??0m),
+        PaymentMethodAdditionalFeeInclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_WRAPPING_TAX_INCL)??0m),
+        PaymentMethodAdditionalFeeExclTax=await ToOrderPrimaryAsync(context, json, PrestashopJson.Dec(json, OrderNames.PS.COL.TOTAL_WRAPPING_TAX_EXCL)??0m),
         TaxRates=string.Join("", taxRates.OrderBy(tax=>tax.Key)
             .Select(tax=>$"{tax.Key.ToString("0.####",System.Globalization.CultureInfo.InvariantCulture)}:{tax.Value.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture)};")),
         OrderTax=await ToOrderPrimaryAsync(context, json, Math.Max(0m, totalPaidInclTax-totalPaidExclTax)),
@@ -154,7 +154,7 @@ public partial class OrderMigrator : EntityMigratorBase
         RedeemedRewardPointsEntryId=null,
         CheckoutAttributeDescription=string.Join("\n\n", checkoutNotes),
         CheckoutAttributesXml=string.Empty,
-        CustomerLanguageId = context.GetNopLanguageId(PrestashopJson.Long(json, JSON.PS.COL.ID_LANG)??0L)??context.DefaultLanguage?.Id??0,
+        CustomerLanguageId = context.GetNopLanguageId(PrestashopJson.Long(json, OrderNames.PS.COL.ID_LANG)??0L)??context.DefaultLanguage?.Id??0,
         AffiliateId=0,
         CustomerIp=string.Empty,
         PaymentMethodSystemName=settings.PaymentMethodFromModule && !string.IsNullOrEmpty(paymentMethodName)
@@ -165,7 +165,7 @@ public partial class OrderMigrator : EntityMigratorBase
         CustomValuesXml=customValues.SerializeToXml(),
         SubscriptionTransactionId=null,
         Deleted=false,
-        CreatedOnUtc=context.PsDate(json, JSON.PS.COL.DATE_ADD) ?? DateTime.UtcNow
+        CreatedOnUtc=context.PsDate(json, OrderNames.PS.COL.DATE_ADD) ?? DateTime.UtcNow
         };
 
         var status=await SetStatusesAsync(context, order, json, requiresShipping);

@@ -4,7 +4,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 /// Names an imported order is built from: PrestaShop fields of orders, order lines and addresses,
 /// note texts, and the names of the custom values stored with the order.
 /// </summary>
-public static class JSON
+public static class OrderNames
 {
     /// <summary>
     /// PrestaShop side.
@@ -79,9 +79,9 @@ public static class JSON
     /// </summary>
     public static class Migration
     {
-        public const string IMPORT_ORACLE_ORDER = "PrestaShop order reference";
+        public const string PRESTASHOP_ORDER_REFERENCE = "PrestaShop order reference";
         public const string PRESTASHOP_ORDER_ID = "PrestaShop order id";
-        public const string IMPORT_ORACLE_PAYMENT = "PrestaShop payment reference";
+        public const string PRESTASHOP_PAYMENT_REFERENCE = "PrestaShop payment reference";
         public const string ORIGINAL_PAYMENT_METHOD = "PrestaShop payment method";
         public const string ORIGINAL_SHIPPING_METHOD = "PrestaShop shipping method";
         public const string PRESTASHOP_CART_ID = "PrestaShop cart id";
