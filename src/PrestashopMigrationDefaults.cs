@@ -229,7 +229,7 @@ public class PrestashopMigrationDefaults
     /// <summary>
     /// Gets the entity name of imported manufacturers in the map and in their URL records
     /// </summary>
-    public static string SlugPrefix => "Manufacturer";
+    public static string ManufacturerEntityName => "Manufacturer";
 
     public static string SupplierImageIdPrefix => "supplier-";
 
@@ -266,7 +266,7 @@ public class PrestashopMigrationDefaults
     /// <summary>
     /// Gets the map entity name of a product sample download
     /// </summary>
-    public static string DataOriginSampleDownload => nameof(Nop.Core.Domain.Media.Download);
+    public static string SampleDownloadEntityName => nameof(Nop.Core.Domain.Media.Download);
 
     /// <summary>
     /// Names of the product associations read as related products

@@ -11,7 +11,7 @@ public class MigrationMap : BaseEntity
     /// <summary>
     /// Gets the nopCommerce entity name of the maps of customer groups (customer roles).
     /// </summary>
-    public const string SingleModeParentKey = nameof(Nop.Core.Domain.Customers.CustomerRole);
+    public const string CustomerRoleEntityName = nameof(Nop.Core.Domain.Customers.CustomerRole);
 
     public int StoreId { get; set; }
     public int EntityTypeId { get; set; }

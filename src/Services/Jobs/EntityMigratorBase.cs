@@ -558,7 +558,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
     /// <param name="images">The images.</param>
     /// <returns>The bytes and MIME type, or the error, of each image by <see cref="ImageKey"/>.</returns>
     protected virtual async Task<IDictionary<string, (byte[] Bytes, string Mime, string Error)>> DownloadImagesAsync(
-        MigrationContext context, IList<(string Type, long EntityId, long? PictureId, string LinkRewrite)> images)
+        MigrationContext context, IList<(string Type, long EntityId, long? ImageId, string LinkRewrite)> images)
     {
         var settings = context.Settings;
         var result = new ConcurrentDictionary<string, (byte[] Bytes, string Mime, string Error)>();
@@ -571,11 +571,11 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
         await Parallel.ForEachAsync(images, options, async (image, cancellationToken) =>
         {
-            var key = ImageKey(image.Type, image.EntityId, image.PictureId);
+            var key = ImageKey(image.Type, image.EntityId, image.ImageId);
             try
             {
                 var (bytes, mime, error) = await _services.Source.GetImageAsync(settings, image.Type, image.EntityId,
-                    image.PictureId, image.LinkRewrite, maxBytes, cancellationToken);
+                    image.ImageId, image.LinkRewrite, maxBytes, cancellationToken);
                 result[key] = bytes == null ? (null, null, error ?? "No image data.") : (bytes, mime, null);
             }
             catch (Exception exception) when (exception is not OperationCanceledException)

@@ -79,7 +79,7 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
                 return LoadResult.Skipped("Default customer role not found.");
 
             await LogAsync(context, MigrationLogLevel.Info, details + $" → mapped to built-in role '{role.Name}'.", entityType: PrestashopEntityType.CustomerGroup, prestashopId: row.PrestashopId, nopEntityId: role.Id);
-            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerGroup, row.PrestashopId, MigrationMap.SingleModeParentKey, role.Id, context.Run.Id, false, role.SystemName, extraJson: extra.ToJsonString());
+            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerGroup, row.PrestashopId, MigrationMap.CustomerRoleEntityName, role.Id, context.Run.Id, false, role.SystemName, extraJson: extra.ToJsonString());
             return LoadResult.Updated(role.Id);
         }
 
@@ -125,7 +125,7 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
         }
 
         await LogAsync(context, MigrationLogLevel.Info, details, entityType: PrestashopEntityType.CustomerGroup, prestashopId: row.PrestashopId, nopEntityId: groupRole.Id);
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerGroup, row.PrestashopId, MigrationMap.SingleModeParentKey, groupRole.Id, context.Run.Id, createdByPlugin, groupRole.SystemName, extraJson: extra.ToJsonString());
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.CustomerGroup, row.PrestashopId, MigrationMap.CustomerRoleEntityName, groupRole.Id, context.Run.Id, createdByPlugin, groupRole.SystemName, extraJson: extra.ToJsonString());
         return isNew ? LoadResult.Inserted(groupRole.Id) : LoadResult.Updated(groupRole.Id);
     }
     #endregion

@@ -505,7 +505,7 @@ public class CustomerMigrator : EntityMigratorBase
             var comment = new StringBuilder($"Imported from PrestaShop customer #{prestashopId}; group: {groupName}");
             void append(string label, string value)
             {
-                if (!string.IsNullOrWhiteSpace(value) && value != Strings.Zero && value != Strings.ZeroHash)
+                if (!string.IsNullOrWhiteSpace(value) && value != Strings.Zero && value != Strings.ZeroDate)
                 {
                     comment.Append($"\n{label}: {value.Trim()}");
                 }
@@ -526,7 +526,7 @@ public class CustomerMigrator : EntityMigratorBase
                 append(Strings.PrestashopJsonProperties.Inactive, Strings.True);
             }
 
-            append(Strings.PrestashopJsonProperties.NoteJson, PrestashopJson.Str(json, Strings.NIP));
+            append(Strings.PrestashopJsonProperties.SiretJson, PrestashopJson.Str(json, Strings.Siret));
             append(Strings.PrestashopJsonProperties.SecureKeyJson, PrestashopJson.Str(json, Strings.SecureKeyJson));
             append(Strings.LastPasswdGenJson, PrestashopJson.Str(json, Strings.LastPasswdGenJson));
             if (PrestashopJson.Bool(json, Strings.NewsletterJson))

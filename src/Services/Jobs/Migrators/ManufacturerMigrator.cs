@@ -90,12 +90,12 @@ public class ManufacturerMigrator : EntityMigratorBase
         if (insert)
         {
             await _manufacturerService.InsertManufacturerAsync(manufacturer);
-            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.SlugPrefix, manufacturer.Id, context.Run.Id, true, slug ?? string.Empty);
+            await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.ManufacturerEntityName, manufacturer.Id, context.Run.Id, true, slug ?? string.Empty);
         }
         else await _manufacturerService.UpdateManufacturerAsync(manufacturer);
         var savedSlug = slug;
         var ensureSlug = insert || settings.OverwriteAdminEditableFields;
-        if (!ensureSlug) ensureSlug = string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(manufacturer.Id, PrestashopMigrationDefaults.SlugPrefix, 0));
+        if (!ensureSlug) ensureSlug = string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(manufacturer.Id, PrestashopMigrationDefaults.ManufacturerEntityName, 0));
         if (ensureSlug) savedSlug = await _services.SlugHelper.EnsureSlugAsync(manufacturer, slug, name, 0);
         await SaveStoreMappingAsync(context, manufacturer);
         if (insert || createdByPlugin)
@@ -117,7 +117,7 @@ public class ManufacturerMigrator : EntityMigratorBase
                 await _manufacturerService.UpdateManufacturerAsync(manufacturer);
             }
         }
-        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.SlugPrefix, manufacturer.Id, context.Run.Id, createdByPlugin, slug ?? savedSlug ?? string.Empty, prestashopUpdatedAtUtc: updatedOn, contentHash: hash);
+        await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Manufacturer, row.PrestashopId, PrestashopMigrationDefaults.ManufacturerEntityName, manufacturer.Id, context.Run.Id, createdByPlugin, slug ?? savedSlug ?? string.Empty, prestashopUpdatedAtUtc: updatedOn, contentHash: hash);
         return insert ? LoadResult.Inserted(manufacturer.Id) : LoadResult.Updated(manufacturer.Id);
     }
 

@@ -49,7 +49,7 @@ public partial class OrderMigrator : EntityMigratorBase
         _customers.TryGetValue(psCustomerId, out var psCustomer);
 
         var email = psCustomer.ValueKind == JsonValueKind.Object
-            ? PrestashopJson.Str(psCustomer, PrestashopField.EmailDeprecated)?.Trim().ToLowerInvariant()
+            ? PrestashopJson.Str(psCustomer, PrestashopField.Email)?.Trim().ToLowerInvariant()
             : null;
 
         // An unusable email gets one deterministic placeholder per order

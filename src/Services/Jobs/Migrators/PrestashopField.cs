@@ -16,7 +16,7 @@ public static class PrestashopField
 
     #region Customers and addresses
 
-    public const string EmailDeprecated = "email";
+    public const string Email = "email";
     public const string FirstName = "firstname";
     public const string LastName = "lastname";
     public const string Phone = "phone";

@@ -23,7 +23,7 @@ public partial class ProductMigrator : EntityMigratorBase
         var linkRewrite = context.Lang(json, "link_rewrite");
         var existingPictures = await _productService.GetProductPicturesByProductIdAsync(product.Id);
         
-        var toDownload = new List<(string Type, long EntityId, long? PictureId, string LinkRewrite)>();
+        var toDownload = new List<(string Type, long EntityId, long? ImageId, string LinkRewrite)>();
         var maps = new Dictionary<long, MigrationMap>();
         foreach (var imageId in imageIds)
         {

@@ -96,7 +96,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 context.StoreId,
                 PrestashopEntityType.SampleDownload,
                 downloadKey,
-                PrestashopMigrationDefaults.DataOriginSampleDownload,
+                PrestashopMigrationDefaults.SampleDownloadEntityName,
                 nopDownload.Id,
                 context.Run.Id,
                 true,

@@ -55,7 +55,7 @@ public static class Strings
     public const string NewsletterDateAdd = "newsletter_date_add";
     public const string NewsletterDateAdd_Active = NewsletterDateAdd;
     public const string NewsletterJson = "newsletter";
-    public const string NIP = "siret";
+    public const string Siret = "siret";
     public const string Note = "note";
     public const string OptinJson = "optin";
     public const string OrderCustomerId = Id_Customer;
@@ -74,7 +74,7 @@ public static class Strings
         public const string Inactive = "inactive";
         public const string IpRegistrationNewsletterJson = Strings.IpRegistrationNewsletterJson;
         public const string IsGuest = Strings.IsGuest;
-        public const string NoteJson = NIP;
+        public const string SiretJson = Siret;
         public const string OptinJson = Strings.OptinJson;
         public const string ReferrerJson = Strings.ReferrerJson;
         public const string SecureKeyJson = Strings.SecureKeyJson;
@@ -88,7 +88,7 @@ public static class Strings
     public const string Zero = "0";
 
     /// <summary>Gets the empty PrestaShop date.</summary>
-    public const string ZeroHash = "0000-00-00 00:00:00";
+    public const string ZeroDate = "0000-00-00 00:00:00";
 
     public const string GenderMale = "M";
     public const string GenderFemale = "F";
