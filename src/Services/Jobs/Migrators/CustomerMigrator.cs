@@ -94,7 +94,7 @@ public class CustomerMigrator : EntityMigratorBase
         }
 
         var roleId = await _services.MapService.GetNopIdAsync(context.StoreId,
-            PrestashopId.For(Strings.PrestashopEntityType.CustomerGroup, groupId));
+            PrestashopId.For(CustomerNames.PrestashopEntityType.CustomerGroup, groupId));
         var role = roleId > 0 ? await _customerService.GetCustomerRoleByIdAsync(roleId) : null;
 
         map[groupId] = role;
@@ -159,13 +159,13 @@ public class CustomerMigrator : EntityMigratorBase
             toRows: async items =>
             {
                 var rows = items.Select((item, index) => NewRow(context, PrestashopEntityType.Customer,
-                    PrestashopId.For(Strings.PrestashopEntityType.Customer, PrestashopJson.Id(item)), null, index,
+                    PrestashopId.For(CustomerNames.PrestashopEntityType.Customer, PrestashopJson.Id(item)), null, index,
                     item.GetRawText())).ToList();
                 if (settings.ImportAddresses)
                 {
-                    rows.AddRange(await ExtractChildrenAsync(context, PrestashopResources.Addresses, Strings.Id_Customer,
+                    rows.AddRange(await ExtractChildrenAsync(context, PrestashopResources.Addresses, CustomerNames.Id_Customer,
                         items.Select(item => PrestashopJson.Id(item).ToString(CultureInfo.InvariantCulture)),
-                        PrestashopEntityType.Address, address => PrestashopId.For(Strings.PrestashopEntityType.Customer, PrestashopJson.Long(address, Strings.Id_Customer) ?? 0)));
+                        PrestashopEntityType.Address, address => PrestashopId.For(CustomerNames.PrestashopEntityType.Customer, PrestashopJson.Long(address, CustomerNames.Id_Customer) ?? 0)));
                 }
 
                 return rows;
@@ -184,7 +184,7 @@ public class CustomerMigrator : EntityMigratorBase
         try
         {
             return JsonNode.Parse(map.ExtraJson) is JsonObject obj &&
-                   obj[Strings.NewsletterSubscribed] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
+                   obj[CustomerNames.NewsletterSubscribed] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
         }
         catch (JsonException)
         {
@@ -246,7 +246,7 @@ public class CustomerMigrator : EntityMigratorBase
         foreach (var row in rows.OrderBy(row => PrestashopId.NumericId(row.PrestashopId)))
         {
             var json = PrestashopJson.Parse(row.Json);
-            if (PrestashopJson.Bool(json, Strings.Deleted))
+            if (PrestashopJson.Bool(json, CustomerNames.Deleted))
             {
                 continue;
             }
@@ -289,14 +289,14 @@ public class CustomerMigrator : EntityMigratorBase
 
             var extraJson = new JsonObject
             {
-                [Strings.Alias] = PrestashopJson.Str(json, Strings.Alias),
-                [Strings.VatNumber] = PrestashopJson.Str(json, Strings.VatNumber),
-                [Strings.Dni] = PrestashopJson.Str(json, Strings.Dni)
+                [CustomerNames.Alias] = PrestashopJson.Str(json, CustomerNames.Alias),
+                [CustomerNames.VatNumber] = PrestashopJson.Str(json, CustomerNames.VatNumber),
+                [CustomerNames.Dni] = PrestashopJson.Str(json, CustomerNames.Dni)
             };
 
             var ownedAddress = map?.CreatedByPlugin ?? ReferenceEquals(existingAddress, built);
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Address, row.PrestashopId,
-                Strings.AddressTable, existingAddress.Id, context.Run.Id, createdByPlugin: ownedAddress, parentNopEntityId: customer.Id,
+                CustomerNames.AddressTable, existingAddress.Id, context.Run.Id, createdByPlugin: ownedAddress, parentNopEntityId: customer.Id,
                 extraJson: extraJson.ToJsonString());
         }
 
@@ -311,7 +311,7 @@ public class CustomerMigrator : EntityMigratorBase
             return null;
         }
 
-        if (!await CanReadAsync(context, Strings.OrdersResource, Strings.OrdersProbe))
+        if (!await CanReadAsync(context, CustomerNames.OrdersResource, CustomerNames.OrdersProbe))
         {
             return null;
         }
@@ -328,12 +328,12 @@ public class CustomerMigrator : EntityMigratorBase
             {
                 var filters = new Dictionary<string, string>
                 {
-                    [Strings.OrderCustomerId] = PrestashopResources.ListFilter(chunk)
+                    [CustomerNames.OrderCustomerId] = PrestashopResources.ListFilter(chunk)
                 };
-                foreach (var order in await _services.Source.GetAllAsync(settings, Strings.OrdersResource, filters,
-                             context.CancellationToken, null, Strings.OrdersDisplay))
+                foreach (var order in await _services.Source.GetAllAsync(settings, CustomerNames.OrdersResource, filters,
+                             context.CancellationToken, null, CustomerNames.OrdersDisplay))
                 {
-                    result.Add(PrestashopJson.Long(order, Strings.OrderCustomerId) ?? 0);
+                    result.Add(PrestashopJson.Long(order, CustomerNames.OrderCustomerId) ?? 0);
                 }
             }
         }
@@ -370,24 +370,24 @@ public class CustomerMigrator : EntityMigratorBase
     {
         var settings = context.Settings;
         var prestashopId = PrestashopJson.Id(json);
-        var deleted = PrestashopJson.Bool(json, Strings.DeletedJson);
+        var deleted = PrestashopJson.Bool(json, CustomerNames.DeletedJson);
         if (deleted && !settings.ImportDeletedCustomers)
         {
-            return LoadResult.Skipped(Strings.SkippedDeleted, 0);
+            return LoadResult.Skipped(CustomerNames.SkippedDeleted, 0);
         }
 
-        if (!PrestashopJson.Bool(json, Strings.Active, true) && !settings.ImportInactiveCustomers)
+        if (!PrestashopJson.Bool(json, CustomerNames.Active, true) && !settings.ImportInactiveCustomers)
         {
-            return LoadResult.Skipped(Strings.SkippedInactive, 0);
+            return LoadResult.Skipped(CustomerNames.SkippedInactive, 0);
         }
 
-        var guest = PrestashopJson.Bool(json, Strings.IsGuest);
+        var guest = PrestashopJson.Bool(json, CustomerNames.IsGuest);
         if (guest && !settings.ImportGuestCustomersAsGuests)
         {
-            return LoadResult.Skipped(Strings.SkippedGuest, 0);
+            return LoadResult.Skipped(CustomerNames.SkippedGuest, 0);
         }
 
-        var email = PrestashopJson.Str(json, Strings.EmailJson)?.Trim().ToLowerInvariant();
+        var email = PrestashopJson.Str(json, CustomerNames.EmailJson)?.Trim().ToLowerInvariant();
         var placeholderEmail = false;
         if (string.IsNullOrEmpty(email) || (!CommonHelper.IsValidEmail(email) && !settings.AllowInvalidEmails))
         {
@@ -396,11 +396,11 @@ public class CustomerMigrator : EntityMigratorBase
                 await WarnAsync(context, $"Invalid email '{email}' for PrestaShop customer {prestashopId}; using a placeholder address.", PrestashopEntityType.Customer, row.PrestashopId);
             }
 
-            email = $"{Strings.PlaceholderPrefix}{prestashopId.ToString(CultureInfo.InvariantCulture)}{Strings.PlaceholderSuffix}{PrestashopMigrationDefaults.PlaceholderEmailDomain}";
+            email = $"{CustomerNames.PlaceholderPrefix}{prestashopId.ToString(CultureInfo.InvariantCulture)}{CustomerNames.PlaceholderSuffix}{PrestashopMigrationDefaults.PlaceholderEmailDomain}";
             placeholderEmail = true;
         }
 
-        var modified = context.PsDate(json, Strings.DateUpd);
+        var modified = context.PsDate(json, CustomerNames.DateUpd);
 
         var addresses = _addresses.TryGetValue(row.PrestashopId, out var childRows) ? childRows.Select(address => address.Json) : [];
         var combinedHash = MigrationMapService.GetContentHash(row.Json + string.Join("\n", addresses));
@@ -438,7 +438,7 @@ public class CustomerMigrator : EntityMigratorBase
                 if (!settings.OverwriteExisting)
                 {
                     await WarnAsync(context, $"Email {email} belongs to a deleted nopCommerce customer; the PrestaShop customer is skipped. Enable overwriting existing records to restore and reuse that customer.", PrestashopEntityType.Customer, row.PrestashopId, existing.Id);
-                    return LoadResult.Skipped(Strings.SkippedMatchesDeletedCustomer, 0);
+                    return LoadResult.Skipped(CustomerNames.SkippedMatchesDeletedCustomer, 0);
                 }
 
                 await WarnAsync(context, $"Email {email} belongs to a deleted nopCommerce customer; that customer is restored and updated from PrestaShop.", PrestashopEntityType.Customer, row.PrestashopId, existing.Id);
@@ -466,14 +466,14 @@ public class CustomerMigrator : EntityMigratorBase
             };
             await _customerService.InsertCustomerAsync(existing);
             await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Customer, row.PrestashopId,
-                Strings.TableName, existing.Id, context.Run.Id, true, email, 0, null, null);
+                CustomerNames.TableName, existing.Id, context.Run.Id, true, email, 0, null, null);
         }
 
-        var groupId = PrestashopJson.Long(json, Strings.PrestashopJsonProperties.Id_Default_Group_Customer) ?? 0;
+        var groupId = PrestashopJson.Long(json, CustomerNames.PrestashopJsonProperties.Id_Default_Group_Customer) ?? 0;
         var groupName = context.Shop != null && context.Shop.Groups.TryGetValue(groupId, out var psGroup)
             ? psGroup.Name
             : groupId.ToString(CultureInfo.InvariantCulture);
-        var active = PrestashopJson.Bool(json, Strings.Active, true);
+        var active = PrestashopJson.Bool(json, CustomerNames.Active, true);
 
         // Profile fields. Re-sync when the record is new, was created by this plugin or overwriting is enabled;
         // otherwise respect manual changes made inside nopCommerce.
@@ -486,15 +486,15 @@ public class CustomerMigrator : EntityMigratorBase
                 existing.Username = existing.Email;
             }
 
-            existing.FirstName = CommonHelper.EnsureMaximumLength(PrestashopJson.Str(json, Strings.FirstName)?.Trim(), 1000);
-            existing.LastName = CommonHelper.EnsureMaximumLength(PrestashopJson.Str(json, Strings.LastName)?.Trim(), 1000);
-            existing.Gender = PrestashopJson.Int(json, Strings.Id_Gender) switch
+            existing.FirstName = CommonHelper.EnsureMaximumLength(PrestashopJson.Str(json, CustomerNames.FirstName)?.Trim(), 1000);
+            existing.LastName = CommonHelper.EnsureMaximumLength(PrestashopJson.Str(json, CustomerNames.LastName)?.Trim(), 1000);
+            existing.Gender = PrestashopJson.Int(json, CustomerNames.Id_Gender) switch
             {
-                1 => Strings.GenderMale, 2 => Strings.GenderFemale, _ => existing.Gender
+                1 => CustomerNames.GenderMale, 2 => CustomerNames.GenderFemale, _ => existing.Gender
             };
-            existing.DateOfBirth = PrestashopJson.PsDate(json, Strings.Birthday, null) ?? existing.DateOfBirth;
-            existing.Company = CommonHelper.EnsureMaximumLength(PrestashopJson.Str(json, Strings.Company), 1000) ?? existing.Company;
-            existing.LanguageId = context.GetNopLanguageId(PrestashopJson.Long(json, Strings.Id_Lang) ?? 0) ?? existing.LanguageId;
+            existing.DateOfBirth = PrestashopJson.PsDate(json, CustomerNames.Birthday, null) ?? existing.DateOfBirth;
+            existing.Company = CommonHelper.EnsureMaximumLength(PrestashopJson.Str(json, CustomerNames.Company), 1000) ?? existing.Company;
+            existing.LanguageId = context.GetNopLanguageId(PrestashopJson.Long(json, CustomerNames.Id_Lang) ?? 0) ?? existing.LanguageId;
 
             if (context.Shop?.Groups.TryGetValue(groupId, out var group) == true)
             {
@@ -505,7 +505,7 @@ public class CustomerMigrator : EntityMigratorBase
             var comment = new StringBuilder($"Imported from PrestaShop customer #{prestashopId}; group: {groupName}");
             void append(string label, string value)
             {
-                if (!string.IsNullOrWhiteSpace(value) && value != Strings.Zero && value != Strings.ZeroDate)
+                if (!string.IsNullOrWhiteSpace(value) && value != CustomerNames.Zero && value != CustomerNames.ZeroDate)
                 {
                     comment.Append($"\n{label}: {value.Trim()}");
                 }
@@ -513,33 +513,33 @@ public class CustomerMigrator : EntityMigratorBase
 
             if (guest)
             {
-                append(Strings.PrestashopJsonProperties.IsGuest, Strings.True);
+                append(CustomerNames.PrestashopJsonProperties.IsGuest, CustomerNames.True);
             }
 
             if (deleted)
             {
-                append(Strings.PrestashopJsonProperties.DeletedJson, Strings.True);
+                append(CustomerNames.PrestashopJsonProperties.DeletedJson, CustomerNames.True);
             }
 
             if (!active)
             {
-                append(Strings.PrestashopJsonProperties.Inactive, Strings.True);
+                append(CustomerNames.PrestashopJsonProperties.Inactive, CustomerNames.True);
             }
 
-            append(Strings.PrestashopJsonProperties.SiretJson, PrestashopJson.Str(json, Strings.Siret));
-            append(Strings.PrestashopJsonProperties.SecureKeyJson, PrestashopJson.Str(json, Strings.SecureKeyJson));
-            append(Strings.LastPasswdGenJson, PrestashopJson.Str(json, Strings.LastPasswdGenJson));
-            if (PrestashopJson.Bool(json, Strings.NewsletterJson))
+            append(CustomerNames.PrestashopJsonProperties.SiretJson, PrestashopJson.Str(json, CustomerNames.Siret));
+            append(CustomerNames.PrestashopJsonProperties.SecureKeyJson, PrestashopJson.Str(json, CustomerNames.SecureKeyJson));
+            append(CustomerNames.LastPasswdGenJson, PrestashopJson.Str(json, CustomerNames.LastPasswdGenJson));
+            if (PrestashopJson.Bool(json, CustomerNames.NewsletterJson))
             {
-                append(Strings.NewsletterJson, Strings.True);
+                append(CustomerNames.NewsletterJson, CustomerNames.True);
             }
 
-            append(Strings.PrestashopJsonProperties.ReferrerJson, PrestashopJson.Str(json, Strings.ReferrerJson));
-            append(Strings.PrestashopJsonProperties.OptinJson, PrestashopJson.Str(json, Strings.OptinJson));
-            append(Strings.PrestashopJsonProperties.IpRegistrationNewsletterJson, PrestashopJson.Str(json, Strings.IpRegistrationNewsletterJson));
-            if (!string.IsNullOrWhiteSpace(PrestashopJson.Str(json, Strings.Note)))
+            append(CustomerNames.PrestashopJsonProperties.ReferrerJson, PrestashopJson.Str(json, CustomerNames.ReferrerJson));
+            append(CustomerNames.PrestashopJsonProperties.OptinJson, PrestashopJson.Str(json, CustomerNames.OptinJson));
+            append(CustomerNames.PrestashopJsonProperties.IpRegistrationNewsletterJson, PrestashopJson.Str(json, CustomerNames.IpRegistrationNewsletterJson));
+            if (!string.IsNullOrWhiteSpace(PrestashopJson.Str(json, CustomerNames.Note)))
             {
-                comment.Append(System.Environment.NewLine).Append(PrestashopJson.Str(json, Strings.Note));
+                comment.Append(System.Environment.NewLine).Append(PrestashopJson.Str(json, CustomerNames.Note));
             }
 
             existing.AdminComment = comment.ToString();
@@ -556,7 +556,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         if (isNew)
         {
-            existing.CreatedOnUtc = context.PsDate(json, Strings.DateAdd) ?? now;
+            existing.CreatedOnUtc = context.PsDate(json, CustomerNames.DateAdd) ?? now;
         }
 
         // The password cannot be migrated (PrestaShop passwords are not recoverable).
@@ -592,7 +592,7 @@ public class CustomerMigrator : EntityMigratorBase
         }
 
         // Groups: the default group plus the associated groups.
-        var groupIds = new[] { groupId }.Concat(PrestashopJson.AssocIds(json, Strings.Groups))
+        var groupIds = new[] { groupId }.Concat(PrestashopJson.AssocIds(json, CustomerNames.Groups))
             .Where(id => id > 0)
             .Distinct();
         var unmappedGroup = false;
@@ -611,7 +611,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         if (unmappedGroup && settings.ImportCustomerGroups)
         {
-            await WarnOnceAsync(context, "x-group-roles", Strings.WarnMissingCustomerGroupMapping);
+            await WarnOnceAsync(context, "x-group-roles", CustomerNames.WarnMissingCustomerGroupMapping);
         }
 
         if (!string.IsNullOrWhiteSpace(settings.ExtraCustomerRoleSystemName))
@@ -640,7 +640,7 @@ public class CustomerMigrator : EntityMigratorBase
             }
 
             // PrestaShop keeps VAT numbers on addresses; take the first one found when the customer has none yet.
-            var vatNumber = built.Select(item => PrestashopJson.Str(item.Source, Strings.Vat_Number)?.Trim())
+            var vatNumber = built.Select(item => PrestashopJson.Str(item.Source, CustomerNames.Vat_Number)?.Trim())
                 .FirstOrDefault(value => !string.IsNullOrEmpty(value));
             if (string.IsNullOrEmpty(customer.VatNumber) && !string.IsNullOrEmpty(vatNumber))
             {
@@ -653,12 +653,12 @@ public class CustomerMigrator : EntityMigratorBase
 
         // Newsletter subscription.
         var subscribedNow = ReadNewsletterFlag(map);
-        if (settings.ImportNewsletterSubscriptions && PrestashopJson.Bool(json, Strings.NewsletterJson) && !placeholderEmail)
+        if (settings.ImportNewsletterSubscriptions && PrestashopJson.Bool(json, CustomerNames.NewsletterJson) && !placeholderEmail)
         {
             if (CommonHelper.IsValidEmail(customer.Email))
             {
                 subscribedNow |= await SubscribeAsync(context, customer.Email, customer.LanguageId ?? context.DefaultLanguage?.Id ?? 0,
-                    context.PsDate(json, Strings.NewsletterDateAdd) ?? context.PsDate(json, Strings.DateAdd) ?? now);
+                    context.PsDate(json, CustomerNames.NewsletterDateAdd) ?? context.PsDate(json, CustomerNames.DateAdd) ?? now);
             }
             else
             {
@@ -674,13 +674,13 @@ public class CustomerMigrator : EntityMigratorBase
 
         var extraJson = new JsonObject
         {
-            [Strings.IsGuest] = guest, [Strings.GuestJson] = guest,
-            [Strings.DeletedJson] = deleted, [Strings.PrestashopJsonProperties.Id_Default_Group_Customer] = groupId, [Strings.EmailPlaceholderJson] = placeholderEmail,
-            [Strings.NewsletterSubscribed] = subscribedNow
+            [CustomerNames.IsGuest] = guest, [CustomerNames.GuestJson] = guest,
+            [CustomerNames.DeletedJson] = deleted, [CustomerNames.PrestashopJsonProperties.Id_Default_Group_Customer] = groupId, [CustomerNames.EmailPlaceholderJson] = placeholderEmail,
+            [CustomerNames.NewsletterSubscribed] = subscribedNow
         };
 
         await _services.MapService.SaveAsync(context.StoreId, PrestashopEntityType.Customer, row.PrestashopId,
-            Strings.TableName, customer.Id, context.Run.Id, createdByPlugin: pluginCreated, handle: customer.Email,
+            CustomerNames.TableName, customer.Id, context.Run.Id, createdByPlugin: pluginCreated, handle: customer.Email,
             prestashopUpdatedAtUtc: modified, contentHash: combinedHash, extraJson: extraJson.ToJsonString());
 
         return isNew ? LoadResult.Inserted(customer.Id) : LoadResult.Updated(customer.Id);
@@ -689,6 +689,6 @@ public class CustomerMigrator : EntityMigratorBase
     protected async Task<LoadResult> SkipDeletedCustomerAsync(MigrationContext context, MigrationStaging row, Customer customer)
     {
         await WarnAsync(context, $"This PrestaShop customer is already mapped to deleted plugin-created nopCommerce customer {customer.Id}; reactivate the customer in nopCommerce to import this source again.", PrestashopEntityType.Customer, row.PrestashopId, customer.Id);
-        return LoadResult.Skipped(Strings.SkippedMappedToDeletedCustomer, customer.Id);
+        return LoadResult.Skipped(CustomerNames.SkippedMappedToDeletedCustomer, customer.Id);
     }
 }

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Jobs.Migrators
 /// Names used by the customer step: PrestaShop fields and resources, map entity names and extra payload keys,
 /// skip reasons and texts.
 /// </summary>
-public static class Strings
+public static class CustomerNames
 {
     #region PrestaShop resources
 
@@ -69,15 +69,15 @@ public static class Strings
     /// </summary>
     public static class PrestashopJsonProperties
     {
-        public const string DeletedJson = Strings.DeletedJson;
+        public const string DeletedJson = CustomerNames.DeletedJson;
         public const string Id_Default_Group_Customer = "id_default_group";
         public const string Inactive = "inactive";
-        public const string IpRegistrationNewsletterJson = Strings.IpRegistrationNewsletterJson;
-        public const string IsGuest = Strings.IsGuest;
+        public const string IpRegistrationNewsletterJson = CustomerNames.IpRegistrationNewsletterJson;
+        public const string IsGuest = CustomerNames.IsGuest;
         public const string SiretJson = Siret;
-        public const string OptinJson = Strings.OptinJson;
-        public const string ReferrerJson = Strings.ReferrerJson;
-        public const string SecureKeyJson = Strings.SecureKeyJson;
+        public const string OptinJson = CustomerNames.OptinJson;
+        public const string ReferrerJson = CustomerNames.ReferrerJson;
+        public const string SecureKeyJson = CustomerNames.SecureKeyJson;
     }
 
     #endregion
