@@ -82,7 +82,7 @@ public class PrestashopMigrationDefaults
     /// <summary>
     /// Gets the HTTP User-Agent sent to Prestashop
     /// </summary>
-    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/{100})";
+    public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/100)";
 
     /// <summary>
     /// Gets the default read page size (ps_product only)
@@ -256,7 +256,7 @@ public class PrestashopMigrationDefaults
     /// <summary>
     /// Gets the webservice resource of products, the prefix of their staging and map ids
     /// </summary>
-    public static string IdProduct => Services.Prestashop.PrestashopResources.Products;
+    public static string ProductsResource => Services.Prestashop.PrestashopResources.Products;
 
     /// <summary>
     /// Gets the field holding the product id in an item of a product's pack association

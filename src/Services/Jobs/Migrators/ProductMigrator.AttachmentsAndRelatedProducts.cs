@@ -36,7 +36,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 context,
                 $"Product '{product.Name}' has {attachmentIds.Count - 1} additional attachments (nopCommerce has a single sample download slot), only the first one was imported: {string.Join(", ", skipped)}.",
                 PrestashopEntityType.Product,
-                PrestashopId.For(PrestashopMigrationDefaults.IdProduct, PrestashopJson.Id(json)),
+                PrestashopId.For(PrestashopMigrationDefaults.ProductsResource, PrestashopJson.Id(json)),
                 product.Id);
         }
 
@@ -157,7 +157,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 int displayOrder = existing.Count;
                 foreach (long relatedId in relatedIds.Where(id => id > 0).Distinct())
                 {
-                    int relatedNopId = await _services.MapService.GetNopIdAsync(context.StoreId, PrestashopId.For(PrestashopMigrationDefaults.IdProduct, relatedId));
+                    int relatedNopId = await _services.MapService.GetNopIdAsync(context.StoreId, PrestashopId.For(PrestashopMigrationDefaults.ProductsResource, relatedId));
                     if (relatedNopId == 0 || relatedNopId == row.NopEntityId || existing.Any(item => item.ProductId2 == relatedNopId))
                         continue;
 
