@@ -817,7 +817,7 @@ public class MigrationRedirectService
         redirect.Kind = kind;
         redirect.NopEntityName = nopEntityId > 0 ? nopEntityName : null;
         redirect.NopEntityId = nopEntityId;
-        redirect.StatusCode = statusCode is 301 or 302 ? statusCode : 0;
+        redirect.StatusCode = statusCode is StatusCodes.Status301MovedPermanently or StatusCodes.Status302Found ? statusCode : 0;
         redirect.RunId = runId;
 
         if (created)
