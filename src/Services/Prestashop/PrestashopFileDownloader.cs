@@ -26,7 +26,7 @@ public class PrestashopFileDownloader
     {
         // Per-request timeouts are applied on a linked token; leaving HttpClient.Timeout at its
         // default (100 s) would kill large photo downloads mid-transfer.
-        httpClient.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
+        httpClient.Timeout = Timeout.InfiniteTimeSpan;
         httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(PrestashopMigrationDefaults.UserAgent);
 
         _httpClient = httpClient;

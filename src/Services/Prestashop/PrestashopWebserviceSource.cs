@@ -64,7 +64,7 @@ public class PrestashopWebserviceSource : IPrestashopSource
             StoreUrl = MigrationSettingsService.NormalizeStoreUrl(settings.StoreUrl)
         };
 
-        foreach (var resource in grantedResources.Where(item => item.Item2).Select(item => item.Item1))
+        foreach (var resource in grantedResources.Where(item => item.FullByDefault).Select(item => item.Name))
             shop.GrantedResources.Add(resource);
 
         if (shop.HasResource(PrestashopApiConstants.Configurations))
