@@ -252,7 +252,7 @@ public class MigrationSettingsService
 
     #endregion
 
-    #region Settings JSON (DataOptions)
+    #region Settings JSON
 
     /// <summary>
     /// Serializes the migration options without secrets.

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers;
 
 /// <summary>
-/// Class Ps Helper
+/// Class Ps Date Helper
 /// </summary>
 public static class PsDateHelper
 {
