@@ -249,7 +249,7 @@ public class CartRuleMigrator : EntityMigratorBase
         // conversion; when the currency refresh failed, the rule cannot be
         // imported correctly and is deferred to a retry run like everything
         // else rather than imported with a raw, unconverted amount.
-        if (percent <= 0 && amount > 0 && EntityMigratorBase.IsCurrencyBlocked(context))
+        if (percent <= 0 && amount > 0 && IsCurrencyBlocked(context))
             return LoadResult.Skipped("Deferred: currencies could not be refreshed on this run — retry to import this cart rule correctly.");
 
         var hash = MigrationMapService.GetContentHash(row.Json);
@@ -257,7 +257,7 @@ public class CartRuleMigrator : EntityMigratorBase
         var map = await _services.MapService.GetAsync(context.StoreId, row.PrestashopId);
         var discount = map == null ? null : await _discountService.GetDiscountByIdAsync(map.NopEntityId);
 
-        if (discount != null && !EntityMigratorBase.ShouldUpdate(context, map, updatedAt, hash))
+        if (discount != null && !ShouldUpdate(context, map, updatedAt, hash))
             return LoadResult.Skipped(null, discount.Id);
 
         if (!string.IsNullOrEmpty(code) && code.Length > 100)

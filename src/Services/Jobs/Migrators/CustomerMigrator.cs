@@ -223,7 +223,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         await _newsLetterSubscriptionService.InsertNewsLetterSubscriptionAsync(new NewsLetterSubscription
         {
-            NewsLetterSubscriptionGuid = System.Guid.NewGuid(), Email = CommonHelper.EnsureMaximumLength(email, 255),
+            NewsLetterSubscriptionGuid = Guid.NewGuid(), Email = CommonHelper.EnsureMaximumLength(email, 255),
             Active = true, StoreId = context.StoreId, CreatedOnUtc = createdOnUtc, LanguageId = languageId,
             TypeId = typeId
         }, false);
@@ -539,7 +539,7 @@ public class CustomerMigrator : EntityMigratorBase
             append(CustomerNames.PrestashopJsonProperties.IpRegistrationNewsletterJson, PrestashopJson.Str(json, CustomerNames.IpRegistrationNewsletterJson));
             if (!string.IsNullOrWhiteSpace(PrestashopJson.Str(json, CustomerNames.Note)))
             {
-                comment.Append(System.Environment.NewLine).Append(PrestashopJson.Str(json, CustomerNames.Note));
+                comment.Append(Environment.NewLine).Append(PrestashopJson.Str(json, CustomerNames.Note));
             }
 
             existing.AdminComment = comment.ToString();

@@ -72,7 +72,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if (orderItems == null)
             {
                 orderItems = await _orderService.GetOrderItemsAsync(order.Id);
-                detailsByItem = new Dictionary<int, System.Text.Json.JsonElement>();
+                detailsByItem = new Dictionary<int, JsonElement>();
                 foreach (MigrationStaging detail in GetChildRows(orderId, PrestashopEntityType.OrderDetail))
                 {
                     int mapped = await _services.MapService.GetNopIdAsync(context.StoreId, detail.PrestashopId);
