@@ -62,11 +62,11 @@ public class CustomerGroupMigrator(MigrationServices services, ICustomerService 
             await WarnOnceAsync(context, "group-hide-prices", "nopCommerce roles have no show/hide-prices flag; the value is stored as an extra payload.");
 
         // Unless ImportDefaultGroupAsRole is set, the default customers group maps onto an existing nopCommerce role.
-        var isSingleBuiltIn = shop is not null
+        var mapsToBuiltInRole = shop is not null
             && psId == shop.CustomerGroupId
             && !settings.ImportDefaultGroupAsRole;
 
-        if (isSingleBuiltIn)
+        if (mapsToBuiltInRole)
         {
             var systemName = string.IsNullOrWhiteSpace(settings.DefaultCustomerRoleSystemName)
                 ? NopCustomerDefaults.RegisteredRoleName

@@ -86,9 +86,9 @@ public class CustomerMigrator : EntityMigratorBase
 
     protected async Task<CustomerRole> GetGroupRoleAsync(MigrationContext context, long groupId)
     {
-        var map = await context.GetOrAddAsync("x-group-roles",
+        var groupRoles = await context.GetOrAddAsync("x-group-roles",
             () => Task.FromResult(new Dictionary<long, CustomerRole>()));
-        if (map.TryGetValue(groupId, out var cached))
+        if (groupRoles.TryGetValue(groupId, out var cached))
         {
             return cached;
         }
@@ -97,7 +97,7 @@ public class CustomerMigrator : EntityMigratorBase
             PrestashopId.For(CustomerNames.PrestashopEntityType.CustomerGroup, groupId));
         var role = roleId > 0 ? await _customerService.GetCustomerRoleByIdAsync(roleId) : null;
 
-        map[groupId] = role;
+        groupRoles[groupId] = role;
 
         return role;
     }
@@ -183,8 +183,8 @@ public class CustomerMigrator : EntityMigratorBase
 
         try
         {
-            return JsonNode.Parse(map.ExtraJson) is JsonObject obj &&
-                   obj[CustomerNames.NewsletterSubscribed] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
+            return JsonNode.Parse(map.ExtraJson) is JsonObject extra &&
+                   extra[CustomerNames.NewsletterSubscribed] is JsonValue subscribed && subscribed.TryGetValue<bool>(out var value) && value;
         }
         catch (JsonException)
         {
