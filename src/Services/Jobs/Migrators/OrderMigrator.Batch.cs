@@ -30,11 +30,11 @@ public partial class OrderMigrator : EntityMigratorBase
             .GroupBy(row => row.ParentId)
             .ToDictionary(group => group.Key, group => group.ToList());
 
-        var rows = batch.Select(row => PrestashopJson.Parse(row.Json)).ToList();
+        var orders = batch.Select(row => PrestashopJson.Parse(row.Json)).ToList();
         var details = children
             .Where(row => row.EntityType == PrestashopEntityType.OrderDetail)
             .Select(row => PrestashopJson.Parse(row.Json)).ToList();
-        var customerIds = rows
+        var customerIds = orders
             .Select(order => PrestashopJson.Long(order, "id_customer") ?? 0)
             .Where(id => id > 0)
             .Distinct()

@@ -96,8 +96,8 @@ public partial class OrderMigrator : EntityMigratorBase
 
             foreach (var p in payments)
             {
-                var code = shop != null && shop.Currencies.TryGetValue(PrestashopJson.Int(p, "id_currency") ?? 0, out var pc)
-                    ? pc.IsoCode
+                var code = shop != null && shop.Currencies.TryGetValue(PrestashopJson.Int(p, "id_currency") ?? 0, out var paymentCurrency)
+                    ? paymentCurrency.IsoCode
                     : currencyCode;
 
                 paymentNote.Append($"{Environment.NewLine}- {PrestashopJson.Str(p, "date_add")}: {PrestashopJson.Str(p, "payment_method")}: {MoneyHelper.Format(PrestashopJson.Dec(p, "amount") ?? 0, code)}");
