@@ -86,9 +86,9 @@ public class CustomerMigrator : EntityMigratorBase
 
     protected async Task<CustomerRole> GetGroupRoleAsync(MigrationContext context, long groupId)
     {
-        var map = await context.GetOrAddAsync("x-group-roles",
+        var groupRoles = await context.GetOrAddAsync("x-group-roles",
             () => Task.FromResult(new Dictionary<long, CustomerRole>()));
-        if (map.TryGetValue(groupId, out var cached))
+        if (groupRoles.TryGetValue(groupId, out var cached))
         {
             return cached;
         }
@@ -97,7 +97,7 @@ public class CustomerMigrator : EntityMigratorBase
             PrestashopId.For(CustomerNames.PrestashopEntityType.CustomerGroup, groupId));
         var role = roleId > 0 ? await _customerService.GetCustomerRoleByIdAsync(roleId) : null;
 
-        map[groupId] = role;
+        groupRoles[groupId] = role;
 
         return role;
     }
@@ -183,8 +183,8 @@ public class CustomerMigrator : EntityMigratorBase
 
         try
         {
-            return JsonNode.Parse(map.ExtraJson) is JsonObject obj &&
-                   obj[CustomerNames.NewsletterSubscribed] is JsonValue flag && flag.TryGetValue<bool>(out var value) && value;
+            return JsonNode.Parse(map.ExtraJson) is JsonObject extra &&
+                   extra[CustomerNames.NewsletterSubscribed] is JsonValue subscribed && subscribed.TryGetValue<bool>(out var value) && value;
         }
         catch (JsonException)
         {
@@ -223,7 +223,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         await _newsLetterSubscriptionService.InsertNewsLetterSubscriptionAsync(new NewsLetterSubscription
         {
-            NewsLetterSubscriptionGuid = System.Guid.NewGuid(), Email = CommonHelper.EnsureMaximumLength(email, 255),
+            NewsLetterSubscriptionGuid = Guid.NewGuid(), Email = CommonHelper.EnsureMaximumLength(email, 255),
             Active = true, StoreId = context.StoreId, CreatedOnUtc = createdOnUtc, LanguageId = languageId,
             TypeId = typeId
         }, false);
@@ -539,7 +539,7 @@ public class CustomerMigrator : EntityMigratorBase
             append(CustomerNames.PrestashopJsonProperties.IpRegistrationNewsletterJson, PrestashopJson.Str(json, CustomerNames.IpRegistrationNewsletterJson));
             if (!string.IsNullOrWhiteSpace(PrestashopJson.Str(json, CustomerNames.Note)))
             {
-                comment.Append(System.Environment.NewLine).Append(PrestashopJson.Str(json, CustomerNames.Note));
+                comment.Append(Environment.NewLine).Append(PrestashopJson.Str(json, CustomerNames.Note));
             }
 
             existing.AdminComment = comment.ToString();
