@@ -93,7 +93,7 @@ public partial class PrestashopMigrationSettingsController : Nop.Web.Areas.Admin
     protected async Task ClearSettingsCacheAsync()
     {
         await _settingService.ClearCacheAsync();
-        await _staticCacheManager.RemoveAsync(Nop.Services.Configuration.NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
         await _staticCacheManager.RemoveByPrefixAsync(PrestashopMigrationDefaults.ConnectionCachePrefix);
     }
 
