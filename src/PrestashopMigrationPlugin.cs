@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using FluentMigrator.Runner;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Data;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Logger;
+using Microsoft.AspNetCore.Http;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -212,7 +213,7 @@ public class PrestashopMigrationPlugin : BasePlugin, IMiscPlugin
             // -- Data categories: Redirects & SEO --
             ImportRedirects = true,
             RedirectsEnabled = true,
-            RedirectStatusCode = 301,
+            RedirectStatusCode = StatusCodes.Status301MovedPermanently,
             RedirectPreserveQueryString = true,
             RedirectLegacyUrls = true,
             MaterializeEntityRedirects = false,

@@ -16,7 +16,7 @@ public class MigrationMapBuilder : NopEntityBuilder<MigrationMap>
         table.WithColumn(nameof(MigrationMap.RunId)).AsInt32().NotNullable()
              .WithColumn(nameof(MigrationMap.Handle)).AsString(400).Nullable()
              .WithColumn(nameof(MigrationMap.NopEntityName)).AsString(100).Nullable()
-             .WithColumn(nameof(MigrationMap.PrestashopId)).AsString(255).Nullable()
+             .WithColumn(nameof(MigrationMap.PrestashopId)).AsString(PrestashopMigrationDefaults.IdMaxLength).Nullable()
              .WithColumn(nameof(MigrationMap.NopEntityId)).AsInt32().NotNullable().WithDefaultValue(0)
              .WithColumn(nameof(MigrationMap.ExtraJson)).AsString(int.MaxValue).Nullable();
     }

@@ -14,7 +14,7 @@ public class MigrationStagingBuilder : NopEntityBuilder<MigrationStaging>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table.WithColumn(nameof(MigrationStaging.RunId)).AsInt32().NotNullable()
-             .WithColumn(nameof(MigrationStaging.PrestashopId)).AsString(255).Nullable()
+             .WithColumn(nameof(MigrationStaging.PrestashopId)).AsString(PrestashopMigrationDefaults.IdMaxLength).Nullable()
              .WithColumn(nameof(MigrationStaging.Json)).AsString(int.MaxValue).Nullable()
              .WithColumn(nameof(MigrationStaging.Error)).AsString(4000).Nullable();
     }
