@@ -312,7 +312,7 @@ public class PrestashopMigrationDefaults
     #region Route cache
 
     /// <summary>
-    /// Gets the cache key storing the SEO name collision table
+    /// Gets the cache key storing the active redirect rows of a store
     /// </summary>
     /// <remarks>
     /// {0} : store id
@@ -320,7 +320,7 @@ public class PrestashopMigrationDefaults
     public static CacheKey RedirectCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allnames-{0}");
 
     /// <summary>
-    /// Gets the cache key storing the target SEO name per entity identity
+    /// Gets the cache key storing the nopCommerce entity per Prestashop id
     /// </summary>
     /// <remarks>
     /// {0} : store id, {1} : entity type, {2} : Prestashop id
@@ -328,7 +328,7 @@ public class PrestashopMigrationDefaults
     public static CacheKey RedirectIdCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allids-{0}-{1}-{2}");
 
     /// <summary>
-    /// Gets the cache key storing the target SEO name per redirect handle
+    /// Gets the cache key storing the nopCommerce entity per Prestashop handle
     /// </summary>
     /// <remarks>
     /// {0} : store id, {1} : entity type, {2} : handle
@@ -336,7 +336,7 @@ public class PrestashopMigrationDefaults
     public static CacheKey RedirectHandleCacheKey => new("Nop.prestashopmigrationtoolkit.redirect.allhandles-{0}-{1}-{2}");
 
     /// <summary>
-    /// Gets the cache key storing the language blocks of each redirect file
+    /// Gets the cache key storing the Prestashop language codes of a store
     /// </summary>
     /// <remarks>
     /// {0} : store id
@@ -353,7 +353,7 @@ public class PrestashopMigrationDefaults
     #region Connection cache
 
     /// <summary>
-    /// Gets the cache key storing the decrypted connection
+    /// Gets the cache key storing the connection check
     /// </summary>
     public static CacheKey ConnectionCacheKey => new("Nop.prestashopmigrationtoolkit.connection.all");
 
@@ -498,7 +498,7 @@ public class PrestashopMigrationDefaults
         ];
 
     /// <summary>
-    /// Gets the query keys a request carries even when no filter is defined
+    /// Gets the query keys left out when a redirect keeps the query string
     /// </summary>
     public static string[] DroppedQueryKeys { get; } =
         [
