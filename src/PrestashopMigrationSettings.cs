@@ -66,7 +66,7 @@ public class PrestashopMigrationSettings : ISettings
     public string AdminFolderName { get; set; }
 
     /// <summary>
-    ///     When enabled, only products assigned to the target nopCommerce store are updated or deleted by reconcile actions.
+    ///     When enabled, imported entities are limited to the target nopCommerce store.
     /// </summary>
     public bool LimitToTargetStore { get; set; }
 
@@ -206,7 +206,7 @@ public class PrestashopMigrationSettings : ISettings
     public bool DownloadImages { get; set; }
 
     /// <summary>
-    ///     Controls whether downloaded PrestaShop images are saved in the database or as files.
+    ///     Controls whether PrestaShop images are downloaded through the webservice or from storefront URLs.
     /// </summary>
     public ImageSourceMode ImageSourceMode { get; set; }
 
@@ -381,7 +381,7 @@ public class PrestashopMigrationSettings : ISettings
     public bool OrderAmountsInDefaultCurrency { get; set; }
 
     /// <summary>
-    ///     Fallback when a PrestaShop order references a currency that cannot be read from the source.
+    ///     Fallback when the PrestaShop shop currency does not exist in nopCommerce.
     /// </summary>
     public UnknownCurrencyMode UnknownCurrencyMode { get; set; }
 
@@ -476,12 +476,12 @@ public class PrestashopMigrationSettings : ISettings
     public bool RedirectPreserveQueryString { get; set; }
 
     /// <summary>
-    ///     Store PrestaShop URLs as legacy redirect rules.
+    ///     Redirect PrestaShop legacy query URLs (index.php?id_product=...).
     /// </summary>
     public bool RedirectLegacyUrls { get; set; }
 
     /// <summary>
-    ///     Also create nopCommerce slug rows for source URLs.
+    ///     Also create redirect rows for the source URLs of imported entities.
     /// </summary>
     public bool MaterializeEntityRedirects { get; set; }
 
@@ -501,7 +501,7 @@ public class PrestashopMigrationSettings : ISettings
     public int FailOnErrorThresholdPercent { get; set; }
 
     /// <summary>
-    ///     Where migration logs are kept.
+    ///     Which migration log levels are kept.
     /// </summary>
     public MigrationLogMode LogMode { get; set; }
 

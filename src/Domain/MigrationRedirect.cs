@@ -35,7 +35,7 @@ public class MigrationRedirect : BaseEntity
     public string TargetUrl { get; set; }
 
     /// <summary>
-    /// Extensible-enum value (RedirectKind): preserve/entity/target_url. Never ALTER to enum.
+    /// Extensible-enum value (RedirectKind). Never ALTER to enum.
     /// </summary>
     public int KindId { get; set; }
 

@@ -13,7 +13,7 @@ public class MigrationStaging : BaseEntity
     public int EntityTypeId { get; set; }
 
     /// <summary>
-    /// Primary id on the source landing page (raw string form).
+    /// Primary id in the source shop (raw string form).
     /// </summary>
     public string PrestashopId { get; set; }
 
