@@ -85,7 +85,7 @@ public class PrestashopMigrationDefaults
     public static string UserAgent => $"Mozilla/5.0 (compatible; {SystemName}; +https://toolkit.example/100)";
 
     /// <summary>
-    /// Gets the default read page size (ps_product only)
+    /// Gets the default read page size
     /// </summary>
     public static int DefaultPageSize => 100;
 
