@@ -56,8 +56,8 @@ public class MigrationWatchdogTask : IScheduleTask
             await _logService.LogAsync(
                 settings,
                 run.Id,
-                (Domain.MigrationStepType)run.CurrentStepTypeId,
-                Domain.MigrationLogLevel.Warning,
+                (MigrationStepType)run.CurrentStepTypeId,
+                MigrationLogLevel.Warning,
                 run.LastError);
         }
 
@@ -77,7 +77,7 @@ public class MigrationWatchdogTask : IScheduleTask
                 settings,
                 run.Id,
                 null,
-                Domain.MigrationLogLevel.Info,
+                MigrationLogLevel.Info,
                 "The interrupted Prestashop migration run was restarted by the scheduler watchdog.");
             break;
         }

@@ -18,13 +18,13 @@ public class CategoryMigrator(MigrationServices services,
     CatalogSettings catalogSettings,
     ICategoryService categoryService,
     ICategoryTemplateService categoryTemplateService,
-    MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers.MenuHelper menuHelper,
+    MenuHelper menuHelper,
     MigrationRedirectService redirectService) : EntityMigratorBase(services)
 {
     protected readonly CatalogSettings _catalogSettings = catalogSettings;
     protected readonly ICategoryService _categoryService = categoryService;
     protected readonly ICategoryTemplateService _categoryTemplateService = categoryTemplateService;
-    protected readonly MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Helpers.MenuHelper _menuHelper = menuHelper;
+    protected readonly MenuHelper _menuHelper = menuHelper;
     protected readonly MigrationRedirectService _redirectService = redirectService;
 
     /// <inheritdoc />
@@ -200,7 +200,7 @@ public class CategoryMigrator(MigrationServices services,
         string name = HtmlHelper.SingleLine(context.Lang(json, "name"));
         if (string.IsNullOrEmpty(name))
             name = $"Category {psId}";
-        name = Nop.Core.CommonHelper.EnsureMaximumLength(name, 400);
+        name = CommonHelper.EnsureMaximumLength(name, 400);
 
         string? slug = context.Lang(json, "link_rewrite");
         DateTime? psDate = context.PsDate(json, "date_upd");
@@ -265,9 +265,9 @@ public class CategoryMigrator(MigrationServices services,
         {
             existing.Name = name;
             existing.Description = GetDescription(context, json, context.DefaultPsLanguageId);
-            existing.MetaTitle = Nop.Core.CommonHelper.EnsureMaximumLength(context.Lang(json, "meta_title"), 400);
+            existing.MetaTitle = CommonHelper.EnsureMaximumLength(context.Lang(json, "meta_title"), 400);
             existing.MetaDescription = context.Lang(json, "meta_description");
-            existing.MetaKeywords = Nop.Core.CommonHelper.EnsureMaximumLength(context.Lang(json, "meta_keywords"), 400);
+            existing.MetaKeywords = CommonHelper.EnsureMaximumLength(context.Lang(json, "meta_keywords"), 400);
             existing.LimitedToStores = settings.LimitToTargetStore;
         }
 
@@ -298,7 +298,7 @@ public class CategoryMigrator(MigrationServices services,
             {
                 await _services.LocalizedHelper.SaveValueAsync(existing, c => c.Name,
                     PrestashopJson.Lang(json, "name", psLangId),
-                    language.Id, value => Nop.Core.CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(value), 400));
+                    language.Id, value => CommonHelper.EnsureMaximumLength(HtmlHelper.SingleLine(value), 400));
 
                 await _services.LocalizedHelper.SaveValueAsync(existing, c => c.Description,
                     GetDescription(context, json, psLangId),
@@ -306,7 +306,7 @@ public class CategoryMigrator(MigrationServices services,
 
                 await _services.LocalizedHelper.SaveValueAsync(existing, c => c.MetaTitle,
                     PrestashopJson.Lang(json, "meta_title", psLangId),
-                    language.Id, value => Nop.Core.CommonHelper.EnsureMaximumLength(value, 400));
+                    language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
 
                 await _services.LocalizedHelper.SaveValueAsync(existing, c => c.MetaDescription,
                     PrestashopJson.Lang(json, "meta_description", psLangId),
@@ -314,7 +314,7 @@ public class CategoryMigrator(MigrationServices services,
 
                 await _services.LocalizedHelper.SaveValueAsync(existing, c => c.MetaKeywords,
                     PrestashopJson.Lang(json, "meta_keywords", psLangId),
-                    language.Id, value => Nop.Core.CommonHelper.EnsureMaximumLength(value, 400));
+                    language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
             }
 
             await _services.LocalizedHelper.SaveAllSlugsAsync(context, existing, json, "link_rewrite", "name");

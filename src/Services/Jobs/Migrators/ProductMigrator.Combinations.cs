@@ -90,7 +90,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 var valueJson = !string.IsNullOrEmpty(valueMap.ExtraJson)
                     ? PrestashopJson.Parse(valueMap.ExtraJson)
                     : default;
-                string name = Nop.Core.CommonHelper.EnsureMaximumLength(
+                string name = CommonHelper.EnsureMaximumLength(
                     HtmlHelper.SingleLine((valueJson.ValueKind == System.Text.Json.JsonValueKind.Object
                         ? PrestashopJson.Str(valueJson, "name." + context.DefaultPsLanguageId.ToString(CultureInfo.InvariantCulture))
                         : null) ?? valueMap.Handle) is { Length: > 0 } parsedName
@@ -132,7 +132,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 if (valueJson.ValueKind == System.Text.Json.JsonValueKind.Object &&
                     PrestashopJson.TryGet(valueJson, "name", out var names))
                 {
-                    foreach (var (psLanguageId, language) in Helpers.LocalizedHelper.GetTranslationLanguages(context))
+                    foreach (var (psLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
                     {
                         await _services.LocalizedHelper.SaveValueAsync(value, x => x.Name,
                             PrestashopJson.Str(names, psLanguageId.ToString(CultureInfo.InvariantCulture)),
@@ -188,11 +188,11 @@ public partial class ProductMigrator : EntityMigratorBase
                 ProductId = product.Id,
                 AttributesXml = attributesXml
             };
-            string gtin = ProductMigrator.GetBarcodes(combination).Gtin;
-            existing.Sku = Nop.Core.CommonHelper.EnsureMaximumLength(
+            string gtin = GetBarcodes(combination).Gtin;
+            existing.Sku = CommonHelper.EnsureMaximumLength(
                 HtmlHelper.Code(PrestashopJson.Str(combination, "reference")), 400);
-            existing.Gtin = Nop.Core.CommonHelper.EnsureMaximumLength(gtin, 400);
-            existing.ManufacturerPartNumber = Nop.Core.CommonHelper.EnsureMaximumLength(
+            existing.Gtin = CommonHelper.EnsureMaximumLength(gtin, 400);
+            existing.ManufacturerPartNumber = CommonHelper.EnsureMaximumLength(
                 HtmlHelper.Code(PrestashopJson.Str(combination, "supplier_reference")), 400);
             decimal adjustment = PrestashopJson.Dec(combination, "price") ?? 0;
             decimal ecotax = PrestashopJson.Dec(combination, "ecotax") is > 0m
@@ -294,7 +294,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         if (skipped.Any())
         {
-            product.AdminComment = Nop.Core.CommonHelper.EnsureMaximumLength(
+            product.AdminComment = CommonHelper.EnsureMaximumLength(
                 $"{product.AdminComment}{Environment.NewLine}{string.Join(Environment.NewLine, skipped)}", 4000);
         }
         return imported > 0;

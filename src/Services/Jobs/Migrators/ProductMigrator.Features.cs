@@ -24,7 +24,7 @@ public partial class ProductMigrator : EntityMigratorBase
             {
                 long featureValueId = PrestashopJson.Long(assoc, "id_feature_value") ?? 0L;
 
-                Domain.MigrationMap? valueMap = featureValueId > 0
+                MigrationMap? valueMap = featureValueId > 0
                     ? await _services.MapService.GetAsync(
                         context.StoreId, PrestashopId.For(PrestashopEntityType.FeatureValue, featureValueId))
                     : null;

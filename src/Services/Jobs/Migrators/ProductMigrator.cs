@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Services.Prestashop;
-using MigrationStaging = MelveVo.Plugin.Misc.PrestashopMigrationToolkit.Domain.MigrationStaging;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Tax;
 using Nop.Services.Catalog;

@@ -152,7 +152,7 @@ public class ShopMigrator : EntityMigratorBase
                 switch (settings.UnknownCurrencyMode)
                 {
                     case UnknownCurrencyMode.CreateCurrency when !context.IsDryRun:
-                        var currency = new Nop.Core.Domain.Directory.Currency
+                        var currency = new Currency
                         {
                             Name = shop.CurrencyCode,
                             CurrencyCode = shop.CurrencyCode,
