@@ -32,7 +32,7 @@ public class RedirectMigrator(MigrationServices services, MigrationRedirectServi
         {
             if ((await _redirectService.UpsertAsync(context.StoreId, path,
                     path == "/suppliers" ? await _redirectService.GetSuppliersPathAsync(context.StoreId) : target, RedirectKind.FixedPage, null, 0,
-                    0, context.Run.Id, false)).Item2)
+                    0, context.Run.Id, false)).Created)
                 created++;
         }
 
@@ -82,7 +82,7 @@ public class RedirectMigrator(MigrationServices services, MigrationRedirectServi
 
                 var fromPath = string.Format(CultureInfo.InvariantCulture, pathFormat, map.PrestashopNumericId, map.Handle.Trim('/'));
                 if ((await _redirectService.UpsertAsync(context.StoreId, fromPath, toPath, kind, entityName,
-                        map.NopEntityId, 0, context.Run.Id, false)).Item2)
+                        map.NopEntityId, 0, context.Run.Id, false)).Created)
                     created++;
             }
 
