@@ -115,7 +115,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (isNew)
         {
             product.ProductType = ProductType.SimpleProduct;
-            product.ProductTemplateId = await context.GetOrAddAsync("DefaultProductTemplate", async () => await _services.LookupService.GetFirstAsync<ProductTemplate>() is { Id: var id } template ? id : (await _services.DataService.InsertEntityAsync(new ProductTemplate { Name = "Default template", ViewPath = "Product", DisplayOrder = 1, IgnoredProductTypes = 0 })).Id);
+            product.ProductTemplateId = await context.GetOrAddAsync(PrestashopMigrationDefaults.DependencyDefaultTemplateId, async () => await _services.LookupService.GetFirstAsync<ProductTemplate>() is { Id: var id } template ? id : (await _services.DataService.InsertEntityAsync(new ProductTemplate { Name = "Default template", ViewPath = "Product", DisplayOrder = 1, IgnoredProductTypes = 0 })).Id);
             product.AllowCustomerReviews = true;
             product.DisplayStockAvailability = true;
             product.DisplayStockQuantity = false;
