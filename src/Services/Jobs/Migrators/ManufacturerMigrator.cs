@@ -100,12 +100,12 @@ public class ManufacturerMigrator : EntityMigratorBase
         await SaveStoreMappingAsync(context, manufacturer);
         if (insert || createdByPlugin)
         {
-            foreach (var (lang, language) in LocalizedHelper.GetTranslationLanguages(context))
+            foreach (var (psLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
             {
-                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.Description, GetDescription(context, json, lang), language.Id);
-                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.MetaTitle, PrestashopJson.Lang(json, "meta_title", lang, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
-                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.MetaDescription, PrestashopJson.Lang(json, "meta_description", lang, 0), language.Id);
-                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.MetaKeywords, PrestashopJson.Lang(json, "meta_keywords", lang, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
+                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.Description, GetDescription(context, json, psLanguageId), language.Id);
+                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.MetaTitle, PrestashopJson.Lang(json, "meta_title", psLanguageId, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
+                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.MetaDescription, PrestashopJson.Lang(json, "meta_description", psLanguageId, 0), language.Id);
+                await _services.LocalizedHelper.SaveValueAsync(manufacturer, x => x.MetaKeywords, PrestashopJson.Lang(json, "meta_keywords", psLanguageId, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
             }
         }
         if (insert || createdByPlugin)

@@ -106,13 +106,13 @@ public class SupplierMigrator : EntityMigratorBase
 
         if (insert || createdByPlugin)
         {
-            foreach (var (lang, language) in LocalizedHelper.GetTranslationLanguages(context))
+            foreach (var (psLanguageId, language) in LocalizedHelper.GetTranslationLanguages(context))
             {
                 await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.Description,
-                    HtmlHelper.Sanitize(PrestashopJson.Lang(json, "description", lang, 0), settings.SanitizeHtml), language.Id);
-                await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.MetaTitle, PrestashopJson.Lang(json, "meta_title", lang, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
-                await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.MetaDescription, PrestashopJson.Lang(json, "meta_description", lang, 0), language.Id);
-                await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.MetaKeywords, PrestashopJson.Lang(json, "meta_keywords", lang, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
+                    HtmlHelper.Sanitize(PrestashopJson.Lang(json, "description", psLanguageId, 0), settings.SanitizeHtml), language.Id);
+                await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.MetaTitle, PrestashopJson.Lang(json, "meta_title", psLanguageId, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
+                await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.MetaDescription, PrestashopJson.Lang(json, "meta_description", psLanguageId, 0), language.Id);
+                await _services.LocalizedHelper.SaveValueAsync(vendor, x => x.MetaKeywords, PrestashopJson.Lang(json, "meta_keywords", psLanguageId, 0), language.Id, value => CommonHelper.EnsureMaximumLength(value, 400));
             }
 
             var pictureId = await SaveObjectImageAsync(context, PrestashopResources.SupplierImages, psId, PrestashopMigrationDefaults.SupplierImageIdPrefix,
