@@ -46,9 +46,9 @@ public partial class ProductMigrator : EntityMigratorBase
         product.AdditionalShippingCharge = await ToPrimaryAsync(context, PrestashopJson.Dec(json, "additional_shipping_cost") ?? 0);
         if (taxGroupId > 0)
         {
-            var taxId = await _services.MapService.GetNopIdAsync(context.StoreId,
+            var taxCategoryId = await _services.MapService.GetNopIdAsync(context.StoreId,
                 PrestashopId.For(PrestashopEntityType.TaxRuleGroup, taxGroupId));
-            product.TaxCategoryId = taxId > 0 ? taxId : settings.DefaultTaxCategoryId;
+            product.TaxCategoryId = taxCategoryId > 0 ? taxCategoryId : settings.DefaultTaxCategoryId;
             product.IsTaxExempt = false;
         }
         else

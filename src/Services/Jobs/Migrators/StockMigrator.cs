@@ -112,12 +112,12 @@ public class StockMigrator : EntityMigratorBase
         if (product.StockQuantity == quantity && product.BackorderMode == backorderMode)
             return LoadResult.Skipped("Already synchronized.", product.Id);
 
-        var old = product.StockQuantity;
+        var previousQuantity = product.StockQuantity;
         product.StockQuantity = quantity;
         product.BackorderMode = backorderMode;
         await _productService.UpdateProductAsync(product);
-        if (quantity != old)
-            await _productService.AddStockQuantityHistoryEntryAsync(product, quantity - old, quantity, product.WarehouseId, "PrestaShop migration");
+        if (quantity != previousQuantity)
+            await _productService.AddStockQuantityHistoryEntryAsync(product, quantity - previousQuantity, quantity, product.WarehouseId, "PrestaShop migration");
 
         return LoadResult.Updated(product.Id);
     }
