@@ -46,9 +46,9 @@ public partial class ProductMigrator : EntityMigratorBase
         product.AdditionalShippingCharge = await ToPrimaryAsync(context, PrestashopJson.Dec(json, "additional_shipping_cost") ?? 0);
         if (taxGroupId > 0)
         {
-            var taxId = await _services.MapService.GetNopIdAsync(context.StoreId,
+            var taxCategoryId = await _services.MapService.GetNopIdAsync(context.StoreId,
                 PrestashopId.For(PrestashopEntityType.TaxRuleGroup, taxGroupId));
-            product.TaxCategoryId = taxId > 0 ? taxId : settings.DefaultTaxCategoryId;
+            product.TaxCategoryId = taxCategoryId > 0 ? taxCategoryId : settings.DefaultTaxCategoryId;
             product.IsTaxExempt = false;
         }
         else
@@ -115,7 +115,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (isNew)
         {
             product.ProductType = ProductType.SimpleProduct;
-            product.ProductTemplateId = await context.GetOrAddAsync("DefaultProductTemplate", async () => await _services.LookupService.GetFirstAsync<ProductTemplate>() is { Id: var id } template ? id : (await _services.DataService.InsertEntityAsync(new ProductTemplate { Name = "Default template", ViewPath = "Product", DisplayOrder = 1, IgnoredProductTypes = 0 })).Id);
+            product.ProductTemplateId = await context.GetOrAddAsync(PrestashopMigrationDefaults.DependencyDefaultTemplateId, async () => await _services.LookupService.GetFirstAsync<ProductTemplate>() is { Id: var id } template ? id : (await _services.DataService.InsertEntityAsync(new ProductTemplate { Name = "Default template", ViewPath = "Product", DisplayOrder = 1, IgnoredProductTypes = 0 })).Id);
             product.AllowCustomerReviews = true;
             product.DisplayStockAvailability = true;
             product.DisplayStockQuantity = false;
