@@ -261,7 +261,7 @@ public class PrestashopMigrationDefaults
     /// <summary>
     /// Gets the field holding the product id in an item of a product's pack association
     /// </summary>
-    public static string AttributeProductId => "id";
+    public static string PackItemProductIdField => "id";
 
     /// <summary>
     /// Gets the map entity name of a product sample download

@@ -148,7 +148,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     relatedIds.AddRange(PrestashopJson.AssocIds(json, PrestashopMigrationDefaults.Association.Accessories));
 
                 if (settings.ImportPackComponentsAsRelatedProducts)
-                    relatedIds.AddRange(PrestashopJson.Assoc(json, PrestashopMigrationDefaults.Association.ProductBundle).Select(item => PrestashopJson.Long(item, PrestashopMigrationDefaults.AttributeProductId) ?? 0L));
+                    relatedIds.AddRange(PrestashopJson.Assoc(json, PrestashopMigrationDefaults.Association.ProductBundle).Select(item => PrestashopJson.Long(item, PrestashopMigrationDefaults.PackItemProductIdField) ?? 0L));
 
                 if (relatedIds.Count == 0)
                     continue;
